@@ -1,0 +1,3 @@
+namespace QUADATO.Harness.StdProviders.MasterData
+{
+}

@@ -1,0 +1,15 @@
+using QUADATO.Harness.Core.LibEntities.Enums;
+using QUADATO.Harness.Core.Props;
+using QUADATO.Harness.StdProviders.MasterData.Validation.Validators;
+
+namespace QUADATO.Harness.StdProviders.MasterData.Validation
+{
+  public class ConnectableObjectBaseValidation : PinBaseValidation
+  {
+    public ConnectableObjectBaseValidation()
+		{
+      // The multi-language device-function value must parse as a ConnectorType.
+      _validationRules.Add(new EnumPropValidator<ConnectorType>(FLEX_PROPERTY.DevFunctionsMultiLang) { NotEmpty = true });
+		}
+	}
+}
