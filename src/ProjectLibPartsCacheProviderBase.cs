@@ -376,7 +376,7 @@ namespace QUADATO.Harness.StdProviders
         {
             // Only file-backed storage can take a copied import file. For any other storage the
             // call does nothing and registers no part.
-            if (!Utils.Utils.ObjectIs<FileStorage>(_storage))
+            if (!Core.Utils.Utils.ObjectIs<FileStorage>(_storage))
                 return;
             StoreFromFlexIO(origimportpath, le.GuidVer);
             var gp = le.ExportGenericPart();

@@ -105,7 +105,7 @@ namespace QUADATO.Harness.StdProviders
 		/// Unknown ids are ignored. A writer left with no header entries after finalizing has its
 		/// file deleted.
 		/// </summary>
-		public void StorageClose(int fid, bool changed)
+		public void StorageClose(int fid, bool changed = false)
 		{
 			if (!_files.ContainsKey(fid))
 			{
@@ -176,7 +176,7 @@ namespace QUADATO.Harness.StdProviders
 			return GetAllPartsEnumerable(fid, fastAccess).ToList();
 		}
 
-		public void StorageSaveImmediately(int fid, string name, byte[] data, bool fastAccess)
+		public void StorageSaveImmediately(int fid, string name, byte[] data, bool fastAccess = false)
 		{
 			GetWriter(fid)?.Write(name, data, fastAccess);
 		}

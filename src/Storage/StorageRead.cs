@@ -60,7 +60,7 @@ namespace QUADATO.Harness.StdProviders.Storage
 
             return fid;
         }
-        public virtual void StorageClose(int fid, bool fileChanged)
+        public virtual void StorageClose(int fid, bool fileChanged = false)
         {
             // -1 is the failure value of StorageOpenRead, so closing a failed open does nothing.
             if (fid == -1)
@@ -76,7 +76,7 @@ namespace QUADATO.Harness.StdProviders.Storage
             this.AfterStorageClose(fid, partId);
         }
 
-        public virtual List<string> StorageGetAllParts(int fid, bool fastAccess)
+        public virtual List<string> StorageGetAllParts(int fid, bool fastAccess = false)
         {
             return this.GetAllChunks(this.GetCurrentFid(fid), fastAccess);
         }

@@ -1,0 +1,339 @@
+// Stand-in for the host's library model (QUADATO.Harness.Core.Library and its sub-namespaces):
+// connections, parts, categories, the provider contracts and the plug-in loader.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using QUADATO.Harness.Core.Appearance;
+using QUADATO.Harness.Core.Common;
+using QUADATO.Harness.Core.Interfaces;
+using QUADATO.Harness.Core.LibEntities;
+using QUADATO.Harness.Core.Library.Collections;
+using QUADATO.Harness.Core.Library.Interfaces;
+using QUADATO.Harness.Core.Props;
+using QUADATO.Harness.Core.Serialization.Managers;
+
+namespace QUADATO.Harness.Core.Library
+{
+    /// <summary>Settings of a connection: a string-keyed map where a missing key reads as null.</summary>
+    [Serializable]
+    public class StdProviderSettings : Dictionary<string, object>
+    {
+        public StdProviderSettings() { }
+        protected StdProviderSettings(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context) { }
+
+        public new object this[string key]
+        {
+            get { object value; return TryGetValue(key, out value) ? value : null; }
+            set { base[key] = value; }
+        }
+
+        public string GetString(string key, string def = "") { return this[key]?.ToString() ?? def; }
+    }
+
+    public static class AdditionalInfoKeys
+    {
+        public const string CloudUrl = "CloudUrl";
+        public const string DbName = "DbName";
+        public const string NoGui = "NoGui";
+        public const string NoSave = "NoSave";
+        public const string Password = "Password";
+        public const string ServerName = "ServerName";
+        public const string UserName = "UserName";
+        public const string WinAuthentification = "WinAuthentification";
+    }
+
+    /// <summary>Names the plug-in assembly and provider of a library, with the provider's settings.</summary>
+    [Serializable]
+    public class Connection
+    {
+        public Connection(string assemblyFile, string pluginName)
+        {
+            AssemblyFile = assemblyFile;
+            PluginName = pluginName;
+        }
+
+        public string AssemblyFile { get; }
+        public string PluginName { get; }
+        public string Description { get; set; }
+        public string FileName { get; set; }
+        public string Path { get; set; }
+        public StdProviderSettings AditionalInfo { get; } = new StdProviderSettings();
+
+        /// <summary>Writes the connection to its Path, where one is set.</summary>
+        public void Save()
+        {
+            if (!string.IsNullOrEmpty(Path))
+                File.WriteAllBytes(Path, FileManager.SerializeObject(this));
+        }
+
+        public static Connection LoadFromFile(string path)
+        {
+            var cn = (Connection)FileManager.DeserializeObject(File.ReadAllBytes(path));
+            cn.Path = path;
+            return cn;
+        }
+    }
+
+    /// <summary>
+    /// The host's library system: loads the provider that a connection names from its plug-in
+    /// assembly and keeps it as the active one.
+    /// </summary>
+    public static class LibrarySystem
+    {
+        public static ILibraryProvider Provider { get; set; }
+        public static ILibraryProvider ProviderWrite { get; set; }
+        public static bool ShouldRaiseExceptions { get; set; }
+
+        /// <summary>Creates the class in the connection's assembly whose PluginName matches.</summary>
+        public static ILibraryProviderRead CreateProvider(Connection cn)
+        {
+            var file = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, cn.AssemblyFile);
+            var asm = Assembly.LoadFrom(file);
+            foreach (var type in asm.GetTypes().Where(t => !t.IsAbstract && typeof(IPluginDescriptor).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null))
+            {
+                var candidate = (IPluginDescriptor)Activator.CreateInstance(type);
+                if (candidate.PluginName == cn.PluginName)
+                    return (ILibraryProviderRead)candidate;
+                (candidate as IDisposable)?.Dispose();
+            }
+            throw new LibraryProviderConnectionException("No provider named " + cn.PluginName + " in " + cn.AssemblyFile);
+        }
+
+        /// <summary>Loads and connects the provider; a writable one becomes the active Provider.</summary>
+        public static ILibraryProviderRead Open(Connection cn, bool readOnly)
+        {
+            var provider = CreateProvider(cn);
+            provider.Connect(cn, readOnly);
+            if (provider is ILibraryProvider)
+                Provider = ProviderWrite = (ILibraryProvider)provider;
+            return provider;
+        }
+    }
+
+    public class LibraryProviderConnectionException : Exception
+    {
+        public LibraryProviderConnectionException(string message) : base(message) { }
+    }
+
+    [Flags]
+    public enum SupportedFeatures { None = 0, Cloud = 1, Partnames = 2, Version = 4, AccessoryList = 8, VariantLinks = 16, Bom = 32, Tags = 64 }
+
+    public enum CanUsePartNameResult { PartNameIsUnique, PartNameConflict, PartNameVariantConflict }
+
+    [Serializable]
+    public class PartVersion
+    {
+        public int Value { get; set; }
+        public static PartVersion FromInt(int value) { return new PartVersion { Value = value }; }
+    }
+
+    [Serializable]
+    public class Category
+    {
+        public Category() { }
+        public Category(string path, CategoryType type) { Path = path; Type = type; }
+        public string Path { get; set; }
+        public CategoryType Type { get; set; }
+    }
+
+    public class CategoryList : List<Category> { }
+
+    public class PartNameGuidVerCat
+    {
+        public PartNameGuidVerCat(string name, string variant, string guid, int version, CategoryType type)
+        {
+            Name = name; Variant = variant; GUID = guid; Version = version; Type = type;
+        }
+        public string Name { get; }
+        public string Variant { get; }
+        public string GUID { get; }
+        public int Version { get; }
+        public CategoryType Type { get; }
+    }
+
+    /// <summary>A part's library data: identity, name, category and properties.</summary>
+    [Serializable]
+    public class GenericPart
+    {
+        public GenericPart(string guid, int version) { ID = guid; Version = version; }
+        public string ID { get; set; }
+        public int Version { get; set; }
+        public GUIDVer GuidVer { get { return new GUIDVer(ID, Version); } }
+        public string Name { get; set; }
+        public Category Category { get; set; }
+        public PropertyCollection Properties { get; } = new PropertyCollection();
+    }
+
+    [Serializable]
+    public class PropertyCollection : IEnumerable<Property>
+    {
+        private readonly Dictionary<string, Property> _items = new Dictionary<string, Property>();
+        public void Add(Property p) { _items[p.PropDef.Name] = p; }
+        public IEnumerable<Property> Values { get { return _items.Values; } }
+        public Property this[string name] { get { Property p; return _items.TryGetValue(name, out p) ? p : null; } }
+        public IEnumerator<Property> GetEnumerator() { return _items.Values.GetEnumerator(); }
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+}
+
+namespace QUADATO.Harness.Core.Library.Collections
+{
+    using QUADATO.Harness.Core.Library;
+
+    public class GenericPartList : List<GenericPart> { }
+    public class GenericPartDict : Dictionary<GUIDVer, GenericPart> { }
+}
+
+namespace QUADATO.Harness.Core.Library.Interfaces
+{
+    using QUADATO.Harness.Core.Library;
+
+    public interface IPluginDescriptor
+    {
+        string PluginName { get; }
+        string PluginDescription { get; }
+        int PluginVersion { get; }
+    }
+
+    public interface ILibraryCompressable
+    {
+        void RepairAndCompress();
+    }
+
+    public interface IFlexContainerStorage
+    {
+        bool StorageCopyDataLibImportPartUpgrade(GUIDVer source, GUIDVer target);
+    }
+
+    public interface IQueryManager { }
+
+    public interface ILibrarySystemSettings
+    {
+        Connection ExportConnection();
+        void LoadFromConnection(Connection cn);
+        bool ValidateData(StringBuilder message);
+        bool AllowCreateNew { set; }
+        bool AllowOpen { set; }
+        bool ReadOnly { set; }
+    }
+
+    public interface ILibraryProviderRead
+    {
+        IStorageRead StorageRead { get; }
+        Connection ActiveConnection { get; }
+        bool IsLibraryReadOnly { get; }
+        SupportedFeatures SupportedFeatures { get; }
+        IQueryManager Queries { get; }
+        void Connect(Connection cn, bool isReadOnly);
+        bool IsConnected();
+        List<PropDef> GetAllProperties();
+        List<string> GetAllFamilies();
+        List<string> GetAllCompanies();
+        List<PartNameGuidVerCat> GetAllPartNames();
+        GenericPart GetPart(GUIDVer gv);
+        ILibrarySystemSettings GetSystemSettings();
+        IEnumerable<Material> GetAllMaterials();
+        IEnumerable<Pattern> GetAllPatterns();
+        Material GetMaterial(Guid uid);
+        Pattern GetPattern(Guid uid);
+        bool GetCategories(CategoryList categoryList, params CategoryType[] categoryTypes);
+        Category GetCategory(string path);
+        bool CategoryExist(Category category);
+    }
+
+    public interface ILibraryProvider : ILibraryProviderRead
+    {
+        GenericPart GetPart(string uname, int version);
+        bool GetParts(string uname, GenericPartList list);
+        GenericPart GetHighestVersionPart(string guid);
+        void RegisterPart(GenericPart part);
+        void RegisterParts(List<GenericPart> parts, Category cat);
+        void UpdatePart(GenericPart part, GenericPart origPart = null);
+        void UpdatePartVersion(GUIDVer gv, int newver);
+        void RemovePart(GenericPart part, bool removeLinks);
+        void RelinkParts(GenericPart newPart, List<GenericPart> parts);
+        void MergePart(GenericPart existingPart, GenericPart newPart, IStorage storage);
+        bool RegisterMaterial(Material m);
+        bool RegisterPattern(Pattern m);
+        bool UpdateMaterial(Material m);
+        bool UpdatePattern(Pattern m);
+        bool DeleteMaterial(Material m);
+        bool DeletePattern(Pattern m);
+        void RegisterCategory(Category cat);
+        void RemoveCategory(Category c);
+        bool ChangeCategoryType(Category category);
+        void UpdateCategoryName(string oldname, string newname);
+        List<CategoryType> GetPartCategories(string partNumber, string partVariant);
+        bool CanUseErp(string erp, GenericPart genericPart);
+        CanUsePartNameResult CanUsePartName(string partName, string partVariant, GUIDVer guidVer, CategoryType type);
+        bool CanUseNewVariantName(string partName, string partVariant, PartVersion version);
+        void CreateFileFromImport(string origimportpath, LibEntity le);
+        double GetLastestAction();
+        int GetPartCount(CategoryType type);
+        List<string> GetAllTags();
+        void DeleteTag(string tag);
+        bool LockLibrary();
+        bool IsSaveNeedAfterLoad(LibEntity entity);
+    }
+
+    /// <summary>The in-memory library the host resolves from its IoC container.</summary>
+    public interface IMemoryLibraryProvider : ILibraryProvider
+    {
+        void Clear();
+    }
+}
+
+namespace QUADATO.Harness.Core.LibEntities
+{
+    using QUADATO.Harness.Core.Library;
+
+    public enum CategoryType { None = 0, Connector = 1, Wire = 2, Cable = 3, Terminal = 4 }
+
+    /// <summary>A part with its data, as the host imports it.</summary>
+    [Serializable]
+    public class LibEntity
+    {
+        private readonly GenericPart _part;
+        public LibEntity(GenericPart part) { _part = part; }
+        public GUIDVer GuidVer { get { return _part.GuidVer; } }
+        public GenericPart ExportGenericPart() { return _part; }
+    }
+}
+
+namespace QUADATO.Harness.Core.Props
+{
+    [Serializable]
+    public class PropDef
+    {
+        public PropDef(string name) { Name = name; }
+        public string Name { get; set; }
+    }
+
+    [Serializable]
+    public class ValueHolder
+    {
+        public ValueHolder(string value) { StrVal = value; }
+        public ValueHolder(double value) { NumVal = value; StrVal = value.ToString(System.Globalization.CultureInfo.InvariantCulture); }
+        public string StrVal { get; set; }
+        public double NumVal { get; set; }
+    }
+
+    [Serializable]
+    public class Property
+    {
+        public Property(PropDef def, ValueHolder value) { PropDef = def; ValueHolder = value; }
+        public PropDef PropDef { get; set; }
+        public ValueHolder ValueHolder { get; set; }
+    }
+}
+
+namespace QUADATO.Harness.Core.Utils
+{
+    public static class Utils
+    {
+        public static bool ObjectIs<T>(object obj) { return obj is T; }
+    }
+}

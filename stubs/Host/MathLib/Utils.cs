@@ -1,0 +1,11 @@
+// Stand-in for the host's GUID helpers (QUADATO.Harness.MathLib.Utils).
+using System;
+
+namespace QUADATO.Harness.MathLib.Utils
+{
+    public static class GuidUtils
+    {
+        public static string GUIDtoString(this Guid guid) { return guid.ToString("B").ToUpperInvariant(); }
+        public static Guid GenerateGUID() { return Guid.NewGuid(); }
+    }
+}
