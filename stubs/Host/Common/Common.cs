@@ -3,7 +3,7 @@ using System;
 
 namespace QUADATO.Harness.Common
 {
-    public class Singleton<T> where T : new()
+    public partial class Singleton<T> where T : new()
     {
         private static T _instance;
         private static readonly object Lock = new object();
@@ -22,13 +22,13 @@ namespace QUADATO.Harness.Common
         }
     }
 
-    public static class Log
+    public static partial class Log
     {
         public static void WriteException(Exception e, bool silent = false) { Console.Error.WriteLine("[log] " + e.Message); }
         public static void WriteVerbose(string text) { }
     }
 
-    public static class RedPillMod
+    public static partial class RedPillMod
     {
         public static void FailByPET(string text) { Console.Error.WriteLine("[fail] " + text); }
         public static void ExceptionWarning(string area, Exception e) { Console.Error.WriteLine("[warn] " + area + ": " + e.Message); }
@@ -38,7 +38,7 @@ namespace QUADATO.Harness.Common
 namespace QUADATO.Harness.Common.LrsSystem
 {
     /// <summary>Language resources: the stand-in has no texts and gives the default.</summary>
-    public class LRS
+    public partial class LRS
     {
         public string this[string ns, string key, string def] { get { return def; } }
     }

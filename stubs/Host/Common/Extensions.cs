@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace QUADATO.Harness.Common.Extensions
 {
-    public static class CommonExtensions
+    public static partial class CommonExtensions
     {
         public static string FormatMe(this string format, params object[] args) { return string.Format(format, args); }
         public static IEnumerable<T> EmptyIfNull<T>(this IEnumerable<T> items) { return items ?? Enumerable.Empty<T>(); }

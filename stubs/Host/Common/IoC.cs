@@ -10,7 +10,7 @@ namespace QUADATO.Harness.Common.IoC
     public enum LifeDefinition { ByCall, SINGLETON }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class IoCRegisterAttribute : Attribute
+    public partial class IoCRegisterAttribute : Attribute
     {
         public IoCRegisterAttribute(LifeDefinition life, Type contract) { Life = life; Contract = contract; }
         public LifeDefinition Life { get; }
@@ -21,7 +21,7 @@ namespace QUADATO.Harness.Common.IoC
     /// Hands out the types registered for a contract: by Register, or by an [IoCRegister] on a class
     /// in the host's folder (the assemblies there are loaded once, as the host loads its plug-ins).
     /// </summary>
-    public static class SimpleIoCContainer
+    public static partial class SimpleIoCContainer
     {
         private class Registration { public LifeDefinition Life; public Func<object> Create; public object Single; }
         private static readonly Dictionary<string, Registration> Registrations = new Dictionary<string, Registration>();

@@ -8,7 +8,7 @@ namespace QUADATO.Harness.Common.Persistence.Serialization
 {
     public enum SerializeFormat { Binary }
 
-    public static class Serializer
+    public static partial class Serializer
     {
         public static void Serialize(Stream stream, object data, SerializeFormat format = SerializeFormat.Binary)
         {
@@ -22,7 +22,7 @@ namespace QUADATO.Harness.Common.Persistence.Serialization
     }
 
     /// <summary>Bitmaps as PNG bytes, which new Bitmap(stream) reads back.</summary>
-    public class BitmapObjectParser
+    public partial class BitmapObjectParser
     {
         public byte[] GetBinaryData(Bitmap bitmap)
         {

@@ -3,7 +3,7 @@ using System.IO;
 
 namespace QUADATO.Harness.Common.Utils
 {
-    public static class IOTools
+    public static partial class IOTools
     {
         public static string Build(string dir, string file) { return Path.Combine(dir, file); }
     }

@@ -12,7 +12,7 @@ namespace QUADATO.Harness.Core.Appearance
     /// ShouldSerializeFunc lets through (all when it is null), the maps as PNG bytes.
     /// </summary>
     [Serializable]
-    public class Material : ISerializable, IDisposable
+    public partial class Material : ISerializable, IDisposable
     {
         private Bitmap _diffuseMap, _normalMap, _reflectionMap;
         [NonSerialized] private Func<Bitmap> _diffuseLoader, _normalLoader, _reflectionLoader;
@@ -77,7 +77,7 @@ namespace QUADATO.Harness.Core.Appearance
     }
 
     [Serializable]
-    public class Pattern
+    public partial class Pattern
     {
         public Guid Id { get; set; }
         public int Version { get; set; }

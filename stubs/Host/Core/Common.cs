@@ -5,7 +5,7 @@ using QUADATO.Harness.MathLib.Utils;
 namespace QUADATO.Harness.Core.Common
 {
     [Serializable]
-    public class GUIDVer : IEquatable<GUIDVer>
+    public partial class GUIDVer : IEquatable<GUIDVer>
     {
         public GUIDVer(string guid, int version) { GUID = guid; Version = version; }
         public GUIDVer(Guid guid, int version) : this(guid.GUIDtoString(), version) { }
@@ -40,7 +40,7 @@ namespace QUADATO.Harness.Core.Collections
     using System.Collections.Generic;
 
     /// <summary>A one-to-one map that can be looked up from either side.</summary>
-    public class DictionaryBidirectional<TFirst, TSecond> : IEnumerable<KeyValuePair<TFirst, TSecond>>
+    public partial class DictionaryBidirectional<TFirst, TSecond> : IEnumerable<KeyValuePair<TFirst, TSecond>>
     {
         private readonly Dictionary<TFirst, TSecond> _byFirst = new Dictionary<TFirst, TSecond>();
         private readonly Dictionary<TSecond, List<TFirst>> _bySecond = new Dictionary<TSecond, List<TFirst>>();
@@ -95,7 +95,7 @@ namespace QUADATO.Harness.Core.Events
     public enum NamedEvents { Percentage, RepairLib }
 
     /// <summary>Named events; listeners subscribe to Raised.</summary>
-    public class EventProvider
+    public partial class EventProvider
     {
         public event System.Action<NamedEvents, object, object[]> Raised;
 
@@ -106,6 +106,6 @@ namespace QUADATO.Harness.Core.Events
     }
 }
 
-namespace QUADATO.Harness.Core.Electrical { public static class ElectricalNamespace { } }
-namespace QUADATO.Harness.Core.Library.ObjMgr { public static class ObjMgrNamespace { } }
-namespace QUADATO.Harness.Core { public static class CoreNamespace { } }
+namespace QUADATO.Harness.Core.Electrical { public static partial class ElectricalNamespace { } }
+namespace QUADATO.Harness.Core.Library.ObjMgr { public static partial class ObjMgrNamespace { } }
+namespace QUADATO.Harness.Core { public static partial class CoreNamespace { } }

@@ -19,7 +19,7 @@ namespace QUADATO.Harness.Core.Library
 {
     /// <summary>Settings of a connection: a string-keyed map where a missing key reads as null.</summary>
     [Serializable]
-    public class StdProviderSettings : Dictionary<string, object>
+    public partial class StdProviderSettings : Dictionary<string, object>
     {
         public StdProviderSettings() { }
         protected StdProviderSettings(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context) { }
@@ -33,7 +33,7 @@ namespace QUADATO.Harness.Core.Library
         public string GetString(string key, string def = "") { return this[key]?.ToString() ?? def; }
     }
 
-    public static class AdditionalInfoKeys
+    public static partial class AdditionalInfoKeys
     {
         public const string CloudUrl = "CloudUrl";
         public const string DbName = "DbName";
@@ -47,7 +47,7 @@ namespace QUADATO.Harness.Core.Library
 
     /// <summary>Names the plug-in assembly and provider of a library, with the provider's settings.</summary>
     [Serializable]
-    public class Connection
+    public partial class Connection
     {
         public Connection(string assemblyFile, string pluginName)
         {
@@ -81,7 +81,7 @@ namespace QUADATO.Harness.Core.Library
     /// The host's library system: loads the provider that a connection names from its plug-in
     /// assembly and keeps it as the active one.
     /// </summary>
-    public static class LibrarySystem
+    public static partial class LibrarySystem
     {
         public static ILibraryProvider Provider { get; set; }
         public static ILibraryProvider ProviderWrite { get; set; }
@@ -113,7 +113,7 @@ namespace QUADATO.Harness.Core.Library
         }
     }
 
-    public class LibraryProviderConnectionException : Exception
+    public partial class LibraryProviderConnectionException : Exception
     {
         public LibraryProviderConnectionException(string message) : base(message) { }
     }
@@ -121,17 +121,20 @@ namespace QUADATO.Harness.Core.Library
     [Flags]
     public enum SupportedFeatures { None = 0, Cloud = 1, Partnames = 2, Version = 4, AccessoryList = 8, VariantLinks = 16, Bom = 32, Tags = 64 }
 
+    [Flags]
+    public enum UpgradeType { None = 0, LowLevelUpgrade = 1, LowLevel = LowLevelUpgrade, HighLevelUpgrade = 2, HighLevel = HighLevelUpgrade }
+
     public enum CanUsePartNameResult { PartNameIsUnique, PartNameConflict, PartNameVariantConflict }
 
     [Serializable]
-    public class PartVersion
+    public partial class PartVersion
     {
         public int Value { get; set; }
         public static PartVersion FromInt(int value) { return new PartVersion { Value = value }; }
     }
 
     [Serializable]
-    public class Category
+    public partial class Category
     {
         public Category() { }
         public Category(string path, CategoryType type) { Path = path; Type = type; }
@@ -139,9 +142,9 @@ namespace QUADATO.Harness.Core.Library
         public CategoryType Type { get; set; }
     }
 
-    public class CategoryList : List<Category> { }
+    public partial class CategoryList : List<Category> { }
 
-    public class PartNameGuidVerCat
+    public partial class PartNameGuidVerCat
     {
         public PartNameGuidVerCat(string name, string variant, string guid, int version, CategoryType type)
         {
@@ -156,7 +159,7 @@ namespace QUADATO.Harness.Core.Library
 
     /// <summary>A part's library data: identity, name, category and properties.</summary>
     [Serializable]
-    public class GenericPart
+    public partial class GenericPart
     {
         public GenericPart(string guid, int version) { ID = guid; Version = version; }
         public string ID { get; set; }
@@ -168,7 +171,7 @@ namespace QUADATO.Harness.Core.Library
     }
 
     [Serializable]
-    public class PropertyCollection : IEnumerable<Property>
+    public partial class PropertyCollection : IEnumerable<Property>
     {
         private readonly Dictionary<string, Property> _items = new Dictionary<string, Property>();
         public void Add(Property p) { _items[p.PropDef.Name] = p; }
@@ -183,8 +186,8 @@ namespace QUADATO.Harness.Core.Library.Collections
 {
     using QUADATO.Harness.Core.Library;
 
-    public class GenericPartList : List<GenericPart> { }
-    public class GenericPartDict : Dictionary<GUIDVer, GenericPart> { }
+    public partial class GenericPartList : List<GenericPart> { }
+    public partial class GenericPartDict : Dictionary<GUIDVer, GenericPart> { }
 }
 
 namespace QUADATO.Harness.Core.Library.Interfaces
@@ -294,7 +297,7 @@ namespace QUADATO.Harness.Core.LibEntities
 
     /// <summary>A part with its data, as the host imports it.</summary>
     [Serializable]
-    public class LibEntity
+    public partial class LibEntity
     {
         private readonly GenericPart _part;
         public LibEntity(GenericPart part) { _part = part; }
@@ -306,14 +309,14 @@ namespace QUADATO.Harness.Core.LibEntities
 namespace QUADATO.Harness.Core.Props
 {
     [Serializable]
-    public class PropDef
+    public partial class PropDef
     {
         public PropDef(string name) { Name = name; }
         public string Name { get; set; }
     }
 
     [Serializable]
-    public class ValueHolder
+    public partial class ValueHolder
     {
         public ValueHolder(string value) { StrVal = value; }
         public ValueHolder(double value) { NumVal = value; StrVal = value.ToString(System.Globalization.CultureInfo.InvariantCulture); }
@@ -322,7 +325,7 @@ namespace QUADATO.Harness.Core.Props
     }
 
     [Serializable]
-    public class Property
+    public partial class Property
     {
         public Property(PropDef def, ValueHolder value) { PropDef = def; ValueHolder = value; }
         public PropDef PropDef { get; set; }
@@ -332,7 +335,7 @@ namespace QUADATO.Harness.Core.Props
 
 namespace QUADATO.Harness.Core.Utils
 {
-    public static class Utils
+    public static partial class Utils
     {
         public static bool ObjectIs<T>(object obj) { return obj is T; }
     }

@@ -11,7 +11,7 @@ using QUADATO.Harness.Core.Serialization.Managers;
 
 namespace QUADATO.Harness.Core.Serialization.Interfaces
 {
-    public class FlexHeaderEntry
+    public partial class FlexHeaderEntry
     {
         public int Length { get; set; }
         public bool IsUnused { get; set; }
@@ -52,7 +52,7 @@ namespace QUADATO.Harness.Core.Serialization.FlexStream
     /// Two sets of named chunks (normal and fast-access). Saved as: "FLX1", count, then for each
     /// chunk its set flag, name, length and bytes. A truncated file throws EndOfStreamException.
     /// </summary>
-    public class FlexFile : IFlexWriter
+    public partial class FlexFile : IFlexWriter
     {
         private readonly Dictionary<string, byte[]> _normal = new Dictionary<string, byte[]>();
         private readonly Dictionary<string, byte[]> _fast = new Dictionary<string, byte[]>();
@@ -176,15 +176,15 @@ namespace QUADATO.Harness.Core.Serialization.FlexStream
 
 namespace QUADATO.Harness.Core.Serialization.Managers
 {
-    public class FlexMemoryStream : MemoryStream { }
+    public partial class FlexMemoryStream : MemoryStream { }
 
-    public class PositionInfo
+    public partial class PositionInfo
     {
         public long Position { get; set; }
         public long Length { get; set; }
     }
 
-    public static class FileManager
+    public static partial class FileManager
     {
         private static void SaveToDisk(FlexFile f) { File.WriteAllBytes(f.FilePath, f.ToBytes()); }
 
@@ -249,7 +249,7 @@ namespace QUADATO.Harness.Core.Serialization
     /// Entries ("contents") kept as chunks of a backing flex file; each entry is itself a flex file.
     /// Writers hand their chunks back to the backing file when flushed or released.
     /// </summary>
-    public class FlexContainer
+    public partial class FlexContainer
     {
         public enum LoadType { Write, Compressed }
 

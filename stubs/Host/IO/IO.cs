@@ -7,12 +7,12 @@ namespace QUADATO.Harness.IO
 {
     public enum OVER_MODE { Def, Error, Overwrite, OverWrite = Overwrite }
 
-    public static class IOExtensions
+    public static partial class IOExtensions
     {
         public static string GetFileNameWithoutExt(this string path) { return Path.GetFileNameWithoutExtension(path); }
     }
 
-    public static class FlexIOBase
+    public static partial class FlexIOBase
     {
         public static bool FileExists(string path) { return File.Exists(path); }
         public static string GetFileName(string path) { return Path.GetFileName(path); }

@@ -3,7 +3,7 @@ using System;
 
 namespace QUADATO.Harness.MathLib.Utils
 {
-    public static class GuidUtils
+    public static partial class GuidUtils
     {
         public static string GUIDtoString(this Guid guid) { return guid.ToString("B").ToUpperInvariant(); }
         public static Guid GenerateGUID() { return Guid.NewGuid(); }
