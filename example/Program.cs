@@ -1,7 +1,9 @@
 // The start: does the host's part (creates a library provider the way the host does, connects
 // it) and runs the operations named on the command line, printing what comes back.
 //   Example.exe LIBRARY OP [ARGS] [+ OP [ARGS]]...
-//   LIBRARY: memory | cache DATAFOLDER | container FILE
+//   LIBRARY: memory | cache DATAFOLDER | container FILE | plugin PLUGINNAME [KEY=VALUE...]
+//   (plugin: the host's loader creates the provider of that name from the Connection's assembly,
+//   with the KEY=VALUE pairs as the Connection's settings, and connects it)
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,7 +23,7 @@ using QUADATO.Harness.Core.Serialization.Interfaces;
 using QUADATO.Harness.Core.Serialization.Managers;
 using QUADATO.Harness.StdProviders;
 
-public static class Program
+public static partial class Program
 {
     public static int Main(string[] args)
     {
@@ -56,6 +58,16 @@ public static class Program
             case "container":
                 backing = FileManager.OpenUpdate(args[1], FlexStreamFileType.SINGLE_FILE, false);
                 return new FlexContainerProvider(new FlexContainer(backing));
+            case "plugin":
+                var cn = new Connection("QUADATO.Harness.StdProviders.dll", args[1]);
+                for (; next < args.Length && args[next].Contains("="); next++)
+                {
+                    var kv = args[next].Split(new[] { '=' }, 2);
+                    bool flag;
+                    cn.AditionalInfo[kv[0]] = bool.TryParse(kv[1], out flag) ? (object)flag : kv[1];
+                }
+                cn.Description = cn.FileName = args[1];
+                return LibrarySystem.Open(cn, false);
             default:
                 throw new ArgumentException("unknown library " + args[0]);
         }
