@@ -141,6 +141,40 @@ public static partial class Program
             case "import": rw.CreateFileFromImport(a[0], new LibEntity(MakePart(a.Skip(1).ToList()))); Console.WriteLine("imported " + a[0]); break;
             case "repair": ((ILibraryCompressable)lib).RepairAndCompress(); Console.WriteLine("repaired"); break;
             case "clear": ((IMemoryLibraryProvider)lib).Clear(); Console.WriteLine("cleared"); break;
+            // Cloud library: settings round trip, access token, a part with its category, its pins
+            // with the 3D scene written for them, its attached documents.
+            case "settings":
+                var settings = lib.GetSystemSettings();
+                settings.LoadFromConnection(lib.ActiveConnection);
+                var cn = settings.ExportConnection();
+                Console.WriteLine("{0} {1} {2} {3}", cn.PluginName, cn.Description, cn.FileName, string.Join(" ", cn.AditionalInfo.OrderBy(kv => kv.Key).Select(kv => kv.Key + "=" + kv.Value)));
+                break;
+            case "token": ((QUADATO.Harness.StdProviders.Cloud.CloudProvider)lib).SetAccessToken(a[0]); Console.WriteLine("token set"); break;
+            case "part":
+                var cp = lib.GetPart(new GUIDVer(a[0], int.Parse(a[1])));
+                Console.Write(cp == null ? "" : "[" + cp.Category?.Type + "] ");
+                Print(cp);
+                break;
+            case "pins":
+            case "docs":
+                int cf = lib.StorageRead.StorageOpenRead(new GUIDVer(a[0], int.Parse(a[1])));
+                if (op == "pins")
+                {
+                    foreach (var pin in (PinInfoList)FileManager.DeserializeObject(lib.StorageRead.StorageGetDataBuffer(cf, "pin_list")))
+                        Console.WriteLine("pin {0}: {1}", pin.Name, string.Join(", ", pin.ConnectionPointDesignations));
+                    var scene = new QUADATO.Harness.Graphics.Renderables.RenderableList();
+                    QUADATO.Harness.Graphics.LibPartLoader.LoadEntityGraphics3D(null, null, cf, lib.StorageRead, scene, false, out var _);
+                    foreach (var r in scene)
+                        Console.WriteLine("scene {0} {1} {2}", r.GetType().Name, r.Name, r is QUADATO.Harness.Graphics.Renderables.Lib3D.R3DBox b ? b.Origin + " size " + b.Size : ((QUADATO.Harness.Graphics.Renderables.R3DPinBase)r).Center.ToString());
+                }
+                else
+                    foreach (var doc in (AttachedDocInfoList)FileManager.DeserializeObject(lib.StorageRead.StorageGetDataBuffer(cf, "Attached_Doc")))
+                    {
+                        var bytes = lib.StorageRead.StorageGetDataBuffer(cf, "Attached_Doc" + doc.Id);
+                        Console.WriteLine("doc {0} {1}: {2} bytes: {3}", doc.Url, doc.Extension, bytes.Length, Encoding.UTF8.GetString(bytes));
+                    }
+                lib.StorageRead.StorageClose(cf);
+                break;
             default: throw new ArgumentException("unknown operation " + op);
         }
     }

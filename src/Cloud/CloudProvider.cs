@@ -20,8 +20,7 @@ using System.Linq;
 namespace QUADATO.Harness.StdProviders.Cloud
 {
     /// <summary>
-    /// A read-only provider whose Connect always throws, so ActiveConnection, _storage and
-    /// _apiHelper stay null and the listing methods return empty results.
+    /// A read-only provider over the cloud service; the listing methods return empty results.
     /// </summary>
     public class CloudProvider : ILibraryProviderRead, IDisposable, IPluginDescriptor
     {
@@ -54,14 +53,16 @@ namespace QUADATO.Harness.StdProviders.Cloud
         public SupportedFeatures SupportedFeatures => SupportedFeatures.Cloud;
 
         /// <summary>
-        /// Connecting is not supported by the CloudProvider; always fails.
+        /// Connects to the cloud service named by the connection's CloudUrl.
         /// </summary>
         /// <param name="connection">Connection parameters</param>
         /// <param name="readOnly">Determines if the connection has write access</param>
         public void Connect(Connection connection, bool readOnly)
         {
-            // Throwing here means IsConnected is always false.
-            throw new LibraryProviderConnectionException("Cloud provider is not supported. Connection failed.");
+            // The storage shares this ApiHelper, so the token from SetAccessToken reaches its requests.
+            _apiHelper = new ApiHelper(connection);
+            _storage = new CloudStorage(connection, _apiHelper);
+            ActiveConnection = connection;
         }
 
 
@@ -190,8 +191,7 @@ namespace QUADATO.Harness.StdProviders.Cloud
 
         public void SetAccessToken(string accessToken)
         {
-            // Throws NullReferenceException while _apiHelper is unset, which is always the case
-            // since Connect never succeeds.
+            // Throws NullReferenceException while _apiHelper is unset, i.e. before Connect.
             _apiHelper.AccessToken = accessToken;
         }
 

@@ -33,18 +33,6 @@ namespace QUADATO.Harness.Core.Library
         public string GetString(string key, string def = "") { return this[key]?.ToString() ?? def; }
     }
 
-    public static partial class AdditionalInfoKeys
-    {
-        public const string CloudUrl = "CloudUrl";
-        public const string DbName = "DbName";
-        public const string NoGui = "NoGui";
-        public const string NoSave = "NoSave";
-        public const string Password = "Password";
-        public const string ServerName = "ServerName";
-        public const string UserName = "UserName";
-        public const string WinAuthentification = "WinAuthentification";
-    }
-
     /// <summary>Names the plug-in assembly and provider of a library, with the provider's settings.</summary>
     [Serializable]
     public partial class Connection
@@ -179,6 +167,21 @@ namespace QUADATO.Harness.Core.Library
         public Property this[string name] { get { Property p; return _items.TryGetValue(name, out p) ? p : null; } }
         public IEnumerator<Property> GetEnumerator() { return _items.Values.GetEnumerator(); }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+}
+
+namespace QUADATO.Harness.Core.Constants
+{
+    public static partial class AdditionalInfoKeys
+    {
+        public const string CloudUrl = "CloudUrl";
+        public const string DbName = "DbName";
+        public const string NoGui = "NoGui";
+        public const string NoSave = "NoSave";
+        public const string Password = "Password";
+        public const string ServerName = "ServerName";
+        public const string UserName = "UserName";
+        public const string WinAuthentification = "WinAuthentification";
     }
 }
 

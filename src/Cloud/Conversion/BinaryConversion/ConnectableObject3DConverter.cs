@@ -81,7 +81,7 @@ namespace QUADATO.Harness.StdProviders.Cloud.Conversion.BinaryConversion
             return new Point3(NumericPropertyConverter.ConvertToFloat(X), NumericPropertyConverter.ConvertToFloat(Y), NumericPropertyConverter.ConvertToFloat(Z));
         }
 
-        private Point3? GetBoxDimensions(HdzPart part)
+        private Vector3? GetBoxDimensions(HdzPart part)
         {
             HdzProperty height = part.Properties.FirstWhereNameIs("HEIGHT");
             HdzProperty width = part.Properties.FirstWhereNameIs("WIDTH");
@@ -95,7 +95,7 @@ namespace QUADATO.Harness.StdProviders.Cloud.Conversion.BinaryConversion
             }
 
             // Axis order is width, depth, height, so height becomes the Z extent.
-            return new Point3(NumericPropertyConverter.ConvertToFloat(width), NumericPropertyConverter.ConvertToFloat(depth), NumericPropertyConverter.ConvertToFloat(height));
+            return new Vector3(NumericPropertyConverter.ConvertToFloat(width), NumericPropertyConverter.ConvertToFloat(depth), NumericPropertyConverter.ConvertToFloat(height));
         }
     }
 
