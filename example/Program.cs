@@ -2,6 +2,7 @@
 // it) and runs the operations named on the command line, printing what comes back.
 //   Example.exe LIBRARY OP [ARGS] [+ OP [ARGS]]...
 //   LIBRARY: memory | cache DATAFOLDER | container FILE | plugin PLUGINNAME [KEY=VALUE...]
+//            | xmlcreate PATH NAME [PWD] (a new XML library made through its settings control)
 //   (plugin: the host's loader creates the provider of that name from the Connection's assembly,
 //   with the KEY=VALUE pairs as the Connection's settings, and connects it)
 using System;
@@ -16,6 +17,8 @@ using QUADATO.Harness.Core.LibEntities;
 using QUADATO.Harness.Core.Library;
 using QUADATO.Harness.Core.Library.Collections;
 using QUADATO.Harness.Core.Library.Interfaces;
+using QUADATO.Harness.Core.LibEntities.Enums;
+using QUADATO.Harness.Core.Logic;
 using QUADATO.Harness.Core.Props;
 using QUADATO.Harness.Core.Serialization;
 using QUADATO.Harness.Core.Serialization.FlexStream;
@@ -68,6 +71,11 @@ public static partial class Program
                 }
                 cn.Description = cn.FileName = args[1];
                 return LibrarySystem.Open(cn, false);
+            case "xmlcreate":
+                var pwd = args.Length > 3 && args[3] != "+" ? args[3] : null;
+                next = pwd == null ? 3 : 4;
+                if (next < args.Length && args[next] == "+") next++;
+                return XmlCreate(args[1], args[2], pwd);
             default:
                 throw new ArgumentException("unknown library " + args[0]);
         }
@@ -92,6 +100,49 @@ public static partial class Program
         return part;
     }
 
+    private static CategoryType ParseType(string s) { return (CategoryType)Enum.Parse(typeof(CategoryType), s, true); }
+
+    /// <summary>GUID VER NAME CATPATH[:TYPE] then key=value properties; the keys variant, family,
+    /// maker (a manufacturer name), tag and link (NAME/VARIANT/VERSION) fill those part fields.</summary>
+    private static GenericPart MakeXmlPart(List<string> a)
+    {
+        var cat = a[3].Split(':');
+        var part = new GenericPart(a[0], int.Parse(a[1])) { Name = a[2], Family = "", Variant = "1", Category = new Category(cat[0], cat.Length > 1 ? ParseType(cat[1]) : CategoryType.Connector) };
+        foreach (var kv in a.Skip(4).Select(s => s.Split(new[] { '=' }, 2)))
+        {
+            switch (kv[0])
+            {
+                case "variant": part.Variant = kv[1]; break;
+                case "family": part.Family = kv[1]; break;
+                case "maker": part.PartNames.Add(part.Name, (PartnameType)3, kv[1]); break;
+                case "tag": (part.Tags = part.Tags ?? new StringList()).Add(kv[1]); break;
+                case "link":
+                    var l = kv[1].Split('/');
+                    part.Links.Add(new GUIDVerLinkEntry(null, l[0], l[1], int.Parse(l[2]), LinkCategory.Part, 0, 1, 0, ""));
+                    break;
+                case "ERP_Number": part.Properties[FLEX_PROPERTY.ERP_Number] = new Property(FLEX_PROPERTY.ERP_Number, kv[1], 0); break;
+                default: part.Properties.Add(new Property(new PropDef(kv[0]), new ValueHolder(kv[1]))); break;
+            }
+        }
+        return part;
+    }
+
+    /// <summary>Creates a library as the host's connection dialog does (XmlSettings in create mode), then opens it.</summary>
+    private static ILibraryProviderRead XmlCreate(string path, string name, string pwd)
+    {
+        var settings = new QUADATO.Harness.StdProviders.XML.XmlSettings { AllowCreateNew = true };
+        settings.fchsLibrary.ChoosePath(path);
+        foreach (var box in settings.Controls.OfType<System.Windows.Forms.TextBox>())
+            box.Text = box.Name == "txtName" ? name : (box.Name.StartsWith("txtPwd") ? pwd ?? "" : box.Text);
+        var msg = new StringBuilder();
+        if (!settings.ValidateData(msg))
+            throw new Exception(msg.ToString().Trim());
+        var cn = settings.ExportConnection();
+        cn.AditionalInfo[AdditionalInfoKeys.NoGui] = true;
+        Console.WriteLine("created " + cn.AditionalInfo["LibPath"]);
+        return LibrarySystem.Open(cn, false);
+    }
+
     private static void Print(GenericPart p)
     {
         if (p == null) { Console.WriteLine("no such part"); return; }
@@ -105,7 +156,7 @@ public static partial class Program
         {
             case "register": rw.RegisterPart(MakePart(a)); Console.WriteLine("registered " + a[0] + "_" + a[1]); break;
             case "update": rw.UpdatePart(MakePart(a)); Console.WriteLine("updated " + a[0] + "_" + a[1]); break;
-            case "remove": rw.RemovePart(rw.GetPart(a[0], int.Parse(a[1])), true); Console.WriteLine("removed " + a[0] + "_" + a[1]); break;
+            case "remove": rw.RemovePart(lib.GetPart(new GUIDVer(a[0], int.Parse(a[1]))), true); Console.WriteLine("removed " + a[0] + "_" + a[1]); break;
             case "show": Print(lib.GetPart(new GUIDVer(a[0], int.Parse(a[1])))); break;
             case "versions":
                 var list = new GenericPartList();
@@ -138,9 +189,115 @@ public static partial class Program
                     Console.WriteLine("{0}: {1} bytes", name, lib.StorageRead.StorageGetDataBuffer(rid, name).Length);
                 lib.StorageRead.StorageClose(rid);
                 break;
-            case "import": rw.CreateFileFromImport(a[0], new LibEntity(MakePart(a.Skip(1).ToList()))); Console.WriteLine("imported " + a[0]); break;
+            case "import": ((ProjectLibPartsCacheProviderBase)lib).CreateFileFromImport(a[0], new LibEntity(MakePart(a.Skip(1).ToList()))); Console.WriteLine("imported " + a[0]); break;
             case "repair": ((ILibraryCompressable)lib).RepairAndCompress(); Console.WriteLine("repaired"); break;
             case "clear": ((IMemoryLibraryProvider)lib).Clear(); Console.WriteLine("cleared"); break;
+            // XML file library
+            case "xregister": rw.RegisterPart(MakeXmlPart(a)); Console.WriteLine("registered " + a[0] + "_" + a[1]); break;
+            case "xupdate":
+                var upd = MakeXmlPart(a);
+                rw.UpdatePart(upd, lib.GetPart(upd.GuidVer));
+                Console.WriteLine("updated " + a[0] + "_" + a[1]);
+                break;
+            case "xnewversion": rw.UpdatePartVersion(new GUIDVer(a[0], int.Parse(a[1])), int.Parse(a[2])); Console.WriteLine("moved to " + a[2]); break;
+            case "xrelink":
+                rw.RelinkParts(lib.GetPart(new GUIDVer(a[0], int.Parse(a[1]))), new List<GenericPart> { new GenericPart(a[2], int.Parse(a[3])) { Name = a[4], Variant = a[5] } });
+                Console.WriteLine("relinked");
+                break;
+            case "xshow":
+                var xp = lib.GetPart(new GUIDVer(a[0], int.Parse(a[1])));
+                Print(xp);
+                if (xp != null)
+                    Console.WriteLine("  variant {0}, category {1} {2}, names {3}, tags {4}, links {5}", xp.Variant, xp.Category.Path, xp.Category.Type,
+                        string.Join(";", xp.PartNames.Select(n => n.Name + "/" + n.Company)), string.Join(";", xp.Tags ?? new StringList()),
+                        string.Join(";", xp.Links.Select(l => l.PartName + "/" + l.Variant + "/" + l.Version + "->" + l.GUID)));
+                break;
+            case "xlatest": Print(rw.GetHighestVersionPart(a[0])); break;
+            case "xincat":
+                var dict = new GenericPartDict();
+                ((QUADATO.Harness.StdProviders.XML.XmlLibraryProvider)lib).GetParts(new Category(a[0], ParseType(a[1])), dict);
+                foreach (var p in dict.Values) Print(p);
+                break;
+            case "xfacts":
+                Console.WriteLine("names: " + string.Join(", ", lib.GetAllPartNames().Select(n => n.Name + "/" + n.Variant + "/" + n.Version)));
+                Console.WriteLine("properties: " + string.Join(", ", lib.GetAllProperties().Select(d => d.Name)));
+                Console.WriteLine("families: " + string.Join(", ", lib.GetAllFamilies()));
+                Console.WriteLine("companies: " + string.Join(", ", lib.GetAllCompanies()));
+                Console.WriteLine("categories of {0}: {1}", a.Count > 0 ? a[0] : "-", a.Count > 1 ? string.Join(", ", rw.GetPartCategories(a[0], a[1])) : "-");
+                Console.WriteLine("connectors: " + rw.GetPartCount(CategoryType.Connector));
+                Console.WriteLine("last action: " + DateTime.FromFileTimeUtc((long)rw.GetLastestAction()).ToString("u"));
+                break;
+            case "xquery":
+                var q = (QueryManager)lib.Queries;
+                var expr = new PartQueryExpression();
+                var term = new QUADATO.Harness.Core.Logic.Term();
+                for (int i = 0; i + 2 < a.Count; i += 3)
+                {
+                    var fp = Enum.TryParse(a[i], out FLEX_PROPERTY f) ? (PropDef)f : new PropDef(a[i]);
+                    var clause = new QUADATO.Harness.Core.Logic.Clause(new Property(fp, new ValueHolder(a[i + 2])), (QUADATO.Harness.Core.Logic.ClauseOperator)Enum.Parse(typeof(QUADATO.Harness.Core.Logic.ClauseOperator), a[i + 1], true));
+                    if (fp.Name == FLEX_PROPERTY.PART_TYPE.ToString()) expr.CategoryPart.Add(clause); else term.Add(clause);
+                }
+                if (term.Count > 0) expr.PropertyPart.Add(term);
+                q.BeginQuery(expr);
+                foreach (var c in q.GetCategories())
+                    foreach (var p in q.QueryParts(c)) { Console.Write(c.Path + ": "); Print(p); }
+                break;
+            case "xcat":
+                var cat = a.Count > 1 ? new Category(a[1], a.Count > 2 ? ParseType(a[2]) : CategoryType.None) : null;
+                switch (a[0])
+                {
+                    case "add": rw.RegisterCategory(cat); break;
+                    case "remove": rw.RemoveCategory(cat); break;
+                    case "type": Console.WriteLine("changed: " + rw.ChangeCategoryType(cat)); break;
+                    case "rename": rw.UpdateCategoryName(a[1], a[2]); break;
+                    case "exists": Console.WriteLine("exists: " + lib.CategoryExist(cat)); break;
+                    case "get": var got = lib.GetCategory(a[1]); Console.WriteLine(got == null ? "no such category" : got.Path + " " + got.Type); break;
+                }
+                var cats = new CategoryList();
+                lib.GetCategories(cats);
+                Console.WriteLine("categories: " + string.Join(", ", cats.Select(c => c.Path + " " + c.Type)));
+                break;
+            case "xdelmaterial": rw.DeleteMaterial(new Material { Id = Guid.Parse(a[0]), Version = int.Parse(a[1]) }); Console.WriteLine("deleted"); break;
+            case "xdelpattern": rw.DeletePattern(new Pattern { Id = Guid.Parse(a[0]), Version = int.Parse(a[1]) }); Console.WriteLine("deleted"); break;
+            case "xupdmaterial": rw.UpdateMaterial(new Material { Id = Guid.Parse(a[0]), Version = int.Parse(a[1]), Name = a[2] }); Console.WriteLine("material " + a[2]); break;
+            case "xupdpattern": rw.UpdatePattern(new Pattern { Id = Guid.Parse(a[0]), Version = int.Parse(a[1]), Name = a[2] }); Console.WriteLine("pattern " + a[2]); break;
+            case "patterns": foreach (var m in lib.GetAllPatterns()) Console.WriteLine("pattern: {0} v{1}", m.Name, m.Version); break;
+            case "xstore":
+                var st = (IStorage)lib.StorageRead;
+                var gv = new GUIDVer(a[1], int.Parse(a[2]));
+                Console.WriteLine("contains: " + st.StorageContains(gv));
+                if (a[0] == "copy") Console.WriteLine("copied: " + st.StorageCopyData(gv, new GUIDVer(a[3], int.Parse(a[4]))));
+                int sid = st.StorageOpenRead(gv);
+                string err;
+                if (a[0] == "validate") Console.WriteLine("valid: {0} {1}", st.StorageValidateData(sid, out err), err);
+                if (a[0] == "fill")
+                {
+                    st.StorageFillAllChunks(sid, out FlexMemoryStream ms, out Dictionary<string, PositionInfo> index);
+                    foreach (var kv in index) Console.WriteLine("{0}: {1} bytes at {2}", kv.Key, kv.Value.Length, kv.Value.Position);
+                }
+                st.StorageClose(sid);
+                break;
+            case "xcheck":
+                switch (a[0])
+                {
+                    case "name": Console.WriteLine(rw.CanUsePartName(a[1], a[2], new GUIDVer(a[3], int.Parse(a[4])), ParseType(a[5]))); break;
+                    case "variant": Console.WriteLine("can use variant: " + rw.CanUseNewVariantName(a[1], a[2], PartVersion.FromInt(int.Parse(a[3])))); break;
+                    case "erp": Console.WriteLine("can use erp: " + rw.CanUseErp(a[1], lib.GetPart(new GUIDVer(a[2], int.Parse(a[3]))))); break;
+                }
+                break;
+            case "xtags": Console.WriteLine("tags: " + string.Join(", ", rw.GetAllTags().OrderBy(t => t))); break;
+            case "xdeltag": rw.DeleteTag(a[0]); Console.WriteLine("deleted tag " + a[0]); break;
+            case "xlock": Console.WriteLine("lock failed: " + rw.LockLibrary()); break;
+            case "xreadonly": Console.WriteLine("read-only: " + lib.IsLibraryReadOnly); break;
+            case "xsettings":
+                var settings = (System.Windows.Forms.UserControl)lib.GetSystemSettings();
+                var ls = (ILibrarySystemSettings)settings;
+                ls.AllowOpen = true;
+                ls.LoadFromConnection(lib.ActiveConnection);
+                var msg = new StringBuilder();
+                Console.WriteLine("valid: {0} {1}", ls.ValidateData(msg), msg.ToString().Trim());
+                Console.WriteLine("exported: " + ls.ExportConnection().AditionalInfo["LibPath"]);
+                break;
             default: throw new ArgumentException("unknown operation " + op);
         }
     }

@@ -38,9 +38,10 @@ namespace QUADATO.Harness.Core.Common
 namespace QUADATO.Harness.Core.Collections
 {
     using System.Collections.Generic;
+    using System.Linq;
 
     /// <summary>A one-to-one map that can be looked up from either side.</summary>
-    public partial class DictionaryBidirectional<TFirst, TSecond> : IEnumerable<KeyValuePair<TFirst, TSecond>>
+    public partial class DictionaryBidirectional<TFirst, TSecond> : IEnumerable<Pair<TFirst, TSecond>>
     {
         private readonly Dictionary<TFirst, TSecond> _byFirst = new Dictionary<TFirst, TSecond>();
         private readonly Dictionary<TSecond, List<TFirst>> _bySecond = new Dictionary<TSecond, List<TFirst>>();
@@ -85,7 +86,7 @@ namespace QUADATO.Harness.Core.Collections
             }
         }
 
-        public IEnumerator<KeyValuePair<TFirst, TSecond>> GetEnumerator() { return _byFirst.GetEnumerator(); }
+        public IEnumerator<Pair<TFirst, TSecond>> GetEnumerator() { return _byFirst.Select(kv => new Pair<TFirst, TSecond>(kv.Key, kv.Value)).GetEnumerator(); }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 }

@@ -92,10 +92,11 @@ namespace QUADATO.Harness.Core.Library
         {
             var file = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, cn.AssemblyFile);
             var asm = Assembly.LoadFrom(file);
-            foreach (var type in asm.GetTypes().Where(t => !t.IsAbstract && typeof(IPluginDescriptor).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null))
+            // a provider names itself by IPluginDescriptor or by a public PluginName property
+            foreach (var type in asm.GetTypes().Where(t => !t.IsAbstract && typeof(ILibraryProviderRead).IsAssignableFrom(t) && t.GetProperty("PluginName") != null && t.GetConstructor(Type.EmptyTypes) != null))
             {
-                var candidate = (IPluginDescriptor)Activator.CreateInstance(type);
-                if (candidate.PluginName == cn.PluginName)
+                var candidate = Activator.CreateInstance(type);
+                if ((string)type.GetProperty("PluginName").GetValue(candidate) == cn.PluginName)
                     return (ILibraryProviderRead)candidate;
                 (candidate as IDisposable)?.Dispose();
             }
@@ -165,7 +166,7 @@ namespace QUADATO.Harness.Core.Library
         public string ID { get; set; }
         public int Version { get; set; }
         public GUIDVer GuidVer { get { return new GUIDVer(ID, Version); } }
-        public string Name { get; set; }
+        public string Name { get { return PartNames.MainName; } set { PartNames.MainName = value; } }
         public Category Category { get; set; }
         public PropertyCollection Properties { get; } = new PropertyCollection();
     }
@@ -249,7 +250,6 @@ namespace QUADATO.Harness.Core.Library.Interfaces
 
     public interface ILibraryProvider : ILibraryProviderRead
     {
-        GenericPart GetPart(string uname, int version);
         bool GetParts(string uname, GenericPartList list);
         GenericPart GetHighestVersionPart(string guid);
         void RegisterPart(GenericPart part);
@@ -273,7 +273,6 @@ namespace QUADATO.Harness.Core.Library.Interfaces
         bool CanUseErp(string erp, GenericPart genericPart);
         CanUsePartNameResult CanUsePartName(string partName, string partVariant, GUIDVer guidVer, CategoryType type);
         bool CanUseNewVariantName(string partName, string partVariant, PartVersion version);
-        void CreateFileFromImport(string origimportpath, LibEntity le);
         double GetLastestAction();
         int GetPartCount(CategoryType type);
         List<string> GetAllTags();
@@ -293,7 +292,7 @@ namespace QUADATO.Harness.Core.LibEntities
 {
     using QUADATO.Harness.Core.Library;
 
-    public enum CategoryType { None = 0, Connector = 1, Wire = 2, Cable = 3, Terminal = 4 }
+    public enum CategoryType { None = 0, Connector = 1, Wire = 2, Cable = 3, Terminal = 4, HarnessDynamicCategories = 0x20000001, _0x2000000F_AccessoryList = 0x2000000F, AccessoryList = _0x2000000F_AccessoryList }
 
     /// <summary>A part with its data, as the host imports it.</summary>
     [Serializable]
