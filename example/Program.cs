@@ -1,6 +1,7 @@
 // The start: does the host's part (creates a library provider the way the host does, connects
 // it) and runs the operations named on the command line, printing what comes back.
-//   Example.exe LIBRARY OP [ARGS] [+ OP [ARGS]]...
+//   Example.exe [--user PASSWORD] LIBRARY OP [ARGS] [+ OP [ARGS]]...
+//   (--user: someone at the providers' dialogs types PASSWORD and presses OK; needs a display)
 //   LIBRARY: memory | cache DATAFOLDER | container FILE | plugin PLUGINNAME [KEY=VALUE...]
 //            | xmlcreate PATH NAME [PWD] (a new XML library made through its settings control)
 //   (plugin: the host's loader creates the provider of that name from the Connection's assembly,
@@ -34,6 +35,11 @@ public static partial class Program
         {
             int next;
             IFlexWriter backing;
+            if (args[0] == "--user")
+            {
+                ActAsUser(args[1]);
+                args = args.Skip(2).ToArray();
+            }
             var provider = OpenLibrary(args, out next, out backing);
             foreach (var op in Split(args.Skip(next).ToList()))
                 Run(provider, op[0], op.Skip(1).ToList());
@@ -125,6 +131,39 @@ public static partial class Program
             }
         }
         return part;
+    }
+
+    /// <summary>
+    /// A user at the dialogs the providers open (needs a display): types PASSWORD into a password
+    /// box and presses OK (password and upgrade dialogs).
+    /// </summary>
+    private static void ActAsUser(string password)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 200, Enabled = true };
+        timer.Tick += (s, e) =>
+        {
+            foreach (System.Windows.Forms.Form f in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList())
+            {
+                foreach (var box in f.Controls.Find("txtPwd", true).OfType<System.Windows.Forms.TextBox>())
+                    box.Text = password;
+                foreach (var ok in f.Controls.Find("btnOk", true).OfType<System.Windows.Forms.Button>().Where(b => b.Enabled && b.Visible))
+                {
+                    Console.WriteLine("[user] OK in " + f.Text);
+                    ok.PerformClick();
+                }
+            }
+        };
+    }
+
+    /// <summary>Rewrites the library file's tables as an older program version left them.</summary>
+    private static void XmlOldFormat(string path, int dbVersion, int propsVersion)
+    {
+        var fw = FileManager.OpenUpdate(path, FlexStreamFileType.SINGLE_FILE, false);
+        var doc = System.Xml.Linq.XDocument.Parse(Encoding.UTF8.GetString(fw.ReadChunk("DATASET")).Trim('\uFEFF'));
+        foreach (var v in System.Xml.Linq.Extensions.Elements(doc.Root.Elements("dbconfig"), "version")) v.Value = dbVersion.ToString();
+        foreach (var v in System.Xml.Linq.Extensions.Elements(doc.Root.Elements("part"), "props_version")) v.Value = propsVersion.ToString();
+        fw.Write("DATASET", Encoding.UTF8.GetBytes(doc.ToString()), false);
+        FileManager.FinalizeWriterStream(fw, true);
     }
 
     /// <summary>Creates a library as the host's connection dialog does (XmlSettings in create mode), then opens it.</summary>
@@ -243,7 +282,7 @@ public static partial class Program
                     foreach (var p in q.QueryParts(c)) { Console.Write(c.Path + ": "); Print(p); }
                 break;
             case "xcat":
-                var cat = a.Count > 1 ? new Category(a[1], a.Count > 2 ? ParseType(a[2]) : CategoryType.None) : null;
+                var cat = a.Count > 1 ? new Category(a[1], a.Count > 2 && a[0] != "rename" ? ParseType(a[2]) : CategoryType.None) : null;
                 switch (a[0])
                 {
                     case "add": rw.RegisterCategory(cat); break;
@@ -287,6 +326,7 @@ public static partial class Program
                 break;
             case "xtags": Console.WriteLine("tags: " + string.Join(", ", rw.GetAllTags().OrderBy(t => t))); break;
             case "xdeltag": rw.DeleteTag(a[0]); Console.WriteLine("deleted tag " + a[0]); break;
+            case "xoldformat": XmlOldFormat((string)lib.ActiveConnection.AditionalInfo["LibPath"], int.Parse(a[0]), int.Parse(a[1])); Console.WriteLine("library now at " + a[0] + ", parts at " + a[1]); break;
             case "xlock": Console.WriteLine("lock failed: " + rw.LockLibrary()); break;
             case "xreadonly": Console.WriteLine("read-only: " + lib.IsLibraryReadOnly); break;
             case "xsettings":

@@ -919,6 +919,7 @@ namespace QUADATO.Harness.StdProviders.XML
         {
             InnerRegCat(cat); // add category into DB
             _ds.category.AcceptChanges();
+            CommitChanges();
         }
 
         public void RegisterPart(GenericPart p)
