@@ -365,6 +365,9 @@ public class XmlLibraryTests
             Assert.True(s.ValidateData(new StringBuilder()));
             var cn = s.ExportConnection();
             Assert.Equal(path, cn.AditionalInfo["LibPath"]);
+            cn.AditionalInfo["hes"] = "remembered";
+            s.LoadFromConnection(cn);
+            Assert.True(s.ValidateData(new StringBuilder())); // a remembered password is no mismatch
             cn.AditionalInfo["LibPath"] = Path.Combine(path, "x.hxlib"); // no folder can be made there
             s.LoadFromConnection(cn);
             Assert.False(s.ValidateData(new StringBuilder()));

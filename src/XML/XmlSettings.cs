@@ -253,10 +253,10 @@ namespace QUADATO.Harness.StdProviders.XML
       this.txtName.Text = cn.Description;
 
       // A stored password is loaded only when the connection carries one; otherwise the password
-      // box keeps its old text.
+      // boxes keep their old text.
       if (cn.AditionalInfo.ContainsKey("hes"))
       {
-        this.txtPwd.Text = cn.AditionalInfo["hes"].ToString();
+        this.txtPwd.Text = this.txtPwd2.Text = cn.AditionalInfo["hes"].ToString();
       }
     }
 
