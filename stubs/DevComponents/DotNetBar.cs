@@ -37,11 +37,3 @@ namespace DevComponents.DotNetBar.Controls
         public ElementStyle BackgroundStyle { get; } = new ElementStyle();
     }
 }
-
-namespace DevComponents.DotNetBar.Controls
-{
-    public class TextBoxX : System.Windows.Forms.TextBox
-    {
-        public DevComponents.DotNetBar.ElementStyle Border { get; } = new DevComponents.DotNetBar.ElementStyle();
-    }
-}
