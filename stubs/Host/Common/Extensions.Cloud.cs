@@ -8,7 +8,6 @@ namespace QUADATO.Harness.Common.Extensions
     {
         public static bool IsEmpty(this string text) { return string.IsNullOrEmpty(text); }
         public static bool IsEmpty<T>(this IEnumerable<T> items) { return items == null || !items.Any(); }
-        public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class { return items.Where(i => i != null); }
     }
 }
 
