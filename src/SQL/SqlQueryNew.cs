@@ -17,7 +17,6 @@ using QUADATO.Harness.StdProviders.SQL.QueryBuilders;
 using QUADATO.Harness.StdProviders.SqlCommon.Queries;
 using QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers;
 using QUADATO.Harness.Core.Library.Logic;
-using SqlExpression = QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers.SqlExpression;
 
 namespace QUADATO.Harness.StdProviders.SQL
 {

@@ -20,3 +20,6 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.Queries
         QueryBuilderBase GetQueryBuilder(PropDef propDef, CategoryType cattype = default);
     }
 }
+
+// Imported above; declared here so that the import resolves.
+namespace QUADATO.Harness.StdProviders.Providers.ProviderSetup { }

@@ -55,7 +55,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
         result.Append(when.Item2.ToStringBuilder());
       }
       // Without an ELSE, SQL yields NULL when no WHEN matches.
-      if (_else != null)
+      if ((object)_else != null)
       {
         result.Append(" ELSE ");
         result.Append(_else.ToStringBuilder());
@@ -82,9 +82,9 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
 
       // The WHEN lists are compared by reference, so two cases built separately are never equal.
       // Two cases without an ELSE are also never equal.
-      return _expr != null && _expr.Equals(other._expr)
+      return (object)_expr != null && _expr.Equals(other._expr)
         && Equals(_whens, other._whens)
-        && _else != null && _else.Equals(other._else);
+        && (object)_else != null && _else.Equals(other._else);
     }
 
     //---------------------------------------------------------------------------------------------------
@@ -108,10 +108,10 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
       unchecked
       {
         var hashCode = base.GetHashCode();
-        hashCode = (hashCode * 397) ^ (_expr != null ? _expr.GetHashCode() : 0);
+        hashCode = (hashCode * 397) ^ ((object)_expr != null ? _expr.GetHashCode() : 0);
         // Hashes the list reference, in line with the reference comparison used by Equals.
         hashCode = (hashCode * 397) ^ (_whens != null ? _whens.GetHashCode() : 0);
-        hashCode = (hashCode * 397) ^ (_else != null ? _else.GetHashCode() : 0);
+        hashCode = (hashCode * 397) ^ ((object)_else != null ? _else.GetHashCode() : 0);
         return hashCode;
       }
     }

@@ -55,9 +55,9 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
 
       // Each part has to be non-null on this side to count as equal, so an instance with a missing
       // part never equals another.
-      return _expr != null && _expr.Equals(other._expr)
-        && _nullBranch != null && _nullBranch.Equals(other._nullBranch)
-        && _nonNullBranch != null && _nonNullBranch.Equals(other._nonNullBranch);
+      return (object)_expr != null && _expr.Equals(other._expr)
+        && (object)_nullBranch != null && _nullBranch.Equals(other._nullBranch)
+        && (object)_nonNullBranch != null && _nonNullBranch.Equals(other._nonNullBranch);
     }
 
     //---------------------------------------------------------------------------------------------------
@@ -83,9 +83,9 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
         // Mixes in the base hash before the three parts, each multiplied by 397, so the parts'
         // order affects the result.
         var hashCode = base.GetHashCode();
-        hashCode = (hashCode * 397) ^ (_expr != null ? _expr.GetHashCode() : 0);
-        hashCode = (hashCode * 397) ^ (_nullBranch != null ? _nullBranch.GetHashCode() : 0);
-        hashCode = (hashCode * 397) ^ (_nonNullBranch != null ? _nonNullBranch.GetHashCode() : 0);
+        hashCode = (hashCode * 397) ^ ((object)_expr != null ? _expr.GetHashCode() : 0);
+        hashCode = (hashCode * 397) ^ ((object)_nullBranch != null ? _nullBranch.GetHashCode() : 0);
+        hashCode = (hashCode * 397) ^ ((object)_nonNullBranch != null ? _nonNullBranch.GetHashCode() : 0);
         return hashCode;
       }
     }

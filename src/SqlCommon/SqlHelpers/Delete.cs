@@ -34,7 +34,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
         result.Append(" FROM ");
         result.Append(SqlHelper.FormatIdentifier(_tableName));
         // Without a Where, the statement deletes every row in the table.
-        if (Where != null)
+        if ((object)Where != null)
         {
           result.Append(" WHERE ");
           result.Append(Where.ToStringBuilder());

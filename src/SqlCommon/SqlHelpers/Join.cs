@@ -178,7 +178,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
     protected SqlExpr GetColumnId(SqlExpr col)
     {
       var idCol = col as SqlExprAlias;
-      return new SqlExprAlias(idCol != null ? idCol.Identifier : col, GetColAlias(col));
+      return new SqlExprAlias((object)idCol != null ? idCol.Identifier : col, GetColAlias(col));
     }
 
     //---------------------------------------------------------------------------------------------------
@@ -195,9 +195,9 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
       var colName = "unknownColumn";
       var idCol = col as SqlExprIdentifier;
       var aliasedCol = col as SqlExprAlias;
-      if (idCol != null)
+      if ((object)idCol != null)
         colName = idCol.Identifier.Split(new[] { '.' }).Last();
-      else if (aliasedCol != null)
+      else if ((object)aliasedCol != null)
         colName = aliasedCol.Alias;
       else
         RedPillMod.FailByPET("Wrong usage of JoinSelect - Column has no alias");
@@ -302,7 +302,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
       private IEnumerable<SqlExprBinary> GetEqualityExpressions(SqlExpr exp)
       {
         var bexp = exp as SqlExprBinary;
-        if (bexp == null)
+        if ((object)bexp == null)
           return Enumerable.Empty<SqlExprBinary>();
         // Stops at the first equality it meets; anything else is searched on both sides for
         // equalities under AND or OR alike.

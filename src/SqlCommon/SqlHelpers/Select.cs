@@ -203,7 +203,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
                 sb.Append(Join);
             }
 
-            if (Where != null)
+            if ((object)Where != null)
             {
                 sb.Append(" WHERE ");
                 sb.Append(Where.ToStringBuilder());

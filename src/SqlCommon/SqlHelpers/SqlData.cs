@@ -28,7 +28,9 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
             // Reads the reader's non-public metadata by reflection to find each column's source
             // table; when it is missing the table name stays null.
             var metaData = record.GetType().GetProperty("MetaData", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(record, null);
-            var md = (Array)metaData?.GetType().GetField("metaDataArray", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(metaData);
+            // .NET Framework names the field metaDataArray, Mono and .NET Core _metaDataArray.
+            var mdField = metaData?.GetType().GetField("metaDataArray", BindingFlags.Instance | BindingFlags.NonPublic) ?? metaData?.GetType().GetField("_metaDataArray", BindingFlags.Instance | BindingFlags.NonPublic);
+            var md = (Array)mdField?.GetValue(metaData);
             for (int i = 0; i < record.FieldCount; i++)
             {
                 string column = record.GetName(i);

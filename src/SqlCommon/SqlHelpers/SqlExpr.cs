@@ -15,6 +15,11 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
 			return new SqlExprTableColumn(key);
 		}
 
+		public static SqlExprTableColumn From(TableColumnKey key)
+		{
+			return Column(key);
+		}
+
 		public static SqlExprIdentifier Column(string column)
 		{
 			return new SqlExprIdentifier(column);
@@ -283,11 +288,6 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
 		public static SqlExprBinary operator >=(SqlExpr left, object right)
 		{
 			return GreaterOrEqual(left, Value(right));
-		}
-
-		public static explicit operator SqlExpr(TableColumnKey key)
-		{
-			return Column(key);
 		}
 
 		/// <summary>

@@ -86,7 +86,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
       public override bool Equals(SqlExpr other)
       {
          SqlExprAlias otherAlias = other as SqlExprAlias;
-         if (otherAlias == null)
+         if ((object)otherAlias == null)
          {
             return false;
          }

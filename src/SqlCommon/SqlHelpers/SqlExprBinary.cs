@@ -96,7 +96,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
          // The operator is compared by exact, case-sensitive string equality, so "and" and "AND"
          // are different expressions here. Operands are compared through SqlExpr.ExprEquals, so a
          // null operand is passed there rather than dereferenced.
-         return otherBinary != null
+         return (object)otherBinary != null
             && otherBinary._operator == this._operator
             && SqlExpr.ExprEquals(this.Left, otherBinary.Left)
             && SqlExpr.ExprEquals(this.Right, otherBinary.Right);
@@ -125,7 +125,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
          // The value mixes the base hash with the left, right and operator hashes using the factor
          // 397. Swapping left and right therefore usually changes the hash, in line with Equals
          // being order-sensitive.
-         return (((((base.GetHashCode() * 397) ^ (_left != null ? _left.GetHashCode() : 0)) * 397) ^ (_right != null ? _right.GetHashCode() : 0)) * 397) ^ (_operator != null ? _operator.GetHashCode() : 0);
+         return (((((base.GetHashCode() * 397) ^ ((object)_left != null ? _left.GetHashCode() : 0)) * 397) ^ ((object)_right != null ? _right.GetHashCode() : 0)) * 397) ^ (_operator != null ? _operator.GetHashCode() : 0);
       }
    }
 

@@ -65,7 +65,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
          // Raw expressions compare through StringExtension.Match, while GetHashCode uses the
          // ordinary string hash. If Match ignores case, two equal raw expressions can hash
          // differently.
-         return otherRaw != null
+         return (object)otherRaw != null
             && StringExtension.Match(otherRaw._expr, this._expr, true, true, null);
       }
 
@@ -173,7 +173,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
          SqlExprIdentifier otherIdentifier = other as SqlExprIdentifier;
          // Equality reads the field rather than the Identifier property. Any override of that
          // property therefore takes no part here.
-         return otherIdentifier != null && StringExtension.Match(otherIdentifier._identifier, this._identifier, true, true, null);
+         return (object)otherIdentifier != null && StringExtension.Match(otherIdentifier._identifier, this._identifier, true, true, null);
       }
 
       /// <summary>
@@ -263,7 +263,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
       public override bool Equals(SqlExpr other)
       {
          SqlExprIdentifierList otherIdList = other as SqlExprIdentifierList;
-         if (otherIdList == null)
+         if ((object)otherIdList == null)
          {
             return false;
          }
@@ -342,7 +342,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
          SqlExprTableColumn otherColumn = other as SqlExprTableColumn;
          // A column with a null key equals every other SqlExprTableColumn. This is not symmetric
          // with a non-null key.
-         return otherColumn != null && ((otherColumn._key != null && otherColumn._key.Equals(_key)) || _key == null);
+         return (object)otherColumn != null && ((otherColumn._key != null && otherColumn._key.Equals(_key)) || _key == null);
       }
 
       /// <summary>

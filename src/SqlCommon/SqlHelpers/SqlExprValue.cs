@@ -96,7 +96,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
       public override bool Equals(SqlExpr other)
       {
          SqlExprString otherString = other as SqlExprString;
-         if (otherString != null)
+         if ((object)otherString != null)
          {
             // Comparison against a string expression is handed to SqlExprString, so its collation
             // is taken into account.
@@ -115,8 +115,8 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
       /// <returns><c>True</c> if expressions are equal; otherwise <c>false</c>.</returns>
       protected static bool ValueExprEquals(SqlExprValue thisSEV, SqlExprValue otherSEV)
       {
-         bool thisIsNull = thisSEV == null;
-         bool otherIsNull = otherSEV == null;
+         bool thisIsNull = (object)thisSEV == null;
+         bool otherIsNull = (object)otherSEV == null;
          // Because of operator precedence, the last clause stands alone. Whenever this value is
          // null, the result is true, even if the other expression is null or holds a value.
          return (thisIsNull && otherIsNull
@@ -221,7 +221,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
          SqlExprString otherString = other as SqlExprString;
          // There are two paths. A plain value equals this only when this has no collation. Between
          // strings, the values must match and the collations match, or the other string has none.
-         return (otherString == null && base.Equals(other) && _collation.IsNullOrEmpty()
+         return ((object)otherString == null && base.Equals(other) && _collation.IsNullOrEmpty()
             || ValueExprEquals(this, otherString) && (_collation != null && StringExtension.Match(_collation, otherString._collation, true, true, null) || otherString._collation == null));
       }
 
@@ -315,7 +315,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
       public override bool Equals(SqlExpr other)
       {
          SqlExprValueList otherValueList = other as SqlExprValueList;
-         if (otherValueList == null)
+         if ((object)otherValueList == null)
          {
             return false;
          }

@@ -34,7 +34,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
 		/// reused directly, and any open failure on it becomes FlexSecurityException without a
 		/// retry. Otherwise up to three attempts are made with stored or prompted credentials.
 		/// </summary>
-		public static SqlConnection GetSqlConnection(Connection connection)
+		public static SqlConnection GetSqlConnection(this Connection connection)
 		{
 			SqlConnection result = null;
 			if (_connectionStringCache == null)
@@ -146,7 +146,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
 		/// failure, including a cancelled login, is logged and rethrown as
 		/// LibraryProviderConnectionException.
 		/// </summary>
-		public static IDbTransaction BeginTransaction(Connection connection, IsolationLevel isolationLevel = IsolationLevel.Serializable, string transactionName = "")
+		public static IDbTransaction BeginTransaction(this Connection connection, IsolationLevel isolationLevel = IsolationLevel.Serializable, string transactionName = "")
 		{
 			try
 			{
@@ -409,7 +409,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
 			return GetRecords(transaction, string.Format(query, vals), CommandBehavior.KeyInfo);
 		}
 
-		public static int? GetLastInsertedId(IDbTransaction transaction)
+		public static int? GetLastInsertedId(this IDbTransaction transaction)
 		{
 			// The cast to INT makes the result match T=int in GetFirstRecord; SCOPE_IDENTITY alone
 			// returns decimal. Gives null when no identity was generated in scope.
@@ -528,7 +528,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
 			return false;
 		}
 
-		public static T? SafeCastValue<T>(object left) where T : struct
+		public static T? SafeCastValue<T>(this object left) where T : struct
 		{
 			if (left is T)
 			{
@@ -537,7 +537,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
 			return null;
 		}
 
-		public static T SafeCastRef<T>(object left) where T : class
+		public static T SafeCastRef<T>(this object left) where T : class
 		{
 			if (!(left is T result))
 			{

@@ -24,7 +24,7 @@ namespace QUADATO.Harness.Common
 
     public static partial class Log
     {
-        public static void WriteException(Exception e, bool silent = false) { Console.Error.WriteLine("[log] " + e.Message); }
+        public static void WriteException(Exception e, bool prependStackTrace = false) { Console.Error.WriteLine("[log] " + e.Message); }
         public static void WriteVerbose(string text) { }
     }
 

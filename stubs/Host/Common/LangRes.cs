@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace QUADATO.Harness.Common.LrsSystem
 {
-    public enum LRSOption { None, Static, LocString }
+    public enum LRSOption { None, Static, LocString, Names, LocalizableText, Controls, Containers }
 
     public partial class LangRes : Component, ISupportInitialize
     {

@@ -133,15 +133,6 @@ namespace QUADATO.Harness.Core.Library
         public static PartVersion FromInt(int value) { return new PartVersion { Value = value }; }
     }
 
-    [Serializable]
-    public partial class Category
-    {
-        public Category() { }
-        public Category(string path, CategoryType type) { Path = path; Type = type; }
-        public string Path { get; set; }
-        public CategoryType Type { get; set; }
-    }
-
     public partial class CategoryList : List<Category> { }
 
     public partial class PartNameGuidVerCat
@@ -293,7 +284,16 @@ namespace QUADATO.Harness.Core.LibEntities
 {
     using QUADATO.Harness.Core.Library;
 
-    public enum CategoryType { None = 0, Connector = 1, Wire = 2, Cable = 3, Terminal = 4 }
+    [Serializable]
+    public partial class Category
+    {
+        public Category() { }
+        public Category(string path, CategoryType type) { Path = path; Type = type; }
+        public string Path { get; set; }
+        public CategoryType Type { get; set; }
+    }
+
+    public enum CategoryType { None = 0, Connector = 1, Wire = 2, Cable = 3, Terminal = 4, Root = 5, Closure = 6, Document = 7, Unknown = 8, UnidentifiedPartCategory = 9 }
 
     /// <summary>A part with its data, as the host imports it.</summary>
     [Serializable]

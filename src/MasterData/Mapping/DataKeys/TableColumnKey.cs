@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text;
 using QUADATO.Harness.Common.Extensions;
 using QUADATO.Harness.Common.Interfaces;
+using QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers;
 
 namespace QUADATO.Harness.StdProviders.MasterData.Mapping.DataKeys
 {
@@ -53,6 +54,42 @@ namespace QUADATO.Harness.StdProviders.MasterData.Mapping.DataKeys
         {
             return ToStringBuilder().ToString();
         }
+
+        #region Keys as SQL expressions
+
+        // A key stands for its column wherever a SqlExpr is expected. Compared with another key or
+        // an expression it gives "column = column"; with any other value, "column = value".
+        // Compared with the null literal it stays a null test (the NullLiteral overloads).
+        public static implicit operator SqlExpr(TableColumnKey key) => SqlExpr.Column(key);
+        public static SqlExprBinary operator ==(TableColumnKey key, SqlExpr right) => (SqlExpr)key == right;
+        public static SqlExprBinary operator !=(TableColumnKey key, SqlExpr right) => (SqlExpr)key != right;
+        public static SqlExprBinary operator ==(TableColumnKey key, object value) => (SqlExpr)key == value;
+        public static SqlExprBinary operator !=(TableColumnKey key, object value) => (SqlExpr)key != value;
+        public static SqlExprBinary operator <(TableColumnKey key, SqlExpr right) => (SqlExpr)key < right;
+        public static SqlExprBinary operator >(TableColumnKey key, SqlExpr right) => (SqlExpr)key > right;
+        public static SqlExprBinary operator <=(TableColumnKey key, SqlExpr right) => (SqlExpr)key <= right;
+        public static SqlExprBinary operator >=(TableColumnKey key, SqlExpr right) => (SqlExpr)key >= right;
+        public static SqlExprBinary operator <(TableColumnKey key, object value) => (SqlExpr)key < value;
+        public static SqlExprBinary operator >(TableColumnKey key, object value) => (SqlExpr)key > value;
+        public static SqlExprBinary operator <=(TableColumnKey key, object value) => (SqlExpr)key <= value;
+        public static SqlExprBinary operator >=(TableColumnKey key, object value) => (SqlExpr)key >= value;
+        public static bool operator ==(TableColumnKey key, NullLiteral none) => ReferenceEquals(key, null);
+        public static bool operator !=(TableColumnKey key, NullLiteral none) => !ReferenceEquals(key, null);
+        public SqlExprBinary IsNull() => SqlExpr.IsNull(this);
+        public SqlExprBinary IsNotNull() => SqlExpr.IsNotNull(this);
+
+        /// <summary>
+        /// Never created: the null literal converts to it better than to SqlExpr or object, so
+        /// `key == null` picks the bool overloads.
+        /// </summary>
+        public sealed class NullLiteral : SqlExpr
+        {
+            private NullLiteral() { }
+            public override StringBuilder ToStringBuilder() => new StringBuilder("NULL");
+            public override bool Equals(SqlExpr other) => other is NullLiteral;
+        }
+
+        #endregion
 
         /// <summary>
         /// Builds "table.column" and leaves the builder open, so callers can append more before

@@ -1,0 +1,121 @@
+// Stand-in for the host's library model members used by the SQL library (QUADATO.Harness.Core.Library and neighbours).
+using System;
+using System.Windows.Forms;
+using QUADATO.Harness.Core.LibEntities;
+
+namespace QUADATO.Harness.Core.Library
+{
+    public partial class StdProviderSettings
+    {
+        public bool GetBool(string key)
+        {
+            var v = this[key];
+            bool b;
+            return v is bool ? (bool)v : v != null && bool.TryParse(v.ToString(), out b) && b;
+        }
+    }
+
+    public partial class LibraryProviderConnectionException
+    {
+        public LibraryProviderConnectionException(string message, Exception inner) : base(message, inner) { }
+    }
+
+    /// <summary>Versions are major * 1000000 + minor * 10000 + revision (0..9999).</summary>
+    public partial class PartVersion
+    {
+        public const int RevisionBlock = 10000;
+
+        /// <summary>First and last version (both inclusive) of this version's major.minor.</summary>
+        public (int, int) GetRevisionsRange()
+        {
+            int min = Value - Value % RevisionBlock;
+            return (min, min + RevisionBlock - 1);
+        }
+    }
+
+    public partial class GenericPart
+    {
+        public CategoryType PartType { get { return Category?.Type ?? CategoryType.Unknown; } }
+        public string Variant { get; set; }
+    }
+}
+
+namespace QUADATO.Harness.Common.Extensions
+{
+    public static partial class LibraryProviderExtensions
+    {
+        /// <summary>Start of the version's major.minor and the start of the next one.</summary>
+        public static (int, int) GetFullRevisionRange(this int version)
+        {
+            int min = version - version % Core.Library.PartVersion.RevisionBlock;
+            return (min, min + Core.Library.PartVersion.RevisionBlock);
+        }
+    }
+}
+
+namespace QUADATO.Harness.Core.Library.Exceptions
+{
+    public partial class FlexSecurityException : Exception
+    {
+        public FlexSecurityException() : base("Access denied") { }
+    }
+}
+
+namespace QUADATO.Harness.Core.LibEntities.Enums
+{
+    public enum LinkCategory { General = 0, Document = 1, ControllingPart = 2, AncestorPart = 3 }
+}
+
+namespace QUADATO.Harness.Core.Controls
+{
+    /// <summary>Message boxes print their text and answer with the button that lets the job go on.</summary>
+    public static partial class FlexMessageBox
+    {
+        public enum Type { Info, Warning, Error, Question }
+        public enum Buttons { Ok, OkCancel, YesNo, YesNoCancel }
+
+        public static DialogResult ShowText(Type type, Buttons buttons, string text, bool showDialog = true)
+        {
+            Console.Error.WriteLine("[" + type + "] " + text);
+            return buttons == Buttons.YesNo || buttons == Buttons.YesNoCancel ? DialogResult.Yes : DialogResult.OK;
+        }
+
+        public static DialogResult Error(string ns, string key, string arg = null) { return ShowText(Type.Error, Buttons.Ok, ns + "/" + key + " " + arg); }
+        public static DialogResult Warning(Buttons buttons, string ns, string key) { return ShowText(Type.Warning, buttons, ns + "/" + key); }
+    }
+}
+
+namespace QUADATO.Harness.Core.Utils
+{
+    public static partial class Utils
+    {
+        public static bool TryParseDouble(string text, out double value)
+        {
+            return double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value);
+        }
+
+        /// <summary>True for the built-in number types; false for enums.</summary>
+        public static bool IsNumericType(System.Type t)
+        {
+            if (t == null || t.IsEnum) return false;
+            switch (System.Type.GetTypeCode(t))
+            {
+                case TypeCode.Byte: case TypeCode.SByte: case TypeCode.Int16: case TypeCode.UInt16: case TypeCode.Int32: case TypeCode.UInt32:
+                case TypeCode.Int64: case TypeCode.UInt64: case TypeCode.Single: case TypeCode.Double: case TypeCode.Decimal: return true;
+                default: return false;
+            }
+        }
+    }
+}
+
+namespace QUADATO.Harness.Core.Collections
+{
+    public partial class DictionaryBidirectional<TFirst, TSecond>
+    {
+        public void UpdateByFirst(TFirst first, TSecond second)
+        {
+            RemoveByFirst(first);
+            Add(first, second);
+        }
+    }
+}
