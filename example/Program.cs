@@ -105,7 +105,7 @@ public static partial class Program
         {
             case "register": rw.RegisterPart(MakePart(a)); Console.WriteLine("registered " + a[0] + "_" + a[1]); break;
             case "update": rw.UpdatePart(MakePart(a)); Console.WriteLine("updated " + a[0] + "_" + a[1]); break;
-            case "remove": rw.RemovePart(rw.GetPart(a[0], int.Parse(a[1])), true); Console.WriteLine("removed " + a[0] + "_" + a[1]); break;
+            case "remove": rw.RemovePart(rw.GetPart(new GUIDVer(a[0], int.Parse(a[1]))), true); Console.WriteLine("removed " + a[0] + "_" + a[1]); break;
             case "show": Print(lib.GetPart(new GUIDVer(a[0], int.Parse(a[1])))); break;
             case "versions":
                 var list = new GenericPartList();
@@ -138,7 +138,7 @@ public static partial class Program
                     Console.WriteLine("{0}: {1} bytes", name, lib.StorageRead.StorageGetDataBuffer(rid, name).Length);
                 lib.StorageRead.StorageClose(rid);
                 break;
-            case "import": rw.CreateFileFromImport(a[0], new LibEntity(MakePart(a.Skip(1).ToList()))); Console.WriteLine("imported " + a[0]); break;
+            case "import": ((ProjectLibPartsCacheProviderBase)lib).CreateFileFromImport(a[0], new LibEntity(MakePart(a.Skip(1).ToList()))); Console.WriteLine("imported " + a[0]); break;
             case "repair": ((ILibraryCompressable)lib).RepairAndCompress(); Console.WriteLine("repaired"); break;
             case "clear": ((IMemoryLibraryProvider)lib).Clear(); Console.WriteLine("cleared"); break;
             default: throw new ArgumentException("unknown operation " + op);

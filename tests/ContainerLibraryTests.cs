@@ -65,7 +65,7 @@ public class ContainerLibraryTests
 
         lib.UpdatePart(Part(G, 2, "Bolt", "green"));
         Assert.Equal("green", lib.GetPart(new GUIDVer(G, 2)).Properties["color"].ValueHolder.StrVal);
-        lib.RemovePart(lib.GetPart(G, 1), true);
+        lib.RemovePart(lib.GetPart(new GUIDVer(G, 1)), true);
         Assert.Null(lib.GetPart(new GUIDVer(G, 1)));
 
         var mid = Guid.NewGuid();

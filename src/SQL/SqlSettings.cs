@@ -6,6 +6,7 @@ namespace QUADATO.Harness.StdProviders.SQL
   using System.Windows.Forms;
   using QUADATO.Harness.Common;
   using QUADATO.Harness.Common.LrsSystem;
+  using QUADATO.Harness.Core.Constants;
   using QUADATO.Harness.Core.Library;
   using QUADATO.Harness.Core.Library.Interfaces;
 

@@ -5,6 +5,13 @@ using QUADATO.Harness.MathLib.Utils;
 namespace QUADATO.Harness.Core.Common
 {
     [Serializable]
+    public partial class PartVersion
+    {
+        public int Value { get; set; }
+        public static PartVersion FromInt(int value) { return new PartVersion { Value = value }; }
+    }
+
+    [Serializable]
     public partial class GUIDVer : IEquatable<GUIDVer>
     {
         public GUIDVer(string guid, int version) { GUID = guid; Version = version; }
@@ -92,7 +99,7 @@ namespace QUADATO.Harness.Core.Collections
 
 namespace QUADATO.Harness.Core.Events
 {
-    public enum NamedEvents { Percentage, RepairLib }
+    public enum NamedEvents { Percentage, RepairLib, LibraryContentChanged, LibraryChanged }
 
     /// <summary>Named events; listeners subscribe to Raised.</summary>
     public partial class EventProvider

@@ -15,11 +15,11 @@ namespace QUADATO.Harness.Core.Library
         }
     }
 
-    public partial class LibraryProviderConnectionException
-    {
-        public LibraryProviderConnectionException(string message, Exception inner) : base(message, inner) { }
-    }
 
+}
+
+namespace QUADATO.Harness.Core.Common
+{
     /// <summary>Versions are major * 1000000 + minor * 10000 + revision (0..9999).</summary>
     public partial class PartVersion
     {
@@ -33,6 +33,10 @@ namespace QUADATO.Harness.Core.Library
         }
     }
 
+}
+
+namespace QUADATO.Harness.Core.Library
+{
     public partial class GenericPart
     {
         public CategoryType PartType { get { return Category?.Type ?? CategoryType.Unknown; } }
@@ -47,14 +51,43 @@ namespace QUADATO.Harness.Common.Extensions
         /// <summary>Start of the version's major.minor and the start of the next one.</summary>
         public static (int, int) GetFullRevisionRange(this int version)
         {
-            int min = version - version % Core.Library.PartVersion.RevisionBlock;
-            return (min, min + Core.Library.PartVersion.RevisionBlock);
+            int min = version - version % Core.Common.PartVersion.RevisionBlock;
+            return (min, min + Core.Common.PartVersion.RevisionBlock);
         }
     }
 }
 
 namespace QUADATO.Harness.Core.Library.Exceptions
 {
+    public partial class LibraryProviderConnectionException
+    {
+        public LibraryProviderConnectionException(string message, Exception inner) : base(message, inner) { }
+    }
+
+    public partial class LibraryProviderPermissionException : Exception
+    {
+        public LibraryProviderPermissionException() : base("No permission to the library") { }
+        public LibraryProviderPermissionException(string message) : base(message) { }
+    }
+
+    public partial class LibraryProviderWrongVersionException : Exception
+    {
+        public LibraryProviderWrongVersionException() : base("Wrong library version") { }
+        public LibraryProviderWrongVersionException(string message) : base(message) { }
+    }
+
+    public partial class LibraryProviderGreaterVersionException : Exception
+    {
+        public LibraryProviderGreaterVersionException() : base("The library is newer than this program") { }
+        public LibraryProviderGreaterVersionException(string message) : base(message) { }
+    }
+
+    public partial class LibraryProviderReadOnlyException : Exception
+    {
+        public LibraryProviderReadOnlyException() : base("The library is read-only") { }
+        public LibraryProviderReadOnlyException(string message) : base(message) { }
+    }
+
     public partial class FlexSecurityException : Exception
     {
         public FlexSecurityException() : base("Access denied") { }

@@ -11,6 +11,7 @@ using QUADATO.Harness.Core.Common;
 using QUADATO.Harness.Core.Interfaces;
 using QUADATO.Harness.Core.LibEntities;
 using QUADATO.Harness.Core.Library.Collections;
+using QUADATO.Harness.Core.Library.Exceptions;
 using QUADATO.Harness.Core.Library.Interfaces;
 using QUADATO.Harness.Core.Props;
 using QUADATO.Harness.Core.Serialization.Managers;
@@ -31,18 +32,6 @@ namespace QUADATO.Harness.Core.Library
         }
 
         public string GetString(string key, string def = "") { return this[key]?.ToString() ?? def; }
-    }
-
-    public static partial class AdditionalInfoKeys
-    {
-        public const string CloudUrl = "CloudUrl";
-        public const string DbName = "DbName";
-        public const string NoGui = "NoGui";
-        public const string NoSave = "NoSave";
-        public const string Password = "Password";
-        public const string ServerName = "ServerName";
-        public const string UserName = "UserName";
-        public const string WinAuthentification = "WinAuthentification";
     }
 
     /// <summary>Names the plug-in assembly and provider of a library, with the provider's settings.</summary>
@@ -113,25 +102,13 @@ namespace QUADATO.Harness.Core.Library
         }
     }
 
-    public partial class LibraryProviderConnectionException : Exception
-    {
-        public LibraryProviderConnectionException(string message) : base(message) { }
-    }
-
     [Flags]
-    public enum SupportedFeatures { None = 0, Cloud = 1, Partnames = 2, Version = 4, AccessoryList = 8, VariantLinks = 16, Bom = 32, Tags = 64 }
+    public enum SupportedFeatures { None = 0, Cloud = 1, Partnames = 2, Version = 4, AccessoryList = 8, VariantLinks = 16, Bom = 32, Tags = 64, PartRevision = 128, AppearanceMaterial = 256, AppearancePattern = 512, BinaryData = 1024, PartVariants = 2048, PartFamilies = 4096 }
 
     [Flags]
     public enum UpgradeType { None = 0, LowLevelUpgrade = 1, LowLevel = LowLevelUpgrade, HighLevelUpgrade = 2, HighLevel = HighLevelUpgrade }
 
-    public enum CanUsePartNameResult { PartNameIsUnique, PartNameConflict, PartNameVariantConflict }
-
-    [Serializable]
-    public partial class PartVersion
-    {
-        public int Value { get; set; }
-        public static PartVersion FromInt(int value) { return new PartVersion { Value = value }; }
-    }
+    public enum CanUsePartNameResult { PartNameIsUnique, Ok = PartNameIsUnique, PartNameConflict, DifferentPart = PartNameConflict, PartNameVariantConflict, SamePartReference }
 
     public partial class CategoryList : List<Category> { }
 
@@ -240,7 +217,6 @@ namespace QUADATO.Harness.Core.Library.Interfaces
 
     public interface ILibraryProvider : ILibraryProviderRead
     {
-        GenericPart GetPart(string uname, int version);
         bool GetParts(string uname, GenericPartList list);
         GenericPart GetHighestVersionPart(string guid);
         void RegisterPart(GenericPart part);
@@ -264,7 +240,6 @@ namespace QUADATO.Harness.Core.Library.Interfaces
         bool CanUseErp(string erp, GenericPart genericPart);
         CanUsePartNameResult CanUsePartName(string partName, string partVariant, GUIDVer guidVer, CategoryType type);
         bool CanUseNewVariantName(string partName, string partVariant, PartVersion version);
-        void CreateFileFromImport(string origimportpath, LibEntity le);
         double GetLastestAction();
         int GetPartCount(CategoryType type);
         List<string> GetAllTags();
@@ -338,5 +313,30 @@ namespace QUADATO.Harness.Core.Utils
     public static partial class Utils
     {
         public static bool ObjectIs<T>(object obj) { return obj is T; }
+    }
+}
+
+namespace QUADATO.Harness.Core.Constants
+{
+    public static partial class AdditionalInfoKeys
+    {
+        public const string CloudUrl = "CloudUrl";
+        public const string DbName = "DbName";
+        public const string NoGui = "NoGui";
+        public const string NoSave = "NoSave";
+        public const string Password = "Password";
+        public const string ServerName = "ServerName";
+        public const string UserName = "UserName";
+        public const string WinAuthentification = "WinAuthentification";
+    }
+}
+
+namespace QUADATO.Harness.Core.Library.Exceptions
+{
+    using System;
+
+    public partial class LibraryProviderConnectionException : Exception
+    {
+        public LibraryProviderConnectionException(string message) : base(message) { }
     }
 }
