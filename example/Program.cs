@@ -308,7 +308,7 @@ public static partial class Program
                 for (int i = 0; i + 2 < a.Count; i += 3)
                 {
                     var fp = Enum.TryParse(a[i], out FLEX_PROPERTY f) ? (PropDef)f : new PropDef(a[i]);
-                    var clause = new QUADATO.Harness.Core.Logic.Clause(new Property(fp, new ValueHolder(a[i + 2])), (QUADATO.Harness.Core.Logic.ClauseOperator)Enum.Parse(typeof(QUADATO.Harness.Core.Logic.ClauseOperator), a[i + 1], true));
+                    var clause = new QUADATO.Harness.Core.Logic.Clause(new Property(fp, new ValueHolder(a[i + 2])), (Comparation)Enum.Parse(typeof(Comparation), a[i + 1], true));
                     if (fp.Name == FLEX_PROPERTY.PART_TYPE.ToString()) expr.CategoryPart.Add(clause); else term.Add(clause);
                 }
                 if (term.Count > 0) expr.PropertyPart.Add(term);

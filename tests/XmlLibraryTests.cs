@@ -194,7 +194,7 @@ public class XmlLibraryTests
         Assert.Equal(new[] { "Nut" }, q.QueryParts(new Category("Wires", CategoryType.Wire)).Select(p => p.Name));
         expr = new PartQueryExpression();
         expr.CategoryPart.Add(new Clause(new Property(FLEX_PROPERTY.PART_TYPE, "", (double)CategoryType.Connector)));
-        expr.PropertyPart.Add(new Term { new Clause(new Property(FLEX_PROPERTY.PART_NAME, "o", 0), ClauseOperator.Contains) });
+        expr.PropertyPart.Add(new Term { new Clause(new Property(FLEX_PROPERTY.PART_NAME, "o", 0), Comparation.LIKE_PATTERN) });
         q.BeginQuery(expr);
         Assert.Equal(new[] { "Bolt" }, q.QueryParts(null).Select(p => p.Name));
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using QUADATO.Harness.Common;
 using QUADATO.Harness.Core.LibEntities;
 using QUADATO.Harness.Core.Library;
 using QUADATO.Harness.Core.Props;

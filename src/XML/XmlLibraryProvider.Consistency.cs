@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using QUADATO.Harness.Core.Common;
 using QUADATO.Harness.Core.Library;
 
 namespace QUADATO.Harness.StdProviders.XML

@@ -8,7 +8,7 @@ namespace QUADATO.Harness.Common
 {
     public static partial class Log
     {
-        public enum VerbosityLevel { Public, Verbose }
+        public enum VerbosityLevel { Public, Verbose, Low, Medium, High }
         public static void WriteVerbose(string format, params object[] args) { }
         public static void WriteSuperVerbose(string text) { }
         public static void Warn(string text) { Console.Error.WriteLine("[warn] " + text); }
@@ -18,7 +18,7 @@ namespace QUADATO.Harness.Common
 
     public static partial class RedPillMod
     {
-        public static void Fail(string who, string text, bool silent) { Console.Error.WriteLine("[fail] " + text); }
+        public static void Fail(string who, string text, bool silent = false) { Console.Error.WriteLine("[fail] " + text); }
         public static void ShowMessage(string who, string text) { Console.Error.WriteLine("[message] " + text); }
     }
 

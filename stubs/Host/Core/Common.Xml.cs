@@ -5,7 +5,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace QUADATO.Harness.Core.Library
+namespace QUADATO.Harness.Core.Common
 {
     /// <summary>A part version packed in an int: major*1000000 + minor*10000 + build*100 + revision.</summary>
     public partial class PartVersion : IEquatable<PartVersion>
@@ -97,7 +97,7 @@ namespace QUADATO.Harness.Core.Utils
         public static bool IsInDesigner() { return System.ComponentModel.LicenseManager.UsageMode == System.ComponentModel.LicenseUsageMode.Designtime; }
 
         /// <summary>The next build version, revision reset: 1.2.3.4 gives 1.2.4.0.</summary>
-        public static int IncrementBuildVersion(this int version) { return Library.PartVersion.VersionWithoutRevision(version) + Library.PartVersion.RevisionSpan; }
+        public static int IncrementBuildVersion(this int version) { return Core.Common.PartVersion.VersionWithoutRevision(version) + Core.Common.PartVersion.RevisionSpan; }
 
         public static void AddToStringBuilder(this StringBuilder sb, string label, string text) { sb.AppendLine(label + " " + text); }
     }

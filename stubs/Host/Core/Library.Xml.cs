@@ -16,14 +16,14 @@ namespace QUADATO.Harness.Core.Library
     {
         public string Family { get; set; }
         public bool Bom { get; set; }
-        public int PropsVersion { get; set; }
-        public int DataVersion { get; set; }
+        public int PropsVersion { get; set; } = 9003;
+        public int DataVersion { get; set; } = 9006;
         public string Variant { get; set; }
         public PartValidationState ValidationState { get; set; }
         public string GroupId { get; set; }
         public PartnameList PartNames { get; } = new PartnameList();
         public List<GUIDVerLinkEntry> Links { get; } = new List<GUIDVerLinkEntry>();
-        public StringList Tags { get; set; }
+        public StringList Tags { get; set; } = new StringList();
         public bool IsVariant { get; set; }
         public CategoryType PartType { get { return Category?.Type ?? CategoryType.None; } }
 
@@ -93,30 +93,10 @@ namespace QUADATO.Harness.Core.Library
         public string Placement { get; set; }
     }
 
-    public partial class Category : IEquatable<Category>
-    {
-        public Category(CategoryType type) { Type = type; }
-        public bool Equals(Category o) { return !ReferenceEquals(o, null) && Path == o.Path && Type == o.Type; }
-        public override bool Equals(object obj) { return Equals(obj as Category); }
-        public override int GetHashCode() { return (Path ?? "").GetHashCode() ^ (int)Type; }
-    }
-
-    /// <summary>The category that holds the parts a query collects on the fly.</summary>
+    /// <summary>A category whose path follows from its type (the root's path is empty).</summary>
     public partial class CategoryDynamic : Category
     {
-        public CategoryDynamic(CategoryType type) : base("Dynamic", type) { }
-    }
-
-    public static partial class LibraryProviderExtensions
-    {
-        /// <summary>The lowest and highest version sharing major, minor and build with the given one.</summary>
-        public static (int, int) GetFullRevisionRange(this int version)
-        {
-            int v = PartVersion.VersionWithoutRevision(version);
-            return (v, v + PartVersion.RevisionSpan - 1);
-        }
-
-        public static bool IsNonpartCategoryType(this CategoryType type) { return type == CategoryType.HarnessDynamicCategories; }
+        public CategoryDynamic(CategoryType type) : base(type == CategoryType.Root ? "" : type.ToString(), type) { }
     }
 
     /// <summary>Hands each call to the query the factory makes for a new BeginQuery.</summary>
@@ -225,12 +205,12 @@ namespace QUADATO.Harness.Core.Common
         public override int GetHashCode() { return (PartName ?? "").GetHashCode() ^ Minor ^ (Major << 8); }
     }
 
-    public enum UniquePartNameMethod { ReplaceLettingLength }
+    public enum UniquePartNameMethod { ReplaceLettingLength, RandomValue, Counter }
 
     public static partial class PartNameHelperMethods
     {
         /// <summary>The name with the lowest "_N" suffix not yet taken in its version, cut to fit maxLength; null if none fits.</summary>
-        public static string GetUniquePartName(PartNameMinorMajorVer name, List<PartNameMinorMajorVer> existing, int maxLength, UniquePartNameMethod method)
+        public static string GetUniquePartName(this PartNameMinorMajorVer name, List<PartNameMinorMajorVer> existing, int maxLength, UniquePartNameMethod method)
         {
             for (int i = 1; i < 10000; i++)
             {
@@ -250,6 +230,14 @@ namespace QUADATO.Harness.Core.LibEntities
 {
     using QUADATO.Harness.Core.Library;
 
+    public partial class Category : IEquatable<Category>
+    {
+        public Category(CategoryType type) { Type = type; }
+        public bool Equals(Category o) { return !ReferenceEquals(o, null) && Path == o.Path && Type == o.Type; }
+        public override bool Equals(object obj) { return Equals(obj as Category); }
+        public override int GetHashCode() { return (Path ?? "").GetHashCode() ^ (int)Type; }
+    }
+
     public partial class LibEntityHD : LibEntity
     {
         public LibEntityHD(GenericPart part) : base(part) { }
@@ -262,14 +250,6 @@ namespace QUADATO.Harness.Core.LibEntities
     }
 }
 
-namespace QUADATO.Harness.Core.LibEntities.Enums
-{
-    public enum PartnameType { ERP = 2 }
-    public enum LinkCategory { Part = 1, AccessoriesList = 2, AccessoryList = AccessoriesList }
-    public enum LinkType { }
-    public enum PartValidationState { }
-}
-
 namespace QUADATO.Harness.Core.Library.Collections
 {
     using QUADATO.Harness.Core.Library;
@@ -277,5 +257,22 @@ namespace QUADATO.Harness.Core.Library.Collections
     public partial class GenericPartDict
     {
         public void Add(GenericPart part) { this[part.GuidVer] = part; }
+    }
+}
+
+namespace QUADATO.Harness.Common.Extensions
+{
+    using QUADATO.Harness.Core.Common;
+    using QUADATO.Harness.Core.LibEntities;
+
+    public static partial class LibraryProviderExtensions
+    {
+        /// <summary>The lowest and highest version that differ from the given one only in the revision.</summary>
+        public static (int, int) GetFullRevisionRange(this int version)
+        {
+            return PartVersion.FromInt(version).GetRevisionsRange();
+        }
+
+        public static bool IsNonpartCategoryType(this CategoryType type) { return type == CategoryType.HarnessDynamicCategories; }
     }
 }

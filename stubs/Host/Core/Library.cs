@@ -11,6 +11,7 @@ using QUADATO.Harness.Core.Common;
 using QUADATO.Harness.Core.Interfaces;
 using QUADATO.Harness.Core.LibEntities;
 using QUADATO.Harness.Core.Library.Collections;
+using QUADATO.Harness.Core.Library.Exceptions;
 using QUADATO.Harness.Core.Library.Interfaces;
 using QUADATO.Harness.Core.Props;
 using QUADATO.Harness.Core.Serialization.Managers;
@@ -102,34 +103,13 @@ namespace QUADATO.Harness.Core.Library
         }
     }
 
-    public partial class LibraryProviderConnectionException : Exception
-    {
-        public LibraryProviderConnectionException(string message) : base(message) { }
-    }
-
     [Flags]
-    public enum SupportedFeatures { None = 0, Cloud = 1, Partnames = 2, Version = 4, AccessoryList = 8, VariantLinks = 16, Bom = 32, Tags = 64 }
+    public enum SupportedFeatures { None = 0, Cloud = 1, Partnames = 2, Version = 4, AccessoryList = 8, VariantLinks = 16, Bom = 32, Tags = 64, PartRevision = 128, AppearanceMaterial = 256, AppearancePattern = 512, BinaryData = 1024, PartVariants = 2048, PartFamilies = 4096 }
 
     [Flags]
     public enum UpgradeType { None = 0, LowLevelUpgrade = 1, LowLevel = LowLevelUpgrade, HighLevelUpgrade = 2, HighLevel = HighLevelUpgrade }
 
-    public enum CanUsePartNameResult { PartNameIsUnique, PartNameConflict, PartNameVariantConflict }
-
-    [Serializable]
-    public partial class PartVersion
-    {
-        public int Value { get; set; }
-        public static PartVersion FromInt(int value) { return new PartVersion { Value = value }; }
-    }
-
-    [Serializable]
-    public partial class Category
-    {
-        public Category() { }
-        public Category(string path, CategoryType type) { Path = path; Type = type; }
-        public string Path { get; set; }
-        public CategoryType Type { get; set; }
-    }
+    public enum CanUsePartNameResult { PartNameIsUnique, Ok = PartNameIsUnique, PartNameConflict, DifferentPart = PartNameConflict, PartNameVariantConflict, SamePartReference }
 
     public partial class CategoryList : List<Category> { }
 
@@ -168,21 +148,6 @@ namespace QUADATO.Harness.Core.Library
         public Property this[string name] { get { Property p; return _items.TryGetValue(name, out p) ? p : null; } }
         public IEnumerator<Property> GetEnumerator() { return _items.Values.GetEnumerator(); }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
-    }
-}
-
-namespace QUADATO.Harness.Core.Constants
-{
-    public static partial class AdditionalInfoKeys
-    {
-        public const string CloudUrl = "CloudUrl";
-        public const string DbName = "DbName";
-        public const string NoGui = "NoGui";
-        public const string NoSave = "NoSave";
-        public const string Password = "Password";
-        public const string ServerName = "ServerName";
-        public const string UserName = "UserName";
-        public const string WinAuthentification = "WinAuthentification";
     }
 }
 
@@ -295,7 +260,16 @@ namespace QUADATO.Harness.Core.LibEntities
 {
     using QUADATO.Harness.Core.Library;
 
-    public enum CategoryType { None = 0, Connector = 1, Wire = 2, Cable = 3, Terminal = 4, HarnessDynamicCategories = 0x20000001, _0x2000000F_AccessoryList = 0x2000000F, AccessoryList = _0x2000000F_AccessoryList }
+    [Serializable]
+    public partial class Category
+    {
+        public Category() { }
+        public Category(string path, CategoryType type) { Path = path; Type = type; }
+        public string Path { get; set; }
+        public CategoryType Type { get; set; }
+    }
+
+    public enum CategoryType { None = 0, Connector = 1, Wire = 2, Cable = 3, Terminal = 4, Root = 5, Closure = 6, Document = 7, Unknown = 8, UnidentifiedPartCategory = 9, HarnessDynamicCategories = 0x20000001, _0x2000000F_AccessoryList = 0x2000000F, AccessoryList = _0x2000000F_AccessoryList }
 
     /// <summary>A part with its data, as the host imports it.</summary>
     [Serializable]
@@ -340,5 +314,30 @@ namespace QUADATO.Harness.Core.Utils
     public static partial class Utils
     {
         public static bool ObjectIs<T>(object obj) { return obj is T; }
+    }
+}
+
+namespace QUADATO.Harness.Core.Library.Exceptions
+{
+    using System;
+
+    public partial class LibraryProviderConnectionException : Exception
+    {
+        public LibraryProviderConnectionException(string message) : base(message) { }
+    }
+}
+
+namespace QUADATO.Harness.Core.Constants
+{
+    public static partial class AdditionalInfoKeys
+    {
+        public const string CloudUrl = "CloudUrl";
+        public const string DbName = "DbName";
+        public const string NoGui = "NoGui";
+        public const string NoSave = "NoSave";
+        public const string Password = "Password";
+        public const string ServerName = "ServerName";
+        public const string UserName = "UserName";
+        public const string WinAuthentification = "WinAuthentification";
     }
 }
