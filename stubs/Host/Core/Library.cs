@@ -81,10 +81,11 @@ namespace QUADATO.Harness.Core.Library
         {
             var file = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, cn.AssemblyFile);
             var asm = Assembly.LoadFrom(file);
-            foreach (var type in asm.GetTypes().Where(t => !t.IsAbstract && typeof(IPluginDescriptor).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null))
+            // Providers name themselves by a PluginName property (IPluginDescriptor's, or their own).
+            foreach (var type in asm.GetTypes().Where(t => !t.IsAbstract && typeof(ILibraryProviderRead).IsAssignableFrom(t) && t.GetProperty("PluginName") != null && t.GetConstructor(Type.EmptyTypes) != null))
             {
-                var candidate = (IPluginDescriptor)Activator.CreateInstance(type);
-                if (candidate.PluginName == cn.PluginName)
+                var candidate = Activator.CreateInstance(type);
+                if ((string)type.GetProperty("PluginName").GetValue(candidate) == cn.PluginName)
                     return (ILibraryProviderRead)candidate;
                 (candidate as IDisposable)?.Dispose();
             }
