@@ -141,6 +141,25 @@ public static partial class Program
             case "import": ((ProjectLibPartsCacheProviderBase)lib).CreateFileFromImport(a[0], new LibEntity(MakePart(a.Skip(1).ToList()))); Console.WriteLine("imported " + a[0]); break;
             case "repair": ((ILibraryCompressable)lib).RepairAndCompress(); Console.WriteLine("repaired"); break;
             case "clear": ((IMemoryLibraryProvider)lib).Clear(); Console.WriteLine("cleared"); break;
+            // SQL Server library
+            case "settings": // PLUGINNAME [KEY=VALUE...]: the provider's settings control, shown, filled, exported
+                var settings = LibrarySystem.CreateProvider(new Connection("QUADATO.Harness.StdProviders.dll", a[0])).GetSystemSettings();
+                var given = new Connection("QUADATO.Harness.StdProviders.dll", a[0]);
+                foreach (var kv in a.Skip(1).Select(x => x.Split(new[] { '=' }, 2)))
+                    given.AditionalInfo[kv[0]] = kv[1] == "true" || kv[1] == "false" ? (object)(kv[1] == "true") : kv[1];
+                using (var form = new System.Windows.Forms.Form())
+                {
+                    form.Controls.Add((System.Windows.Forms.Control)settings);
+                    form.Show();
+                    settings.LoadFromConnection(given);
+                    var problems = new StringBuilder();
+                    Console.WriteLine("valid: " + settings.ValidateData(problems) + " " + problems.ToString().Trim());
+                    var exported = settings.ExportConnection();
+                    Console.WriteLine("{0} {1} \"{2}\"", exported.AssemblyFile, exported.PluginName, exported.Description);
+                    foreach (var kv in exported.AditionalInfo.OrderBy(x => x.Key))
+                        Console.WriteLine("  {0}={1}", kv.Key, kv.Value);
+                }
+                break;
             default: throw new ArgumentException("unknown operation " + op);
         }
     }
