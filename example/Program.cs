@@ -372,6 +372,25 @@ public static partial class Program
                 Console.WriteLine("valid: {0} {1}", ls.ValidateData(msg), msg.ToString().Trim());
                 Console.WriteLine("exported: " + ls.ExportConnection().AditionalInfo["LibPath"]);
                 break;
+            // SQL Server library
+            case "showsettings": // PLUGINNAME [KEY=VALUE...]: the provider's settings control, shown, filled, exported
+                var shown = LibrarySystem.CreateProvider(new Connection("QUADATO.Harness.StdProviders.dll", a[0])).GetSystemSettings();
+                var given = new Connection("QUADATO.Harness.StdProviders.dll", a[0]);
+                foreach (var kv in a.Skip(1).Select(x => x.Split(new[] { '=' }, 2)))
+                    given.AditionalInfo[kv[0]] = kv[1] == "true" || kv[1] == "false" ? (object)(kv[1] == "true") : kv[1];
+                using (var form = new System.Windows.Forms.Form())
+                {
+                    form.Controls.Add((System.Windows.Forms.Control)shown);
+                    form.Show();
+                    shown.LoadFromConnection(given);
+                    var problems = new StringBuilder();
+                    Console.WriteLine("valid: " + shown.ValidateData(problems) + " " + problems.ToString().Trim());
+                    var exported = shown.ExportConnection();
+                    Console.WriteLine("{0} {1} \"{2}\"", exported.AssemblyFile, exported.PluginName, exported.Description);
+                    foreach (var kv in exported.AditionalInfo.OrderBy(x => x.Key))
+                        Console.WriteLine("  {0}={1}", kv.Key, kv.Value);
+                }
+                break;
             default: throw new ArgumentException("unknown operation " + op);
         }
     }

@@ -81,7 +81,7 @@ namespace QUADATO.Harness.Core.Library
         {
             var file = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, cn.AssemblyFile);
             var asm = Assembly.LoadFrom(file);
-            // a provider names itself by IPluginDescriptor or by a public PluginName property
+            // Providers name themselves by a PluginName property (IPluginDescriptor's, or their own).
             foreach (var type in asm.GetTypes().Where(t => !t.IsAbstract && typeof(ILibraryProviderRead).IsAssignableFrom(t) && t.GetProperty("PluginName") != null && t.GetConstructor(Type.EmptyTypes) != null))
             {
                 var candidate = Activator.CreateInstance(type);
