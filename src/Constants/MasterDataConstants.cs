@@ -21,7 +21,7 @@ namespace QUADATO.Harness.StdProviders.Constants
     /// Base for a named set of tables that share one name prefix, so every table and column name
     /// comes out prefixed the same way.
     /// </summary>
-    public abstract class TableList
+    public abstract partial class TableList
     {
         protected readonly string _prefix;
 
