@@ -95,7 +95,7 @@ public static partial class Program
     private static void Print(GenericPart p)
     {
         if (p == null) { Console.WriteLine("no such part"); return; }
-        Console.WriteLine("{0} {1} {2}", p.GuidVer, p.Name, string.Join(" ", p.Properties.Select(x => x.PropDef.Name + "=" + x.ValueHolder.StrVal)));
+        Console.WriteLine("{0} {1} {2}", p.GuidVer, p.Name, string.Join(" ", p.Properties.Values.Select(x => x.PropDef.Name + "=" + x.ValueHolder.StrVal)));
     }
 
     private static void Run(ILibraryProviderRead lib, string op, List<string> a)

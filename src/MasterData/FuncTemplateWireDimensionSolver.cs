@@ -6,6 +6,7 @@ using QUADATO.Harness.Core.Props;
 using QUADATO.Harness.StdProviders.Constants;
 using System.Linq;
 using QUADATO.Harness.Common.Extensions;
+using SqlHelpers = QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers;
 using QUADATO.Harness.Core;
 using QUADATO.Harness.Core.Settings;
 using QUADATO.Harness.Core.Extensions;

@@ -231,7 +231,7 @@ namespace QUADATO.Harness.StdProviders.MasterData
 			// Links are always restricted to category 1. A caller filter can narrow this further
 			// but cannot lift it.
 			SqlExpr filter = Hpd.Link.Category == 1;
-			if (where != null)
+			if ((object)where != null)
 				filter &= where;
 
 			var job = new Select

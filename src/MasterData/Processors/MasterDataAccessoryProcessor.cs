@@ -14,7 +14,6 @@ using QUADATO.Harness.Core.MultiLanguage;
 using QUADATO.Harness.Core.Props;
 using QUADATO.Harness.Core.Utils;
 using QUADATO.Harness.PlatformCore.Enums;
-using QUADATO.Harness.StdProviders.MasterData.DataKeys;
 using QUADATO.Harness.StdProviders.MasterData.Mapping.DataKeys;
 using QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers;
 

@@ -39,7 +39,6 @@ using QUADATO.Harness.StdProviders.MasterData.Storage.StorageCache;
 using QUADATO.Harness.StdProviders.MasterData.Storage.StorageHelpers;
 using QUADATO.Harness.StdProviders.MasterData.Validation;
 using QUADATO.Harness.StdProviders.MasterData.Validation.Validators;
-using QUADATO.Harness.StdProviders.Utils.Extensions;
 using QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers;
 using QUADATO.Harness.StdProviders.Storage;
 

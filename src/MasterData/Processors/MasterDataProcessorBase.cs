@@ -12,7 +12,6 @@ using QUADATO.Harness.StdProviders.MasterData.Validation;
 using QUADATO.Harness.Core.LibEntities;
 using QUADATO.Harness.StdProviders.Constants;
 using QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers;
-using QUADATO.Harness.StdProviders.MasterData.Query;
 using QUADATO.Harness.MathLib.Utils;
 using QUADATO.Harness.StdProviders.MasterData.Storage.StorageCache;
 using QUADATO.Harness.Common.Extensions;

@@ -3,7 +3,6 @@ using QUADATO.Harness.Common.Extensions;
 using QUADATO.Harness.Common.Utils;
 using QUADATO.Harness.Core.Logging;
 using QUADATO.Harness.Core.Lrs;
-using QUADATO.Harness.StdProviders.Extensions;
 using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows;
 using QUADATO.Harness.StdProviders.SqlCommon.Queries;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using QUADATO.Harness.Common.Extensions;
 using QUADATO.Harness.Core.LibEntities;
 using QUADATO.Harness.Core.Props;
 using QUADATO.Harness.PlatformCore.Enums;
-using QUADATO.Harness.StdProviders.MasterData.Extensions;
 using QUADATO.Harness.StdProviders.MasterData.Mapping.Property;
 using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows;
 using QUADATO.Harness.StdProviders.SqlCommon.Queries;

@@ -39,7 +39,7 @@ namespace QUADATO.Harness.Common
 {
     public static partial class Log
     {
-        public enum VerbosityLevel { Low, Medium, High }
+        public enum VerbosityLevel { Low, Medium, High, INFORMATIONS, Public, VeryDetailed }
         public static void Write(string text) { }
         public static void WriteSuperVerbose(string text) { }
         public static void Warn(string format, params object[] args) { Console.Error.WriteLine("[warn] " + string.Format(format, args)); }

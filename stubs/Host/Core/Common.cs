@@ -40,7 +40,7 @@ namespace QUADATO.Harness.Core.Collections
     using System.Collections.Generic;
 
     /// <summary>A one-to-one map that can be looked up from either side.</summary>
-    public partial class DictionaryBidirectional<TFirst, TSecond> : IEnumerable<KeyValuePair<TFirst, TSecond>>
+    public partial class DictionaryBidirectional<TFirst, TSecond> : IEnumerable<QUADATO.Harness.Common.DataStructures.Pair<TFirst, TSecond>>
     {
         private readonly Dictionary<TFirst, TSecond> _byFirst = new Dictionary<TFirst, TSecond>();
         private readonly Dictionary<TSecond, List<TFirst>> _bySecond = new Dictionary<TSecond, List<TFirst>>();
@@ -85,7 +85,7 @@ namespace QUADATO.Harness.Core.Collections
             }
         }
 
-        public IEnumerator<KeyValuePair<TFirst, TSecond>> GetEnumerator() { return _byFirst.GetEnumerator(); }
+        public IEnumerator<QUADATO.Harness.Common.DataStructures.Pair<TFirst, TSecond>> GetEnumerator() { foreach (var kv in _byFirst) yield return new QUADATO.Harness.Common.DataStructures.Pair<TFirst, TSecond>(kv.Key, kv.Value); }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 }

@@ -14,7 +14,7 @@ using QUADATO.Harness.Graphics.Renderables;
 
 namespace QUADATO.Harness.Core.LibEntities.Enums
 {
-    public enum PinType { Female, Male }
+    public enum PinType { Female, Male, Terminal = 2 }
 }
 
 namespace QUADATO.Harness.Core.Extensions

@@ -63,7 +63,7 @@ namespace QUADATO.Harness.Core.Library.Exceptions
 
 namespace QUADATO.Harness.Core.LibEntities.Enums
 {
-    public enum LinkCategory { General = 0, Document = 1, ControllingPart = 2, AncestorPart = 3 }
+    public enum LinkCategory { General = 0, Document = 1, ControllingPart = 2, AncestorPart = 3, AccessoryList = 4, Part = 1, Accessory = 5, ACCESSORYLIST = AccessoryList, LIBRARY = Part, Is_it_Article = 6 }
 }
 
 namespace QUADATO.Harness.Core.Controls

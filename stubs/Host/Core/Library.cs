@@ -107,12 +107,12 @@ namespace QUADATO.Harness.Core.Library
     }
 
     [Flags]
-    public enum SupportedFeatures { None = 0, Cloud = 1, Partnames = 2, Version = 4, AccessoryList = 8, VariantLinks = 16, Bom = 32, Tags = 64 }
+    public enum SupportedFeatures { None = 0, Cloud = 1, Partnames = 2, Version = 4, AccessoryList = 8, VariantLinks = 16, Bom = 32, Tags = 64, CanSaveMacro = 128, CanSavePartAttachments = 256, CanSavePartData = 512, ExtendedUpgradeFrom530 = 1024, GenericPartNameUnique = 2048 }
 
     [Flags]
-    public enum UpgradeType { None = 0, LowLevelUpgrade = 1, LowLevel = LowLevelUpgrade, HighLevelUpgrade = 2, HighLevel = HighLevelUpgrade }
+    public enum UpgradeType { None = 0, LowLevelUpgrade = 1, LowLevel = LowLevelUpgrade, HighLevelUpgrade = 2, HighLevel = HighLevelUpgrade, Low = LowLevelUpgrade, High = HighLevelUpgrade, Both = LowLevelUpgrade | HighLevelUpgrade }
 
-    public enum CanUsePartNameResult { PartNameIsUnique, PartNameConflict, PartNameVariantConflict }
+    public enum CanUsePartNameResult { PartNameIsUnique, PartNameConflict, PartNameVariantConflict, Yes = 3, Part = 4, CAN_USE_PART_NAME = Yes, ERROR_PART_NAME_ALREADY_USED_FOR_ANOTHER_PART = 5, ERROR_VARIANT_NAME_ALREADY_USED_FOR_ANOTHER_SAME_PART = 6 }
 
     [Serializable]
     public partial class PartVersion
@@ -150,13 +150,13 @@ namespace QUADATO.Harness.Core.Library
     }
 
     [Serializable]
-    public partial class PropertyCollection : IEnumerable<Property>
+    public partial class PropertyCollection : IEnumerable<KeyValuePair<PropDef, Property>>
     {
         private readonly Dictionary<string, Property> _items = new Dictionary<string, Property>();
         public void Add(Property p) { _items[p.PropDef.Name] = p; }
         public IEnumerable<Property> Values { get { return _items.Values; } }
         public Property this[string name] { get { Property p; return _items.TryGetValue(name, out p) ? p : null; } }
-        public IEnumerator<Property> GetEnumerator() { return _items.Values.GetEnumerator(); }
+        public IEnumerator<KeyValuePair<PropDef, Property>> GetEnumerator() { return _items.Values.Select(p => new KeyValuePair<PropDef, Property>(p.PropDef, p)).GetEnumerator(); }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 }
@@ -296,7 +296,7 @@ namespace QUADATO.Harness.Core.LibEntities
         public CategoryType Type { get; set; }
     }
 
-    public enum CategoryType { None = 0, Connector = 1, Wire = 2, Cable = 3, Terminal = 4, Root = 5, Closure = 6, Document = 7, Unknown = 8, UnidentifiedPartCategory = 9 }
+    public enum CategoryType { None = 0, Connector = 1, Wire = 2, Cable = 3, Terminal = 4, Root = 5, Closure = 6, Document = 7, Unknown = 8, UnidentifiedPartCategory = 9, Unspecified = 10, SymbolPart = 11, ElectricalComponent = 12, ElectricalCoreCable = 13, FlatRibbonCable = 14, SingleWire = 15, Splice = 16, InstallationMaterial = 17, WireEndProcessingComponent = 18, GluePart = 19, InsulationMaterial = 20, SealingComponent = 21, Fuse = 22, Light = 23, Capacitor = 24, Resistor = 25, ManufacturingPart = 26, Compound = 27, GroundingClamp = 28, LabelOrTied = 29, WireMarker = 30, WorkMaterial = 31, CrossReference = 32, ConnectorSpecification = 33, PartitionProtection = 34, FlexibleTube = 35, BundleComponent = 36, BraidedSleeve = 37, ShrinkTube = 38, Tape = 39, Tie = 40, Manifold = 41, Label = 42, CrimpingApplicator = 43, CavityPlug = 44, CavitySeal = 45, PartsPerUnit = 46, WireTerminal = 47, CrimpingProcessModule = 48, CoreCrossSectionProcessingUnit = 49, Bundle = 50, Clip = 51, File = 52, AccessoryList = 0x2000000F, Material = 53, Pattern = 54, ProductGroup_SpecialParts = 57, Housing = 58, CompressPart = 59, CompressPartSpecial = 60, Part = 61, MANUFACTURER = 62, ACCESORY_LIST = AccessoryList, L_ACCESSORIELIST = AccessoryList, INVALID = 64, N_CABLE = 65, N_RIBBONCABLE = 66, N_CONNECTOR = 68, N_WIRE = 69, N_SEAL = 70, MIXEDCOMPONENT = 71, AUXILIARYELECTRICALPART = 72, ASSEMBLY = 73, ADAPTER = 74, LINKINGADAPTER = 75, ELECTRICALCRIMP = 76, BLADE = 77, TUBECONNECTOR = 78, JUNCTION_HOUSING = 79, ELECTROMECHANIC = 80, N_SEALCOVER = 81, N_GROMMET = 82, N_SEALINGFOIL = 83, SURFACEPROTECTION = 84, TUBE = 85, LOOM = 86, BRAIDEDSLEEVE = 87, SHRINKINGTUBE = 88, TAPE = 89, CABLETIE = 90, N_INSERT = 91, N_LABEL = 92, APPLICATORTOOL = 93, CAVITYSEALPLUG = 94, CAVITYSEAL = 95, N_WIRETERMINAL = 96, WIRETERMINAL = WireTerminal, CUTTINGTOOL = 97, ARTICLE = 98, MOUNTINGMATERIAL = 99, MOUNTINGCLIP = 100, CRIMPING = 101, TABCONTACTSYSTEM_ASSEMBLY = 102, CAPACITOR = 103, RESISTOR = 104, FUSE = 105, LIGHT = 106, N_LOOM = 107, ASSEMBLYLIST = 108, NotAssigned = 109, DocumentFolder = 110, wireterminal = WireTerminal, splice = Splice, fixingplate = 111, shieldingplate = 112, distributionobject = 113, fuse = Fuse, terminal = Terminal, sensorswitchesandpushbuttons = 114, relaysandcontactors = 115, signalconversiondevices = 116, connectableobject = 117, none = None }
 
     /// <summary>A part with its data, as the host imports it.</summary>
     [Serializable]

@@ -1,7 +1,5 @@
 using QUADATO.Harness.Core.Props;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows.Common;
 using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Specific;
 using QUADATO.Harness.StdProviders.Constants;
 using QUADATO.Harness.Common;
 using QUADATO.Harness.Common.Extensions;

@@ -1,8 +1,6 @@
 using QUADATO.Harness.Core.Props;
 using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Specific;
 using QUADATO.Harness.MathLib;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows.Common;
 using QUADATO.Harness.Common;
 using QUADATO.Harness.Common.Extensions;
 using QUADATO.Harness.Core;

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using QUADATO.Harness.Common;
+using QUADATO.Harness.Core.Library;
 using QUADATO.Harness.StdProviders.Constants;
 using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows;
 

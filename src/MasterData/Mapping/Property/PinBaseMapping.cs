@@ -8,8 +8,6 @@ using QUADATO.Harness.MathLib;
 using QUADATO.Harness.StdProviders.Constants;
 using QUADATO.Harness.StdProviders.MasterData.Mapping.DataKeys;
 using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows.Common;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Specific;
 
 namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property
 { 

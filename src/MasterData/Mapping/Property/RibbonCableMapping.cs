@@ -1,6 +1,4 @@
-using QUADATO.Harness.StdProviders.MasterData.HpdCpm;
 using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Specific;
 using QUADATO.Harness.Common.Extensions;
 using QUADATO.Harness.Core.Props;
 using QUADATO.Harness.Core;

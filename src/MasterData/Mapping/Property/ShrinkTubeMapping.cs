@@ -5,11 +5,9 @@ using QUADATO.Harness.Common;
 using QUADATO.Harness.Common.Extensions;
 using QUADATO.Harness.Core.Props;
 using QUADATO.Harness.Core.Settings;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows.Common;
 using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows;
 using QUADATO.Harness.StdProviders.Constants;
 using QUADATO.Harness.PlatformCore;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Specific;
 
 namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property
 {

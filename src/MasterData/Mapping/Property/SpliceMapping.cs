@@ -1,6 +1,4 @@
 using QUADATO.Harness.Core.Props;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows.Common;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Specific;
 using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows;
 
 namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property

@@ -7,9 +7,7 @@ using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows;
 using QUADATO.Harness.StdProviders.Constants;
 using QUADATO.Harness.Common.Extensions;
 using QUADATO.Harness.Core.Library;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows.Common;
 using QUADATO.Harness.PlatformCore;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Specific;
 
 namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property
 {

@@ -1,7 +1,5 @@
 using QUADATO.Harness.Core.Props;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows.Common;
 using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Specific;
 
 namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property
 {

@@ -1,8 +1,6 @@
 using QUADATO.Harness.Core.Props;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows.Common;
 using QUADATO.Harness.StdProviders.Constants;
 using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Specific;
 using QUADATO.Harness.Core.GenericDataObjects;
 using QUADATO.Harness.Core.Library;
 using QUADATO.Harness.Core.Settings;

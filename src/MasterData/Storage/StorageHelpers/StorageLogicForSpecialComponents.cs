@@ -12,7 +12,6 @@ using QUADATO.Harness.MathLib.Geometries;
 using QUADATO.Harness.PlatformCore;
 using QUADATO.Harness.PlatformCore.Enums;
 using QUADATO.Harness.StdProviders.Constants;
-using QUADATO.Harness.StdProviders.MasterData.Local;
 using QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers;
 using QUADATO.Harness.StdProviders.Storage;
 using System.Data;
@@ -21,7 +20,6 @@ using QUADATO.Harness.Common.IoC;
 using QUADATO.Harness.Core.Extensions;
 using QUADATO.Harness.IO.Extensions;
 using QUADATO.Harness.PlatformCore.Helpers;
-using QUADATO.Harness.StdProviders.Storage.StorageHelpers.RepositoryIndex;
 using QUADATO.Harness.Graphics.Renderables.Lib3D;
 using FilenameFilter = QUADATO.Harness.IO.FileSystem.FilenameFilter;
 

@@ -2,7 +2,6 @@ using QUADATO.Harness.Core;
 using QUADATO.Harness.Core.Collections;
 using QUADATO.Harness.MathLib;
 using QUADATO.Harness.MathLib.Styling;
-using QUADATO.Harness.StdProviders.MasterData.Storage.CpmLocalization;
 using QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers;
 
 namespace QUADATO.Harness.StdProviders.MasterData.Storage.StorageHelpers

@@ -6,7 +6,6 @@ using QUADATO.Harness.Core.LibEntities.Enums;
 using QUADATO.Harness.Core.Library;
 using QUADATO.Harness.Core.Localization;
 using QUADATO.Harness.Core.Props;
-using QUADATO.Harness.StdProviders.Library;
 using QUADATO.Harness.Common.Extensions;
 
 namespace QUADATO.Harness.StdProviders.MasterData.Validation.Validators {

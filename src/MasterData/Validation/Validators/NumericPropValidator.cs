@@ -1,7 +1,6 @@
 using System;
 using QUADATO.Harness.Common;
 using QUADATO.Harness.MathLib;
-using QUADATO.Harness.StdProviders.Library;
 using QUADATO.Harness.Core.LibEntities.Enums;
 using QUADATO.Harness.Core.Library;
 using QUADATO.Harness.Core.Localization;

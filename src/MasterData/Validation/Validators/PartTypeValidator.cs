@@ -4,7 +4,6 @@ using QUADATO.Harness.Core.LibEntities.Enums;
 using QUADATO.Harness.Core.Library;
 using QUADATO.Harness.Core.Localization;
 using QUADATO.Harness.Core.Props;
-using QUADATO.Harness.StdProviders.Library;
 
 namespace QUADATO.Harness.StdProviders.MasterData.Validation.Validators {
     /// <summary> This class is responsible for validating PartType on a part. </summary>

@@ -6,8 +6,6 @@ using QUADATO.Harness.Core;
 using QUADATO.Harness.Core.Library;
 using QUADATO.Harness.Core.Props;
 using QUADATO.Harness.Common;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows.Common;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Specific;
 using QUADATO.Harness.Core.Settings;
 
 namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows

@@ -1,8 +1,5 @@
 using QUADATO.Harness.Core;
 using QUADATO.Harness.Core.Library;
-using QUADATO.Harness.StdProviders.MasterData.DwgProj;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows.Common;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Specific;
 using QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers;
 using QUADATO.Harness.StdProviders.Constants;
 using QUADATO.Harness.PlatformCore;

@@ -10,7 +10,6 @@ using QUADATO.Harness.Core.Settings;
 using QUADATO.Harness.PlatformCore;
 using QUADATO.Harness.PlatformCore.Enums;
 using QUADATO.Harness.PlatformCore.FunctionDefinitions;
-using QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows.Common;
 using QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers;
 using QUADATO.Harness.StdProviders.SqlCommon;
 using QUADATO.Harness.StdProviders.Constants;
