@@ -105,7 +105,7 @@ namespace QUADATO.Harness.Common
 {
     public static partial class Log
     {
-        public static void Write(string text, VerbosityLevel level) { }
+        public static void Write(string text, VerbosityLevel level) { Console.Error.WriteLine("[log] " + text); }
         public static void Error(string format, params object[] args) { Console.Error.WriteLine("[error] " + (args.Length == 0 ? format : string.Format(format, args))); }
     }
 

@@ -21,7 +21,7 @@ namespace QUADATO.Harness.PlatformCore
         public static readonly Dictionary<FuncDefCategory, List<FuncDefId>> FuncTemplatePinBaseEntity = Row(FuncDefCategory.Pin, FuncDefId.ANY_ID);
         public static readonly Dictionary<FuncDefCategory, List<FuncDefId>> FuncTemplateWire = Row(FuncDefCategory.WIRING, FuncDefId.WIRE);
         public static readonly Dictionary<FuncDefCategory, List<FuncDefId>> FuncTemplateWireShield = Row(FuncDefCategory.Electrical, FuncDefId.ShieldAdvanced);
-        public static readonly Dictionary<FuncDefCategory, List<FuncDefId>> FuncTemplateConnectorDefinition = Row(FuncDefCategory.Plug, FuncDefId.ConnectorMale);
+        public static readonly Dictionary<FuncDefCategory, List<FuncDefId>> FuncTemplateConnectorDefinition = Row(FuncDefCategory.Plug, FuncDefId.ConnectorMale, FuncDefId.ConnectorFemale, FuncDefId.ConnectorHermaphrodite);
         public static readonly Dictionary<FuncDefCategory, List<FuncDefId>> FuncTemplateConnector = Row(FuncDefCategory.Connector, FuncDefId.ANY_ID);
 
         private static Dictionary<FuncDefCategory, List<FuncDefId>> Row(FuncDefCategory c, params FuncDefId[] ids)

@@ -47,9 +47,12 @@ namespace QUADATO.Harness.Common
         public UnitClassHolder()
         {
             var length = new[] { new Unit(UNIT.MM, "mm", 0.001), new Unit(UNIT.METER, "m", 1), new Unit(UNIT.DUIM_SIGN, "\"", 0.0254) };
-            foreach (var c in new[] { UNIT_CLASS.LENGTH, UNIT_CLASS.UC2_INTER_CONDUTOR, UNIT_CLASS.LENGTH_COORDINATE, UNIT_CLASS.LENGTH_COORDINATE_SMALL, UNIT_CLASS.SmallLength, UNIT_CLASS.DISTANCE, UNIT_CLASS.UC_DIAMETER, UNIT_CLASS.UC_DIAMETER_SMALL, UNIT_CLASS.UC_LENGTH_SMALL })
+            foreach (var c in new[] { UNIT_CLASS.LENGTH, UNIT_CLASS.UC2_INTER_CONDUTOR, UNIT_CLASS.LENGTH_COORDINATE, UNIT_CLASS.SmallLength, UNIT_CLASS.DISTANCE, UNIT_CLASS.UC_DIAMETER, UNIT_CLASS.UC_DIAMETER_SMALL, UNIT_CLASS.UC_LENGTH_SMALL })
                 _classes[c] = new UnitClass(c, length);
-            _classes[UNIT_CLASS.UC_WIRE_CROSS_SECTION] = new UnitClass(UNIT_CLASS.UC_WIRE_CROSS_SECTION, new Unit(UNIT.MM2, "mm2", 1), new Unit(UNIT.AWG, "AWG", 1));
+            // The wire solver reads core cross-sections in the small-coordinate class.
+            var area = new[] { new Unit(UNIT.MM2, "mm2", 1), new Unit(UNIT.AWG, "AWG", 1) };
+            foreach (var c in new[] { UNIT_CLASS.LENGTH_COORDINATE_SMALL, UNIT_CLASS.UC_WIRE_CROSS_SECTION, UNIT_CLASS.UC_CROSS_SECTION, UNIT_CLASS.CrossSection })
+                _classes[c] = new UnitClass(c, area);
             _classes[UNIT_CLASS.Mass] = new UnitClass(UNIT_CLASS.Mass, new Unit(UNIT.KG, "kg", 1));
             _classes[UNIT_CLASS.PERUNITLENGTH] = new UnitClass(UNIT_CLASS.PERUNITLENGTH, new Unit(UNIT.DIMENSIONLESS, "", 1));
         }
