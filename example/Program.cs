@@ -105,7 +105,7 @@ public static partial class Program
         {
             case "register": rw.RegisterPart(MakePart(a)); Console.WriteLine("registered " + a[0] + "_" + a[1]); break;
             case "update": rw.UpdatePart(MakePart(a)); Console.WriteLine("updated " + a[0] + "_" + a[1]); break;
-            case "remove": rw.RemovePart(rw.GetPart(a[0], int.Parse(a[1])), true); Console.WriteLine("removed " + a[0] + "_" + a[1]); break;
+            case "remove": rw.RemovePart(rw.GetPart(new GUIDVer(a[0], int.Parse(a[1]))), true); Console.WriteLine("removed " + a[0] + "_" + a[1]); break;
             case "show": Print(lib.GetPart(new GUIDVer(a[0], int.Parse(a[1])))); break;
             case "versions":
                 var list = new GenericPartList();
@@ -138,15 +138,15 @@ public static partial class Program
                     Console.WriteLine("{0}: {1} bytes", name, lib.StorageRead.StorageGetDataBuffer(rid, name).Length);
                 lib.StorageRead.StorageClose(rid);
                 break;
-            case "import": rw.CreateFileFromImport(a[0], new LibEntity(MakePart(a.Skip(1).ToList()))); Console.WriteLine("imported " + a[0]); break;
+            case "import": ((ProjectLibPartsCacheProviderBase)lib).CreateFileFromImport(a[0], new LibEntity(MakePart(a.Skip(1).ToList()))); Console.WriteLine("imported " + a[0]); break;
             case "repair": ((ILibraryCompressable)lib).RepairAndCompress(); Console.WriteLine("repaired"); break;
             case "clear": ((IMemoryLibraryProvider)lib).Clear(); Console.WriteLine("cleared"); break;
             // Cloud library: settings round trip, access token, a part with its category, its pins
             // with the 3D scene written for them, its attached documents.
-            case "settings":
-                var settings = lib.GetSystemSettings();
-                settings.LoadFromConnection(lib.ActiveConnection);
-                var cn = settings.ExportConnection();
+            case "settings" when !a.Any(): // the plug-in's own connection loaded into its control and exported
+                var ownSettings = lib.GetSystemSettings();
+                ownSettings.LoadFromConnection(lib.ActiveConnection);
+                var cn = ownSettings.ExportConnection();
                 Console.WriteLine("{0} {1} {2} {3}", cn.PluginName, cn.Description, cn.FileName, string.Join(" ", cn.AditionalInfo.OrderBy(kv => kv.Key).Select(kv => kv.Key + "=" + kv.Value)));
                 break;
             case "token": ((QUADATO.Harness.StdProviders.Cloud.CloudProvider)lib).SetAccessToken(a[0]); Console.WriteLine("token set"); break;
@@ -174,6 +174,25 @@ public static partial class Program
                         Console.WriteLine("doc {0} {1}: {2} bytes: {3}", doc.Url, doc.Extension, bytes.Length, Encoding.UTF8.GetString(bytes));
                     }
                 lib.StorageRead.StorageClose(cf);
+                break;
+            // SQL Server library
+            case "settings": // PLUGINNAME [KEY=VALUE...]: the provider's settings control, shown, filled, exported
+                var settings = LibrarySystem.CreateProvider(new Connection("QUADATO.Harness.StdProviders.dll", a[0])).GetSystemSettings();
+                var given = new Connection("QUADATO.Harness.StdProviders.dll", a[0]);
+                foreach (var kv in a.Skip(1).Select(x => x.Split(new[] { '=' }, 2)))
+                    given.AditionalInfo[kv[0]] = kv[1] == "true" || kv[1] == "false" ? (object)(kv[1] == "true") : kv[1];
+                using (var form = new System.Windows.Forms.Form())
+                {
+                    form.Controls.Add((System.Windows.Forms.Control)settings);
+                    form.Show();
+                    settings.LoadFromConnection(given);
+                    var problems = new StringBuilder();
+                    Console.WriteLine("valid: " + settings.ValidateData(problems) + " " + problems.ToString().Trim());
+                    var exported = settings.ExportConnection();
+                    Console.WriteLine("{0} {1} \"{2}\"", exported.AssemblyFile, exported.PluginName, exported.Description);
+                    foreach (var kv in exported.AditionalInfo.OrderBy(x => x.Key))
+                        Console.WriteLine("  {0}={1}", kv.Key, kv.Value);
+                }
                 break;
             default: throw new ArgumentException("unknown operation " + op);
         }

@@ -16,6 +16,9 @@ using QUADATO.Harness.StdProviders.MasterData.Mapping.DataKeys;
 using QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers;
 using Xunit;
 
+// Mono's WinForms is not thread-safe: the settings tests of all areas must not show their forms at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class MasterDataTests
 {
     [Fact]

@@ -11,6 +11,7 @@ using QUADATO.Harness.Core.Common;
 using QUADATO.Harness.Core.Interfaces;
 using QUADATO.Harness.Core.LibEntities;
 using QUADATO.Harness.Core.Library.Collections;
+using QUADATO.Harness.Core.Library.Exceptions;
 using QUADATO.Harness.Core.Library.Interfaces;
 using QUADATO.Harness.Core.Props;
 using QUADATO.Harness.Core.Serialization.Managers;
@@ -80,10 +81,11 @@ namespace QUADATO.Harness.Core.Library
         {
             var file = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, cn.AssemblyFile);
             var asm = Assembly.LoadFrom(file);
-            foreach (var type in asm.GetTypes().Where(t => !t.IsAbstract && typeof(IPluginDescriptor).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null))
+            // Providers name themselves by a PluginName property (IPluginDescriptor's, or their own).
+            foreach (var type in asm.GetTypes().Where(t => !t.IsAbstract && typeof(ILibraryProviderRead).IsAssignableFrom(t) && t.GetProperty("PluginName") != null && t.GetConstructor(Type.EmptyTypes) != null))
             {
-                var candidate = (IPluginDescriptor)Activator.CreateInstance(type);
-                if (candidate.PluginName == cn.PluginName)
+                var candidate = Activator.CreateInstance(type);
+                if ((string)type.GetProperty("PluginName").GetValue(candidate) == cn.PluginName)
                     return (ILibraryProviderRead)candidate;
                 (candidate as IDisposable)?.Dispose();
             }
@@ -101,25 +103,13 @@ namespace QUADATO.Harness.Core.Library
         }
     }
 
-    public partial class LibraryProviderConnectionException : Exception
-    {
-        public LibraryProviderConnectionException(string message) : base(message) { }
-    }
-
     [Flags]
-    public enum SupportedFeatures { None = 0, Cloud = 1, Partnames = 2, Version = 4, AccessoryList = 8, VariantLinks = 16, Bom = 32, Tags = 64, CanSaveMacro = 128, CanSavePartAttachments = 256, CanSavePartData = 512, ExtendedUpgradeFrom530 = 1024, GenericPartNameUnique = 2048 }
+    public enum SupportedFeatures { None = 0, Cloud = 1, Partnames = 2, Version = 4, AccessoryList = 8, VariantLinks = 16, Bom = 32, Tags = 64, PartRevision = 128, AppearanceMaterial = 256, AppearancePattern = 512, BinaryData = 1024, PartVariants = 2048, PartFamilies = 4096, CanSaveMacro = 8192, CanSavePartAttachments = 16384, CanSavePartData = 32768, ExtendedUpgradeFrom530 = 65536, GenericPartNameUnique = 131072 }
 
     [Flags]
     public enum UpgradeType { None = 0, LowLevelUpgrade = 1, LowLevel = LowLevelUpgrade, HighLevelUpgrade = 2, HighLevel = HighLevelUpgrade, Low = LowLevelUpgrade, High = HighLevelUpgrade, Both = LowLevelUpgrade | HighLevelUpgrade }
 
-    public enum CanUsePartNameResult { PartNameIsUnique, PartNameConflict, PartNameVariantConflict, Yes = 3, Part = 4, CAN_USE_PART_NAME = Yes, ERROR_PART_NAME_ALREADY_USED_FOR_ANOTHER_PART = 5, ERROR_VARIANT_NAME_ALREADY_USED_FOR_ANOTHER_SAME_PART = 6 }
-
-    [Serializable]
-    public partial class PartVersion
-    {
-        public int Value { get; set; }
-        public static PartVersion FromInt(int value) { return new PartVersion { Value = value }; }
-    }
+    public enum CanUsePartNameResult { PartNameIsUnique, Ok = PartNameIsUnique, PartNameConflict, DifferentPart = PartNameConflict, PartNameVariantConflict, SamePartReference, Yes = PartNameIsUnique, CAN_USE_PART_NAME = PartNameIsUnique, ERROR_PART_NAME_ALREADY_USED_FOR_ANOTHER_PART = PartNameConflict, ERROR_VARIANT_NAME_ALREADY_USED_FOR_ANOTHER_SAME_PART = PartNameVariantConflict, Part = 4 }
 
     public partial class CategoryList : List<Category> { }
 
@@ -243,7 +233,6 @@ namespace QUADATO.Harness.Core.Library.Interfaces
 
     public interface ILibraryProvider : ILibraryProviderRead
     {
-        GenericPart GetPart(string uname, int version);
         bool GetParts(string uname, GenericPartList list);
         GenericPart GetHighestVersionPart(string guid);
         void RegisterPart(GenericPart part);
@@ -267,7 +256,6 @@ namespace QUADATO.Harness.Core.Library.Interfaces
         bool CanUseErp(string erp, GenericPart genericPart);
         CanUsePartNameResult CanUsePartName(string partName, string partVariant, GUIDVer guidVer, CategoryType type);
         bool CanUseNewVariantName(string partName, string partVariant, PartVersion version);
-        void CreateFileFromImport(string origimportpath, LibEntity le);
         double GetLastestAction();
         int GetPartCount(CategoryType type);
         List<string> GetAllTags();
@@ -341,5 +329,15 @@ namespace QUADATO.Harness.Core.Utils
     public static partial class Utils
     {
         public static bool ObjectIs<T>(object obj) { return obj is T; }
+    }
+}
+
+namespace QUADATO.Harness.Core.Library.Exceptions
+{
+    using System;
+
+    public partial class LibraryProviderConnectionException : Exception
+    {
+        public LibraryProviderConnectionException(string message) : base(message) { }
     }
 }

@@ -108,11 +108,6 @@ namespace QUADATO.Harness.Common
         public static void Write(string text, VerbosityLevel level) { Console.Error.WriteLine("[log] " + text); }
         public static void Error(string format, params object[] args) { Console.Error.WriteLine("[error] " + (args.Length == 0 ? format : string.Format(format, args))); }
     }
-
-    public static partial class RedPillMod
-    {
-        public static void Fail(string owner, string text) { Console.Error.WriteLine("[fail] " + text); }
-    }
 }
 
 namespace QUADATO.Harness.Common.LrsSystem

@@ -18,13 +18,10 @@ namespace QUADATO.Harness.Common
 
 namespace QUADATO.Harness.Core.LibEntities.Enums
 {
-    public enum LinkType { Callcenter = 0, Required = 1, RequiredIfUsed = 2, BLIND = 3, IS_PART_OF = 4, Alternate = 5, Normal = 6, ALWAYS = Required, OPTIONAL = RequiredIfUsed }
     public enum PartStatus { NONE = 0, Obsolete = 1, Released = 2, LIBRARY = 3 }
-    public enum PartValidationState { VALID = 0, NOT_OK = 1, CanNotUpdate = 2, INVALID = 3 }
     public enum PartValidationRule { ConnectableObjectMustHaveNoPoleGreater0 = 0, CableBaseMustHaveNumberOfCoresGreater0 = 1, WireCrosssectionUnit = 2, ManufacturerNameDuplico = 3, CableStrandsDifferentUnit = 4, InvalidCoreSize = 5, InvalidOutDiameter = 6, MissingPinFunctionDefinition = 7, InvalidPinFunctionDefinitionGender = 8, ConnectorWithoutPinError = 9 }
     public enum Gender { Undefined = 0, Male = 1, Female = 2, Default = 3 }
     public enum ConnectorType { INVALID = 0, SINGLE = 1 }
-    public enum PartnameType { Arbitrary = 0, CommercialName = 1, OrderNumber = 2 }
 }
 
 namespace QUADATO.Harness.Core.Interfaces

@@ -134,23 +134,12 @@ namespace QUADATO.Harness.Core.Settings
 
 namespace QUADATO.Harness.Core.Props
 {
-    /// <summary>Free data attached to a property.</summary>
-    [Serializable]
-    public class PropertyTag : Dictionary<string, object>
-    {
-        public PropertyTag() { }
-        protected PropertyTag(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context) { }
-        public T? GetValue<T>(string key) where T : struct { object v; return TryGetValue(key, out v) && v is T ? (T?)(T)v : null; }
-    }
-
     public partial class ValueHolder
     {
         public ValueHolder() { StrVal = ""; }
         public ValueHolder(double num, string str) { NumVal = num; StrVal = str; }
         public ValueHolder(double num, QUADATO.Harness.Common.UNIT unit) { NumVal = num; UNIT = (int)unit; StrVal = num.ToString(CultureInfo.InvariantCulture); }
         public ValueHolder(FlexColor color) : this(color.Argb, "#" + color.ToHex()) { }
-        public double NumVal_Lower { get; set; }
-        public int UNIT { get; set; }
 
         public bool IsStrValEmpty() { return string.IsNullOrEmpty(StrVal); }
         public bool IsValueEmpty() { return IsStrValEmpty() && NumVal == 0; }
@@ -187,11 +176,7 @@ namespace QUADATO.Harness.Core.Props
     public partial class Property
     {
         public Property(FLEX_PROPERTY fp, ValueHolder value) : this(PropDefArray.Instance[fp], value) { }
-        public PropertyTag Tag { get; } = new PropertyTag();
         public string Unit { get; set; }
-        public bool IsEnumType { get { return PropDef != null && PropDef.Type.HasFlag(PROP_TYPE.ENUM); } }
-        /// <summary>Rebuilds the text from the number in the property's unit class.</summary>
-        public void SetUpStrVal() { if (ValueHolder != null && PropDef != null && PropDef.Unit_Class != UNIT_CLASS.NONE) ValueHolder.ConvertToStrVal(PropDef.Unit_Class); }
         public static explicit operator FlexColor(Property p) { return new FlexColor { Argb = (int)p.ValueHolder.NumVal }; }
     }
 }
@@ -219,36 +204,18 @@ namespace QUADATO.Harness.Core.Library
 {
     using QUADATO.Harness.Core.LibEntities.Enums;
 
-    [Serializable]
-    public class PartnameValue
+    public partial class PartnameValue
     {
         public PartnameValue() { }
-        public PartnameValue(string name, PartnameType type, string company) { Name = name; Type = type; Company = company; }
-        public string Name { get; set; }
-        public PartnameType Type { get; set; }
-        public string Company { get; set; }
-    }
-
-    [Serializable]
-    public class PartNameList : List<PartnameValue>
-    {
-        public void Add(string name, PartnameType type, string company) { Add(new PartnameValue(name, type, company)); }
     }
 
     public partial class GenericPart
     {
-        public PartNameList PartNames { get; set; } = new PartNameList();
-        public PartValidationState ValidationState { get; set; }
         public List<PartValidationRule> FailedRules { get; } = new List<PartValidationRule>();
     }
 
     public partial class PropertyCollection
     {
-        public Property this[FLEX_PROPERTY fp]
-        {
-            get { return this[fp.ToString()]; }
-            set { if (value == null) _items.Remove(fp.ToString()); else _items[fp.ToString()] = value; }
-        }
         public bool TryGetValue(FLEX_PROPERTY fp, out Property p) { p = this[fp]; return p != null; }
         public bool Remove(FLEX_PROPERTY fp) { return _items.Remove(fp.ToString()); }
     }
