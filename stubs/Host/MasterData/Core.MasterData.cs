@@ -220,9 +220,65 @@ namespace QUADATO.Harness.Core.Collections
 namespace QUADATO.Harness.Core.LibEntities
 {
     /// <summary>Wire sizes: core cross-section in mm² against diameter in m.</summary>
-    public static class Wire
+    public static partial class Wire
     {
         public static double ConvertDiameterToCoreSize(double diameter) { var mm = diameter * 1000; return Math.PI * mm * mm / 4; }
         public static double ConvertCoreSizeToDiameter(double coreSize) { return Math.Sqrt(4 * coreSize / Math.PI) / 1000; }
+    }
+}
+
+namespace QUADATO.Harness.MathLib
+{
+    /// <summary>A closed interval [Min, Max].</summary>
+    public struct Range<T> where T : IComparable<T>
+    {
+        public Range(T min, T max) { Min = min; Max = max; }
+        public T Min { get; }
+        public T Max { get; }
+        public bool ContainsValue(T value) { return value.CompareTo(Min) >= 0 && value.CompareTo(Max) <= 0; }
+    }
+}
+
+namespace QUADATO.Harness.MathLib.Extensions
+{
+    public static partial class DoubleExtensions
+    {
+        public static bool EqualsWithEps(this double a, double b, double eps) { return Math.Abs(a - b) <= eps; }
+    }
+}
+
+namespace QUADATO.Harness
+{
+    /// <summary>Typed enum helpers (found from every namespace below QUADATO.Harness).</summary>
+    public static class Enum<T>
+    {
+        public static IEnumerable<T> GetValues() { return Enum.GetValues(typeof(T)).Cast<T>(); }
+        public static bool IsDefined(T value) { return Enum.IsDefined(typeof(T), value); }
+        public static bool IsDefined(int value) { return Enum.GetValues(typeof(T)).Cast<object>().Any(v => Convert.ToInt32(v) == value); }
+    }
+}
+
+namespace QUADATO.Harness.Core.LibEntities.Enums
+{
+    public enum SpliceType { None = 0 }
+    public enum ConnectorOptions { None = 0 }
+}
+
+namespace QUADATO.Harness.Core.LibEntities
+{
+    public static partial class Wire
+    {
+        /// <summary>True when the outer diameter (m) is at least the diameter of the core size (mm²), which is given back.</summary>
+        public static bool CheckOuterDiameterVSCoreSize(double outerDiameter, double coreSize, out double coreDiameter)
+        {
+            coreDiameter = ConvertCoreSizeToDiameter(coreSize);
+            return outerDiameter >= coreDiameter;
+        }
+    }
+
+    public partial class Category
+    {
+        /// <summary>True when the list holds a category of this path and type.</summary>
+        public static bool TestCatType(Library.CategoryList list, string path, CategoryType type) { return list.Any(c => c.Path == path && c.Type == type); }
     }
 }

@@ -22,11 +22,13 @@ namespace QUADATO.Harness.Common
 
     public class UnitClass
     {
-        public UnitClass(UNIT_CLASS cls, params Unit[] units) { Class = cls; Units = units.ToList(); }
+        public UnitClass(UNIT_CLASS cls, params Unit[] units) { Class = cls; Units = units.ToDictionary(u => u.ID); _default = units.FirstOrDefault(); }
+        private readonly Unit _default;
         public UNIT_CLASS Class { get; }
-        public List<Unit> Units { get; }
-        public Unit DefaultUnit { get { return Units.FirstOrDefault() ?? new Unit(UNIT.DIMENSIONLESS, "", 1); } }
-        public Unit Find(UNIT unit) { return Units.FirstOrDefault(u => u.UnitID == unit); }
+        /// <summary>The units of the class by unit id.</summary>
+        public Dictionary<int, Unit> Units { get; }
+        public Unit DefaultUnit { get { return _default ?? new Unit(UNIT.DIMENSIONLESS, "", 1); } }
+        public Unit Find(UNIT unit) { Unit u; return Units.TryGetValue((int)unit, out u) ? u : null; }
         /// <summary>From a value in the given unit to the base unit.</summary>
         public double ValueFromUnit(double value, UNIT unit) { return value * (Find(unit)?.Factor ?? 1); }
         /// <summary>From the base unit to a value in the given unit.</summary>
@@ -57,6 +59,8 @@ namespace QUADATO.Harness.Common
             _classes[UNIT_CLASS.PERUNITLENGTH] = new UnitClass(UNIT_CLASS.PERUNITLENGTH, new Unit(UNIT.DIMENSIONLESS, "", 1));
         }
 
+        public UnitClassHolder Classes { get { return this; } }
+
         public UnitClass this[UNIT_CLASS cls]
         {
             get { UnitClass c; return _classes.TryGetValue(cls, out c) ? c : (_classes[cls] = new UnitClass(cls, new Unit(UNIT.DIMENSIONLESS, "", 1))); }
@@ -71,7 +75,7 @@ namespace QUADATO.Harness.Common
             var m = NumberAndUnit.Match(text ?? "");
             double d;
             if (!m.Success || m.Groups[2].Value.Length == 0 || !TryNumber(m.Groups[1].Value, out d)) return false;
-            unit = cls.Units.FirstOrDefault(u => string.Equals(u.Name, m.Groups[2].Value, StringComparison.OrdinalIgnoreCase));
+            unit = cls.Units.Values.FirstOrDefault(u => string.Equals(u.Name, m.Groups[2].Value, StringComparison.OrdinalIgnoreCase));
             if (unit == null) return false;
             value = new ValueHolder(d * unit.Factor, text.Trim()) { UNIT = unit.ID };
             return true;
@@ -79,7 +83,7 @@ namespace QUADATO.Harness.Common
 
         public bool ResolveUnit(string name, UnitClass cls, out Unit unit)
         {
-            unit = cls.Units.FirstOrDefault(u => string.Equals(u.Name, name?.Trim(), StringComparison.OrdinalIgnoreCase));
+            unit = cls.Units.Values.FirstOrDefault(u => string.Equals(u.Name, name?.Trim(), StringComparison.OrdinalIgnoreCase));
             return unit != null;
         }
 
@@ -121,8 +125,8 @@ namespace QUADATO.Harness.Core.Settings
     {
         public int ValidDigits { get; set; } = 3;
         public Unit GetDefaultUnit(UnitClass cls) { return cls.DefaultUnit; }
-        /// <summary>Index of the default unit in the class's unit list.</summary>
-        public int GetDefaultUnit(UNIT_CLASS cls) { return 0; }
+        /// <summary>Id of the default unit of the class.</summary>
+        public int GetDefaultUnit(UNIT_CLASS cls) { return cls.ToUnitClass().DefaultUnit.ID; }
     }
 
     public partial class Settings
@@ -177,6 +181,8 @@ namespace QUADATO.Harness.Core.Props
     {
         public Property(FLEX_PROPERTY fp, ValueHolder value) : this(PropDefArray.Instance[fp], value) { }
         public string Unit { get; set; }
+        public string ValueString() { return ValueHolder?.StrVal ?? ""; }
+        public static explicit operator bool(Property p) { return p.ValueHolder != null && p.ValueHolder.NumVal != 0; }
         public static explicit operator FlexColor(Property p) { return new FlexColor { Argb = (int)p.ValueHolder.NumVal }; }
     }
 }
