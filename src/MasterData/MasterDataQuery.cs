@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using QUADATO.Harness.Core.LibEntities;
 using QUADATO.Harness.Core.Library;
 using QUADATO.Harness.StdProviders.MasterData.Processors;
 using QUADATO.Harness.Core.Library.Interfaces;

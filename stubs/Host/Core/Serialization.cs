@@ -11,7 +11,7 @@ using QUADATO.Harness.Core.Serialization.Managers;
 
 namespace QUADATO.Harness.Core.Serialization.Interfaces
 {
-    public partial class FlexHeaderEntry
+    public partial class FlexStreamHeaderEntry
     {
         public int Length { get; set; }
         public bool IsUnused { get; set; }
@@ -28,7 +28,7 @@ namespace QUADATO.Harness.Core.Serialization.Interfaces
     public interface IFlexReader : IFlexFile
     {
         byte[] ReadChunk(string name, bool fastAccess = false);
-        IEnumerable<KeyValuePair<string, FlexHeaderEntry>> GetFlexHeaderEntries(bool fastAccess);
+        IEnumerable<KeyValuePair<string, FlexStreamHeaderEntry>> GetFlexHeaderEntries(bool fastAccess);
         int BeginReadBuffer(string name);
         bool ReadBuffer(string name, byte[] buffer, out int read);
         void EndReadBuffer();
@@ -123,9 +123,9 @@ namespace QUADATO.Harness.Core.Serialization.FlexStream
             return Set(fastAccess).TryGetValue(name, out data) ? data : null;
         }
 
-        public IEnumerable<KeyValuePair<string, FlexHeaderEntry>> GetFlexHeaderEntries(bool fastAccess)
+        public IEnumerable<KeyValuePair<string, FlexStreamHeaderEntry>> GetFlexHeaderEntries(bool fastAccess)
         {
-            return Set(fastAccess).Select(c => new KeyValuePair<string, FlexHeaderEntry>(c.Key, new FlexHeaderEntry { Length = c.Value.Length })).ToList();
+            return Set(fastAccess).Select(c => new KeyValuePair<string, FlexStreamHeaderEntry>(c.Key, new FlexStreamHeaderEntry { Length = c.Value.Length })).ToList();
         }
 
         public int BeginReadBuffer(string name)

@@ -199,8 +199,10 @@ namespace QUADATO.Harness.PlatformCore
 
 namespace QUADATO.Harness.Common.DataStructures
 {
+    [Serializable]
     public class Pair<TFirst, TSecond>
     {
+        public Pair() { }
         public Pair(TFirst first, TSecond second) { First = first; Second = second; }
         public TFirst First { get; set; }
         public TSecond Second { get; set; }
@@ -280,5 +282,22 @@ namespace QUADATO.Harness.Core.LibEntities
     {
         /// <summary>True when the list holds a category of this path and type.</summary>
         public static bool TestCatType(Library.CategoryList list, string path, CategoryType type) { return list.Any(c => c.Path == path && c.Type == type); }
+    }
+}
+
+namespace QUADATO.Harness.Common
+{
+    /// <summary>Marks a class meant to exist once; nothing reads it.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public class SingletonAttribute : Attribute { }
+
+    /// <summary>Names the service a class provides; nothing reads it.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class ProvidesAttribute : Attribute
+    {
+        public ProvidesAttribute(Type service, string name, string group) { Service = service; Name = name; Group = group; }
+        public Type Service { get; }
+        public string Name { get; }
+        public string Group { get; }
     }
 }

@@ -5,14 +5,11 @@ namespace QUADATO.Harness.Core.Localization { internal static class CoreLocaliza
 namespace QUADATO.Harness.PlatformCore.FunctionDefinitions { internal static class PlatformCoreFunctionDefinitionsNamespace { } }
 namespace QUADATO.Harness.Core.MultiLanguage { internal static class CoreMultiLanguageNamespace { } }
 namespace QUADATO.Harness.Core.Logging { internal static class CoreLoggingNamespace { } }
-namespace QUADATO.Harness.MathLib.Geometries { internal static class MathLibGeometriesNamespace { } }
 namespace QUADATO.Harness.MathLib.Extensions { internal static class MathLibExtensionsNamespace { } }
 namespace QUADATO.Harness.Core.GenericDataObjects { internal static class CoreGenericDataObjectsNamespace { } }
 namespace QUADATO.Harness.PlatformCore.PlatformApi { internal static class PlatformCorePlatformApiNamespace { } }
 namespace QUADATO.Harness.PlatformCore.FunctionDefinitions.Abstractions { internal static class PlatformCoreFunctionDefinitionsAbstractionsNamespace { } }
-namespace QUADATO.Harness.Core.Platform { internal static class CorePlatformNamespace { } }
 namespace QUADATO.Harness.Common.Utility { internal static class CommonUtilityNamespace { } }
-namespace QUADATO.Harness.Common.Persistence { internal static class CommonPersistenceNamespace { } }
 namespace QUADATO.Harness.PlatformCore.Interfaces { internal static class PlatformCoreInterfacesNamespace { } }
 namespace QUADATO.Harness.PlatformCore.Helpers { internal static class PlatformCoreHelpersNamespace { } }
 namespace QUADATO.Harness.IO.Extensions { internal static class IOExtensionsNamespace { } }
@@ -30,7 +27,6 @@ namespace QUADATO.Harness.PlatformCore.Cables { internal static class PlatformCo
 namespace QUADATO.Harness.PlatformCore.Alternatives { internal static class PlatformCoreAlternativesNamespace { } }
 namespace QUADATO.Harness.MathLib.Graph.Converters.DOT { internal static class MathLibGraphConvertersDOTNamespace { } }
 namespace QUADATO.Harness.Graphics.Persistence { internal static class GraphicsPersistenceNamespace { } }
-namespace QUADATO.Harness.Graphics.Interfaces { internal static class GraphicsInterfacesNamespace { } }
 namespace QUADATO.Harness.Graphics.Importers { internal static class GraphicsImportersNamespace { } }
 namespace QUADATO.Harness.Core.Serialization.FlexMemory { internal static class CoreSerializationFlexMemoryNamespace { } }
 namespace QUADATO.Harness.Core.PartSelection.QueryDefinitions { internal static class CorePartSelectionQueryDefinitionsNamespace { } }
@@ -41,6 +37,5 @@ namespace QUADATO.Harness.Core.Library.Enums { internal static class CoreLibrary
 namespace QUADATO.Harness.Core.Library.Boms.Validation { internal static class CoreLibraryBomsValidationNamespace { } }
 namespace QUADATO.Harness.Core.Lampy { internal static class CoreLampyNamespace { } }
 namespace QUADATO.Harness.Core.Graphicals { internal static class CoreGraphicalsNamespace { } }
-namespace QUADATO.Harness.Core.Exchange { internal static class CoreExchangeNamespace { } }
 namespace QUADATO.Harness.Core.Common.EntityTreeTraversers { internal static class CoreCommonEntityTreeTraversersNamespace { } }
 namespace QUADATO.Harness.Common.Base { internal static class CommonBaseNamespace { } }

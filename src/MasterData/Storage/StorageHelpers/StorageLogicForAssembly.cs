@@ -16,7 +16,6 @@ using QUADATO.Harness.Common.Extensions;
 using QUADATO.Harness.Core.Extensions;
 using QUADATO.Harness.Core.Utils;
 using QUADATO.Harness.MathLib.Utils;
-using QUADATO.Harness.StdProviders.DeviceData.Storage.StorageHelpers;
 using QUADATO.Harness.Common.LrsSystem;
 
 namespace QUADATO.Harness.StdProviders.MasterData.Storage.StorageHelpers

@@ -5,6 +5,7 @@ using System.Data;
 using QUADATO.Harness.Common.Extensions;
 using QUADATO.Harness.Core.Common;
 using QUADATO.Harness.Core.LibEntities;
+using QUADATO.Harness.Core.Library;
 using QUADATO.Harness.Core.Serialization.Managers;
 using QUADATO.Harness.PlatformCore.Enums;
 using QUADATO.Harness.PlatformCore.FunctionDefinitions;
