@@ -608,7 +608,7 @@ namespace QUADATO.Harness.StdProviders.MasterData
                     Where = 
                         (Hpd.Part.Guid.IsNull() | 
                          Hpd.Mapping.Guid.IsNull()) &
-                        (SqlExpr.Column(Hpd.Part.Category).NotIn(CategoryType.Material, CategoryType.Pattern, CategoryType.AccessoryList) | 
+                        (SqlExpr.Column(Hpd.Part.Category).NotIn(new object[] { CategoryType.Material, CategoryType.Pattern, CategoryType.AccessoryList }) | 
                          SqlExpr.Column(Hpd.Part.Category).IsNull())
                 }.GetRecords(transaction).Select(record => (string)record[0]).ToList();
             }
@@ -628,7 +628,7 @@ namespace QUADATO.Harness.StdProviders.MasterData
                     Where =
                         (Hpd.Part.Guid.IsNull() |
                          Hpd.MappingAccessoryList.Guid.IsNull()) &
-                        (SqlExpr.Column(Hpd.Part.Category).In(CategoryType.AccessoryList) | 
+                        (SqlExpr.Column(Hpd.Part.Category).In(new object[] { CategoryType.AccessoryList }) | 
                          SqlExpr.Column(Hpd.Part.Category).IsNull())
                 }.GetRecords(transaction).Select(record => (string)record[0]).ToList();
             }
@@ -2558,7 +2558,7 @@ namespace QUADATO.Harness.StdProviders.MasterData
                     else
                     {
                         var childData = MasterDataSqlHelper.SelectCpmPartsWithHpd(Cpm.Part.PartNumber == link.PartName & Cpm.Variant.VariantId == link.Variant, 1).GetRow(trans);
-                        childPart = Processors.PartProcessor.GetPartFromMasterData(trans, childData);
+                        childPart = Processors.PartProcessor.GetPartFromMasterData(trans, childData, false);
                     }
                     if (childPart == null)
                     {
@@ -2708,10 +2708,10 @@ namespace QUADATO.Harness.StdProviders.MasterData
             //drop column id_child
             SqlUpdateHelper.DropColumn(trans, Hpd.Link.TableName, @"id_child");
             //add columns part_name, variant, version, category
-            SqlUpdateHelper.AddNewUnicodeVarcharColumn(trans, Hpd.Link.TableName, Hpd.Link.PartName.Column, 255, string.Empty);
-            SqlUpdateHelper.AddNewUnicodeVarcharColumn(trans, Hpd.Link.TableName, Hpd.Link.Variant.Column, 3, string.Empty);
-            SqlUpdateHelper.AddNewIntColumn(trans, Hpd.Link.TableName, Hpd.Link.Version.Column);
-            SqlUpdateHelper.AddNewIntColumn(trans, Hpd.Link.TableName, Hpd.Link.Category.Column);
+            SqlUpdateHelper.AddNewUnicodeVarcharColumn(trans, Hpd.Link.TableName, Hpd.Link.PartName.Column, 255, string.Empty, false);
+            SqlUpdateHelper.AddNewUnicodeVarcharColumn(trans, Hpd.Link.TableName, Hpd.Link.Variant.Column, 3, string.Empty, false);
+            SqlUpdateHelper.AddNewIntColumn(trans, Hpd.Link.TableName, Hpd.Link.Version.Column, false, false);
+            SqlUpdateHelper.AddNewIntColumn(trans, Hpd.Link.TableName, Hpd.Link.Category.Column, false, false);
 
             foreach (var row in hpdLinks)
             {

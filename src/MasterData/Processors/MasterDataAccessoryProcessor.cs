@@ -458,10 +458,10 @@ namespace QUADATO.Harness.StdProviders.MasterData.Processors
             string description = SqlHelper.SafeCastRef<string>(accessoryList.Value[0][Cpm.AccessoryList.Description]) ?? string.Empty;
             
             string name = SqlHelper.SafeCastRef<string>(accessoryList.Value[0][Cpm.AccessoryList.Name]);
-            DateTime createdDate = SqlHelper.SafeCastValue<DateTime>(accessoryList.Value[0][Cpm.AccessoryList.CreatedDate]) ?? Constants.Default1900DateTime;
+            DateTime createdDate = SqlHelper.SafeCastValue<DateTime>(accessoryList.Value[0][Cpm.AccessoryList.CreatedDate]) ?? Core.Constants.Constants.Default1900DateTime;
             string createdUser = SqlHelper.SafeCastRef<string>(accessoryList.Value[0][Cpm.AccessoryList.CreatedUser]) ?? string.Empty;
             string lastChangeUser = SqlHelper.SafeCastRef<string>(accessoryList.Value[0][Cpm.AccessoryList.LastChangeUser]) ?? string.Empty;
-            DateTime lastChangeDate = SqlHelper.SafeCastValue<DateTime>(accessoryList.Value[0][Cpm.AccessoryList.LastChangeDate]) ?? Constants.Default1900DateTime;
+            DateTime lastChangeDate = SqlHelper.SafeCastValue<DateTime>(accessoryList.Value[0][Cpm.AccessoryList.LastChangeDate]) ?? Core.Constants.Constants.Default1900DateTime;
 
             // The description is stored as ';'-separated language texts, and only the current
             // language's text is kept.
@@ -498,7 +498,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Processors
                         void AddNonExistentPart()
                         {
                             //here we need to add undefined part
-                            GUIDVerLinkEntry link = new GUIDVerLinkEntry(Constants.EmptyGuid, accessoryPartNr, accessoryPartVariant, VersionPropGenerator.GetDefaultVersionValue(), LinkCategory.Accessory, LinkType.BLIND, 1, /*unit*/-1, accessoryPartPlacement);
+                            GUIDVerLinkEntry link = new GUIDVerLinkEntry(Core.Constants.Constants.EmptyGuid, accessoryPartNr, accessoryPartVariant, VersionPropGenerator.GetDefaultVersionValue(), LinkCategory.Accessory, LinkType.BLIND, 1, /*unit*/-1, accessoryPartPlacement);
                             AddLinkedPart(link, part.Links);
                         }
 
@@ -526,7 +526,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Processors
                                 {
                                     //there is no link to HPD - part was imported by this approach (imports from CPM database)
                                     //in this case we want to pick up accessory part name/gut from CPM
-                                    GenericPart partDefinition = _provider?.Processors?.PartProcessor?.GetPartFromMasterData(transaction, row2);
+                                    GenericPart partDefinition = _provider?.Processors?.PartProcessor?.GetPartFromMasterData(transaction, row2, false);
                                     if (partDefinition == null)
                                     {
                                         AddNonExistentPart();

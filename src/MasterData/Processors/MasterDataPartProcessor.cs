@@ -791,7 +791,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Processors
 
             foreach (var record in query.GetRecords(transaction))
             {
-                var columnName = record["COLUMN_NAME"] as string;
+                var columnName = record[null, "COLUMN_NAME"] as string;
                 if (!string.IsNullOrEmpty(table.TableName) && !string.IsNullOrEmpty(columnName))
                 {
                     res.Add(new TableColumnKey(table.TableName, columnName));
@@ -928,14 +928,14 @@ namespace QUADATO.Harness.StdProviders.MasterData.Processors
                     // kept for saving.
                     if (item == "pin_list")
                     {
-                        StorageLogicForConnector logic = MasterDataStorage.GetPinStorageLogic(newPart.PartType);
+                        StorageLogicForConnector logic = MasterDataStorage.GetPinStorageLogic(newPart.PartType, ProductGroups.Und);
                         PinInfoList file = (PinInfoList)FileManager.DeserializeObject(data);
                         programmatyFunctionTemplates = logic.MergeFuncTemplates(transaction, hpdPartId, file);
                         data = FileManager.SerializeObject(file);
                     }
                     else if (item == "superpin_info")
                     {
-                        StorageLogicForConnector logic = MasterDataStorage.GetPinStorageLogic(newPart.PartType, isSuperPinLogic: true);
+                        StorageLogicForConnector logic = MasterDataStorage.GetPinStorageLogic(newPart.PartType, ProductGroups.Und, isSuperPin: true);
                         SuperPinInfo file = (SuperPinInfo)FileManager.DeserializeObject(data);
                         programmatyFunctionTemplates = logic.MergeFuncTemplates(transaction, hpdPartId, file.Pins);
                         data = FileManager.SerializeObject(file);
@@ -1447,7 +1447,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Processors
                 // query SQL rows
                 funcTemplateSqlDataRows =
                     MasterDataSqlHelper.SelectFunctionTemplates(Cpm.FunctionTemplate.Id == cpmPartId & Cpm.FunctionTemplate.VariantId == cpmVariantId).GetRows(transaction);
-                tags = MasterDataSqlHelper.SelectGetTags(partId: cpmPartId).GetRows(transaction);
+                tags = MasterDataSqlHelper.SelectGetTags(cpmPartId: cpmPartId).GetRows(transaction);
                 hpdLinks = MasterDataSqlHelper.SelectHpdLinks(Hpd.Link.IdParent == hpdPartId).GetRows(transaction);
                 cpmLinks = MasterDataSqlHelper.SelectCpmLinks(Cpm.AccessoryPosition.Id == cpmPartId).GetRows(transaction);
                 properties = MasterDataSqlHelper.SelectProperties(Hpd.Propval.IdPart == hpdPartId).GetRows(transaction);

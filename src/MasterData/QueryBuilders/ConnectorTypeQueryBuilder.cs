@@ -30,7 +30,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.QueryBuilders
                 return false;
             // A missing NumVal1 counts as 10, so rows without a stored connector type are compared
             // as if they had 10.
-            whereExpr = whereExpr & clause.ToSqlExpression(SqlFunction.Coalesce(GetAliasedColumnId(QueryMappingBuilder.Hpd.Propval.NumVal1,
+            whereExpr = whereExpr & clause.ToSqlExpression(SqlFunction.Coalesce(GetAliasedColumnId(Hpd.Propval.NumVal1,
                 FLEX_PROPERTY.CONNECTOR_TYPE), 10));
             return true;
         }

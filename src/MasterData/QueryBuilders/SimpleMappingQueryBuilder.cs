@@ -28,11 +28,11 @@ namespace QUADATO.Harness.StdProviders.MasterData.QueryBuilders
         /// </summary>
         private static string[] _allowedPropertiesForAccessoryLists = new[]
             {
-                FLEX_PROPERTY.PART.Name,
-                FLEX_PROPERTY.PROPERTY_PART_NAME.Name,
-                FLEX_PROPERTY.PROPERTY_MANUFACTURER_TYPE_DESCRIPTION.Name,
-                FLEX_PROPERTY.PROPERTY_ARTICLE_NUMBER.Name,
-                FLEX_PROPERTY.PROPERTY_BUNDLE_LENGTH.Name,
+                FLEX_PROPERTY.PART.ToString(),
+                FLEX_PROPERTY.PROPERTY_PART_NAME.ToString(),
+                FLEX_PROPERTY.PROPERTY_MANUFACTURER_TYPE_DESCRIPTION.ToString(),
+                FLEX_PROPERTY.PROPERTY_ARTICLE_NUMBER.ToString(),
+                FLEX_PROPERTY.PROPERTY_BUNDLE_LENGTH.ToString(),
             };
 
         protected SimpleMappingQueryBuilder(TableColumnKey source, FLEX_PROPERTY flexProperty)

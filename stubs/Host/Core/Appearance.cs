@@ -12,16 +12,13 @@ namespace QUADATO.Harness.Core.Appearance
     /// ShouldSerializeFunc lets through (all when it is null), the maps as PNG bytes.
     /// </summary>
     [Serializable]
-    public partial class Material : ISerializable, IDisposable
+    public partial class Material : AppearanceBase, ISerializable, IDisposable
     {
         private Bitmap _diffuseMap, _normalMap, _reflectionMap;
         [NonSerialized] private Func<Bitmap> _diffuseLoader, _normalLoader, _reflectionLoader;
 
         public Material() { }
 
-        public Guid Id { get; set; }
-        public int Version { get; set; }
-        public string Name { get; set; }
         public bool IsColorOnly { get; set; }
         public Color? Diffuse { get; set; }
         [field: NonSerialized] public Func<string, bool> ShouldSerializeFunc { get; set; }
@@ -77,10 +74,7 @@ namespace QUADATO.Harness.Core.Appearance
     }
 
     [Serializable]
-    public partial class Pattern
+    public partial class Pattern : AppearanceBase
     {
-        public Guid Id { get; set; }
-        public int Version { get; set; }
-        public string Name { get; set; }
     }
 }

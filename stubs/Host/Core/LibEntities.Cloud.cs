@@ -34,8 +34,8 @@ namespace QUADATO.Harness.Core.LibEntities
     public partial class PinInfo
     {
         public string Name { get; set; }
-        public Guid ID { get; set; }
-        public List<string> ConnectionPointDesignations { get; } = new List<string>();
+        public string ID { get; set; }
+        public QUADATO.Harness.Core.Common.StringList ConnectionPointDesignations { get; set; } = new QUADATO.Harness.Core.Common.StringList();
     }
 
     [Serializable]

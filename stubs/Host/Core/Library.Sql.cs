@@ -105,7 +105,7 @@ namespace QUADATO.Harness.Core.Controls
     public static partial class FlexMessageBox
     {
         public enum Type { Info, Warning, Error, Question }
-        public enum Buttons { Ok, OkCancel, YesNo, YesNoCancel }
+        public enum Buttons { Ok, OkCancel, YesNo, YesNoCancel, OK = Ok }
 
         public static DialogResult ShowText(Type type, Buttons buttons, string text, bool showDialog = true)
         {

@@ -140,13 +140,13 @@ namespace QUADATO.Harness.Core.Library
     }
 
     [Serializable]
-    public partial class PropertyCollection : IEnumerable<KeyValuePair<PropDef, Property>>
+    public partial class PropertyCollection : IEnumerable<KeyValuePair<PropID, Property>>
     {
         private readonly Dictionary<string, Property> _items = new Dictionary<string, Property>();
         public void Add(Property p) { _items[p.PropDef.Name] = p; }
         public IEnumerable<Property> Values { get { return _items.Values; } }
         public Property this[string name] { get { Property p; return _items.TryGetValue(name, out p) ? p : null; } }
-        public IEnumerator<KeyValuePair<PropDef, Property>> GetEnumerator() { return _items.Values.Select(p => new KeyValuePair<PropDef, Property>(p.PropDef, p)).GetEnumerator(); }
+        public IEnumerator<KeyValuePair<PropID, Property>> GetEnumerator() { return _items.Values.Select(p => new KeyValuePair<PropID, Property>((PropID)p.PropDef, p)).GetEnumerator(); }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 }
@@ -236,7 +236,6 @@ namespace QUADATO.Harness.Core.Library.Interfaces
         bool GetParts(string uname, GenericPartList list);
         GenericPart GetHighestVersionPart(string guid);
         void RegisterPart(GenericPart part);
-        void RegisterParts(List<GenericPart> parts, Category cat);
         void UpdatePart(GenericPart part, GenericPart origPart = null);
         void UpdatePartVersion(GUIDVer gv, int newver);
         void RemovePart(GenericPart part, bool removeLinks);

@@ -85,7 +85,7 @@ namespace QUADATO.Harness.Core.Library
         public string GroupId { get; set; }
         public bool Registered { get; set; }
         public StringList Tags { get; set; } = new StringList();
-        public List<GUIDVerLinkEntry> Links { get; } = new List<GUIDVerLinkEntry>();
+        public GUIDVerLinkEntryList Links { get; set; } = new GUIDVerLinkEntryList();
         public PartNameList PartNames { get; set; } = new PartNameList();
 
         /// <summary>The variants of one part share name and major.minor version.</summary>
@@ -128,7 +128,7 @@ namespace QUADATO.Harness.Core.Library
         public GenericPart Part { get; }
     }
 
-    public interface IDataUpgradeManager
+    public partial interface IDataUpgradeManager
     {
         void PrepareForUpgrade();
         List<GenericPart> FullUpgrade(UpgradePartData data, ILibraryProvider provider);
@@ -139,7 +139,7 @@ namespace QUADATO.Harness.Core.Props
 {
     public partial class PropDef
     {
-        public static explicit operator PropDef(FLEX_PROPERTY fp) { return PropDefArray.Instance[fp]; }
+        public static implicit operator PropDef(FLEX_PROPERTY fp) { return PropDefArray.Instance[fp]; }
     }
 
     public static partial class PropDefExtensions

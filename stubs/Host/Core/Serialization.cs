@@ -41,6 +41,11 @@ namespace QUADATO.Harness.Core.Serialization.Interfaces
         void BeginUpdateChunk(string name, int chunkLen);
         void UpdateChunk(string name, byte[] buffer, int validDataCount);
         void EndUpdateChunk(string name);
+        FlexStreamHeaderEntry GetHeaderEntry(string name);
+        string TempPath { get; }
+        bool IsFileClosed { get; }
+        void RemoveChunk(string name);
+        void ActivateDefragmentOnFlush();
     }
 }
 

@@ -38,18 +38,18 @@ namespace QUADATO.Harness.Graphics.Renderables
     {
         public string Name { get; set; }
         public Color Color { get; set; }
-        public Guid ID { get; set; } = Guid.NewGuid();
+        public string ID { get; set; } = Guid.NewGuid().ToString("B").ToUpperInvariant();
     }
 
     [Serializable]
     public abstract partial class R3DPinBase : RenderableBase
     {
         protected R3DPinBase(Point3 center, float size) { Center = center; Size = size; }
-        public Point3 Center { get; }
+        public Point3 Center { get; set; }
         public float Size { get; }
 
         /// <summary>Gives the pin the given id (a new one when it is empty).</summary>
-        public void CreateNewID(bool deep, bool notify, Guid id) { ID = id == Guid.Empty ? Guid.NewGuid() : id; }
+        public void CreateNewID(bool deep, bool notify, string id) { ID = string.IsNullOrEmpty(id) ? Guid.NewGuid().ToString("B").ToUpperInvariant() : id; }
     }
 
     public partial class RenderableList : List<RenderableBase> { }
@@ -61,7 +61,7 @@ namespace QUADATO.Harness.Graphics.Renderables.Lib3D
 {
     /// <summary>A box from its origin corner and its size along X, Y and Z.</summary>
     [Serializable]
-    public partial class R3DBox : RenderableBase
+    public partial class R3DBox : QUADATO.Harness.Graphics.Renderables.Common.BaseRenderable_New
     {
         public R3DBox(Point3 origin, Vector3 size, Vector3 rotation, RenderableParams rp) { Origin = origin; Size = size; Rotation = rotation; }
         public Point3 Origin { get; }

@@ -155,23 +155,22 @@ namespace QUADATO.Harness.Core.Library
 namespace QUADATO.Harness.PlatformCore.FunctionDefinitions
 {
     /// <summary>A pin function: category, group and id, fixed or variable pin count.</summary>
-    public class FunctionDefinition
+    public partial class FunctionDefinition
     {
-        public FuncDefCategory Category { get; set; }
-        public FuncDefGroup Group { get; set; }
-        public FuncDefId Id { get; set; }
+        public int Category { get; set; }
+        public int Group { get; set; }
+        public int Id { get; set; }
         public bool IsVariable { get; set; }
         public int PinCountConductorWire { get; set; } = 1;
     }
 
-    public static class FunctionDefinitionFactory
+    public static partial class FunctionDefinitionFactory
     {
         /// <summary>The definition of a category/group/id triple; none for negative numbers. Terminal rows have a variable pin count.</summary>
-        public static FunctionDefinition GetFunctionDefinition(int category, int group, int id, bool withVariable)
+        public static FunctionDefinition GetFunctionDefinition(int category, int group, int id, bool withVariable = false)
         {
             if (category < 0 || group < 0 || id < 0) return null;
-            var cat = (FuncDefCategory)category;
-            return new FunctionDefinition { Category = cat, Group = (FuncDefGroup)group, Id = (FuncDefId)id, IsVariable = withVariable && cat == FuncDefCategory.Terminal };
+            return new FunctionDefinition { Category = category, Group = group, Id = id, IsVariable = withVariable && (FuncDefCategory)category == FuncDefCategory.Terminal };
         }
     }
 }
@@ -300,4 +299,25 @@ namespace QUADATO.Harness.Common
         public string Name { get; }
         public string Group { get; }
     }
+}
+
+namespace QUADATO.Harness.Core.Appearance
+{
+    /// <summary>What materials and patterns share: identity, name and the chunk they are stored in.</summary>
+    [Serializable]
+    public abstract class AppearanceBase
+    {
+        public Guid Id { get; set; }
+        public int Version { get; set; }
+        public string Name { get; set; }
+        public string ChunkName { get { return GetType().Name; } }
+    }
+}
+
+namespace QUADATO.Harness.Core.Library.Interfaces
+{
+    public interface ICurrencyProvider { System.Collections.Generic.List<QUADATO.Harness.Common.Unit> GetCurrencyUnits(); }
+    public interface ITransactionProvider { System.Data.IDbTransaction BeginTransaction(); }
+    public interface ILibraryProviderWithCache { void ClearCache(); }
+    public interface IProviderWithInternalCopy { void CopyPartInternal(QUADATO.Harness.Core.Common.GUIDVer orginalPartGuidVer, Library.GenericPart copyPart); }
 }

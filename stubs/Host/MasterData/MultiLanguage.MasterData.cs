@@ -21,6 +21,7 @@ namespace QUADATO.Harness.Core.MultiLanguage
     using QUADATO.Harness.Core.Collections;
 
     /// <summary>Texts per language; a text with no "prefix@" belongs to Language.Default.</summary>
+    [System.Serializable]
     public class MultiLangString
     {
         public static readonly DictionaryBidirectional<Language, string> LangPrefixDict = Prefixes();

@@ -15,7 +15,6 @@ namespace QUADATO.Harness.Core.LibEntities
         public CableEntity(string name, string guid) { Name = name; Guid = guid; }
         public string Name { get; set; }
         public string Guid { get; set; }
-        public object Tag { get; set; }
         public CableEntity Parent { get; set; }
         public List<CableEntity> Children { get; } = new List<CableEntity>();
         public int ChildCount { get { return Children.Count; } }
@@ -76,7 +75,7 @@ namespace QUADATO.Harness.Core.LibEntities
     [Serializable]
     public partial class SuperPinInfo
     {
-        public Guid ID { get; set; } = Guid.NewGuid();
+        public string ID { get; set; } = Guid.NewGuid().ToString("B").ToUpperInvariant();
         public List<PinInfo> Pins { get; set; } = new List<PinInfo>();
     }
 
@@ -129,7 +128,6 @@ namespace QUADATO.Harness.Core.Library
     /// <summary>How the category tree of a library is built.</summary>
     public partial class CategoryViewSettings
     {
-        public List<string> TreeLevels { get; set; } = new List<string>();
     }
 }
 

@@ -6,6 +6,6 @@ namespace QUADATO.Harness.MathLib.Utils
     public static partial class GuidUtils
     {
         public static string GUIDtoString(this Guid guid) { return guid.ToString("B").ToUpperInvariant(); }
-        public static Guid GenerateGUID() { return Guid.NewGuid(); }
+        public static string GenerateGUID() { return Guid.NewGuid().GUIDtoString(); }
     }
 }

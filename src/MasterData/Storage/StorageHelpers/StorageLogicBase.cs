@@ -45,7 +45,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Storage.StorageHelpers
             //             Keep the original settings to restore afterwards
             // !!! and skip all the handles (the beginning and the end point as well as the orientation frame)
             //     they should not contribute to the bounding box
-            var graphicsPluginToUse = Settings.Settings.Common.GraphicsSettings3D.DisplayDriver;
+            var graphicsPluginToUse = Settings.Common.GraphicsSettings3D.DisplayDriver;
             // Handles are collected into a list first so removing them does not modify the
             // collection being enumerated; the same list is used to re-add them in the outer
             // finally.
@@ -65,7 +65,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Storage.StorageHelpers
                 var loadingContext = new LoadingContext($"lib-3d-{Guid.NewGuid()}");
                 try
                 {
-                    Settings.Settings.Common.GraphicsSettings3D.DisplayDriver = DriverType.Software;
+                    Settings.Common.GraphicsSettings3D.DisplayDriver = DriverType.Software;
 
                     //fixes issue where importing is 'stuck' since this 3DControl can not be used since it must be saved on another thread (config issue)
                     sceneNode.LoadingContext = loadingContext;
@@ -102,7 +102,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Storage.StorageHelpers
             }
             finally
             {
-                Settings.Settings.Common.GraphicsSettings3D.DisplayDriver = graphicsPluginToUse;
+                Settings.Common.GraphicsSettings3D.DisplayDriver = graphicsPluginToUse;
                 foreach (var handleSceneNode in handleSceneNodes)
                     sceneNode.Add(handleSceneNode);
             }
@@ -139,7 +139,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Storage.StorageHelpers
 
             foreach (var fdType in ftDefinition)
             {
-                var exprByFdType = Cpm.FunctionTemplate.FunctionDefCategory == fdType.Key;
+                SqlExpr exprByFdType = Cpm.FunctionTemplate.FunctionDefCategory == fdType.Key;
 
                 SqlExpr condition = null;
                 foreach (var fdId in fdType.Value)
@@ -152,15 +152,15 @@ namespace QUADATO.Harness.StdProviders.MasterData.Storage.StorageHelpers
                         break;
                     }
                     var cond = Cpm.FunctionTemplate.FunctionDefId == fdId;
-                    condition = condition == null ? cond : condition | cond;
+                    condition = (object)condition == null ? cond : condition | cond;
                 }
 
-                if (condition != null)
+                if ((object)condition != null)
                     exprByFdType &= condition;
                 else
                     exprByFdType &= Cpm.FunctionTemplate.FunctionDefGroup != FuncDefGroup.Empty;
 
-                allCondition = allCondition == null ? exprByFdType : allCondition | exprByFdType;
+                allCondition = (object)allCondition == null ? exprByFdType : allCondition | exprByFdType;
             }
 
             return allCondition;

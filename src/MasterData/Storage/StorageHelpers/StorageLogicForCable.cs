@@ -45,7 +45,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Storage.StorageHelpers
         {Cpm.FunctionTemplate.VariantId, cpmVariantId}
       };
       data.Add(Cpm.FunctionTemplate.FunctionDefCategory, Enums.FuncDefCategory.Wire);
-      data.Add(Cpm.FunctionTemplate.FunctionDefGroup, (int)FuncDefGroup.Basic);
+      data.Add(Cpm.FunctionTemplate.FunctionDefGroup, (int)Enums.FuncDefGroup.Basic);
       data.Add(Cpm.FunctionTemplate.FunctionDefId, Enums.FuncDefId.Cce);
 
       // Shields are marked by a characteristic on the wire category; DivideToWiresAndShields reads
@@ -112,7 +112,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Storage.StorageHelpers
 
       // The stored map links each hpd link number in the template to a part GUID, so rows that
       // already exist are updated in place rather than inserted again.
-      byte[] wiresHpdMap = storage.GetDataBuffer(fid, "FT_map");
+      byte[] wiresHpdMap = storage.GetDataBuffer(fid, "FT_map", false);
 
       if(IsDataBufferOK(wiresHpdMap))
       {
