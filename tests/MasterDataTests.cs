@@ -26,7 +26,8 @@ public class MasterDataTests
     {
         using (var form = new Form())
         {
-            var settings = new MasterDataSettings();
+            var provider = LibrarySystem.CreateProvider(new Connection("QUADATO.Harness.StdProviders.dll", MasterDataProvider.PluginNameInternal));
+            var settings = (MasterDataSettings)provider.GetSystemSettings();
             form.Controls.Add(settings);
             form.Show();
             Control Find(string name) => settings.Controls.Find(name, true).Single();
@@ -48,6 +49,46 @@ public class MasterDataTests
             Assert.Equal("secret", con.AditionalInfo.GetString(AdditionalInfoKeys.Password));
             Assert.Equal(true, con.AditionalInfo[AdditionalInfoKeys.WinAuthentification]);
         }
+    }
+
+    [Fact]
+    public void ConnectRefusesWithoutACommercialLicence()
+    {
+        var provider = (MasterDataProvider)LibrarySystem.CreateProvider(new Connection("QUADATO.Harness.StdProviders.dll", MasterDataProvider.PluginNameInternal));
+        var con = new Connection("QUADATO.Harness.StdProviders.dll", MasterDataProvider.PluginNameInternal);
+        con.AditionalInfo[AdditionalInfoKeys.ServerName] = "127.0.0.1,1";
+        Assert.Throws<QUADATO.Harness.Core.Library.Exceptions.LibraryProviderNotSupportMasterException>(() => provider.Connect(con, false));
+        Assert.False(provider.IsConnected());
+    }
+
+    [Fact]
+    public void EmptyDatabaseGetsTheCatalogueTablesFromTheEmbeddedScript()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var exe = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.exe");
+        var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" {port} \"{ContainerLibraryTests.TempDir()}\"") { UseShellExecute = false, RedirectStandardOutput = true });
+        try
+        {
+            Assert.StartsWith("listening", server.StandardOutput.ReadLine());
+            using (var con = new System.Data.SqlClient.SqlConnection($"Data Source=127.0.0.1,{port};Initial Catalog=md;User ID=sa;Password=x;Pooling=false"))
+            {
+                con.Open();
+                var tx = con.BeginTransaction();
+                Assert.False(SqlHelper.TableExists(tx, TableList.Cpm.Tables().Select(t => t.TableName)));
+                TableList.Cpm.CreateCpmTables(tx);
+                Assert.True(SqlHelper.TableExists(tx, TableList.Cpm.Tables().Select(t => t.TableName)));
+                var options = new Select(Cpm.Option.Name, Cpm.Option.Value) { From = Cpm.Option.TableName }.GetRecords(tx).ToDictionary(r => (string)r[Cpm.Option.Name], r => (string)r[Cpm.Option.Value]);
+                Assert.Equal(Cpm.MasterDataSignature, options["type"]);
+                Assert.Equal("137", options["build"]);
+                new Insert(Cpm.Part.TableName, new SqlData { { Cpm.Part.PartNumber, "P-1" }, { Cpm.Part.ProductTopGroup, (short)ProductTopGroups.Electric } }).Execute(tx);
+                Assert.Equal(1, SqlHelper.GetLastInsertedId(tx));
+                tx.Commit();
+            }
+        }
+        finally { server.Kill(); }
     }
 
     [Theory]
