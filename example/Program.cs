@@ -186,7 +186,7 @@ public static partial class Program
     private static void Print(GenericPart p)
     {
         if (p == null) { Console.WriteLine("no such part"); return; }
-        Console.WriteLine("{0} {1} {2}", p.GuidVer, p.Name, string.Join(" ", p.Properties.Select(x => x.PropDef.Name + "=" + x.ValueHolder.StrVal)));
+        Console.WriteLine("{0} {1} {2}", p.GuidVer, p.Name, string.Join(" ", p.Properties.Values.Select(x => x.PropDef.Name + "=" + x.ValueHolder.StrVal)));
     }
 
     private static void Run(ILibraryProviderRead lib, string op, List<string> a)
@@ -234,10 +234,10 @@ public static partial class Program
             case "clear": ((IMemoryLibraryProvider)lib).Clear(); Console.WriteLine("cleared"); break;
             // Cloud library: settings round trip, access token, a part with its category, its pins
             // with the 3D scene written for them, its attached documents.
-            case "settings":
-                var settings = lib.GetSystemSettings();
-                settings.LoadFromConnection(lib.ActiveConnection);
-                var cn = settings.ExportConnection();
+            case "settings" when !a.Any(): // the plug-in's own connection loaded into its control and exported
+                var ownSettings = lib.GetSystemSettings();
+                ownSettings.LoadFromConnection(lib.ActiveConnection);
+                var cn = ownSettings.ExportConnection();
                 Console.WriteLine("{0} {1} {2} {3}", cn.PluginName, cn.Description, cn.FileName, string.Join(" ", cn.AditionalInfo.OrderBy(kv => kv.Key).Select(kv => kv.Key + "=" + kv.Value)));
                 break;
             case "token": ((QUADATO.Harness.StdProviders.Cloud.CloudProvider)lib).SetAccessToken(a[0]); Console.WriteLine("token set"); break;

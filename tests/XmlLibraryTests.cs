@@ -131,7 +131,7 @@ public class XmlLibraryTests
         bolt.Tags = new StringList { "steel" };
         var nut = Part(G2, "Nut");
         nut.Links.Add(new GUIDVerLinkEntry(null, "Bolt", "1", V1, LinkCategory.Part, 0, 2, 0, "top"));
-        lib.RegisterParts(new List<GenericPart> { bolt, nut }, bolt.Category);
+        ((QUADATO.Harness.StdProviders.XML.XmlLibraryProvider)lib).RegisterParts(new List<GenericPart> { bolt, nut }, bolt.Category);
         var storage = (IStorage)lib.StorageRead;
         int fid = storage.StorageOpenWrite(bolt.GuidVer);
         storage.StorageSaveImmediately(fid, "pins", new byte[] { 1, 2 });

@@ -8,7 +8,7 @@ namespace QUADATO.Harness.Common
 {
     public static partial class Log
     {
-        public enum VerbosityLevel { Public, Verbose, Low, Medium, High }
+        public enum VerbosityLevel { Public, Verbose, Low, Medium, High, INFORMATIONS, VeryDetailed }
         public static void WriteVerbose(string format, params object[] args) { }
         public static void WriteSuperVerbose(string text) { }
         public static void Warn(string text) { Console.Error.WriteLine("[warn] " + text); }

@@ -23,14 +23,6 @@ namespace QUADATO.Harness.Core.Common
 
 namespace QUADATO.Harness.Core.Collections
 {
-    /// <summary>One pair of a DictionaryBidirectional.</summary>
-    public partial class Pair<TFirst, TSecond>
-    {
-        public Pair(TFirst first, TSecond second) { First = first; Second = second; }
-        public TFirst First { get; }
-        public TSecond Second { get; }
-    }
-
     /// <summary>A list of values per key.</summary>
     public partial class DictionaryKeyList<K, V>
     {

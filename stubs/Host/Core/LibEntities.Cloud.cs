@@ -14,7 +14,7 @@ using QUADATO.Harness.Graphics.Renderables;
 
 namespace QUADATO.Harness.Core.LibEntities.Enums
 {
-    public enum PinType { Female, Male }
+    public enum PinType { Female, Male, Terminal = 2 }
 }
 
 namespace QUADATO.Harness.Core.Extensions
@@ -34,8 +34,8 @@ namespace QUADATO.Harness.Core.LibEntities
     public partial class PinInfo
     {
         public string Name { get; set; }
-        public Guid ID { get; set; }
-        public List<string> ConnectionPointDesignations { get; } = new List<string>();
+        public string ID { get; set; }
+        public QUADATO.Harness.Core.Common.StringList ConnectionPointDesignations { get; set; } = new QUADATO.Harness.Core.Common.StringList();
     }
 
     [Serializable]

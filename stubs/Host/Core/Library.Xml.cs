@@ -21,8 +21,8 @@ namespace QUADATO.Harness.Core.Library
         public string Variant { get; set; }
         public PartValidationState ValidationState { get; set; }
         public string GroupId { get; set; }
-        public PartnameList PartNames { get; } = new PartnameList();
-        public List<GUIDVerLinkEntry> Links { get; } = new List<GUIDVerLinkEntry>();
+        public PartNameList PartNames { get; set; } = new PartNameList();
+        public GUIDVerLinkEntryList Links { get; set; } = new GUIDVerLinkEntryList();
         public StringList Tags { get; set; } = new StringList();
         public bool IsVariant { get; set; }
         public CategoryType PartType { get { return Category?.Type ?? CategoryType.None; } }
@@ -64,7 +64,7 @@ namespace QUADATO.Harness.Core.Library
 
     /// <summary>A part's names; the first is its main name (GenericPart.Name).</summary>
     [Serializable]
-    public partial class PartnameList : List<PartnameValue>
+    public partial class PartNameList : List<PartnameValue>
     {
         public void Add(string name, PartnameType type, string company) { Add(new PartnameValue(name, type, company)); }
 
@@ -117,7 +117,7 @@ namespace QUADATO.Harness.Core.Library
         public GenericPart Part { get; }
     }
 
-    public interface IDataUpgradeManager
+    public partial interface IDataUpgradeManager
     {
         void PrepareForUpgrade();
         List<GenericPart> FullUpgrade(UpgradePartData data, ILibraryProvider provider);
@@ -129,6 +129,7 @@ namespace QUADATO.Harness.Core.Library
     {
         public const int CurrentPropsVersion = 9003, CurrentDataVersion = 9006;
         public void PrepareForUpgrade() { }
+        public bool RequiresUpdate(int propsVersion, int dataVersion) { return propsVersion < CurrentPropsVersion || dataVersion < CurrentDataVersion; }
 
         public List<GenericPart> FullUpgrade(UpgradePartData data, ILibraryProvider provider)
         {
@@ -176,15 +177,18 @@ namespace QUADATO.Harness.Core.Common
     public partial class GUIDVer
     {
         public GUIDVer(Guid guid, PartVersion version) : this(guid, version.Value) { }
-        public Guid PartGuid { get { return Guid.Parse(GUID); } }
+        public Guid PartGuid { get { Guid g; return Guid.TryParse(GUID, out g) ? g : Guid.Empty; } }
         public PartVersion PartVersion { get { return PartVersion.FromInt(Version); } }
     }
 
+    /// <summary>A reference to a part by GUID and version.</summary>
+    [Serializable]
     public partial class GUIDVerClass
     {
+        public GUIDVerClass() { }
         public GUIDVerClass(string guid, int version) { GUID = guid; Version = version; }
-        public string GUID { get; }
-        public int Version { get; }
+        public string GUID { get; set; }
+        public int Version { get; set; }
     }
 
     [Serializable]

@@ -5,10 +5,10 @@ using QUADATO.Harness.Core.LibEntities.Enums;
 
 namespace QUADATO.Harness.Core.LibEntities.Enums
 {
-    public enum LinkType { Normal = 0, Optional = 1 }
-    public enum LinkCategory { General = 0, Part = 1, AccessoriesList = 2, AccessoryList = AccessoriesList, Document = 3, ControllingPart = 4, AncestorPart = 5 }
-    public enum PartnameType { Name = 0, Supplier = 1, ERP = 2, Manufacturer = 3 }
-    public enum PartValidationState { Unknown = 0, Valid = 1, Invalid = 2 }
+    public enum LinkType { Normal = 0, Optional = 1, RequiredIfUsed = Optional, OPTIONAL = Optional, Required = 2, ALWAYS = Required, Callcenter = 3, BLIND = 4, IS_PART_OF = 5, Alternate = 6 }
+    public enum LinkCategory { General = 0, Part = 1, LIBRARY = Part, AccessoriesList = 2, AccessoryList = AccessoriesList, ACCESSORYLIST = AccessoriesList, Document = 3, ControllingPart = 4, AncestorPart = 5, Accessory = 6, Is_it_Article = 7 }
+    public enum PartnameType { Name = 0, Supplier = 1, ERP = 2, Manufacturer = 3, Arbitrary = Name, OrderNumber = Supplier, CommercialName = Manufacturer }
+    public enum PartValidationState { Unknown = 0, Valid = 1, Invalid = 2, VALID = Valid, INVALID = Invalid, NOT_OK = 3, CanNotUpdate = 4 }
 }
 
 namespace QUADATO.Harness.Core.Interfaces

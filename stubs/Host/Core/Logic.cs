@@ -55,7 +55,7 @@ namespace QUADATO.Harness.Core.Logic
         public bool Matches(GenericPart part)
         {
             var name = new Property(new PropDef(FLEX_PROPERTY.PartName.ToString()), new ValueHolder(part.Name));
-            return Evaluate(part.Properties.Concat(new[] { name }));
+            return Evaluate(part.Properties.Values.Concat(new[] { name }));
         }
     }
 
