@@ -45,6 +45,7 @@ public static partial class Program
             foreach (var op in Split(args.Skip(next).ToList()))
                 Run(provider, op[0], op.Skip(1).ToList());
             backing?.Flush();
+            (provider as QUADATO.Harness.StdProviders.SQL.SqlServerLibraryProvider)?.Dispose(); // the host closes it: releases its lock
             return 0;
         }
         catch (Exception e)
@@ -136,17 +137,20 @@ public static partial class Program
 
     /// <summary>
     /// A user at the dialogs the providers open (needs a display): types PASSWORD into a password
-    /// box and presses OK (password and upgrade dialogs).
+    /// box (NAME:PASSWORD: NAME into a user-name box too) and presses OK (password, login and upgrade dialogs).
     /// </summary>
     private static void ActAsUser(string password)
     {
+        var login = password.Split(new[] { ':' }, 2);
         var timer = new System.Windows.Forms.Timer { Interval = 200, Enabled = true };
         timer.Tick += (s, e) =>
         {
             foreach (System.Windows.Forms.Form f in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList())
             {
                 foreach (var box in f.Controls.Find("txtPwd", true).OfType<System.Windows.Forms.TextBox>())
-                    box.Text = password;
+                    box.Text = login.Length > 1 ? login[1] : password;
+                foreach (var box in f.Controls.Find("txtUser", true).OfType<System.Windows.Forms.TextBox>().Where(b => login.Length > 1))
+                    box.Text = login[0];
                 foreach (var ok in f.Controls.Find("btnOk", true).OfType<System.Windows.Forms.Button>().Where(b => b.Enabled && b.Visible))
                 {
                     Console.WriteLine("[user] OK in " + f.Text);

@@ -31,6 +31,7 @@ class Db : IDisposable
     bool browse;
     string current; // the statement as SQLite got it, for the error log
     public bool InTx;
+    static readonly bool Trace = Environment.GetEnvironmentVariable("SQLSERVER_TRACE") == "1"; // each batch to stderr
     public readonly Dictionary<string, object> Vars = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
     public Db(string folder, string name)
@@ -69,6 +70,7 @@ class Db : IDisposable
     /// Runs a T-SQL batch (or the statement of an RPC) and writes its results; false after an error, which ends the batch.
     public bool Run(Session o, string tsql, List<Param> ps, bool rpc)
     {
+        if (Trace) Console.Error.WriteLine("sql: " + tsql);
         var lits = new List<string>();
         int tok = rpc ? 0xFF : 0xFD;
         foreach (var stmt in TSql.Split(TSql.Mask(tsql ?? "", lits)))

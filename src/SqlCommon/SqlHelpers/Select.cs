@@ -138,7 +138,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
         public IEnumerable<SqlData> GetRecords(IDbTransaction transaction)
         {
             string queryString = ToString();
-            return SqlHelper.GetRecords(transaction, queryString);
+            return SqlHelper.GetRecords(transaction, queryString, CommandBehavior.KeyInfo);
         }
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
         public SqlData GetRow(IDbTransaction transaction)
         {
             string queryString = ToString();
-            return SqlHelper.GetRecords(transaction, queryString).ToList().FirstOrDefault();
+            return SqlHelper.GetRecords(transaction, queryString, CommandBehavior.KeyInfo).ToList().FirstOrDefault();
         }
 
         public List<SqlData> GetRows(IDbTransaction transaction)
