@@ -111,7 +111,7 @@ public static partial class Program
     private static CategoryType ParseType(string s) { return (CategoryType)Enum.Parse(typeof(CategoryType), s, true); }
 
     /// <summary>GUID VER NAME CATPATH[:TYPE] then key=value properties; the keys variant, family,
-    /// maker (a manufacturer name), tag and link (NAME/VARIANT/VERSION) fill those part fields.</summary>
+    /// maker (a manufacturer name), tag and link (NAME/VARIANT/VERSION[/LINKCATEGORY]) fill those part fields.</summary>
     private static GenericPart MakeXmlPart(List<string> a)
     {
         var cat = a[3].Split(':');
@@ -126,7 +126,7 @@ public static partial class Program
                 case "tag": (part.Tags = part.Tags ?? new StringList()).Add(kv[1]); break;
                 case "link":
                     var l = kv[1].Split('/');
-                    part.Links.Add(new GUIDVerLinkEntry(null, l[0], l[1], int.Parse(l[2]), LinkCategory.Part, 0, 1, 0, ""));
+                    part.Links.Add(new GUIDVerLinkEntry(null, l[0], l[1], int.Parse(l[2]), l.Length > 3 ? (LinkCategory)Enum.Parse(typeof(LinkCategory), l[3]) : LinkCategory.Part, 0, 1, 0, ""));
                     break;
                 case "ERP_Number": part.Properties[FLEX_PROPERTY.ERP_Number] = new Property(FLEX_PROPERTY.ERP_Number, kv[1], 0); break;
                 default: part.Properties.Add(new Property(new PropDef(kv[0]), new ValueHolder(kv[1]))); break;
@@ -293,7 +293,8 @@ public static partial class Program
             case "xlatest": Print(rw.GetHighestVersionPart(a[0])); break;
             case "xincat":
                 var dict = new GenericPartDict();
-                ((QUADATO.Harness.StdProviders.XML.XmlLibraryProvider)lib).GetParts(new Category(a[0], ParseType(a[1])), dict);
+                if (lib is QUADATO.Harness.StdProviders.SQL.SqlServerLibraryProvider sqlLib) sqlLib.GetParts(new Category(a[0], ParseType(a[1])), dict);
+                else ((QUADATO.Harness.StdProviders.XML.XmlLibraryProvider)lib).GetParts(new Category(a[0], ParseType(a[1])), dict);
                 foreach (var p in dict.Values) Print(p);
                 break;
             case "xfacts":
@@ -394,6 +395,21 @@ public static partial class Program
                     foreach (var kv in exported.AditionalInfo.OrderBy(x => x.Key))
                         Console.WriteLine("  {0}={1}", kv.Key, kv.Value);
                 }
+                break;
+            case "sql": // T-SQL on a connection of its own to the library's database; prints the rows
+                using (var con = QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers.SqlHelper.GetSqlConnection(lib.ActiveConnection))
+                using (var r = new System.Data.SqlClient.SqlCommand(string.Join(" ", a), con).ExecuteReader())
+                    do while (r.Read()) Console.WriteLine(string.Join(" | ", Enumerable.Range(0, r.FieldCount).Select(i => r[i])));
+                    while (r.NextResult());
+                break;
+            case "lock": Console.WriteLine("locked: " + rw.LockLibrary()); break;
+            case "wait": // SECONDS: the library's timer runs (lock heartbeat, change polling); prints the events it raises
+                Action<QUADATO.Harness.Core.Events.NamedEvents, object, object[]> onEvent = (e, s, x) => Console.WriteLine("event " + e);
+                var events = QUADATO.Harness.Common.Singleton<QUADATO.Harness.Core.Events.EventProvider>.Instance;
+                events.Raised += onEvent;
+                for (var until = DateTime.Now.AddSeconds(double.Parse(a[0])); DateTime.Now < until; System.Threading.Thread.Sleep(50))
+                    System.Windows.Forms.Application.DoEvents();
+                events.Raised -= onEvent;
                 break;
             default: throw new ArgumentException("unknown operation " + op);
         }

@@ -270,11 +270,13 @@ public class SqlServerLibraryTests : IClassFixture<SqlServerFixture>
         using (_sql.Open("s8", out var lib))
         {
             Assert.Equal(new[] { "steel", "zinc" }, lib.GetAllTags().OrderBy(t => t));
+            lib.UpdatePart(Part(Bolt, "Bolt", "red", tags: "bright"), lib.GetPart(new GUIDVer(Bolt, V1)));
+            Assert.Equal(new[] { "bright", "zinc" }, lib.GetAllTags().OrderBy(t => t));
             lib.DeleteTag("zinc");
         }
         using (_sql.Open("s8", out var lib))
         {
-            Assert.Equal(new[] { "steel" }, lib.GetAllTags());
+            Assert.Equal(new[] { "bright" }, lib.GetAllTags());
             Assert.Empty(lib.GetPart(new GUIDVer(Nut, V1)).Tags);
         }
     }

@@ -421,6 +421,7 @@ namespace QUADATO.Harness.StdProviders.SQL
             ExecQuery("DELETE FROM propval WHERE id_part=" + id);
             ExecQuery("DELETE FROM link WHERE id_parent={0}", id);
             ExecQuery("DELETE FROM partname WHERE id_part={0}", id);
+            using (var tagCmd = new SqlCommand("DELETE FROM parttag WHERE id_part=@id", _con)) { tagCmd.Parameters.Add("id", SqlDbType.Int).Value = id; tagCmd.ExecuteNonQuery(); }
             if (clearData)
             {
                 ExecQuery("DELETE FROM data WHERE id_part={0}", id);
