@@ -15,6 +15,7 @@ using QUADATO.Harness.Core.Constants;
 using QUADATO.Harness.Core.LibEntities;
 using QUADATO.Harness.Core.Library;
 using QUADATO.Harness.Core.Library.Collections;
+using QUADATO.Harness.Core.Library.Exceptions;
 using QUADATO.Harness.Core.Library.Interfaces;
 using QUADATO.Harness.Core.Logic;
 using QUADATO.Harness.Core.Props;
@@ -149,6 +150,24 @@ public class SqlServerLibraryTests : IClassFixture<SqlServerFixture>
         using (_sql.Open("s2", out var again)) // no user stored and NoGui: no dialog, the tables are kept
             Assert.True(again.IsConnected());
         Assert.Equal(new object[] { 9022 }, _sql.Sql("s2", "SELECT version FROM dbconfig"));
+    }
+
+    /// <summary>Connect's checks: a newer or too old library is refused, so is a master-data database; other tables are kept once the user agrees.</summary>
+    [Fact]
+    public void ConnectRefusesNewerTooOldAndMasterDataDatabasesAndTakesOverForeignOnes()
+    {
+        Fill("v1");
+        _sql.Sql("v1", "UPDATE dbconfig SET version = 9023");
+        Assert.Throws<LibraryProviderGreaterVersionException>(() => _sql.Open("v1", out _));
+        _sql.Sql("v1", "UPDATE dbconfig SET version = 4000");
+        Assert.Throws<LibraryProviderWrongVersionException>(() => _sql.Open("v1", out _));
+        _sql.Sql("cpm", "CREATE TABLE tblOption (name nvarchar(50), value nvarchar(255)); INSERT INTO tblOption VALUES (N'type', N'QUADATO.PartsManagement')");
+        Assert.Contains("CPM", Assert.ThrowsAny<Exception>(() => _sql.Open("cpm", out _)).Message);
+        Assert.Empty(_sql.Sql("cpm", "SELECT name FROM sys.tables WHERE name = 'part'"));
+        _sql.Sql("other", "CREATE TABLE notes (x int)");
+        using (_sql.Open("other", out var lib)) // the message box stand-in answers Yes
+            Assert.True(lib.IsConnected());
+        Assert.Equal(new object[] { "notes", "part" }, _sql.Sql("other", "SELECT name FROM sys.tables WHERE name IN ('notes', 'part') ORDER BY name"));
     }
 
     [Fact]
