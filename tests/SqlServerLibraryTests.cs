@@ -147,7 +147,8 @@ public class SqlServerLibraryTests : IClassFixture<SqlServerFixture>
         Assert.Equal(new object[] { 9022 }, _sql.Sql("s2", "SELECT version FROM dbconfig"));
         var tables = _sql.Sql("s2", "SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES").Cast<string>().ToList();
         Assert.Empty(new[] { "part", "category", "link", "property", "propval", "partname", "manufacturer", "data", "parttag", "pattern", "material" }.Except(tables));
-        using (_sql.Open("s2", out var again)) // no user stored and NoGui: no dialog, the tables are kept
+        var again = (SqlServerLibraryProvider)LibrarySystem.Open(_sql.Connection("s2", user: ""), false); // no user, NoGui: no dialog
+        using (SqlServerFixture.Closing(again))
             Assert.True(again.IsConnected());
         Assert.Equal(new object[] { 9022 }, _sql.Sql("s2", "SELECT version FROM dbconfig"));
     }
