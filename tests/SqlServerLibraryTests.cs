@@ -25,7 +25,6 @@ using QUADATO.Harness.Core.LibEntities.Enums;
 using QUADATO.Harness.StdProviders.SQL;
 using Xunit;
 
-// WinForms under Mono (dialogs, the library's timers) misbehaves when test classes drive it from several threads at once
 
 /// <summary>Runs the SQL Server replacement (stubs/SqlServer) on a free port over a temporary folder.</summary>
 public class SqlServerFixture : IDisposable
