@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Reflection;
+using QUADATO.Harness.Core.Constants;
+using QUADATO.Harness.Core.LibEntities;
+using QUADATO.Harness.Core.LibEntities.Enums;
+using QUADATO.Harness.Core.Library;
+using QUADATO.Harness.PlatformCore.Enums;
+using QUADATO.Harness.StdProviders.Constants;
+using QUADATO.Harness.StdProviders.MasterData;
+using QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers;
+using Xunit;
+
+/// <summary>
+/// A master-data provider made by the host's loader, on a database of the SQL Server replacement,
+/// with what Connect builds after the licence check (which stays "no") run step by step: the same
+/// private steps in Connect's order, and LibrarySystem.Provider set as the host sets it.
+/// </summary>
+public sealed class MasterDataBehindLicence : IDisposable
+{
+    public static readonly Cpm Cpm = TableList.Cpm;
+    public static readonly Hpd Hpd = TableList.HpdCpm;
+    private readonly System.Diagnostics.Process _server;
+    /// <summary>What the replacement reports (its errors), for the test output.</summary>
+    public readonly System.Text.StringBuilder Log = new System.Text.StringBuilder();
+    public readonly MasterDataProvider Provider;
+    public readonly Connection Connection;
+
+    public MasterDataBehindLicence()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var exe = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.exe");
+        _server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" {port} \"{ContainerLibraryTests.TempDir()}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+        _server.ErrorDataReceived += (o, e) => { if (e.Data != null) lock (Log) Log.AppendLine(e.Data); };
+        _server.BeginErrorReadLine();
+        Assert.StartsWith("listening", _server.StandardOutput.ReadLine());
+        Connection = new Connection("QUADATO.Harness.StdProviders.dll", MasterDataProvider.PluginNameInternal);
+        foreach (var (k, v) in new[] { (AdditionalInfoKeys.ServerName, $"127.0.0.1,{port}"), (AdditionalInfoKeys.DbName, "md"), (AdditionalInfoKeys.UserName, "sa"), (AdditionalInfoKeys.Password, "x") })
+            Connection.AditionalInfo[k] = v;
+        Connection.AditionalInfo[AdditionalInfoKeys.NoGui] = true;
+        Connection.AditionalInfo[AdditionalInfoKeys.NoSave] = true;
+        Provider = (MasterDataProvider)LibrarySystem.CreateProvider(Connection);
+        LibrarySystem.Provider = LibrarySystem.ProviderWrite = Provider;
+    }
+
+    public object Call(string method, params object[] args) =>
+        typeof(MasterDataProvider).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).Single(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(Provider, args);
+
+    /// <summary>Connect(connection, false) from the line after the licence check on.</summary>
+    public void ConnectBehindTheCheck()
+    {
+        typeof(MasterDataProvider).GetProperty(nameof(MasterDataProvider.ActiveConnection)).SetValue(Provider, Connection);
+        using (IDbTransaction tx = SqlHelper.BeginTransaction(Connection, IsolationLevel.Serializable))
+        {
+            var permission = SqlHelper.CheckPermissions(tx, Hpd.Tables().Concat(Cpm.Tables()));
+            Assert.NotEqual(SqlPermission.None, permission);
+            typeof(MasterDataProvider).GetProperty(nameof(MasterDataProvider.IsLibraryReadOnly)).SetValue(Provider, permission == SqlPermission.Read);
+            Call("TestMasterDataTables", tx);
+            if ((bool)Call("TestNoHpdTableCreated", tx))
+                Call("CreateHpdTables", tx);
+            else if ((int)Call("GetLibraryVersion", tx) is int version && version > MasterDataProviderConstants.LibraryVersion)
+                throw new QUADATO.Harness.Core.Library.Exceptions.LibraryProviderGreaterVersionException(version.ToString());
+            tx.Commit();
+        }
+        Call("DatabaseCleanup");
+        Call("Upgrade");
+        Call("PostUpgrade");
+    }
+
+    /// <summary>Runs SQL (values as parameters @p0…) on the replacement, as a catalogue tool fills it.</summary>
+    public int Sql(string sql, params object[] values)
+    {
+        using (var con = new System.Data.SqlClient.SqlConnection(SqlHelper.GetSqlConnection(Connection).ConnectionString))
+        {
+            con.Open();
+            var cmd = new System.Data.SqlClient.SqlCommand(sql + ";SELECT CAST(SCOPE_IDENTITY() AS INT)", con);
+            for (int i = 0; i < values.Length; i++)
+                cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
+            var id = cmd.ExecuteScalar();
+            return id is int n ? n : 0;
+        }
+    }
+
+    public object Scalar(string sql, params object[] values)
+    {
+        using (var con = new System.Data.SqlClient.SqlConnection(SqlHelper.GetSqlConnection(Connection).ConnectionString))
+        {
+            con.Open();
+            var cmd = new System.Data.SqlClient.SqlCommand(sql, con);
+            for (int i = 0; i < values.Length; i++)
+                cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
+            return cmd.ExecuteScalar();
+        }
+    }
+
+    /// <summary>A tblPart row (and its tblVariant row ""); returns the catalogue id.</summary>
+    public int Part(string partNr, ProductTopGroups top, ProductGroups group, ProductSubGroups sub, string extraColumns = "", params object[] extra)
+    {
+        var cols = extraColumns == "" ? new string[0] : extraColumns.Split(',');
+        int id = Sql($"INSERT INTO tblPart (producttopgroup, productgroup, productsubgroup, class, partnr, createdate, lastchangedate{string.Concat(cols.Select(c => ", " + c))}) VALUES (@p0, @p1, @p2, 0, @p3, @p4, @p4{string.Concat(cols.Select((c, i) => ", @p" + (i + 5)))})",
+            new object[] { (short)top, (short)group, (short)sub, partNr, new DateTime(2025, 1, 2, 3, 4, 5) }.Concat(extra).ToArray());
+        Sql("INSERT INTO tblVariant (id, variant) VALUES (@p0, '')", id);
+        return id;
+    }
+
+    public void Dispose()
+    {
+        try { _server.Kill(); } catch (InvalidOperationException) { }
+        if (Environment.GetEnvironmentVariable("MD_SQLLOG") is string f) System.IO.File.AppendAllText(f, Log.ToString());
+        LibrarySystem.Provider = LibrarySystem.ProviderWrite = null;
+    }
+}
+
+/// <summary>The master-data jobs M2–M12, run behind the licence check on the replacement.</summary>
+public class MasterDataJobsTests
+{
+    private static readonly Cpm Cpm = TableList.Cpm;
+    private static readonly Hpd Hpd = TableList.HpdCpm;
+
+    /// <summary>M2: permissions, both table sets made in an empty database, clean-up of orphans, the version check.</summary>
+    [Fact]
+    public void M2_ConnectBehindTheCheckBuildsTheTablesCleansUpAndChecksTheVersion()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Assert.Equal(MasterDataProviderConstants.LibraryVersion, Convert.ToInt32(md.Scalar("SELECT version FROM hpd_dbconfig")));
+            Assert.True(md.Provider.IsConnected());
+            Assert.False(md.Provider.IsLibraryReadOnly);
+
+            md.Sql("INSERT INTO hpd_part (uname, version, category, bom) VALUES (@p0, 1, @p1, 0)", "0123456789abcdef0123456789abcdef", (int)CategoryType.Connector);
+            md.ConnectBehindTheCheck();
+            Assert.Equal(0, Convert.ToInt32(md.Scalar("SELECT COUNT(*) FROM hpd_part")));
+
+            md.Sql("UPDATE hpd_dbconfig SET version = @p0", MasterDataProviderConstants.LibraryVersion + 1);
+            Assert.Throws<QUADATO.Harness.Core.Library.Exceptions.LibraryProviderGreaterVersionException>(() => md.ConnectBehindTheCheck());
+        }
+    }
+}
