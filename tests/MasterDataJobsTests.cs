@@ -7,6 +7,9 @@ using QUADATO.Harness.Core.Constants;
 using QUADATO.Harness.Core.LibEntities;
 using QUADATO.Harness.Core.LibEntities.Enums;
 using QUADATO.Harness.Core.Library;
+using QUADATO.Harness.Core.Library.Collections;
+using QUADATO.Harness.Core.Props;
+using QUADATO.Harness.Core.Logic;
 using QUADATO.Harness.PlatformCore.Enums;
 using QUADATO.Harness.StdProviders.Constants;
 using QUADATO.Harness.StdProviders.MasterData;
@@ -39,6 +42,7 @@ public sealed class MasterDataBehindLicence : IDisposable
         _server.ErrorDataReceived += (o, e) => { if (e.Data != null) lock (Log) Log.AppendLine(e.Data); };
         _server.BeginErrorReadLine();
         Assert.StartsWith("listening", _server.StandardOutput.ReadLine());
+        if (Environment.GetEnvironmentVariable("MD_LOG") is string lf) Console.SetError(new System.IO.StreamWriter(lf, true) { AutoFlush = true }); // DEBUG
         Connection = new Connection("QUADATO.Harness.StdProviders.dll", MasterDataProvider.PluginNameInternal);
         foreach (var (k, v) in new[] { (AdditionalInfoKeys.ServerName, $"127.0.0.1,{port}"), (AdditionalInfoKeys.DbName, "md"), (AdditionalInfoKeys.UserName, "sa"), (AdditionalInfoKeys.Password, "x") })
             Connection.AditionalInfo[k] = v;
@@ -102,7 +106,7 @@ public sealed class MasterDataBehindLicence : IDisposable
     public int Part(string partNr, ProductTopGroups top, ProductGroups group, ProductSubGroups sub, string extraColumns = "", params object[] extra)
     {
         var cols = extraColumns == "" ? new string[0] : extraColumns.Split(',');
-        int id = Sql($"INSERT INTO tblPart (producttopgroup, productgroup, productsubgroup, class, partnr, createdate, lastchangedate{string.Concat(cols.Select(c => ", " + c))}) VALUES (@p0, @p1, @p2, 0, @p3, @p4, @p4{string.Concat(cols.Select((c, i) => ", @p" + (i + 5)))})",
+        int id = Sql($"INSERT INTO tblPart (producttopgroup, productgroup, productsubgroup, class, partnr, discontinued, createdate, lastchangedate, createuser, lastchangeuser{string.Concat(cols.Select(c => ", " + c))}) VALUES (@p0, @p1, @p2, {(int)PlatformPartType.Unspecified}, @p3, 0, @p4, @p4, 'anna', 'ben'{string.Concat(cols.Select((c, i) => ", @p" + (i + 5)))})",
             new object[] { (short)top, (short)group, (short)sub, partNr, new DateTime(2025, 1, 2, 3, 4, 5) }.Concat(extra).ToArray());
         Sql("INSERT INTO tblVariant (id, variant) VALUES (@p0, '')", id);
         return id;
@@ -139,6 +143,55 @@ public class MasterDataJobsTests
 
             md.Sql("UPDATE hpd_dbconfig SET version = @p0", MasterDataProviderConstants.LibraryVersion + 1);
             Assert.Throws<QUADATO.Harness.Core.Library.Exceptions.LibraryProviderGreaterVersionException>(() => md.ConnectBehindTheCheck());
+        }
+    }
+
+    /// <summary>A connector with two pins and a female plug, a wire, a terminal and an accessory list of the connector.</summary>
+    internal static void Catalogue(MasterDataBehindLicence md)
+    {
+        int con = md.Part("CON-1", ProductTopGroups.Electric, ProductGroups.ElecContact, ProductSubGroups.Plug, "erpnr,manufacturer,typenr,width,height,depth", "ERP-1", "ACME", "T-1", 10.0, 20.0, 30.0);
+        foreach (var (pos, cat, grp, id, des) in new[] { (1, FuncDefCategory.Pin, FuncDefGroup.Basic, FuncDefId.ANY_ID, "1"), (2, FuncDefCategory.Pin, FuncDefGroup.Basic, FuncDefId.ANY_ID, "2"), (3, FuncDefCategory.Plug, FuncDefGroup.PhysicalObject, FuncDefId.ConnectorFemale, "") })
+            md.Sql("INSERT INTO tblFunctionTemplate (id, pos, variant, connectionDesignation, functiondefcategory, functiondefgroup, functiondefid) VALUES (@p0, @p1, '', @p2, @p3, @p4, @p5)", con, (short)pos, des, (short)cat, (short)grp, (short)id);
+        int wire = md.Part("W-1", ProductTopGroups.Electric, ProductGroups.Litze, ProductSubGroups.Und);
+        md.Sql("UPDATE tblVariant SET outerdiameter = '2.5 mm', wirecrosssection = '0.5', wirecrosssectionunit = 1 WHERE id = @p0", wire);
+        md.Sql("INSERT INTO tblFunctionTemplate (id, pos, variant, connectionDesignation, functiondefcategory, functiondefgroup, functiondefid, terminalNr) VALUES (@p0, 1, '', 'RDBK', @p1, @p2, @p3, '0.5')", wire, (short)FuncDefCategory.WIRING, (short)FuncDefGroup.CONNECTED, (short)FuncDefId.WIRE);
+        md.Part("TB-1", ProductTopGroups.Electric, ProductGroups.Gerätetechnik, ProductSubGroups.Untypisiert, "width,height,depth", 5.0, 6.0, 7.0);
+        int list = md.Sql("INSERT INTO tblAccessoryList (name, createdate, lastchangedate, createuser, lastchangeuser) VALUES ('ACC-1', @p0, @p0, 'anna', 'ben')", new DateTime(2025, 1, 2));
+        md.Sql("INSERT INTO tblAccessoryListPosition (id, pos, partnr, variant) VALUES (@p0, 1, 'CON-1', '')", list);
+    }
+
+    /// <summary>M5: parts found by a query are read again by GUID, each mapped from its rows by its part type.</summary>
+    [Fact]
+    public void M5_PartsAreReadMappedFromTheirRows()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Catalogue(md);
+            var query = (QueryManager)md.Provider.Queries;
+            query.BeginQuery(new PartQueryExpression());
+            var found = query.QueryParts(null).ToList();
+            var lists = new GenericPartDict();
+            Assert.True(md.Provider.GetParts(new Category("Accessory lists", CategoryType.AccessoryList), lists));
+            var parts = found.Concat(lists.Values).ToDictionary(p => p.Name, p => md.Provider.GetPart(p.GuidVer));
+            Assert.Equal(new[] { "ACC-1", "CON-1", "TB-1", "W-1" }, parts.Keys.OrderBy(n => n));
+            var con = parts["CON-1"];
+            Assert.Equal(CategoryType.Connector, con.PartType);
+            Assert.Equal(found.Single(p => p.Name == "CON-1").GuidVer, con.GuidVer);
+            Assert.Equal("ERP-1", con.Properties[FLEX_PROPERTY.T99RM_ERP_NUMBER].ValueHolder.StrVal);
+            Assert.Equal(Gender.Female, (Gender)con.Properties[FLEX_PROPERTY.GENDER].ValueHolder.NumVal);
+            Assert.Equal(2, con.Properties[FLEX_PROPERTY.PIN_COUNT].ValueHolder.NumVal);
+            Assert.Contains(con.PartNames, n => n.Type == PartnameType.CommercialName && n.Name == "T-1" && n.Company == "ACME");
+            Assert.Equal(PartStatus.Released, (PartStatus)con.Properties[FLEX_PROPERTY.PART_STATUS].ValueHolder.NumVal);
+            var wire = parts["W-1"];
+            Assert.Equal(CategoryType.SingleWire, wire.PartType);
+            Assert.Equal(0.0025, wire.Properties[FLEX_PROPERTY.PC_DIAMETER].ValueHolder.NumVal, 9);
+            Assert.Equal(0.5, wire.Properties[FLEX_PROPERTY.CORE_DIAMETER].ValueHolder.NumVal, 9);
+            Assert.Equal(CategoryType.InstallationMaterial, parts["TB-1"].PartType);
+            var list = parts["ACC-1"];
+            Assert.Equal(CategoryType.AccessoryList, list.PartType);
+            Assert.Equal(con.Name, list.Links.Single().PartName);
+            Assert.Equal(CategoryType.Connector, (CategoryType)Convert.ToInt32(md.Scalar("SELECT categorytype FROM hpd_mapping WHERE guid = @p0", con.ID)));
         }
     }
 }

@@ -431,7 +431,7 @@ namespace QUADATO.Harness.Core.Utils
 {
     public static partial class Utils
     {
-        public static string NewGuidStr() { return Guid.NewGuid().ToString("B").ToUpperInvariant(); }
+        public static string NewGuidStr() { return Guid.NewGuid().ToString("N"); }
     }
 }
 

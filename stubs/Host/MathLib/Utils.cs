@@ -5,7 +5,8 @@ namespace QUADATO.Harness.MathLib.Utils
 {
     public static partial class GuidUtils
     {
-        public static string GUIDtoString(this Guid guid) { return guid.ToString("B").ToUpperInvariant(); }
+        /// <summary>32 hex digits, as the libraries' CHAR(32) GUID columns hold them.</summary>
+        public static string GUIDtoString(this Guid guid) { return guid.ToString("N"); }
         public static string GenerateGUID() { return Guid.NewGuid().GUIDtoString(); }
     }
 }
