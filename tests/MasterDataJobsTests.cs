@@ -194,4 +194,35 @@ public class MasterDataJobsTests
             Assert.Equal(CategoryType.Connector, (CategoryType)Convert.ToInt32(md.Scalar("SELECT categorytype FROM hpd_mapping WHERE guid = @p0", con.ID)));
         }
     }
+
+    private static PartQueryExpression Query(FLEX_PROPERTY property, Comparation comparation, ValueHolder value)
+    {
+        var expr = new PartQueryExpression();
+        expr.Add(new Term(Operator.And) { new Clause(new Property(property, value), comparation) });
+        return expr;
+    }
+
+    /// <summary>M3: a part query by name runs as SQL on the catalogue; the part names, categories and tags are searched.</summary>
+    [Fact]
+    public void M3_PartsAreQueriedAndSearched()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Catalogue(md);
+            md.Sql("INSERT INTO tblAttribute (id, pos, class, val) VALUES (1, 1, 0, 'sealed')");
+            var query = (QueryManager)md.Provider.Queries;
+            query.BeginQuery(Query(SystemPropertiesIds.PartType, Comparation.Equal, new ValueHolder((double)CategoryType.SingleWire)));
+            Assert.Equal("W-1", query.QueryParts(null).Single().Name);
+            query.BeginQuery(Query(SystemPropertiesIds.PartType, Comparation.Equal, new ValueHolder((double)CategoryType.Connector)));
+            var con = query.QueryParts(null).Single();
+            Assert.Equal(new[] { "sealed" }, con.Tags);
+
+            var names = md.Provider.GetAllPartNames();
+            Assert.Equal(new[] { "ACC-1", "CON-1", "TB-1", "W-1" }, names.Select(n => n.Name).OrderBy(n => n));
+            Assert.Equal(con.ID, names.Single(n => n.Name == "CON-1").GUID);
+            Assert.Equal(CategoryType.Connector, md.Provider.GetPartCategories("CON-1", "").Single());
+            Assert.Equal(new[] { "sealed" }, md.Provider.GetAllTags());
+        }
+    }
 }

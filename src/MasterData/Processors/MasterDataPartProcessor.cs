@@ -676,7 +676,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Processors
                 }
 
                 var variant = SqlHelper.SafeCastRef<string>(row[Cpm.Variant.VariantId]);
-                var guid = SqlHelper.SafeCastRef<string>(row[Hpd.Mapping.Guid]);
+                var guid = SqlHelper.SafeCastRef<string>(row[Hpd.Part.Guid]);
                 var version = SqlHelper.SafeCastValue<int>(row[Hpd.Part.Version]) ?? 0;
                 var cat = (CategoryType)(SqlHelper.SafeCastValue<int>(row[Hpd.Mapping.CategoryType]) ?? 0);
 
