@@ -225,4 +225,32 @@ public class MasterDataJobsTests
             Assert.Equal(new[] { "sealed" }, md.Provider.GetAllTags());
         }
     }
+
+    /// <summary>M4: the category tree by part type (a level SQL resolves) and part name (a level built from the parts found).</summary>
+    [Fact]
+    public void M4_CategoryTreeIsBuiltFromTheCatalogue()
+    {
+        var levels = QUADATO.Harness.Core.Settings.Settings.Common.CategoryTreeLevels.TreeLevels;
+        levels.AddRange(new PropDef[] { SystemPropertiesIds.PartType, FLEX_PROPERTY.MANUFACTURER });
+        try
+        {
+            using (var md = new MasterDataBehindLicence())
+            {
+                md.ConnectBehindTheCheck();
+                Catalogue(md);
+                var tree = new CategoryList();
+                Assert.True(md.Provider.GetCategories(tree, null));
+                Assert.Equal(new[] { "Connectors", "Connectors\\ACME", "InstallationMaterials", "InstallationMaterials\\", "SingleWires", "SingleWires\\" }, tree.Select(c => c.Path).OrderBy(p => p));
+                var acme = (CategoryDynamic)tree.Single(c => c.Path == "Connectors\\ACME");
+                Assert.Equal(CategoryType.Connector, acme.Type);
+                var inAcme = new GenericPartDict();
+                Assert.True(md.Provider.GetParts(acme, inAcme));
+                Assert.Equal("CON-1", inAcme.Values.Single().Name);
+                var wires = new CategoryList();
+                Assert.True(md.Provider.GetCategories(wires, new[] { CategoryType.SingleWire }));
+                Assert.All(wires, c => Assert.Equal(CategoryType.SingleWire, c.Type));
+            }
+        }
+        finally { levels.Clear(); }
+    }
 }

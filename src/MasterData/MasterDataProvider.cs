@@ -139,7 +139,7 @@ namespace QUADATO.Harness.StdProviders.MasterData
         {
             _catProcessor.CategoryTreeLevels = CategoryTreeLevels;
             var categories = _catProcessor.GetCategories();
-            var typeHashSet = categoryTypes.ToHashSet();
+            var typeHashSet = categoryTypes?.ToHashSet();
             if (!categoryTypes.IsNullOrEmpty())
             {
                 categories = categories.Where(c => typeHashSet.Contains(c.Type));

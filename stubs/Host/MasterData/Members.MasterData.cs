@@ -200,7 +200,9 @@ namespace QUADATO.Harness.Core.Library
                     term.Add(new Clause(n.Data, Comparation.Equal));
                     query.Add(term);
                 }
-                yield return new CategoryDynamic(string.Join("\\", path.Select(n => n.Name)), query) { TreeLevels = path.Select(n => n.Name).ToList() };
+                // A category below a part-type level is of that type.
+                var typeNode = path.LastOrDefault(n => n.Data?.PropDef == SystemPropertiesIds.PartType);
+                yield return new CategoryDynamic(string.Join("\\", path.Select(n => n.Name)), query) { TreeLevels = path.Select(n => n.Name).ToList(), Type = typeNode == null ? CategoryType.Part : (CategoryType)(int)typeNode.Data.ValueHolder.NumVal };
                 foreach (var c in child.GetCategoryTree()) yield return c;
             }
         }
