@@ -9,6 +9,7 @@ using QUADATO.Harness.Core.LibEntities.Enums;
 using QUADATO.Harness.Core.Library;
 using QUADATO.Harness.Core.Library.Collections;
 using QUADATO.Harness.Core.Props;
+using QUADATO.Harness.Core.Serialization.Managers;
 using QUADATO.Harness.Core.Logic;
 using QUADATO.Harness.PlatformCore.Enums;
 using QUADATO.Harness.StdProviders.Constants;
@@ -146,12 +147,18 @@ public class MasterDataJobsTests
         }
     }
 
+    /// <summary>Function-template rows of a female connector: one pin per designation, then the plug.</summary>
+    internal static void Connector(MasterDataBehindLicence md, int id, params string[] pins)
+    {
+        var rows = pins.Select(p => (FuncDefCategory.Pin, FuncDefGroup.Basic, FuncDefId.ANY_ID, p)).Append((FuncDefCategory.Plug, FuncDefGroup.PhysicalObject, FuncDefId.ConnectorFemale, ""));
+        foreach (var ((cat, grp, fd, des), pos) in rows.Select((r, i) => (r, i + 1)))
+            md.Sql("INSERT INTO tblFunctionTemplate (id, pos, variant, connectionDesignation, functiondefcategory, functiondefgroup, functiondefid) VALUES (@p0, @p1, '', @p2, @p3, @p4, @p5)", id, (short)pos, des, (short)cat, (short)grp, (short)fd);
+    }
+
     /// <summary>A connector with two pins and a female plug, a wire, a terminal and an accessory list of the connector.</summary>
     internal static void Catalogue(MasterDataBehindLicence md)
     {
-        int con = md.Part("CON-1", ProductTopGroups.Electric, ProductGroups.ElecContact, ProductSubGroups.Plug, "erpnr,manufacturer,typenr,width,height,depth", "ERP-1", "ACME", "T-1", 10.0, 20.0, 30.0);
-        foreach (var (pos, cat, grp, id, des) in new[] { (1, FuncDefCategory.Pin, FuncDefGroup.Basic, FuncDefId.ANY_ID, "1"), (2, FuncDefCategory.Pin, FuncDefGroup.Basic, FuncDefId.ANY_ID, "2"), (3, FuncDefCategory.Plug, FuncDefGroup.PhysicalObject, FuncDefId.ConnectorFemale, "") })
-            md.Sql("INSERT INTO tblFunctionTemplate (id, pos, variant, connectionDesignation, functiondefcategory, functiondefgroup, functiondefid) VALUES (@p0, @p1, '', @p2, @p3, @p4, @p5)", con, (short)pos, des, (short)cat, (short)grp, (short)id);
+        Connector(md, md.Part("CON-1", ProductTopGroups.Electric, ProductGroups.ElecContact, ProductSubGroups.Plug, "erpnr,manufacturer,typenr,width,height,depth", "ERP-1", "ACME", "T-1", 10.0, 20.0, 30.0), "1", "2");
         int wire = md.Part("W-1", ProductTopGroups.Electric, ProductGroups.Litze, ProductSubGroups.Und);
         md.Sql("UPDATE tblVariant SET outerdiameter = '2.5 mm', wirecrosssection = '0.5', wirecrosssectionunit = 1 WHERE id = @p0", wire);
         md.Sql("INSERT INTO tblFunctionTemplate (id, pos, variant, connectionDesignation, functiondefcategory, functiondefgroup, functiondefid, terminalNr) VALUES (@p0, 1, '', 'RDBK', @p1, @p2, @p3, '0.5')", wire, (short)FuncDefCategory.WIRING, (short)FuncDefGroup.CONNECTED, (short)FuncDefId.WIRE);
@@ -183,6 +190,9 @@ public class MasterDataJobsTests
             Assert.Equal(2, con.Properties[FLEX_PROPERTY.PIN_COUNT].ValueHolder.NumVal);
             Assert.Contains(con.PartNames, n => n.Type == PartnameType.CommercialName && n.Name == "T-1" && n.Company == "ACME");
             Assert.Equal(PartStatus.Released, (PartStatus)con.Properties[FLEX_PROPERTY.PART_STATUS].ValueHolder.NumVal);
+            Assert.Equal("anna", con.Properties[FLEX_PROPERTY.T99RM_CREATED_USER].ValueHolder.StrVal);
+            Assert.Equal("ben", con.Properties[FLEX_PROPERTY.T99RM_CHANGED_USER].ValueHolder.StrVal);
+            Assert.Equal(new DateTime(2025, 1, 2, 3, 4, 5), con.Properties[FLEX_PROPERTY.T99RM_XCHANGED_DATE].ValueHolder.DateTime);
             var wire = parts["W-1"];
             Assert.Equal(CategoryType.SingleWire, wire.PartType);
             Assert.Equal(0.0025, wire.Properties[FLEX_PROPERTY.PC_DIAMETER].ValueHolder.NumVal, 9);
@@ -252,5 +262,35 @@ public class MasterDataJobsTests
             }
         }
         finally { levels.Clear(); }
+    }
+
+    /// <summary>M9: a connector's pin list and super-pin info from its function-template rows, read through the provider's storage.</summary>
+    [Fact]
+    public void M9_PartDataChunksComeFromTheCatalogueRows()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Catalogue(md);
+            var query = (QueryManager)md.Provider.Queries;
+            query.BeginQuery(Query(SystemPropertiesIds.PartType, Comparation.Equal, new ValueHolder((double)CategoryType.Connector)));
+            var con = query.QueryParts(null).Single();
+            var storage = md.Provider.StorageRead;
+            int fid = storage.StorageOpenRead(con.GuidVer);
+            var pins = (PinInfoList)FileManager.DeserializeObject(storage.StorageGetDataBuffer(fid, "pin_list"));
+            Assert.Equal(new[] { "1", "2" }, pins.Select(p => p.ConnectionPointDesignations.Single()));
+            Assert.All(pins, p => Assert.Equal(FuncDefCategory.Pin, (FuncDefCategory)p.FunctionDefinitionCategory));
+            Assert.Equal(new[] { 1, 2 }, pins.Select(p => p.HpdLink));
+            Assert.Null(storage.StorageGetDataBuffer(fid, "superpin_info")); // a part with a pin list has no super pin
+            Assert.Contains("FT_map", storage.StorageGetAllParts(fid));
+            storage.StorageClose(fid);
+
+            Connector(md, md.Part("CON-2", ProductTopGroups.Electric, ProductGroups.ElecContact, ProductSubGroups.Plug), "A", "B", "C");
+            query.ReloadQuery();
+            fid = storage.StorageOpenRead(query.QueryParts(null).Single(p => p.Name == "CON-2").GuidVer);
+            var super = (SuperPinInfo)FileManager.DeserializeObject(storage.StorageGetDataBuffer(fid, "superpin_info"));
+            Assert.Equal(new[] { "A", "B", "C" }, super.Pins.Select(p => p.ConnectionPointDesignations.Single()));
+            storage.StorageClose(fid);
+        }
     }
 }

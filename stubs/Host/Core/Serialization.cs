@@ -233,7 +233,7 @@ namespace QUADATO.Harness.Core.Serialization.Managers
         {
             using (var ms = new MemoryStream())
             {
-                new BinaryFormatter().Serialize(ms, data);
+                Formatter().Serialize(ms, data);
                 return ms.ToArray();
             }
         }
@@ -243,7 +243,7 @@ namespace QUADATO.Harness.Core.Serialization.Managers
             if (data == null)
                 return null;
             using (var ms = new MemoryStream(data))
-                return new BinaryFormatter().Deserialize(ms);
+                return Formatter().Deserialize(ms);
         }
     }
 }

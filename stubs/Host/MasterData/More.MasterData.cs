@@ -251,7 +251,7 @@ namespace QUADATO.Harness.PlatformCore.FunctionDefinitions
     {
         public static FunctionDefinition GetFunctionDefinition(PinInfo pin, bool withVariable)
         {
-            return GetFunctionDefinition(pin.FunctionDefinitionCategory, pin.FunctionDefinitionGroup, pin.FunctionDefinitionId, withVariable);
+            return pin == null ? null : GetFunctionDefinition(pin.FunctionDefinitionCategory, pin.FunctionDefinitionGroup, pin.FunctionDefinitionId, withVariable);
         }
     }
 

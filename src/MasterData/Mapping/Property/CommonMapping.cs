@@ -21,11 +21,11 @@ namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property
             
             // created /last change
             _mappingRows.Add(new UserAndDateMappingRow(Cpm.Part.Created, Cpm.Part.CreatedDate, Cpm.Part.CreatedUser,
-                FLEX_PROPERTY.T99RM_CREATED_USER, FLEX_PROPERTY.T99RM_CREATED_DATE));
+                FLEX_PROPERTY.T99RM_CREATED_DATE, FLEX_PROPERTY.T99RM_CREATED_USER));
             _mappingRows.Add(new UserAndDateMappingRow(Cpm.Part.LastChange, Cpm.Part.LastChangeDate,
-                Cpm.Part.LastChangeUser, FLEX_PROPERTY.T99RM_CHANGED_USER, FLEX_PROPERTY.T99RM_XCHANGED_DATE));
-            // This row also targets the changed-user property, which the row above already maps.
-            _mappingRows.Add(new LastModifiedDateMappingRow(Hpd.Part.LastCheckedModifiedDate, FLEX_PROPERTY.T99RM_CHANGED_USER));
+                Cpm.Part.LastChangeUser, FLEX_PROPERTY.T99RM_XCHANGED_DATE, FLEX_PROPERTY.T99RM_CHANGED_USER));
+            // This row also targets the changed-date property, which the row above already maps.
+            _mappingRows.Add(new LastModifiedDateMappingRow(Hpd.Part.LastCheckedModifiedDate, FLEX_PROPERTY.T99RM_XCHANGED_DATE));
 
             _mappingRows.Add(new SimpleStringMappingRow(Cpm.Part.ErpNumber, FLEX_PROPERTY.T99RM_ERP_NUMBER));
             _mappingRows.Add(new FreePropertyMappingRow());
