@@ -264,7 +264,7 @@ public class MasterDataJobsTests
         finally { levels.Clear(); }
     }
 
-    /// <summary>M9: a connector's pin list and super-pin info from its function-template rows, read through the provider's storage.</summary>
+    /// <summary>M9: a connector's pin list and super-pin info from its function-template rows, a cable's structure from its wire rows, its attached document from its part row, read through the provider's storage.</summary>
     [Fact]
     public void M9_PartDataChunksComeFromTheCatalogueRows()
     {
@@ -290,6 +290,19 @@ public class MasterDataJobsTests
             fid = storage.StorageOpenRead(query.QueryParts(null).Single(p => p.Name == "CON-2").GuidVer);
             var super = (SuperPinInfo)FileManager.DeserializeObject(storage.StorageGetDataBuffer(fid, "superpin_info"));
             Assert.Equal(new[] { "A", "B", "C" }, super.Pins.Select(p => p.ConnectionPointDesignations.Single()));
+            storage.StorageClose(fid);
+
+            int cable = md.Part("CAB-1", ProductTopGroups.Electric, ProductGroups.Coax_KabelStil, ProductSubGroups.Und, "externalDocument1", "http://docs/cab.pdf");
+            foreach (var (pos, colour) in new[] { (1, "RD"), (2, "BK") })
+                md.Sql("INSERT INTO tblFunctionTemplate (id, pos, variant, connectionDesignation, functiondefcategory, functiondefgroup, functiondefid, terminalNr) VALUES (@p0, @p1, '', @p2, @p3, @p4, @p5, '0.35')", cable, (short)pos, colour, (short)FuncDefCategory.WIRING, (short)FuncDefGroup.CONNECTED, (short)FuncDefId.WIRE);
+            query.BeginQuery(Query(SystemPropertiesIds.PartType, Comparation.Equal, new ValueHolder((double)CategoryType.ElectricalCoreCable)));
+            fid = storage.StorageOpenRead(query.QueryParts(null).Single().GuidVer);
+            var structure = (CableEntRoot)FileManager.DeserializeObject(storage.StorageGetDataBuffer(fid, "cable_structure"));
+            var wires = structure.Children.OfType<CableEntInsulator>().Single().Children.Cast<CableEntWire>().ToList();
+            Assert.Equal(new[] { "RD", "BK" }, wires.Select(w => w.Name));
+            Assert.Equal(0.35, wires[0].CoreSize.ValueHolder.NumVal, 9);
+            var docs = (AttachedDocInfoList)FileManager.DeserializeObject(storage.StorageGetDataBuffer(fid, "Attached_Doc"));
+            Assert.Equal("http://docs/cab.pdf", docs.Single().Url);
             storage.StorageClose(fid);
         }
     }

@@ -20,7 +20,8 @@ namespace QUADATO.Harness.PlatformCore
     {
         public static readonly Dictionary<FuncDefCategory, List<FuncDefId>> FuncTemplatePinBaseEntity = Row(FuncDefCategory.Pin, FuncDefId.ANY_ID);
         public static readonly Dictionary<FuncDefCategory, List<FuncDefId>> FuncTemplateWire = Row(FuncDefCategory.WIRING, FuncDefId.WIRE);
-        public static readonly Dictionary<FuncDefCategory, List<FuncDefId>> FuncTemplateWireShield = Row(FuncDefCategory.Electrical, FuncDefId.ShieldAdvanced);
+        /// <summary>A cable's rows: its wires and its shields.</summary>
+        public static readonly Dictionary<FuncDefCategory, List<FuncDefId>> FuncTemplateWireShield = new Dictionary<FuncDefCategory, List<FuncDefId>> { { FuncDefCategory.WIRING, new List<FuncDefId> { FuncDefId.WIRE } }, { FuncDefCategory.Electrical, new List<FuncDefId> { FuncDefId.ShieldAdvanced } } };
         public static readonly Dictionary<FuncDefCategory, List<FuncDefId>> FuncTemplateConnectorDefinition = Row(FuncDefCategory.Plug, FuncDefId.ConnectorMale, FuncDefId.ConnectorFemale, FuncDefId.ConnectorHermaphrodite);
         public static readonly Dictionary<FuncDefCategory, List<FuncDefId>> FuncTemplateConnector = Row(FuncDefCategory.Connector, FuncDefId.ANY_ID);
 
