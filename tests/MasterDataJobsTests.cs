@@ -306,4 +306,31 @@ public class MasterDataJobsTests
             storage.StorageClose(fid);
         }
     }
+
+    /// <summary>M6: a part read, changed and written back lands in its catalogue row and property rows, and reads back so.</summary>
+    [Fact]
+    public void M6_PartIsWrittenBackAndReadAgain()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Catalogue(md);
+            var query = (QueryManager)md.Provider.Queries;
+            query.BeginQuery(Query(SystemPropertiesIds.PartType, Comparation.Equal, new ValueHolder((double)CategoryType.Connector)));
+            var con = md.Provider.GetPart(query.QueryParts(null).Single().GuidVer);
+            // The host's connector entity carries these properties (the stand-in's new entity has only its status).
+            foreach (var fp in new[] { FLEX_PROPERTY.T99RM_CLASS, FLEX_PROPERTY.MANUFACTURER, FLEX_PROPERTY.CUSTOM_MANUFACTURER_NAME, FLEX_PROPERTY.ORDER_NUMBERX, FLEX_PROPERTY.ORDER_NUMBER,
+                                       FLEX_PROPERTY.ARTICLE_NUMBER, FLEX_PROPERTY.PLATING, FLEX_PROPERTY.FUNCTION_TYPE, FLEX_PROPERTY.MATERIAL_CODE, FLEX_PROPERTY.SPECIFICATION, FLEX_PROPERTY.SEAL })
+                con.Properties[fp] = con.Properties[fp] ?? new Property(fp, new ValueHolder(""));
+            con.Properties[FLEX_PROPERTY.T99RM_ERP_NUMBER] = new Property(FLEX_PROPERTY.T99RM_ERP_NUMBER, new ValueHolder("ERP-2"));
+            con.Properties[FLEX_PROPERTY.T99RM_REVISION] = new Property(FLEX_PROPERTY.T99RM_REVISION, new ValueHolder("B"));
+            md.Provider.UpdatePart(con);
+            Assert.Equal("ERP-2", md.Scalar("SELECT erpnr FROM tblPart WHERE partnr = 'CON-1'"));
+            md.Provider.ClearCache();
+            var again = md.Provider.GetPart(con.GuidVer);
+            Assert.Equal("ERP-2", again.Properties[FLEX_PROPERTY.T99RM_ERP_NUMBER].ValueHolder.StrVal);
+            Assert.Equal("B", again.Properties[FLEX_PROPERTY.T99RM_REVISION].ValueHolder.StrVal);
+            Assert.Equal(2, again.Properties[FLEX_PROPERTY.PIN_COUNT].ValueHolder.NumVal);
+        }
+    }
 }
