@@ -250,8 +250,10 @@ public class MasterDataJobsTests
                 Catalogue(md);
                 var tree = new CategoryList();
                 Assert.True(md.Provider.GetCategories(tree, null));
-                Assert.Equal(new[] { "Connectors", "Connectors\\ACME", "InstallationMaterials", "InstallationMaterials\\", "SingleWires", "SingleWires\\" }, tree.Select(c => c.Path).OrderBy(p => p));
-                var acme = (CategoryDynamic)tree.Single(c => c.Path == "Connectors\\ACME");
+                // per type a category and one below it per manufacturer (none but the connector's ACME)
+                Assert.Equal(new[] { CategoryType.Connector, CategoryType.SingleWire, CategoryType.InstallationMaterial }.SelectMany(t => new[] { t + ":1:", t + ":2:" + (t == CategoryType.Connector ? "ACME" : "") }).OrderBy(x => x),
+                             tree.Cast<CategoryDynamic>().Select(c => c.Type + ":" + c.TreeLevels.Count + ":" + (c.TreeLevels.Count > 1 ? c.TreeLevels[1] : "")).OrderBy(x => x));
+                var acme = (CategoryDynamic)tree.Single(c => c.Path.EndsWith("\\ACME"));
                 Assert.Equal(CategoryType.Connector, acme.Type);
                 var inAcme = new GenericPartDict();
                 Assert.True(md.Provider.GetParts(acme, inAcme));
@@ -331,6 +333,24 @@ public class MasterDataJobsTests
             Assert.Equal("ERP-2", again.Properties[FLEX_PROPERTY.T99RM_ERP_NUMBER].ValueHolder.StrVal);
             Assert.Equal("B", again.Properties[FLEX_PROPERTY.T99RM_REVISION].ValueHolder.StrVal);
             Assert.Equal(2, again.Properties[FLEX_PROPERTY.PIN_COUNT].ValueHolder.NumVal);
+        }
+    }
+
+    /// <summary>M7: parts read are validated by their category's rules (here a connector without the properties its rules require, a terminal block without rules) and the result is stored in hpd_part.valid.</summary>
+    [Fact]
+    public void M7_ValidationStateOfAPartRead()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Catalogue(md);
+            var query = (QueryManager)md.Provider.Queries;
+            query.BeginQuery(new PartQueryExpression());
+            var parts = query.QueryParts(null).ToDictionary(p => p.Name, p => md.Provider.GetPart(p.GuidVer));
+            Assert.Equal(PartValidationState.INVALID, parts["CON-1"].ValidationState);
+            Assert.Equal(false, md.Scalar("SELECT valid FROM hpd_part WHERE uname = @p0", parts["CON-1"].ID));
+            Assert.Equal(PartValidationState.VALID, parts["TB-1"].ValidationState);
+            Assert.Equal(true, md.Scalar("SELECT valid FROM hpd_part WHERE uname = @p0", parts["TB-1"].ID));
         }
     }
 }

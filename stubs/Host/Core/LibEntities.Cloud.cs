@@ -64,10 +64,10 @@ namespace QUADATO.Harness.Core.LibEntities
 
     public static partial class LibEntityFactory
     {
-        /// <summary>A new entity of the category, its status Released as every new part's; none for CategoryType.None.</summary>
+        /// <summary>A new entity of the category, valid and Released as every new part; none for CategoryType.None.</summary>
         public static LibEntity CreateInstance(CategoryType type)
         {
-            var part = new GenericPart(null, 0) { Category = new Category(type.ToString(), type) };
+            var part = new GenericPart(null, 0) { Category = new Category(type.ToString(), type), ValidationState = PartValidationState.Valid };
             part.Properties[FLEX_PROPERTY.PART_STATUS] = new Property(FLEX_PROPERTY.PART_STATUS, new ValueHolder((double)PartStatus.Released));
             return type == CategoryType.None ? null : new LibEntity(part);
         }
