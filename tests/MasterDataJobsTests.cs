@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Reflection;
+using QUADATO.Harness.Core.Common;
 using QUADATO.Harness.Core.Constants;
 using QUADATO.Harness.Core.LibEntities;
 using QUADATO.Harness.Core.LibEntities.Enums;
@@ -351,6 +352,31 @@ public class MasterDataJobsTests
             Assert.Equal(false, md.Scalar("SELECT valid FROM hpd_part WHERE uname = @p0", parts["CON-1"].ID));
             Assert.Equal(PartValidationState.VALID, parts["TB-1"].ValidationState);
             Assert.Equal(true, md.Scalar("SELECT valid FROM hpd_part WHERE uname = @p0", parts["TB-1"].ID));
+        }
+    }
+
+    /// <summary>M8: part names, variant names, accessory-list names and ERP numbers are checked against the catalogue.</summary>
+    [Fact]
+    public void M8_NamesAndErpNumbersAreChecked()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Catalogue(md);
+            var query = (QueryManager)md.Provider.Queries;
+            query.BeginQuery(new PartQueryExpression());
+            var parts = query.QueryParts(null).ToDictionary(p => p.Name);
+            GenericPart con = parts["CON-1"], wire = parts["W-1"];
+            Assert.True(md.Provider.CanUseErp("ERP-1", con));
+            Assert.False(md.Provider.CanUseErp("ERP-1", wire));
+            Assert.True(md.Provider.CanUseErp("ERP-9", wire));
+            Assert.Equal(CanUsePartNameResult.CAN_USE_PART_NAME, md.Provider.CanUsePartName("CON-9", "", wire.GuidVer, CategoryType.SingleWire));
+            Assert.Equal(CanUsePartNameResult.CAN_USE_PART_NAME, md.Provider.CanUsePartName("CON-1", "", con.GuidVer, CategoryType.Connector));
+            Assert.NotEqual(CanUsePartNameResult.CAN_USE_PART_NAME, md.Provider.CanUsePartName("CON-1", "", wire.GuidVer, CategoryType.SingleWire));
+            Assert.False(md.Provider.CanUseNewVariantName("CON-1", "", PartVersion.FromInt(con.Version)));
+            Assert.True(md.Provider.CanUseNewVariantName("CON-1", "B", PartVersion.FromInt(con.Version)));
+            Assert.Equal(CanUsePartNameResult.Part, md.Provider.CanUsePartName("ACC-1", "", new GUIDVer(Guid.NewGuid().ToString("N"), 1), CategoryType.AccessoryList));
+            Assert.Equal(CanUsePartNameResult.Yes, md.Provider.CanUsePartName("ACC-2", "", new GUIDVer(Guid.NewGuid().ToString("N"), 1), CategoryType.AccessoryList));
         }
     }
 }
