@@ -1,0 +1,382 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Reflection;
+using QUADATO.Harness.Core.Common;
+using QUADATO.Harness.Core.Constants;
+using QUADATO.Harness.Core.LibEntities;
+using QUADATO.Harness.Core.LibEntities.Enums;
+using QUADATO.Harness.Core.Library;
+using QUADATO.Harness.Core.Library.Collections;
+using QUADATO.Harness.Core.Props;
+using QUADATO.Harness.Core.Serialization.Managers;
+using QUADATO.Harness.Core.Logic;
+using QUADATO.Harness.PlatformCore.Enums;
+using QUADATO.Harness.StdProviders.Constants;
+using QUADATO.Harness.StdProviders.MasterData;
+using QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers;
+using Xunit;
+
+/// <summary>
+/// A master-data provider made by the host's loader, on a database of the SQL Server replacement,
+/// with what Connect builds after the licence check (which stays "no") run step by step: the same
+/// private steps in Connect's order, and LibrarySystem.Provider set as the host sets it.
+/// </summary>
+public sealed class MasterDataBehindLicence : IDisposable
+{
+    public static readonly Cpm Cpm = TableList.Cpm;
+    public static readonly Hpd Hpd = TableList.HpdCpm;
+    private readonly System.Diagnostics.Process _server;
+    /// <summary>What the replacement reports (its errors), for the test output.</summary>
+    public readonly System.Text.StringBuilder Log = new System.Text.StringBuilder();
+    public readonly MasterDataProvider Provider;
+    public readonly Connection Connection;
+
+    public MasterDataBehindLicence()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var exe = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.exe");
+        _server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" {port} \"{ContainerLibraryTests.TempDir()}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+        _server.ErrorDataReceived += (o, e) => { if (e.Data != null) lock (Log) Log.AppendLine(e.Data); };
+        _server.BeginErrorReadLine();
+        Assert.StartsWith("listening", _server.StandardOutput.ReadLine());
+        if (Environment.GetEnvironmentVariable("MD_LOG") is string lf) Console.SetError(new System.IO.StreamWriter(lf, true) { AutoFlush = true }); // DEBUG
+        Connection = new Connection("QUADATO.Harness.StdProviders.dll", MasterDataProvider.PluginNameInternal);
+        foreach (var (k, v) in new[] { (AdditionalInfoKeys.ServerName, $"127.0.0.1,{port}"), (AdditionalInfoKeys.DbName, "md"), (AdditionalInfoKeys.UserName, "sa"), (AdditionalInfoKeys.Password, "x") })
+            Connection.AditionalInfo[k] = v;
+        Connection.AditionalInfo[AdditionalInfoKeys.NoGui] = true;
+        Connection.AditionalInfo[AdditionalInfoKeys.NoSave] = true;
+        Provider = (MasterDataProvider)LibrarySystem.CreateProvider(Connection);
+        LibrarySystem.Provider = LibrarySystem.ProviderWrite = Provider;
+    }
+
+    public object Call(string method, params object[] args) =>
+        typeof(MasterDataProvider).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).Single(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(Provider, args);
+
+    /// <summary>Connect(connection, false) from the line after the licence check on.</summary>
+    public void ConnectBehindTheCheck()
+    {
+        typeof(MasterDataProvider).GetProperty(nameof(MasterDataProvider.ActiveConnection)).SetValue(Provider, Connection);
+        using (IDbTransaction tx = SqlHelper.BeginTransaction(Connection, IsolationLevel.Serializable))
+        {
+            var permission = SqlHelper.CheckPermissions(tx, Hpd.Tables().Concat(Cpm.Tables()));
+            Assert.NotEqual(SqlPermission.None, permission);
+            typeof(MasterDataProvider).GetProperty(nameof(MasterDataProvider.IsLibraryReadOnly)).SetValue(Provider, permission == SqlPermission.Read);
+            Call("TestMasterDataTables", tx);
+            if ((bool)Call("TestNoHpdTableCreated", tx))
+                Call("CreateHpdTables", tx);
+            else if ((int)Call("GetLibraryVersion", tx) is int version && version > MasterDataProviderConstants.LibraryVersion)
+                throw new QUADATO.Harness.Core.Library.Exceptions.LibraryProviderGreaterVersionException(version.ToString());
+            tx.Commit();
+        }
+        Call("DatabaseCleanup");
+        Call("Upgrade");
+        Call("PostUpgrade");
+    }
+
+    /// <summary>Runs SQL (values as parameters @p0…) on the replacement, as a catalogue tool fills it.</summary>
+    public int Sql(string sql, params object[] values)
+    {
+        using (var con = new System.Data.SqlClient.SqlConnection(SqlHelper.GetSqlConnection(Connection).ConnectionString))
+        {
+            con.Open();
+            var cmd = new System.Data.SqlClient.SqlCommand(sql + ";SELECT CAST(SCOPE_IDENTITY() AS INT)", con);
+            for (int i = 0; i < values.Length; i++)
+                cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
+            var id = cmd.ExecuteScalar();
+            return id is int n ? n : 0;
+        }
+    }
+
+    public object Scalar(string sql, params object[] values)
+    {
+        using (var con = new System.Data.SqlClient.SqlConnection(SqlHelper.GetSqlConnection(Connection).ConnectionString))
+        {
+            con.Open();
+            var cmd = new System.Data.SqlClient.SqlCommand(sql, con);
+            for (int i = 0; i < values.Length; i++)
+                cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
+            return cmd.ExecuteScalar();
+        }
+    }
+
+    /// <summary>A tblPart row (and its tblVariant row ""); returns the catalogue id.</summary>
+    public int Part(string partNr, ProductTopGroups top, ProductGroups group, ProductSubGroups sub, string extraColumns = "", params object[] extra)
+    {
+        var cols = extraColumns == "" ? new string[0] : extraColumns.Split(',');
+        int id = Sql($"INSERT INTO tblPart (producttopgroup, productgroup, productsubgroup, class, partnr, discontinued, createdate, lastchangedate, createuser, lastchangeuser{string.Concat(cols.Select(c => ", " + c))}) VALUES (@p0, @p1, @p2, {(int)PlatformPartType.Unspecified}, @p3, 0, @p4, @p4, 'anna', 'ben'{string.Concat(cols.Select((c, i) => ", @p" + (i + 5)))})",
+            new object[] { (short)top, (short)group, (short)sub, partNr, new DateTime(2025, 1, 2, 3, 4, 5) }.Concat(extra).ToArray());
+        Sql("INSERT INTO tblVariant (id, variant) VALUES (@p0, '')", id);
+        return id;
+    }
+
+    public void Dispose()
+    {
+        try { _server.Kill(); } catch (InvalidOperationException) { }
+        if (Environment.GetEnvironmentVariable("MD_SQLLOG") is string f) System.IO.File.AppendAllText(f, Log.ToString());
+        LibrarySystem.Provider = LibrarySystem.ProviderWrite = null;
+    }
+}
+
+/// <summary>The master-data jobs M2–M12, run behind the licence check on the replacement.</summary>
+public class MasterDataJobsTests
+{
+    private static readonly Cpm Cpm = TableList.Cpm;
+    private static readonly Hpd Hpd = TableList.HpdCpm;
+
+    /// <summary>M2: permissions, both table sets made in an empty database, clean-up of orphans, the version check.</summary>
+    [Fact]
+    public void M2_ConnectBehindTheCheckBuildsTheTablesCleansUpAndChecksTheVersion()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Assert.Equal(MasterDataProviderConstants.LibraryVersion, Convert.ToInt32(md.Scalar("SELECT version FROM hpd_dbconfig")));
+            Assert.True(md.Provider.IsConnected());
+            Assert.False(md.Provider.IsLibraryReadOnly);
+
+            md.Sql("INSERT INTO hpd_part (uname, version, category, bom) VALUES (@p0, 1, @p1, 0)", "0123456789abcdef0123456789abcdef", (int)CategoryType.Connector);
+            md.ConnectBehindTheCheck();
+            Assert.Equal(0, Convert.ToInt32(md.Scalar("SELECT COUNT(*) FROM hpd_part")));
+
+            md.Sql("UPDATE hpd_dbconfig SET version = @p0", MasterDataProviderConstants.LibraryVersion + 1);
+            Assert.Throws<QUADATO.Harness.Core.Library.Exceptions.LibraryProviderGreaterVersionException>(() => md.ConnectBehindTheCheck());
+        }
+    }
+
+    /// <summary>Function-template rows of a female connector: one pin per designation, then the plug.</summary>
+    internal static void Connector(MasterDataBehindLicence md, int id, params string[] pins)
+    {
+        var rows = pins.Select(p => (FuncDefCategory.Pin, FuncDefGroup.Basic, FuncDefId.ANY_ID, p)).Append((FuncDefCategory.Plug, FuncDefGroup.PhysicalObject, FuncDefId.ConnectorFemale, ""));
+        foreach (var ((cat, grp, fd, des), pos) in rows.Select((r, i) => (r, i + 1)))
+            md.Sql("INSERT INTO tblFunctionTemplate (id, pos, variant, connectionDesignation, functiondefcategory, functiondefgroup, functiondefid) VALUES (@p0, @p1, '', @p2, @p3, @p4, @p5)", id, (short)pos, des, (short)cat, (short)grp, (short)fd);
+    }
+
+    /// <summary>A connector with two pins and a female plug, a wire, a terminal and an accessory list of the connector.</summary>
+    internal static void Catalogue(MasterDataBehindLicence md)
+    {
+        Connector(md, md.Part("CON-1", ProductTopGroups.Electric, ProductGroups.ElecContact, ProductSubGroups.Plug, "erpnr,manufacturer,typenr,width,height,depth", "ERP-1", "ACME", "T-1", 10.0, 20.0, 30.0), "1", "2");
+        int wire = md.Part("W-1", ProductTopGroups.Electric, ProductGroups.Litze, ProductSubGroups.Und);
+        md.Sql("UPDATE tblVariant SET outerdiameter = '2.5 mm', wirecrosssection = '0.5', wirecrosssectionunit = 1 WHERE id = @p0", wire);
+        md.Sql("INSERT INTO tblFunctionTemplate (id, pos, variant, connectionDesignation, functiondefcategory, functiondefgroup, functiondefid, terminalNr) VALUES (@p0, 1, '', 'RDBK', @p1, @p2, @p3, '0.5')", wire, (short)FuncDefCategory.WIRING, (short)FuncDefGroup.CONNECTED, (short)FuncDefId.WIRE);
+        md.Part("TB-1", ProductTopGroups.Electric, ProductGroups.Gerätetechnik, ProductSubGroups.Untypisiert, "width,height,depth", 5.0, 6.0, 7.0);
+        int list = md.Sql("INSERT INTO tblAccessoryList (name, createdate, lastchangedate, createuser, lastchangeuser) VALUES ('ACC-1', @p0, @p0, 'anna', 'ben')", new DateTime(2025, 1, 2));
+        md.Sql("INSERT INTO tblAccessoryListPosition (id, pos, partnr, variant) VALUES (@p0, 1, 'CON-1', '')", list);
+    }
+
+    /// <summary>M5: parts found by a query are read again by GUID, each mapped from its rows by its part type.</summary>
+    [Fact]
+    public void M5_PartsAreReadMappedFromTheirRows()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Catalogue(md);
+            var query = (QueryManager)md.Provider.Queries;
+            query.BeginQuery(new PartQueryExpression());
+            var found = query.QueryParts(null).ToList();
+            var lists = new GenericPartDict();
+            Assert.True(md.Provider.GetParts(new Category("Accessory lists", CategoryType.AccessoryList), lists));
+            var parts = found.Concat(lists.Values).ToDictionary(p => p.Name, p => md.Provider.GetPart(p.GuidVer));
+            Assert.Equal(new[] { "ACC-1", "CON-1", "TB-1", "W-1" }, parts.Keys.OrderBy(n => n));
+            var con = parts["CON-1"];
+            Assert.Equal(CategoryType.Connector, con.PartType);
+            Assert.Equal(found.Single(p => p.Name == "CON-1").GuidVer, con.GuidVer);
+            Assert.Equal("ERP-1", con.Properties[FLEX_PROPERTY.T99RM_ERP_NUMBER].ValueHolder.StrVal);
+            Assert.Equal(Gender.Female, (Gender)con.Properties[FLEX_PROPERTY.GENDER].ValueHolder.NumVal);
+            Assert.Equal(2, con.Properties[FLEX_PROPERTY.PIN_COUNT].ValueHolder.NumVal);
+            Assert.Contains(con.PartNames, n => n.Type == PartnameType.CommercialName && n.Name == "T-1" && n.Company == "ACME");
+            Assert.Equal(PartStatus.Released, (PartStatus)con.Properties[FLEX_PROPERTY.PART_STATUS].ValueHolder.NumVal);
+            Assert.Equal("anna", con.Properties[FLEX_PROPERTY.T99RM_CREATED_USER].ValueHolder.StrVal);
+            Assert.Equal("ben", con.Properties[FLEX_PROPERTY.T99RM_CHANGED_USER].ValueHolder.StrVal);
+            Assert.Equal(new DateTime(2025, 1, 2, 3, 4, 5), con.Properties[FLEX_PROPERTY.T99RM_XCHANGED_DATE].ValueHolder.DateTime);
+            var wire = parts["W-1"];
+            Assert.Equal(CategoryType.SingleWire, wire.PartType);
+            Assert.Equal(0.0025, wire.Properties[FLEX_PROPERTY.PC_DIAMETER].ValueHolder.NumVal, 9);
+            Assert.Equal(0.5, wire.Properties[FLEX_PROPERTY.CORE_DIAMETER].ValueHolder.NumVal, 9);
+            Assert.Equal(CategoryType.InstallationMaterial, parts["TB-1"].PartType);
+            var list = parts["ACC-1"];
+            Assert.Equal(CategoryType.AccessoryList, list.PartType);
+            Assert.Equal(con.Name, list.Links.Single().PartName);
+            Assert.Equal(CategoryType.Connector, (CategoryType)Convert.ToInt32(md.Scalar("SELECT categorytype FROM hpd_mapping WHERE guid = @p0", con.ID)));
+        }
+    }
+
+    private static PartQueryExpression Query(FLEX_PROPERTY property, Comparation comparation, ValueHolder value)
+    {
+        var expr = new PartQueryExpression();
+        expr.Add(new Term(Operator.And) { new Clause(new Property(property, value), comparation) });
+        return expr;
+    }
+
+    /// <summary>M3: a part query by name runs as SQL on the catalogue; the part names, categories and tags are searched.</summary>
+    [Fact]
+    public void M3_PartsAreQueriedAndSearched()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Catalogue(md);
+            md.Sql("INSERT INTO tblAttribute (id, pos, class, val) VALUES (1, 1, 0, 'sealed')");
+            var query = (QueryManager)md.Provider.Queries;
+            query.BeginQuery(Query(SystemPropertiesIds.PartType, Comparation.Equal, new ValueHolder((double)CategoryType.SingleWire)));
+            Assert.Equal("W-1", query.QueryParts(null).Single().Name);
+            query.BeginQuery(Query(SystemPropertiesIds.PartType, Comparation.Equal, new ValueHolder((double)CategoryType.Connector)));
+            var con = query.QueryParts(null).Single();
+            Assert.Equal(new[] { "sealed" }, con.Tags);
+
+            var names = md.Provider.GetAllPartNames();
+            Assert.Equal(new[] { "ACC-1", "CON-1", "TB-1", "W-1" }, names.Select(n => n.Name).OrderBy(n => n));
+            Assert.Equal(con.ID, names.Single(n => n.Name == "CON-1").GUID);
+            Assert.Equal(CategoryType.Connector, md.Provider.GetPartCategories("CON-1", "").Single());
+            Assert.Equal(new[] { "sealed" }, md.Provider.GetAllTags());
+        }
+    }
+
+    /// <summary>M4: the category tree by part type (a level SQL resolves) and part name (a level built from the parts found).</summary>
+    [Fact]
+    public void M4_CategoryTreeIsBuiltFromTheCatalogue()
+    {
+        var levels = QUADATO.Harness.Core.Settings.Settings.Common.CategoryTreeLevels.TreeLevels;
+        levels.AddRange(new PropDef[] { SystemPropertiesIds.PartType, FLEX_PROPERTY.MANUFACTURER });
+        try
+        {
+            using (var md = new MasterDataBehindLicence())
+            {
+                md.ConnectBehindTheCheck();
+                Catalogue(md);
+                var tree = new CategoryList();
+                Assert.True(md.Provider.GetCategories(tree, null));
+                // per type a category and one below it per manufacturer (none but the connector's ACME)
+                Assert.Equal(new[] { CategoryType.Connector, CategoryType.SingleWire, CategoryType.InstallationMaterial }.SelectMany(t => new[] { t + ":1:", t + ":2:" + (t == CategoryType.Connector ? "ACME" : "") }).OrderBy(x => x),
+                             tree.Cast<CategoryDynamic>().Select(c => c.Type + ":" + c.TreeLevels.Count + ":" + (c.TreeLevels.Count > 1 ? c.TreeLevels[1] : "")).OrderBy(x => x));
+                var acme = (CategoryDynamic)tree.Single(c => c.Path.EndsWith("\\ACME"));
+                Assert.Equal(CategoryType.Connector, acme.Type);
+                var inAcme = new GenericPartDict();
+                Assert.True(md.Provider.GetParts(acme, inAcme));
+                Assert.Equal("CON-1", inAcme.Values.Single().Name);
+                var wires = new CategoryList();
+                Assert.True(md.Provider.GetCategories(wires, new[] { CategoryType.SingleWire }));
+                Assert.All(wires, c => Assert.Equal(CategoryType.SingleWire, c.Type));
+            }
+        }
+        finally { levels.Clear(); }
+    }
+
+    /// <summary>M9: a connector's pin list and super-pin info from its function-template rows, a cable's structure from its wire rows, its attached document from its part row, read through the provider's storage.</summary>
+    [Fact]
+    public void M9_PartDataChunksComeFromTheCatalogueRows()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Catalogue(md);
+            var query = (QueryManager)md.Provider.Queries;
+            query.BeginQuery(Query(SystemPropertiesIds.PartType, Comparation.Equal, new ValueHolder((double)CategoryType.Connector)));
+            var con = query.QueryParts(null).Single();
+            var storage = md.Provider.StorageRead;
+            int fid = storage.StorageOpenRead(con.GuidVer);
+            var pins = (PinInfoList)FileManager.DeserializeObject(storage.StorageGetDataBuffer(fid, "pin_list"));
+            Assert.Equal(new[] { "1", "2" }, pins.Select(p => p.ConnectionPointDesignations.Single()));
+            Assert.All(pins, p => Assert.Equal(FuncDefCategory.Pin, (FuncDefCategory)p.FunctionDefinitionCategory));
+            Assert.Equal(new[] { 1, 2 }, pins.Select(p => p.HpdLink));
+            Assert.Null(storage.StorageGetDataBuffer(fid, "superpin_info")); // a part with a pin list has no super pin
+            Assert.Contains("FT_map", storage.StorageGetAllParts(fid));
+            storage.StorageClose(fid);
+
+            Connector(md, md.Part("CON-2", ProductTopGroups.Electric, ProductGroups.ElecContact, ProductSubGroups.Plug), "A", "B", "C");
+            query.ReloadQuery();
+            fid = storage.StorageOpenRead(query.QueryParts(null).Single(p => p.Name == "CON-2").GuidVer);
+            var super = (SuperPinInfo)FileManager.DeserializeObject(storage.StorageGetDataBuffer(fid, "superpin_info"));
+            Assert.Equal(new[] { "A", "B", "C" }, super.Pins.Select(p => p.ConnectionPointDesignations.Single()));
+            storage.StorageClose(fid);
+
+            int cable = md.Part("CAB-1", ProductTopGroups.Electric, ProductGroups.Coax_KabelStil, ProductSubGroups.Und, "externalDocument1", "http://docs/cab.pdf");
+            foreach (var (pos, colour) in new[] { (1, "RD"), (2, "BK") })
+                md.Sql("INSERT INTO tblFunctionTemplate (id, pos, variant, connectionDesignation, functiondefcategory, functiondefgroup, functiondefid, terminalNr) VALUES (@p0, @p1, '', @p2, @p3, @p4, @p5, '0.35')", cable, (short)pos, colour, (short)FuncDefCategory.WIRING, (short)FuncDefGroup.CONNECTED, (short)FuncDefId.WIRE);
+            query.BeginQuery(Query(SystemPropertiesIds.PartType, Comparation.Equal, new ValueHolder((double)CategoryType.ElectricalCoreCable)));
+            fid = storage.StorageOpenRead(query.QueryParts(null).Single().GuidVer);
+            var structure = (CableEntRoot)FileManager.DeserializeObject(storage.StorageGetDataBuffer(fid, "cable_structure"));
+            var wires = structure.Children.OfType<CableEntInsulator>().Single().Children.Cast<CableEntWire>().ToList();
+            Assert.Equal(new[] { "RD", "BK" }, wires.Select(w => w.Name));
+            Assert.Equal(0.35, wires[0].CoreSize.ValueHolder.NumVal, 9);
+            var docs = (AttachedDocInfoList)FileManager.DeserializeObject(storage.StorageGetDataBuffer(fid, "Attached_Doc"));
+            Assert.Equal("http://docs/cab.pdf", docs.Single().Url);
+            storage.StorageClose(fid);
+        }
+    }
+
+    /// <summary>M6: a part read, changed and written back lands in its catalogue row and property rows, and reads back so.</summary>
+    [Fact]
+    public void M6_PartIsWrittenBackAndReadAgain()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Catalogue(md);
+            var query = (QueryManager)md.Provider.Queries;
+            query.BeginQuery(Query(SystemPropertiesIds.PartType, Comparation.Equal, new ValueHolder((double)CategoryType.Connector)));
+            var con = md.Provider.GetPart(query.QueryParts(null).Single().GuidVer);
+            // The host's connector entity carries these properties (the stand-in's new entity has only its status).
+            foreach (var fp in new[] { FLEX_PROPERTY.T99RM_CLASS, FLEX_PROPERTY.MANUFACTURER, FLEX_PROPERTY.CUSTOM_MANUFACTURER_NAME, FLEX_PROPERTY.ORDER_NUMBERX, FLEX_PROPERTY.ORDER_NUMBER,
+                                       FLEX_PROPERTY.ARTICLE_NUMBER, FLEX_PROPERTY.PLATING, FLEX_PROPERTY.FUNCTION_TYPE, FLEX_PROPERTY.MATERIAL_CODE, FLEX_PROPERTY.SPECIFICATION, FLEX_PROPERTY.SEAL })
+                con.Properties[fp] = con.Properties[fp] ?? new Property(fp, new ValueHolder(""));
+            con.Properties[FLEX_PROPERTY.T99RM_ERP_NUMBER] = new Property(FLEX_PROPERTY.T99RM_ERP_NUMBER, new ValueHolder("ERP-2"));
+            con.Properties[FLEX_PROPERTY.T99RM_REVISION] = new Property(FLEX_PROPERTY.T99RM_REVISION, new ValueHolder("B"));
+            md.Provider.UpdatePart(con);
+            Assert.Equal("ERP-2", md.Scalar("SELECT erpnr FROM tblPart WHERE partnr = 'CON-1'"));
+            md.Provider.ClearCache();
+            var again = md.Provider.GetPart(con.GuidVer);
+            Assert.Equal("ERP-2", again.Properties[FLEX_PROPERTY.T99RM_ERP_NUMBER].ValueHolder.StrVal);
+            Assert.Equal("B", again.Properties[FLEX_PROPERTY.T99RM_REVISION].ValueHolder.StrVal);
+            Assert.Equal(2, again.Properties[FLEX_PROPERTY.PIN_COUNT].ValueHolder.NumVal);
+        }
+    }
+
+    /// <summary>M7: parts read are validated by their category's rules (here a connector without the properties its rules require, a terminal block without rules) and the result is stored in hpd_part.valid.</summary>
+    [Fact]
+    public void M7_ValidationStateOfAPartRead()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Catalogue(md);
+            var query = (QueryManager)md.Provider.Queries;
+            query.BeginQuery(new PartQueryExpression());
+            var parts = query.QueryParts(null).ToDictionary(p => p.Name, p => md.Provider.GetPart(p.GuidVer));
+            Assert.Equal(PartValidationState.INVALID, parts["CON-1"].ValidationState);
+            Assert.Equal(false, md.Scalar("SELECT valid FROM hpd_part WHERE uname = @p0", parts["CON-1"].ID));
+            Assert.Equal(PartValidationState.VALID, parts["TB-1"].ValidationState);
+            Assert.Equal(true, md.Scalar("SELECT valid FROM hpd_part WHERE uname = @p0", parts["TB-1"].ID));
+        }
+    }
+
+    /// <summary>M8: part names, variant names, accessory-list names and ERP numbers are checked against the catalogue.</summary>
+    [Fact]
+    public void M8_NamesAndErpNumbersAreChecked()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Catalogue(md);
+            var query = (QueryManager)md.Provider.Queries;
+            query.BeginQuery(new PartQueryExpression());
+            var parts = query.QueryParts(null).ToDictionary(p => p.Name);
+            GenericPart con = parts["CON-1"], wire = parts["W-1"];
+            Assert.True(md.Provider.CanUseErp("ERP-1", con));
+            Assert.False(md.Provider.CanUseErp("ERP-1", wire));
+            Assert.True(md.Provider.CanUseErp("ERP-9", wire));
+            Assert.Equal(CanUsePartNameResult.CAN_USE_PART_NAME, md.Provider.CanUsePartName("CON-9", "", wire.GuidVer, CategoryType.SingleWire));
+            Assert.Equal(CanUsePartNameResult.CAN_USE_PART_NAME, md.Provider.CanUsePartName("CON-1", "", con.GuidVer, CategoryType.Connector));
+            Assert.NotEqual(CanUsePartNameResult.CAN_USE_PART_NAME, md.Provider.CanUsePartName("CON-1", "", wire.GuidVer, CategoryType.SingleWire));
+            Assert.False(md.Provider.CanUseNewVariantName("CON-1", "", PartVersion.FromInt(con.Version)));
+            Assert.True(md.Provider.CanUseNewVariantName("CON-1", "B", PartVersion.FromInt(con.Version)));
+            Assert.Equal(CanUsePartNameResult.Part, md.Provider.CanUsePartName("ACC-1", "", new GUIDVer(Guid.NewGuid().ToString("N"), 1), CategoryType.AccessoryList));
+            Assert.Equal(CanUsePartNameResult.Yes, md.Provider.CanUsePartName("ACC-2", "", new GUIDVer(Guid.NewGuid().ToString("N"), 1), CategoryType.AccessoryList));
+        }
+    }
+}
