@@ -206,7 +206,7 @@ public class SqlServerLibraryTests : IClassFixture<SqlServerFixture>
             Assert.Equal(new[] { "Bolt/1/1000000", "Nut/1/1000000" }, lib.GetAllPartNames().Select(n => n.Name + "/" + n.Variant + "/" + n.Version).OrderBy(s => s));
             Assert.Equal(new[] { "color", "ERP_Number" }, lib.GetAllProperties().Select(p => p.Name));
             Assert.Contains("Acme", lib.GetAllCompanies());
-            Assert.Equal(new[] { "Connector" }, lib.GetPartCategories("Bolt", "1").Select(t => t.ToString()));
+            Assert.Equal(CategoryType.Connector, Assert.Single(lib.GetPartCategories("Bolt", "1")));
             Assert.Equal(2, lib.GetPartCount(CategoryType.Connector));
             var versions = new GenericPartList();
             lib.GetParts(Bolt, versions);
