@@ -379,4 +379,40 @@ public class MasterDataJobsTests
             Assert.Equal(CanUsePartNameResult.Yes, md.Provider.CanUsePartName("ACC-2", "", new GUIDVer(Guid.NewGuid().ToString("N"), 1), CategoryType.AccessoryList));
         }
     }
+
+    /// <summary>M12: currency units and last action from the catalogue options, the part cache, clean-up of parts gone from the catalogue, repair of changed product groups, copy and merge of a part.</summary>
+    [Fact]
+    public void M12_MaintenanceCachesCopyAndMerge()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Catalogue(md);
+            Assert.Equal(new[] { "EUR", "USD" }, md.Provider.GetCurrencyUnits().Select(u => u.Name));
+            md.Sql("INSERT INTO tblOption (name, value) VALUES ('lastchange', '2025-06-01T10:00:00Z')");
+            Assert.Equal(new DateTime(2025, 6, 1, 10, 0, 0, DateTimeKind.Utc).ToFileTimeUtc(), md.Provider.GetLastestAction());
+
+            var query = (QueryManager)md.Provider.Queries;
+            query.BeginQuery(new PartQueryExpression());
+            var parts = query.QueryParts(null).ToDictionary(p => p.Name);
+            md.Sql("UPDATE tblPart SET erpnr = 'ERP-X' WHERE partnr = 'CON-1'"); // the change date stays: the cached part is taken
+            string Erp() { query.ReloadQuery(); return query.QueryParts(null).Single(p => p.Name == "CON-1").Properties[FLEX_PROPERTY.T99RM_ERP_NUMBER].ValueHolder.StrVal; }
+            Assert.Equal("ERP-1", Erp());
+            md.Provider.ClearCache();
+            Assert.Equal("ERP-X", Erp());
+            var con = md.Provider.GetPart(parts["CON-1"].GuidVer);
+
+            md.Sql("DELETE FROM tblVariant WHERE id = (SELECT id FROM tblPart WHERE partnr = 'W-1')");
+            md.Provider.CleanUpDatabase();
+            Assert.Equal(0, Convert.ToInt32(md.Scalar("SELECT COUNT(*) FROM hpd_part WHERE uname = @p0", parts["W-1"].ID)));
+
+            md.Sql("UPDATE tblPart SET productgroup = @p0 WHERE partnr = 'TB-1'", (short)ProductGroups.Default);
+            md.Provider.RepairAndCompress();
+            Assert.Equal(0, Convert.ToInt32(md.Scalar("SELECT COUNT(*) FROM hpd_mapping WHERE guid = @p0", parts["TB-1"].ID)));
+
+            md.Sql("INSERT INTO tblPart (partnr, class) VALUES ('CON-1C', @p0)", (short)PlatformPartType.Unspecified);
+            md.Provider.CopyPartInternal(con.GuidVer, new GenericPart(Guid.NewGuid().ToString("N"), 1) { Name = "CON-1C" });
+            Assert.Equal((long)ProductGroups.ElecContact, Convert.ToInt64(md.Scalar("SELECT productgroup FROM tblPart WHERE partnr = 'CON-1C'")));
+        }
+    }
 }

@@ -13,7 +13,7 @@ namespace QUADATO.Harness.PlatformCore.Enums
 
 namespace QUADATO.Harness.Common
 {
-    public enum UNIT { UNIT_INVALID = 0, UNDEF = 1, MM = 2, MM2 = 3, AWG = 4, DUIM_SIGN = 5, Piece = 6, DIMENSIONLESS = 7, KG = 8, METER = 9, U_MM2 = MM2 }
+    public enum UNIT { UNIT_INVALID = 0, UNDEF = 1, MM = 2, MM2 = 3, AWG = 4, DUIM_SIGN = 5, Piece = 6, DIMENSIONLESS = 7, KG = 8, METER = 9, U_MM2 = MM2, EUR = 10, USD = 11 }
 }
 
 namespace QUADATO.Harness.Core.LibEntities.Enums

@@ -56,6 +56,7 @@ namespace QUADATO.Harness.Common
             foreach (var c in new[] { UNIT_CLASS.LENGTH_COORDINATE_SMALL, UNIT_CLASS.UC_WIRE_CROSS_SECTION, UNIT_CLASS.UC_CROSS_SECTION, UNIT_CLASS.CrossSection })
                 _classes[c] = new UnitClass(c, area);
             _classes[UNIT_CLASS.Mass] = new UnitClass(UNIT_CLASS.Mass, new Unit(UNIT.KG, "kg", 1));
+            _classes[UNIT_CLASS.CURRENCY] = new UnitClass(UNIT_CLASS.CURRENCY, new Unit(UNIT.EUR, "EUR", 1), new Unit(UNIT.USD, "USD", 1));
             _classes[UNIT_CLASS.PERUNITLENGTH] = new UnitClass(UNIT_CLASS.PERUNITLENGTH, new Unit(UNIT.DIMENSIONLESS, "", 1));
         }
 
