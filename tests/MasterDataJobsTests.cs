@@ -415,4 +415,27 @@ public class MasterDataJobsTests
             Assert.Equal((long)ProductGroups.ElecContact, Convert.ToInt64(md.Scalar("SELECT productgroup FROM tblPart WHERE partnr = 'CON-1C'")));
         }
     }
+
+    /// <summary>M11: materials and patterns are stored as hpd parts with their chunks (a diffuse bitmap) and read, updated and deleted.</summary>
+    [Fact]
+    public void M11_MaterialsAndPatterns()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            var mid = Guid.NewGuid();
+            Assert.True(md.Provider.RegisterMaterial(new QUADATO.Harness.Core.Appearance.Material { Id = mid, Version = 1, Name = "Steel", DiffuseMap = new System.Drawing.Bitmap(2, 3) }));
+            var m = md.Provider.GetMaterial(mid);
+            Assert.Equal("Steel", m.Name);
+            Assert.Equal(3, m.DiffuseMap.Height);
+            Assert.True(md.Provider.UpdateMaterial(new QUADATO.Harness.Core.Appearance.Material { Id = mid, Version = 2, Name = "Steel 2" }));
+            Assert.Equal("Steel 2", md.Provider.GetAllMaterials().Single().Name);
+            var pid = Guid.NewGuid();
+            Assert.True(md.Provider.RegisterPattern(new QUADATO.Harness.Core.Appearance.Pattern { Id = pid, Version = 1, Name = "Dots" }));
+            Assert.Equal("Dots", md.Provider.GetPattern(pid).Name);
+            Assert.True(md.Provider.DeleteMaterial(m));
+            Assert.Empty(md.Provider.GetAllMaterials());
+            Assert.Single(md.Provider.GetAllPatterns());
+        }
+    }
 }

@@ -1364,7 +1364,7 @@ namespace QUADATO.Harness.StdProviders.MasterData
                             {Hpd.Data.Value, param},
                         });
                 }
-                SqlHelper.ExecuteNonQuery(transaction, sqlStatement.ToString(), param);
+                SqlHelper.ExecuteNonQuery(transaction, sqlStatement.ToString(), new[] { param });
             }
             else
             {

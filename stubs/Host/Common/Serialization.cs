@@ -26,6 +26,7 @@ namespace QUADATO.Harness.Common.Persistence.Serialization
     {
         public byte[] GetBinaryData(Bitmap bitmap)
         {
+            if (bitmap == null) return null; // no bitmap, no data
             using (var ms = new MemoryStream())
             {
                 bitmap.Save(ms, ImageFormat.Png);
