@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using QUADATO.Harness.Core.Common;
 using QUADATO.Harness.Core.Constants;
+using QUADATO.Harness.Core.Interfaces;
 using QUADATO.Harness.Core.LibEntities;
 using QUADATO.Harness.Core.LibEntities.Enums;
 using QUADATO.Harness.Core.Library;
@@ -15,6 +16,7 @@ using QUADATO.Harness.Core.Logic;
 using QUADATO.Harness.PlatformCore.Enums;
 using QUADATO.Harness.StdProviders.Constants;
 using QUADATO.Harness.StdProviders.MasterData;
+using QUADATO.Harness.StdProviders.Storage;
 using QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers;
 using Xunit;
 
@@ -436,6 +438,32 @@ public class MasterDataJobsTests
             Assert.True(md.Provider.DeleteMaterial(m));
             Assert.Empty(md.Provider.GetAllMaterials());
             Assert.Single(md.Provider.GetAllPatterns());
+        }
+    }
+
+    /// <summary>M10: reading the import flag of a part without 3D data builds its geometry: the fallback box from the part's width, height and depth, also when its macro cannot be exported (no CAD platform here).</summary>
+    [Fact]
+    public void M10_GeometryImportFallsBackToTheBoxOfThePart()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Catalogue(md);
+            md.Sql("UPDATE tblPart SET graphicmacro = 'CON-1.ema' WHERE partnr = 'CON-1'");
+            var query = (QueryManager)md.Provider.Queries;
+            query.BeginQuery(new PartQueryExpression());
+            var storage = (MasterDataProxyStorage)md.Provider.StorageRead;
+            var parts = query.QueryParts(null).ToDictionary(p => p.Name);
+            foreach (var (name, size) in new[] { ("TB-1", "(0.005, 0.007, 0.006)"), ("CON-1", "(0.01, 0.03, 0.02)") }) // width, depth, height in m
+            {
+                int fid = storage.StorageOpenRead(parts[name].GuidVer);
+                storage.StorageGetDataBuffer(fid, "Imported3DFlag");
+                Assert.Equal(GeometryImportStatus.ImportedOnlyFallbackGeometry, storage.GetImportStatus(storage.GetCurrentFid(parts[name].GuidVer)));
+                var scene = new QUADATO.Harness.Graphics.Renderables.RenderableList();
+                QUADATO.Harness.Graphics.LibPartLoader.LoadEntityGraphics3D(null, null, fid, storage, scene, false, out var _);
+                Assert.Equal(size, scene.OfType<QUADATO.Harness.Graphics.Renderables.Lib3D.R3DBox>().Single().Size.ToString());
+                storage.StorageClose(fid, false);
+            }
         }
     }
 }

@@ -60,6 +60,7 @@ namespace QUADATO.Harness.Core.Library
 
         public static Connection LoadFromFile(string path)
         {
+            if (path == null) return null; // no library file in use
             var cn = (Connection)FileManager.DeserializeObject(File.ReadAllBytes(path));
             cn.Path = path;
             return cn;
