@@ -161,7 +161,7 @@ public class MasterDataJobsTests
     /// <summary>A connector with two pins and a female plug, a wire, a terminal and an accessory list of the connector.</summary>
     internal static void Catalogue(MasterDataBehindLicence md)
     {
-        Connector(md, md.Part("CON-1", ProductTopGroups.Electric, ProductGroups.ElecContact, ProductSubGroups.Plug, "erpnr,manufacturer,typenr,width,height,depth", "ERP-1", "ACME", "T-1", 10.0, 20.0, 30.0), "1", "2");
+        Connector(md, md.Part("CON-1", ProductTopGroups.Electric, ProductGroups.ElecContact, ProductSubGroups.Plug, "erpnr,manufacturer,typenr,width,height,depth,purchaseprice1", "ERP-1", "ACME", "T-1", 10.0, 20.0, 30.0, 1.5m), "1", "2");
         int wire = md.Part("W-1", ProductTopGroups.Electric, ProductGroups.Litze, ProductSubGroups.Und);
         md.Sql("UPDATE tblVariant SET outerdiameter = '2.5 mm', wirecrosssection = '0.5', wirecrosssectionunit = 1 WHERE id = @p0", wire);
         md.Sql("INSERT INTO tblFunctionTemplate (id, pos, variant, connectionDesignation, functiondefcategory, functiondefgroup, functiondefid, terminalNr) VALUES (@p0, 1, '', 'RDBK', @p1, @p2, @p3, '0.5')", wire, (short)FuncDefCategory.WIRING, (short)FuncDefGroup.CONNECTED, (short)FuncDefId.WIRE);
@@ -193,6 +193,8 @@ public class MasterDataJobsTests
             Assert.Equal(2, con.Properties[FLEX_PROPERTY.PIN_COUNT].ValueHolder.NumVal);
             Assert.Contains(con.PartNames, n => n.Type == PartnameType.CommercialName && n.Name == "T-1" && n.Company == "ACME");
             Assert.Equal(PartStatus.Released, (PartStatus)con.Properties[FLEX_PROPERTY.PART_STATUS].ValueHolder.NumVal);
+            Assert.Equal(1.5, con.Properties[FLEX_PROPERTY.PRICE].ValueHolder.NumVal);
+            Assert.False(con.Properties[FLEX_PROPERTY.PRICE].Tag.ContainsKey("InvalidProperty"));
             Assert.Equal("anna", con.Properties[FLEX_PROPERTY.T99RM_CREATED_USER].ValueHolder.StrVal);
             Assert.Equal("ben", con.Properties[FLEX_PROPERTY.T99RM_CHANGED_USER].ValueHolder.StrVal);
             Assert.Equal(new DateTime(2025, 1, 2, 3, 4, 5), con.Properties[FLEX_PROPERTY.T99RM_XCHANGED_DATE].ValueHolder.DateTime);

@@ -12,7 +12,7 @@ using Mono.Data.Sqlite;
 class Db : IDisposable
 {
     const RegexOptions I = RegexOptions.IgnoreCase | RegexOptions.Singleline;
-    enum T { Int, BigInt, SmallInt, Bit, Float, Str, StrMax, Bin, Date, Guid }
+    enum T { Int, BigInt, SmallInt, Bit, Float, Str, StrMax, Bin, Date, Guid, Real, Decimal }
 
     // Catalog views that SQL Server has and SQLite has not, made per connection in the temp schema.
     static readonly string[] Views =
@@ -296,6 +296,8 @@ class Db : IDisposable
         if (bin) return T.Bin;
         if (date) return T.Date;
         if (guid) return T.Guid;
+        if ((dbl || integer) && Regex.IsMatch(decl, "^(DECIMAL|NUMERIC|MONEY|SMALLMONEY)")) return T.Decimal; // numbers of a column declared exact come as decimal
+        if ((dbl || integer) && decl == "REAL") return T.Real; // and of a REAL column as 4-byte float
         if (dbl) return T.Float;
         if (integer)
             return decl.Contains("BIGINT") || !fits ? T.BigInt : decl.Contains("SMALLINT") || decl.Contains("TINYINT") ? T.SmallInt : decl == "BIT" ? T.Bit : T.Int;
@@ -307,6 +309,8 @@ class Db : IDisposable
         return decl == "BIT" ? T.Bit : decl.Contains("BIGINT") ? T.BigInt : T.Int;
     }
 
+    const byte DecimalScale = 4; // decimal results go out as decimal(38,4)
+
     static void TypeInfo(BinaryWriter w, T t)
     {
         switch (t)
@@ -316,6 +320,8 @@ class Db : IDisposable
             case T.SmallInt: w.Write(new byte[] { 0x26, 2 }); break;
             case T.Bit: w.Write(new byte[] { 0x68, 1 }); break;
             case T.Float: w.Write(new byte[] { 0x6D, 8 }); break;
+            case T.Real: w.Write(new byte[] { 0x6D, 4 }); break;
+            case T.Decimal: w.Write(new byte[] { 0x6A, 17, 38, DecimalScale }); break;
             case T.Date: w.Write(new byte[] { 0x6F, 8 }); break;
             case T.Guid: w.Write(new byte[] { 0x24, 16 }); break;
             case T.Bin: w.Write(new byte[] { 0xA5, 0xFF, 0xFF }); break;
@@ -347,6 +353,12 @@ class Db : IDisposable
             case T.SmallInt: w.Write((byte)2); w.Write(Convert.ToInt16(v)); break;
             case T.Bit: w.Write((byte)1); w.Write((byte)(Convert.ToBoolean(v) ? 1 : 0)); break;
             case T.Float: w.Write((byte)8); w.Write(Convert.ToDouble(v)); break;
+            case T.Real: w.Write((byte)4); w.Write(Convert.ToSingle(v)); break;
+            case T.Decimal:
+                var dec = Math.Round(Convert.ToDecimal(v) * 10000m); // scaled by 10^DecimalScale
+                var bits = decimal.GetBits(Math.Abs(dec));
+                w.Write((byte)17); w.Write((byte)(dec < 0 ? 0 : 1)); w.Write(bits[0]); w.Write(bits[1]); w.Write(bits[2]); w.Write(0);
+                break;
             case T.Date: w.Write((byte)8); Session.WriteDateTime(w, (DateTime)v); break;
             case T.Guid: w.Write((byte)16); w.Write(((Guid)v).ToByteArray()); break;
             default:
