@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Reflection;
+using QUADATO.Harness.Common.IoC;
 using QUADATO.Harness.Core.Common;
 using QUADATO.Harness.Core.Constants;
 using QUADATO.Harness.Core.Interfaces;
@@ -417,6 +418,25 @@ public class MasterDataJobsTests
             md.Sql("INSERT INTO tblPart (partnr, class) VALUES ('CON-1C', @p0)", (short)PlatformPartType.Unspecified);
             md.Provider.CopyPartInternal(con.GuidVer, new GenericPart(Guid.NewGuid().ToString("N"), 1) { Name = "CON-1C" });
             Assert.Equal((long)ProductGroups.ElecContact, Convert.ToInt64(md.Scalar("SELECT productgroup FROM tblPart WHERE partnr = 'CON-1C'")));
+
+            // the same connector from another library (its chunk in a memory library) merged into the catalogue part
+            foreach (var fp in new[] { FLEX_PROPERTY.T99RM_REVISION, FLEX_PROPERTY.T99RM_CLASS, FLEX_PROPERTY.MANUFACTURER, FLEX_PROPERTY.CUSTOM_MANUFACTURER_NAME, FLEX_PROPERTY.ORDER_NUMBERX, FLEX_PROPERTY.ORDER_NUMBER,
+                                       FLEX_PROPERTY.ARTICLE_NUMBER, FLEX_PROPERTY.PLATING, FLEX_PROPERTY.FUNCTION_TYPE, FLEX_PROPERTY.MATERIAL_CODE, FLEX_PROPERTY.SPECIFICATION, FLEX_PROPERTY.SEAL })
+                con.Properties[fp] = con.Properties[fp] ?? new Property(fp, new ValueHolder(""));
+            var other = new GenericPart(Guid.NewGuid().ToString("N"), 1000000) { Name = "CON-1", Category = new CategoryDynamic(CategoryType.Connector) };
+            other.Properties[FLEX_PROPERTY.T99RM_REVISION] = new Property(FLEX_PROPERTY.T99RM_REVISION, new ValueHolder("C"));
+            var memory = SimpleIoCContainer.GetInstance<QUADATO.Harness.Core.Library.Interfaces.IMemoryLibraryProvider>();
+            var source = (QUADATO.Harness.Core.Interfaces.IStorage)memory.StorageRead;
+            int w = source.StorageOpenWrite(other.GuidVer);
+            source.StorageSaveImmediately(w, "notes", System.Text.Encoding.UTF8.GetBytes("from elsewhere"));
+            source.StorageClose(w, true);
+            md.Provider.MergePart(con, other, source);
+            Assert.Equal(other.ID, md.Scalar("SELECT guid FROM hpd_mapping WHERE cpmpartid = (SELECT id FROM tblPart WHERE partnr = 'CON-1')"));
+            var merged = md.Provider.GetHighestVersionPart(other.ID);
+            Assert.Equal("C", merged.Properties[FLEX_PROPERTY.T99RM_REVISION].ValueHolder.StrVal);
+            int r = md.Provider.StorageRead.StorageOpenRead(merged.GuidVer);
+            Assert.Equal("from elsewhere", System.Text.Encoding.UTF8.GetString(md.Provider.StorageRead.StorageGetDataBuffer(r, "notes")));
+            md.Provider.StorageRead.StorageClose(r);
         }
     }
 
