@@ -272,7 +272,7 @@ public class MasterDataJobsTests
         finally { levels.Clear(); }
     }
 
-    /// <summary>M9: a connector's pin list and super-pin info from its function-template rows, a cable's structure from its wire rows, its attached document from its part row, read through the provider's storage.</summary>
+    /// <summary>M9: a connector's pin list and super-pin info from its function-template rows, a cable's structure from its wire rows, its attached document from its part row, an assembly's composition from its tblAssembly row, read through the provider's storage.</summary>
     [Fact]
     public void M9_PartDataChunksComeFromTheCatalogueRows()
     {
@@ -311,6 +311,14 @@ public class MasterDataJobsTests
             Assert.Equal(0.35, wires[0].CoreSize.ValueHolder.NumVal, 9);
             var docs = (AttachedDocInfoList)FileManager.DeserializeObject(storage.StorageGetDataBuffer(fid, "Attached_Doc"));
             Assert.Equal("http://docs/cab.pdf", docs.Single().Url);
+            storage.StorageClose(fid);
+
+            md.Sql("INSERT INTO tblAssembly (id, pos, variant, count, partnr, parentvariant) SELECT id, 1, '', 2, 'TB-1', '' FROM tblPart WHERE partnr = 'CON-1'");
+            query.BeginQuery(new PartQueryExpression());
+            fid = storage.StorageOpenRead(con.GuidVer);
+            var compositions = (CompositionList)FileManager.DeserializeObject(storage.StorageGetDataBuffer(fid, "compositions"));
+            var tb = query.QueryParts(null).Single(p => p.Name == "TB-1");
+            Assert.Equal(new[] { tb.ID, tb.ID }, compositions.Single().Parts.Select(a => a.P_GUID)); // count 2 of the terminal block
             storage.StorageClose(fid);
         }
     }

@@ -40,9 +40,10 @@ namespace QUADATO.Harness.Core
 
     public static class CategoryTypeExtension
     {
+        /// <summary>The category types that any of the filters takes.</summary>
         public static IEnumerable<CategoryType> GetTypes(params Func<CategoryType, bool>[] filters)
         {
-            return Enum.GetValues(typeof(CategoryType)).Cast<CategoryType>().Distinct().Where(t => filters.All(f => f(t)));
+            return Enum.GetValues(typeof(CategoryType)).Cast<CategoryType>().Distinct().Where(t => filters.Any(f => f(t)));
         }
     }
 }
