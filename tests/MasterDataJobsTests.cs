@@ -31,8 +31,6 @@ public sealed class MasterDataBehindLicence : IDisposable
     public static readonly Cpm Cpm = TableList.Cpm;
     public static readonly Hpd Hpd = TableList.HpdCpm;
     private readonly System.Diagnostics.Process _server;
-    /// <summary>What the replacement reports (its errors), for the test output.</summary>
-    public readonly System.Text.StringBuilder Log = new System.Text.StringBuilder();
     public readonly MasterDataProvider Provider;
     public readonly Connection Connection;
 
@@ -43,11 +41,8 @@ public sealed class MasterDataBehindLicence : IDisposable
         int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         var exe = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.exe");
-        _server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" {port} \"{ContainerLibraryTests.TempDir()}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-        _server.ErrorDataReceived += (o, e) => { if (e.Data != null) lock (Log) Log.AppendLine(e.Data); };
-        _server.BeginErrorReadLine();
+        _server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" {port} \"{ContainerLibraryTests.TempDir()}\"") { UseShellExecute = false, RedirectStandardOutput = true });
         Assert.StartsWith("listening", _server.StandardOutput.ReadLine());
-        if (Environment.GetEnvironmentVariable("MD_LOG") is string lf) Console.SetError(new System.IO.StreamWriter(lf, true) { AutoFlush = true }); // DEBUG
         Connection = new Connection("QUADATO.Harness.StdProviders.dll", MasterDataProvider.PluginNameInternal);
         foreach (var (k, v) in new[] { (AdditionalInfoKeys.ServerName, $"127.0.0.1,{port}"), (AdditionalInfoKeys.DbName, "md"), (AdditionalInfoKeys.UserName, "sa"), (AdditionalInfoKeys.Password, "x") })
             Connection.AditionalInfo[k] = v;
@@ -120,7 +115,6 @@ public sealed class MasterDataBehindLicence : IDisposable
     public void Dispose()
     {
         try { _server.Kill(); } catch (InvalidOperationException) { }
-        if (Environment.GetEnvironmentVariable("MD_SQLLOG") is string f) System.IO.File.AppendAllText(f, Log.ToString());
         LibrarySystem.Provider = LibrarySystem.ProviderWrite = null;
     }
 }
