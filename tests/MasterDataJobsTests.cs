@@ -71,6 +71,16 @@ public sealed class MasterDataBehindLicence : IDisposable
                 throw new QUADATO.Harness.Core.Library.Exceptions.LibraryProviderGreaterVersionException(version.ToString());
             tx.Commit();
         }
+        using (IDbTransaction tx = SqlHelper.BeginTransaction(Connection, IsolationLevel.Serializable)) // not committed, as in Connect
+        {
+            void Set(string field, object value) => typeof(MasterDataProvider).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Provider, value);
+            var storage = new MasterDataStorage(Connection);
+            Set("_storage", storage);
+            Set("_proxyStorage", new MasterDataProxyStorage(Provider, storage));
+            Provider.Processors = new QUADATO.Harness.StdProviders.MasterData.Processors.MasterDataProcessorContainer(Connection, tx, Provider);
+            Set("_catProcessor", Activator.CreateInstance(typeof(MasterDataProvider).Assembly.GetType("QUADATO.Harness.StdProviders.MasterData.Processors.MasterDataCategories"),
+                QUADATO.Harness.Core.Settings.Settings.Common.CategoryTreeLevels, Provider.Processors, Connection));
+        }
         Call("DatabaseCleanup");
         Call("Upgrade");
         Call("PostUpgrade");
