@@ -18,10 +18,10 @@ namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property
             // those two feed two separate properties.
             _mappingRows.Add(new UserAndDateMappingRow(Cpm.AccessoryList.Created, 
                 Cpm.AccessoryList.CreatedDate, Cpm.AccessoryList.CreatedUser, 
-                Core.Props.FLEX_PROPERTY.T99RM_CREATED_DATE, Core.Props.FLEX_PROPERTY.T99RM_CREATED_USER));
+                Core.Props.FLEX_PROPERTY.T99RM_CREATED_USER, Core.Props.FLEX_PROPERTY.T99RM_CREATED_DATE));
             _mappingRows.Add(new UserAndDateMappingRow(Cpm.AccessoryList.LastChange, 
                 Cpm.AccessoryList.LastChangeDate, Cpm.AccessoryList.LastChangeUser, 
-                Core.Props.FLEX_PROPERTY.T99RM_XCHANGED_DATE, Core.Props.FLEX_PROPERTY.T99RM_CHANGED_USER));
+                Core.Props.FLEX_PROPERTY.T99RM_CHANGED_USER, Core.Props.FLEX_PROPERTY.T99RM_XCHANGED_DATE));
         }
     }
 }
