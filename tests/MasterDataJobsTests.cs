@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Reflection;
+using QUADATO.Harness.Common.IoC;
 using QUADATO.Harness.Core.Common;
 using QUADATO.Harness.Core.Constants;
+using QUADATO.Harness.Core.Interfaces;
 using QUADATO.Harness.Core.LibEntities;
 using QUADATO.Harness.Core.LibEntities.Enums;
 using QUADATO.Harness.Core.Library;
@@ -15,6 +17,7 @@ using QUADATO.Harness.Core.Logic;
 using QUADATO.Harness.PlatformCore.Enums;
 using QUADATO.Harness.StdProviders.Constants;
 using QUADATO.Harness.StdProviders.MasterData;
+using QUADATO.Harness.StdProviders.Storage;
 using QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers;
 using Xunit;
 
@@ -28,8 +31,6 @@ public sealed class MasterDataBehindLicence : IDisposable
     public static readonly Cpm Cpm = TableList.Cpm;
     public static readonly Hpd Hpd = TableList.HpdCpm;
     private readonly System.Diagnostics.Process _server;
-    /// <summary>What the replacement reports (its errors), for the test output.</summary>
-    public readonly System.Text.StringBuilder Log = new System.Text.StringBuilder();
     public readonly MasterDataProvider Provider;
     public readonly Connection Connection;
 
@@ -40,11 +41,8 @@ public sealed class MasterDataBehindLicence : IDisposable
         int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         var exe = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.exe");
-        _server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" {port} \"{ContainerLibraryTests.TempDir()}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-        _server.ErrorDataReceived += (o, e) => { if (e.Data != null) lock (Log) Log.AppendLine(e.Data); };
-        _server.BeginErrorReadLine();
+        _server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" {port} \"{ContainerLibraryTests.TempDir()}\"") { UseShellExecute = false, RedirectStandardOutput = true });
         Assert.StartsWith("listening", _server.StandardOutput.ReadLine());
-        if (Environment.GetEnvironmentVariable("MD_LOG") is string lf) Console.SetError(new System.IO.StreamWriter(lf, true) { AutoFlush = true }); // DEBUG
         Connection = new Connection("QUADATO.Harness.StdProviders.dll", MasterDataProvider.PluginNameInternal);
         foreach (var (k, v) in new[] { (AdditionalInfoKeys.ServerName, $"127.0.0.1,{port}"), (AdditionalInfoKeys.DbName, "md"), (AdditionalInfoKeys.UserName, "sa"), (AdditionalInfoKeys.Password, "x") })
             Connection.AditionalInfo[k] = v;
@@ -72,6 +70,16 @@ public sealed class MasterDataBehindLicence : IDisposable
             else if ((int)Call("GetLibraryVersion", tx) is int version && version > MasterDataProviderConstants.LibraryVersion)
                 throw new QUADATO.Harness.Core.Library.Exceptions.LibraryProviderGreaterVersionException(version.ToString());
             tx.Commit();
+        }
+        using (IDbTransaction tx = SqlHelper.BeginTransaction(Connection, IsolationLevel.Serializable)) // not committed, as in Connect
+        {
+            void Set(string field, object value) => typeof(MasterDataProvider).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Provider, value);
+            var storage = new MasterDataStorage(Connection);
+            Set("_storage", storage);
+            Set("_proxyStorage", new MasterDataProxyStorage(Provider, storage));
+            Provider.Processors = new QUADATO.Harness.StdProviders.MasterData.Processors.MasterDataProcessorContainer(Connection, tx, Provider);
+            Set("_catProcessor", Activator.CreateInstance(typeof(MasterDataProvider).Assembly.GetType("QUADATO.Harness.StdProviders.MasterData.Processors.MasterDataCategories"),
+                QUADATO.Harness.Core.Settings.Settings.Common.CategoryTreeLevels, Provider.Processors, Connection));
         }
         Call("DatabaseCleanup");
         Call("Upgrade");
@@ -117,7 +125,6 @@ public sealed class MasterDataBehindLicence : IDisposable
     public void Dispose()
     {
         try { _server.Kill(); } catch (InvalidOperationException) { }
-        if (Environment.GetEnvironmentVariable("MD_SQLLOG") is string f) System.IO.File.AppendAllText(f, Log.ToString());
         LibrarySystem.Provider = LibrarySystem.ProviderWrite = null;
     }
 }
@@ -159,7 +166,7 @@ public class MasterDataJobsTests
     /// <summary>A connector with two pins and a female plug, a wire, a terminal and an accessory list of the connector.</summary>
     internal static void Catalogue(MasterDataBehindLicence md)
     {
-        Connector(md, md.Part("CON-1", ProductTopGroups.Electric, ProductGroups.ElecContact, ProductSubGroups.Plug, "erpnr,manufacturer,typenr,width,height,depth", "ERP-1", "ACME", "T-1", 10.0, 20.0, 30.0), "1", "2");
+        Connector(md, md.Part("CON-1", ProductTopGroups.Electric, ProductGroups.ElecContact, ProductSubGroups.Plug, "erpnr,manufacturer,typenr,width,height,depth,purchaseprice1", "ERP-1", "ACME", "T-1", 10.0, 20.0, 30.0, 1.5m), "1", "2");
         int wire = md.Part("W-1", ProductTopGroups.Electric, ProductGroups.Litze, ProductSubGroups.Und);
         md.Sql("UPDATE tblVariant SET outerdiameter = '2.5 mm', wirecrosssection = '0.5', wirecrosssectionunit = 1 WHERE id = @p0", wire);
         md.Sql("INSERT INTO tblFunctionTemplate (id, pos, variant, connectionDesignation, functiondefcategory, functiondefgroup, functiondefid, terminalNr) VALUES (@p0, 1, '', 'RDBK', @p1, @p2, @p3, '0.5')", wire, (short)FuncDefCategory.WIRING, (short)FuncDefGroup.CONNECTED, (short)FuncDefId.WIRE);
@@ -191,6 +198,8 @@ public class MasterDataJobsTests
             Assert.Equal(2, con.Properties[FLEX_PROPERTY.PIN_COUNT].ValueHolder.NumVal);
             Assert.Contains(con.PartNames, n => n.Type == PartnameType.CommercialName && n.Name == "T-1" && n.Company == "ACME");
             Assert.Equal(PartStatus.Released, (PartStatus)con.Properties[FLEX_PROPERTY.PART_STATUS].ValueHolder.NumVal);
+            Assert.Equal(1.5, con.Properties[FLEX_PROPERTY.PRICE].ValueHolder.NumVal);
+            Assert.False(con.Properties[FLEX_PROPERTY.PRICE].Tag.ContainsKey("InvalidProperty"));
             Assert.Equal("anna", con.Properties[FLEX_PROPERTY.T99RM_CREATED_USER].ValueHolder.StrVal);
             Assert.Equal("ben", con.Properties[FLEX_PROPERTY.T99RM_CHANGED_USER].ValueHolder.StrVal);
             Assert.Equal(new DateTime(2025, 1, 2, 3, 4, 5), con.Properties[FLEX_PROPERTY.T99RM_XCHANGED_DATE].ValueHolder.DateTime);
@@ -267,7 +276,7 @@ public class MasterDataJobsTests
         finally { levels.Clear(); }
     }
 
-    /// <summary>M9: a connector's pin list and super-pin info from its function-template rows, a cable's structure from its wire rows, its attached document from its part row, read through the provider's storage.</summary>
+    /// <summary>M9: a connector's pin list and super-pin info from its function-template rows, a cable's structure from its wire rows, its attached document from its part row, an assembly's composition from its tblAssembly row, read through the provider's storage.</summary>
     [Fact]
     public void M9_PartDataChunksComeFromTheCatalogueRows()
     {
@@ -306,6 +315,14 @@ public class MasterDataJobsTests
             Assert.Equal(0.35, wires[0].CoreSize.ValueHolder.NumVal, 9);
             var docs = (AttachedDocInfoList)FileManager.DeserializeObject(storage.StorageGetDataBuffer(fid, "Attached_Doc"));
             Assert.Equal("http://docs/cab.pdf", docs.Single().Url);
+            storage.StorageClose(fid);
+
+            md.Sql("INSERT INTO tblAssembly (id, pos, variant, count, partnr, parentvariant) SELECT id, 1, '', 2, 'TB-1', '' FROM tblPart WHERE partnr = 'CON-1'");
+            query.BeginQuery(new PartQueryExpression());
+            fid = storage.StorageOpenRead(con.GuidVer);
+            var compositions = (CompositionList)FileManager.DeserializeObject(storage.StorageGetDataBuffer(fid, "compositions"));
+            var tb = query.QueryParts(null).Single(p => p.Name == "TB-1");
+            Assert.Equal(new[] { tb.ID, tb.ID }, compositions.Single().Parts.Select(a => a.P_GUID)); // count 2 of the terminal block
             storage.StorageClose(fid);
         }
     }
@@ -377,6 +394,110 @@ public class MasterDataJobsTests
             Assert.True(md.Provider.CanUseNewVariantName("CON-1", "B", PartVersion.FromInt(con.Version)));
             Assert.Equal(CanUsePartNameResult.Part, md.Provider.CanUsePartName("ACC-1", "", new GUIDVer(Guid.NewGuid().ToString("N"), 1), CategoryType.AccessoryList));
             Assert.Equal(CanUsePartNameResult.Yes, md.Provider.CanUsePartName("ACC-2", "", new GUIDVer(Guid.NewGuid().ToString("N"), 1), CategoryType.AccessoryList));
+        }
+    }
+
+    /// <summary>M12: currency units and last action from the catalogue options, the part cache, clean-up of parts gone from the catalogue, repair of changed product groups, copy and merge of a part.</summary>
+    [Fact]
+    public void M12_MaintenanceCachesCopyAndMerge()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Catalogue(md);
+            Assert.Equal(new[] { "EUR", "USD" }, md.Provider.GetCurrencyUnits().Select(u => u.Name));
+            md.Sql("INSERT INTO tblOption (name, value) VALUES ('lastchange', '2025-06-01T10:00:00Z')");
+            Assert.Equal(new DateTime(2025, 6, 1, 10, 0, 0, DateTimeKind.Utc).ToFileTimeUtc(), md.Provider.GetLastestAction());
+
+            var query = (QueryManager)md.Provider.Queries;
+            query.BeginQuery(new PartQueryExpression());
+            var parts = query.QueryParts(null).ToDictionary(p => p.Name);
+            md.Sql("UPDATE tblPart SET erpnr = 'ERP-X' WHERE partnr = 'CON-1'"); // the change date stays: the cached part is taken
+            string Erp() { query.ReloadQuery(); return query.QueryParts(null).Single(p => p.Name == "CON-1").Properties[FLEX_PROPERTY.T99RM_ERP_NUMBER].ValueHolder.StrVal; }
+            Assert.Equal("ERP-1", Erp());
+            md.Provider.ClearCache();
+            Assert.Equal("ERP-X", Erp());
+            var con = md.Provider.GetPart(parts["CON-1"].GuidVer);
+
+            md.Sql("DELETE FROM tblVariant WHERE id = (SELECT id FROM tblPart WHERE partnr = 'W-1')");
+            md.Provider.CleanUpDatabase();
+            Assert.Equal(0, Convert.ToInt32(md.Scalar("SELECT COUNT(*) FROM hpd_part WHERE uname = @p0", parts["W-1"].ID)));
+
+            md.Sql("UPDATE tblPart SET productgroup = @p0 WHERE partnr = 'TB-1'", (short)ProductGroups.Default);
+            md.Provider.RepairAndCompress();
+            Assert.Equal(0, Convert.ToInt32(md.Scalar("SELECT COUNT(*) FROM hpd_mapping WHERE guid = @p0", parts["TB-1"].ID)));
+
+            md.Sql("INSERT INTO tblPart (partnr, class) VALUES ('CON-1C', @p0)", (short)PlatformPartType.Unspecified);
+            md.Provider.CopyPartInternal(con.GuidVer, new GenericPart(Guid.NewGuid().ToString("N"), 1) { Name = "CON-1C" });
+            Assert.Equal((long)ProductGroups.ElecContact, Convert.ToInt64(md.Scalar("SELECT productgroup FROM tblPart WHERE partnr = 'CON-1C'")));
+
+            // the same connector from another library (its chunk in a memory library) merged into the catalogue part
+            foreach (var fp in new[] { FLEX_PROPERTY.T99RM_REVISION, FLEX_PROPERTY.T99RM_CLASS, FLEX_PROPERTY.MANUFACTURER, FLEX_PROPERTY.CUSTOM_MANUFACTURER_NAME, FLEX_PROPERTY.ORDER_NUMBERX, FLEX_PROPERTY.ORDER_NUMBER,
+                                       FLEX_PROPERTY.ARTICLE_NUMBER, FLEX_PROPERTY.PLATING, FLEX_PROPERTY.FUNCTION_TYPE, FLEX_PROPERTY.MATERIAL_CODE, FLEX_PROPERTY.SPECIFICATION, FLEX_PROPERTY.SEAL })
+                con.Properties[fp] = con.Properties[fp] ?? new Property(fp, new ValueHolder(""));
+            var other = new GenericPart(Guid.NewGuid().ToString("N"), 1000000) { Name = "CON-1", Category = new CategoryDynamic(CategoryType.Connector) };
+            other.Properties[FLEX_PROPERTY.T99RM_REVISION] = new Property(FLEX_PROPERTY.T99RM_REVISION, new ValueHolder("C"));
+            var memory = SimpleIoCContainer.GetInstance<QUADATO.Harness.Core.Library.Interfaces.IMemoryLibraryProvider>();
+            var source = (QUADATO.Harness.Core.Interfaces.IStorage)memory.StorageRead;
+            int w = source.StorageOpenWrite(other.GuidVer);
+            source.StorageSaveImmediately(w, "notes", System.Text.Encoding.UTF8.GetBytes("from elsewhere"));
+            source.StorageClose(w, true);
+            md.Provider.MergePart(con, other, source);
+            Assert.Equal(other.ID, md.Scalar("SELECT guid FROM hpd_mapping WHERE cpmpartid = (SELECT id FROM tblPart WHERE partnr = 'CON-1')"));
+            var merged = md.Provider.GetHighestVersionPart(other.ID);
+            Assert.Equal("C", merged.Properties[FLEX_PROPERTY.T99RM_REVISION].ValueHolder.StrVal);
+            int r = md.Provider.StorageRead.StorageOpenRead(merged.GuidVer);
+            Assert.Equal("from elsewhere", System.Text.Encoding.UTF8.GetString(md.Provider.StorageRead.StorageGetDataBuffer(r, "notes")));
+            md.Provider.StorageRead.StorageClose(r);
+        }
+    }
+
+    /// <summary>M11: materials and patterns are stored as hpd parts with their chunks (a diffuse bitmap) and read, updated and deleted.</summary>
+    [Fact]
+    public void M11_MaterialsAndPatterns()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            var mid = Guid.NewGuid();
+            Assert.True(md.Provider.RegisterMaterial(new QUADATO.Harness.Core.Appearance.Material { Id = mid, Version = 1, Name = "Steel", DiffuseMap = new System.Drawing.Bitmap(2, 3) }));
+            var m = md.Provider.GetMaterial(mid);
+            Assert.Equal("Steel", m.Name);
+            Assert.Equal(3, m.DiffuseMap.Height);
+            Assert.True(md.Provider.UpdateMaterial(new QUADATO.Harness.Core.Appearance.Material { Id = mid, Version = 2, Name = "Steel 2" }));
+            Assert.Equal("Steel 2", md.Provider.GetAllMaterials().Single().Name);
+            var pid = Guid.NewGuid();
+            Assert.True(md.Provider.RegisterPattern(new QUADATO.Harness.Core.Appearance.Pattern { Id = pid, Version = 1, Name = "Dots" }));
+            Assert.Equal("Dots", md.Provider.GetPattern(pid).Name);
+            Assert.True(md.Provider.DeleteMaterial(m));
+            Assert.Empty(md.Provider.GetAllMaterials());
+            Assert.Single(md.Provider.GetAllPatterns());
+        }
+    }
+
+    /// <summary>M10: reading the import flag of a part without 3D data builds its geometry: the fallback box from the part's width, height and depth, also when its macro cannot be exported (no CAD platform here).</summary>
+    [Fact]
+    public void M10_GeometryImportFallsBackToTheBoxOfThePart()
+    {
+        using (var md = new MasterDataBehindLicence())
+        {
+            md.ConnectBehindTheCheck();
+            Catalogue(md);
+            md.Sql("UPDATE tblPart SET graphicmacro = 'CON-1.ema' WHERE partnr = 'CON-1'");
+            var query = (QueryManager)md.Provider.Queries;
+            query.BeginQuery(new PartQueryExpression());
+            var storage = (MasterDataProxyStorage)md.Provider.StorageRead;
+            var parts = query.QueryParts(null).ToDictionary(p => p.Name);
+            foreach (var (name, size) in new[] { ("TB-1", "(0.005, 0.007, 0.006)"), ("CON-1", "(0.01, 0.03, 0.02)") }) // width, depth, height in m
+            {
+                int fid = storage.StorageOpenRead(parts[name].GuidVer);
+                storage.StorageGetDataBuffer(fid, "Imported3DFlag");
+                Assert.Equal(GeometryImportStatus.ImportedOnlyFallbackGeometry, storage.GetImportStatus(storage.GetCurrentFid(parts[name].GuidVer)));
+                var scene = new QUADATO.Harness.Graphics.Renderables.RenderableList();
+                QUADATO.Harness.Graphics.LibPartLoader.LoadEntityGraphics3D(null, null, fid, storage, scene, false, out var _);
+                Assert.Equal(size, scene.OfType<QUADATO.Harness.Graphics.Renderables.Lib3D.R3DBox>().Single().Size.ToString());
+                storage.StorageClose(fid, false);
+            }
         }
     }
 }
