@@ -30,19 +30,13 @@ public sealed class MasterDataBehindLicence : IDisposable
 {
     public static readonly Cpm Cpm = TableList.Cpm;
     public static readonly Hpd Hpd = TableList.HpdCpm;
-    private readonly System.Diagnostics.Process _server;
+    private readonly SqlServerFixture _server = new SqlServerFixture();
     public readonly MasterDataProvider Provider;
     public readonly Connection Connection;
 
     public MasterDataBehindLicence()
     {
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var exe = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.exe");
-        _server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" {port} \"{ContainerLibraryTests.TempDir()}\"") { UseShellExecute = false, RedirectStandardOutput = true });
-        Assert.StartsWith("listening", _server.StandardOutput.ReadLine());
+        int port = _server.Port;
         Connection = new Connection("QUADATO.Harness.StdProviders.dll", MasterDataProvider.PluginNameInternal);
         foreach (var (k, v) in new[] { (AdditionalInfoKeys.ServerName, $"127.0.0.1,{port}"), (AdditionalInfoKeys.DbName, "md"), (AdditionalInfoKeys.UserName, "sa"), (AdditionalInfoKeys.Password, "x") })
             Connection.AditionalInfo[k] = v;
@@ -124,7 +118,7 @@ public sealed class MasterDataBehindLicence : IDisposable
 
     public void Dispose()
     {
-        try { _server.Kill(); } catch (InvalidOperationException) { }
+        _server.Dispose();
         LibrarySystem.Provider = LibrarySystem.ProviderWrite = null;
     }
 }

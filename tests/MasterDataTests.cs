@@ -64,16 +64,9 @@ public class MasterDataTests
     [Fact]
     public void EmptyDatabaseGetsTheCatalogueTablesFromTheEmbeddedScript()
     {
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var exe = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.exe");
-        var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" {port} \"{ContainerLibraryTests.TempDir()}\"") { UseShellExecute = false, RedirectStandardOutput = true });
-        try
+        using (var server = new SqlServerFixture())
         {
-            Assert.StartsWith("listening", server.StandardOutput.ReadLine());
-            using (var con = new System.Data.SqlClient.SqlConnection($"Data Source=127.0.0.1,{port};Initial Catalog=md;User ID=sa;Password=x;Pooling=false"))
+            using (var con = new System.Data.SqlClient.SqlConnection($"Data Source=127.0.0.1,{server.Port};Initial Catalog=md;User ID=sa;Password=x;Pooling=false"))
             {
                 con.Open();
                 var tx = con.BeginTransaction();
@@ -88,7 +81,6 @@ public class MasterDataTests
                 tx.Commit();
             }
         }
-        finally { server.Kill(); }
     }
 
     [Theory]
