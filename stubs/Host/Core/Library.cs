@@ -88,7 +88,6 @@ namespace QUADATO.Harness.Core.Library
                 var candidate = Activator.CreateInstance(type);
                 if ((string)type.GetProperty("PluginName").GetValue(candidate) == cn.PluginName)
                     return (ILibraryProviderRead)candidate;
-                (candidate as IDisposable)?.Dispose();
             }
             throw new LibraryProviderConnectionException("No provider named " + cn.PluginName + " in " + cn.AssemblyFile);
         }
