@@ -11,7 +11,6 @@ namespace QUADATO.Harness.Common.Interfaces
 }
 
 namespace QUADATO.Harness.Common.Profiling { public static partial class ProfilingNamespace { } }
-namespace QUADATO.Harness.Common.Exceptions { public static partial class ExceptionsNamespace { } }
 
 namespace QUADATO.Harness.Common.Extensions
 {

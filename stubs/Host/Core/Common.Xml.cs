@@ -96,6 +96,4 @@ namespace QUADATO.Harness.Core.Utils
 }
 
 namespace QUADATO.Harness.Core.Library.Appearance { public static partial class LibraryAppearanceNamespace { } }
-namespace QUADATO.Harness.Core.Constants { public static partial class ConstantsNamespace { } }
 namespace QUADATO.Harness.Core.Enums { public static partial class EnumsNamespace { } }
-namespace QUADATO.Harness.Core.Extensions { public static partial class CoreExtensionsNamespace { } }

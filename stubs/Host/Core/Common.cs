@@ -116,4 +116,3 @@ namespace QUADATO.Harness.Core.Events
 
 namespace QUADATO.Harness.Core.Electrical { public static partial class ElectricalNamespace { } }
 namespace QUADATO.Harness.Core.Library.ObjMgr { public static partial class ObjMgrNamespace { } }
-namespace QUADATO.Harness.Core { public static partial class CoreNamespace { } }

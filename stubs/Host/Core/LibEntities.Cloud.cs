@@ -117,4 +117,3 @@ namespace QUADATO.Harness.Core.Monolithic.Logic
 }
 
 namespace QUADATO.Harness.Core.ModelData { public static partial class ModelDataNamespace { } }
-namespace QUADATO.Harness.Core.Library.Exceptions { public static partial class LibraryExceptionsNamespace { } }

@@ -55,7 +55,6 @@ namespace QUADATO.Harness.Graphics.Renderables
     public partial class RenderableList : List<RenderableBase> { }
 }
 
-namespace QUADATO.Harness.Graphics.Renderables.Common { public static partial class RenderablesCommonNamespace { } }
 
 namespace QUADATO.Harness.Graphics.Renderables.Lib3D
 {

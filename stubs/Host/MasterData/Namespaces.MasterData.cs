@@ -1,21 +1,11 @@
 // Stand-in for host namespaces the master-data library imports; each holds a marker type only, the types used live in the other files of this folder.
-namespace QUADATO.Harness.PlatformCore.Enums { internal static class PlatformCoreEnumsNamespace { } }
-namespace QUADATO.Harness.PlatformCore { internal static class PlatformCoreNamespace { } }
 namespace QUADATO.Harness.Core.Localization { internal static class CoreLocalizationNamespace { } }
-namespace QUADATO.Harness.PlatformCore.FunctionDefinitions { internal static class PlatformCoreFunctionDefinitionsNamespace { } }
-namespace QUADATO.Harness.Core.MultiLanguage { internal static class CoreMultiLanguageNamespace { } }
 namespace QUADATO.Harness.Core.Logging { internal static class CoreLoggingNamespace { } }
-namespace QUADATO.Harness.MathLib.Extensions { internal static class MathLibExtensionsNamespace { } }
 namespace QUADATO.Harness.Core.GenericDataObjects { internal static class CoreGenericDataObjectsNamespace { } }
-namespace QUADATO.Harness.PlatformCore.PlatformApi { internal static class PlatformCorePlatformApiNamespace { } }
 namespace QUADATO.Harness.PlatformCore.FunctionDefinitions.Abstractions { internal static class PlatformCoreFunctionDefinitionsAbstractionsNamespace { } }
 namespace QUADATO.Harness.Common.Utility { internal static class CommonUtilityNamespace { } }
-namespace QUADATO.Harness.PlatformCore.Interfaces { internal static class PlatformCoreInterfacesNamespace { } }
-namespace QUADATO.Harness.PlatformCore.Helpers { internal static class PlatformCoreHelpersNamespace { } }
 namespace QUADATO.Harness.IO.Extensions { internal static class IOExtensionsNamespace { } }
-namespace QUADATO.Harness.Graphics.GraphicsControls { internal static class GraphicsGraphicsControlsNamespace { } }
 namespace QUADATO.Harness.Core.Queries { internal static class CoreQueriesNamespace { } }
-namespace QUADATO.Harness.Core.Lrs { internal static class CoreLrsNamespace { } }
 namespace QUADATO.Harness.Core.Attributes { internal static class CoreAttributesNamespace { } }
 namespace QUADATO.Harness.Primitives { internal static class PrimitivesNamespace { } }
 namespace QUADATO.Harness.PlatformCore.Props { internal static class PlatformCorePropsNamespace { } }
@@ -25,9 +15,7 @@ namespace QUADATO.Harness.PlatformCore.FuncDefs { internal static class Platform
 namespace QUADATO.Harness.PlatformCore.Exceptions { internal static class PlatformCoreExceptionsNamespace { } }
 namespace QUADATO.Harness.PlatformCore.Cables { internal static class PlatformCoreCablesNamespace { } }
 namespace QUADATO.Harness.PlatformCore.Alternatives { internal static class PlatformCoreAlternativesNamespace { } }
-namespace QUADATO.Harness.MathLib.Graph.Converters.DOT { internal static class MathLibGraphConvertersDOTNamespace { } }
 namespace QUADATO.Harness.Graphics.Persistence { internal static class GraphicsPersistenceNamespace { } }
-namespace QUADATO.Harness.Graphics.Importers { internal static class GraphicsImportersNamespace { } }
 namespace QUADATO.Harness.Core.Serialization.FlexMemory { internal static class CoreSerializationFlexMemoryNamespace { } }
 namespace QUADATO.Harness.Core.PartSelection.QueryDefinitions { internal static class CorePartSelectionQueryDefinitionsNamespace { } }
 namespace QUADATO.Harness.Core.PartSelection { internal static class CorePartSelectionNamespace { } }
@@ -35,7 +23,5 @@ namespace QUADATO.Harness.Core.MasterData { internal static class CoreMasterData
 namespace QUADATO.Harness.Core.Map { internal static class CoreMapNamespace { } }
 namespace QUADATO.Harness.Core.Library.Enums { internal static class CoreLibraryEnumsNamespace { } }
 namespace QUADATO.Harness.Core.Library.Boms.Validation { internal static class CoreLibraryBomsValidationNamespace { } }
-namespace QUADATO.Harness.Core.Lampy { internal static class CoreLampyNamespace { } }
 namespace QUADATO.Harness.Core.Graphicals { internal static class CoreGraphicalsNamespace { } }
-namespace QUADATO.Harness.Core.Common.EntityTreeTraversers { internal static class CoreCommonEntityTreeTraversersNamespace { } }
 namespace QUADATO.Harness.Common.Base { internal static class CommonBaseNamespace { } }
