@@ -45,10 +45,7 @@ public class CloudServiceFixture : IDisposable
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CloudService.exe");
-        _server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port} \"{folder}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true });
-        Assert.StartsWith("listening", _server.StandardOutput.ReadLine());
-        Task.Run(() => _server.StandardOutput.ReadToEnd());
+        _server = SqlServerFixture.Start("CloudService.exe", port, folder, out port);
         Url = $"http://127.0.0.1:{port}/";
     }
 

@@ -34,13 +34,21 @@ public class SqlServerFixture : IDisposable
 
     public SqlServerFixture()
     {
-        var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.exe");
-        _server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" 0 \"{ContainerLibraryTests.TempDir()}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-        var line = _server.StandardOutput.ReadLine();
+        _server = Start("SqlServer.exe", 0, ContainerLibraryTests.TempDir(), out var port);
+        Port = port;
+    }
+
+    /// <summary>Starts a replacement in stubs/ (built beside the tests) as `mono EXE PORT FOLDER` and waits for its "listening on 127.0.0.1:PORT" line.</summary>
+    public static Process Start(string exe, int port, string folder, out int listeningPort)
+    {
+        var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe);
+        var server = Process.Start(new ProcessStartInfo("mono", $"\"{path}\" {port} \"{folder}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+        var line = server.StandardOutput.ReadLine();
         Assert.StartsWith("listening", line);
-        Port = int.Parse(line.Substring(line.LastIndexOf(':') + 1));
-        Task.Run(() => _server.StandardOutput.ReadToEnd());
-        Task.Run(() => _server.StandardError.ReadToEnd());
+        listeningPort = int.Parse(line.Substring(line.LastIndexOf(':') + 1).TrimEnd('/'));
+        Task.Run(() => server.StandardOutput.ReadToEnd());
+        Task.Run(() => server.StandardError.ReadToEnd());
+        return server;
     }
 
     /// <summary>A Connection as SqlSettings.ExportConnection makes it.</summary>
