@@ -24,7 +24,7 @@ using Xunit;
 /// <summary>
 /// A master-data provider made by the host's loader, on a database of the SQL Server replacement,
 /// with what Connect builds after the licence check (which stays "no") run step by step: the same
-/// private steps in Connect's order, and LibrarySystem.Provider set as the host sets it.
+/// private steps in Connect's order, on the provider the loader made active.
 /// </summary>
 public sealed class MasterDataBehindLicence : IDisposable
 {
@@ -42,8 +42,9 @@ public sealed class MasterDataBehindLicence : IDisposable
             Connection.AditionalInfo[k] = v;
         Connection.AditionalInfo[AdditionalInfoKeys.NoGui] = true;
         Connection.AditionalInfo[AdditionalInfoKeys.NoSave] = true;
-        Provider = (MasterDataProvider)LibrarySystem.CreateProvider(Connection);
-        LibrarySystem.Provider = LibrarySystem.ProviderWrite = Provider;
+        // The host's loader makes the provider active and connects it; Connect stops at the licence check.
+        Assert.Throws<QUADATO.Harness.Core.Library.Exceptions.LibraryProviderNotSupportMasterException>(() => LibrarySystem.Open(Connection, false));
+        Provider = (MasterDataProvider)LibrarySystem.Provider;
     }
 
     public object Call(string method, params object[] args) =>
@@ -52,7 +53,6 @@ public sealed class MasterDataBehindLicence : IDisposable
     /// <summary>Connect(connection, false) from the line after the licence check on.</summary>
     public void ConnectBehindTheCheck()
     {
-        typeof(MasterDataProvider).GetProperty(nameof(MasterDataProvider.ActiveConnection)).SetValue(Provider, Connection);
         using (IDbTransaction tx = SqlHelper.BeginTransaction(Connection, IsolationLevel.Serializable))
         {
             var permission = SqlHelper.CheckPermissions(tx, Hpd.Tables().Concat(Cpm.Tables()));
@@ -165,6 +165,10 @@ public class MasterDataJobsTests
         md.Sql("UPDATE tblVariant SET outerdiameter = '2.5 mm', wirecrosssection = '0.5', wirecrosssectionunit = 1 WHERE id = @p0", wire);
         md.Sql("INSERT INTO tblFunctionTemplate (id, pos, variant, connectionDesignation, functiondefcategory, functiondefgroup, functiondefid, terminalNr) VALUES (@p0, 1, '', 'RDBK', @p1, @p2, @p3, '0.5')", wire, (short)FuncDefCategory.WIRING, (short)FuncDefGroup.CONNECTED, (short)FuncDefId.WIRE);
         md.Part("TB-1", ProductTopGroups.Electric, ProductGroups.Gerätetechnik, ProductSubGroups.Untypisiert, "width,height,depth", 5.0, 6.0, 7.0);
+        int cable = md.Part("CAB-1", ProductTopGroups.Electric, ProductGroups.Coax_KabelStil, ProductSubGroups.Und, "externalDocument1", "http://docs/cab.pdf");
+        md.Sql("UPDATE tblVariant SET outerdiameter = '5 mm' WHERE id = @p0", cable);
+        foreach (var (pos, colour) in new[] { (1, "RD"), (2, "BK") })
+            md.Sql("INSERT INTO tblFunctionTemplate (id, pos, variant, connectionDesignation, functiondefcategory, functiondefgroup, functiondefid, terminalNr) VALUES (@p0, @p1, '', @p2, @p3, @p4, @p5, '0.35')", cable, (short)pos, colour, (short)FuncDefCategory.WIRING, (short)FuncDefGroup.CONNECTED, (short)FuncDefId.WIRE);
         int list = md.Sql("INSERT INTO tblAccessoryList (name, createdate, lastchangedate, createuser, lastchangeuser) VALUES ('ACC-1', @p0, @p0, 'anna', 'ben')", new DateTime(2025, 1, 2));
         md.Sql("INSERT INTO tblAccessoryListPosition (id, pos, partnr, variant) VALUES (@p0, 1, 'CON-1', '')", list);
     }
@@ -183,7 +187,7 @@ public class MasterDataJobsTests
             var lists = new GenericPartDict();
             Assert.True(md.Provider.GetParts(new Category("Accessory lists", CategoryType.AccessoryList), lists));
             var parts = found.Concat(lists.Values).ToDictionary(p => p.Name, p => md.Provider.GetPart(p.GuidVer));
-            Assert.Equal(new[] { "ACC-1", "CON-1", "TB-1", "W-1" }, parts.Keys.OrderBy(n => n));
+            Assert.Equal(new[] { "ACC-1", "CAB-1", "CON-1", "TB-1", "W-1" }, parts.Keys.OrderBy(n => n));
             var con = parts["CON-1"];
             Assert.Equal(CategoryType.Connector, con.PartType);
             Assert.Equal(found.Single(p => p.Name == "CON-1").GuidVer, con.GuidVer);
@@ -202,6 +206,8 @@ public class MasterDataJobsTests
             Assert.Equal(0.0025, wire.Properties[FLEX_PROPERTY.PC_DIAMETER].ValueHolder.NumVal, 9);
             Assert.Equal(0.5, wire.Properties[FLEX_PROPERTY.CORE_DIAMETER].ValueHolder.NumVal, 9);
             Assert.Equal(CategoryType.InstallationMaterial, parts["TB-1"].PartType);
+            Assert.Equal(CategoryType.ElectricalCoreCable, parts["CAB-1"].PartType);
+            Assert.Equal(0.005, parts["CAB-1"].Properties[FLEX_PROPERTY.T99RM_DIAMETER].ValueHolder.NumVal, 9);
             var list = parts["ACC-1"];
             Assert.Equal(CategoryType.AccessoryList, list.PartType);
             Assert.Equal(con.Name, list.Links.Single().PartName);
@@ -233,7 +239,7 @@ public class MasterDataJobsTests
             Assert.Equal(new[] { "sealed" }, con.Tags);
 
             var names = md.Provider.GetAllPartNames();
-            Assert.Equal(new[] { "ACC-1", "CON-1", "TB-1", "W-1" }, names.Select(n => n.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "ACC-1", "CAB-1", "CON-1", "TB-1", "W-1" }, names.Select(n => n.Name).OrderBy(n => n));
             Assert.Equal(con.ID, names.Single(n => n.Name == "CON-1").GUID);
             Assert.Equal(CategoryType.Connector, md.Provider.GetPartCategories("CON-1", "").Single());
             Assert.Equal(new[] { "sealed" }, md.Provider.GetAllTags());
@@ -252,10 +258,11 @@ public class MasterDataJobsTests
             {
                 md.ConnectBehindTheCheck();
                 Catalogue(md);
+                md.Part("CON-P", ProductTopGroups.Electric, ProductGroups.ElecContact, ProductSubGroups.Plug, "manufacturer", "PHOENIX");
                 var tree = new CategoryList();
                 Assert.True(md.Provider.GetCategories(tree, null));
-                // per type a category and one below it per manufacturer (none but the connector's ACME)
-                Assert.Equal(new[] { CategoryType.Connector, CategoryType.SingleWire, CategoryType.InstallationMaterial }.SelectMany(t => new[] { t + ":1:", t + ":2:" + (t == CategoryType.Connector ? "ACME" : "") }).OrderBy(x => x),
+                // per type a category and one below it per manufacturer (none but the connectors' ACME and PHOENIX)
+                Assert.Equal(new[] { CategoryType.Connector, CategoryType.SingleWire, CategoryType.InstallationMaterial, CategoryType.ElectricalCoreCable }.SelectMany(t => t == CategoryType.Connector ? new[] { t + ":1:", t + ":2:ACME", t + ":2:PHOENIX" } : new[] { t + ":1:", t + ":2:" }).OrderBy(x => x),
                              tree.Cast<CategoryDynamic>().Select(c => c.Type + ":" + c.TreeLevels.Count + ":" + (c.TreeLevels.Count > 1 ? c.TreeLevels[1] : "")).OrderBy(x => x));
                 var acme = (CategoryDynamic)tree.Single(c => c.Path.EndsWith("\\ACME"));
                 Assert.Equal(CategoryType.Connector, acme.Type);
@@ -298,9 +305,6 @@ public class MasterDataJobsTests
             Assert.Equal(new[] { "A", "B", "C" }, super.Pins.Select(p => p.ConnectionPointDesignations.Single()));
             storage.StorageClose(fid);
 
-            int cable = md.Part("CAB-1", ProductTopGroups.Electric, ProductGroups.Coax_KabelStil, ProductSubGroups.Und, "externalDocument1", "http://docs/cab.pdf");
-            foreach (var (pos, colour) in new[] { (1, "RD"), (2, "BK") })
-                md.Sql("INSERT INTO tblFunctionTemplate (id, pos, variant, connectionDesignation, functiondefcategory, functiondefgroup, functiondefid, terminalNr) VALUES (@p0, @p1, '', @p2, @p3, @p4, @p5, '0.35')", cable, (short)pos, colour, (short)FuncDefCategory.WIRING, (short)FuncDefGroup.CONNECTED, (short)FuncDefId.WIRE);
             query.BeginQuery(Query(SystemPropertiesIds.PartType, Comparation.Equal, new ValueHolder((double)CategoryType.ElectricalCoreCable)));
             fid = storage.StorageOpenRead(query.QueryParts(null).Single().GuidVer);
             var structure = (CableEntRoot)FileManager.DeserializeObject(storage.StorageGetDataBuffer(fid, "cable_structure"));
@@ -309,6 +313,9 @@ public class MasterDataJobsTests
             Assert.Equal(0.35, wires[0].CoreSize.ValueHolder.NumVal, 9);
             var docs = (AttachedDocInfoList)FileManager.DeserializeObject(storage.StorageGetDataBuffer(fid, "Attached_Doc"));
             Assert.Equal("http://docs/cab.pdf", docs.Single().Url);
+            storage.StorageClose(fid);
+            fid = storage.StorageOpenRead(query.QueryParts(null).Single().GuidVer); // read again
+            Assert.Equal(2, ((CableEntRoot)FileManager.DeserializeObject(storage.StorageGetDataBuffer(fid, "cable_structure"))).Children.OfType<CableEntInsulator>().Single().Children.Count);
             storage.StorageClose(fid);
 
             md.Sql("INSERT INTO tblAssembly (id, pos, variant, count, partnr, parentvariant) SELECT id, 1, '', 2, 'TB-1', '' FROM tblPart WHERE partnr = 'CON-1'");
@@ -332,10 +339,6 @@ public class MasterDataJobsTests
             var query = (QueryManager)md.Provider.Queries;
             query.BeginQuery(Query(SystemPropertiesIds.PartType, Comparation.Equal, new ValueHolder((double)CategoryType.Connector)));
             var con = md.Provider.GetPart(query.QueryParts(null).Single().GuidVer);
-            // The host's connector entity carries these properties (the stand-in's new entity has only its status).
-            foreach (var fp in new[] { FLEX_PROPERTY.T99RM_CLASS, FLEX_PROPERTY.MANUFACTURER, FLEX_PROPERTY.CUSTOM_MANUFACTURER_NAME, FLEX_PROPERTY.ORDER_NUMBERX, FLEX_PROPERTY.ORDER_NUMBER,
-                                       FLEX_PROPERTY.ARTICLE_NUMBER, FLEX_PROPERTY.PLATING, FLEX_PROPERTY.FUNCTION_TYPE, FLEX_PROPERTY.MATERIAL_CODE, FLEX_PROPERTY.SPECIFICATION, FLEX_PROPERTY.SEAL })
-                con.Properties[fp] = con.Properties[fp] ?? new Property(fp, new ValueHolder(""));
             con.Properties[FLEX_PROPERTY.T99RM_ERP_NUMBER] = new Property(FLEX_PROPERTY.T99RM_ERP_NUMBER, new ValueHolder("ERP-2"));
             con.Properties[FLEX_PROPERTY.T99RM_REVISION] = new Property(FLEX_PROPERTY.T99RM_REVISION, new ValueHolder("B"));
             md.Provider.UpdatePart(con);
@@ -348,7 +351,7 @@ public class MasterDataJobsTests
         }
     }
 
-    /// <summary>M7: parts read are validated by their category's rules (here a connector without the properties its rules require, a terminal block without rules) and the result is stored in hpd_part.valid.</summary>
+    /// <summary>M7: parts read are validated by their category's rules (here a connector and a cable without the properties their rules require, a terminal block without rules) and the result is stored in hpd_part.valid.</summary>
     [Fact]
     public void M7_ValidationStateOfAPartRead()
     {
@@ -363,6 +366,8 @@ public class MasterDataJobsTests
             Assert.Equal(false, md.Scalar("SELECT valid FROM hpd_part WHERE uname = @p0", parts["CON-1"].ID));
             Assert.Equal(PartValidationState.VALID, parts["TB-1"].ValidationState);
             Assert.Equal(true, md.Scalar("SELECT valid FROM hpd_part WHERE uname = @p0", parts["TB-1"].ID));
+            Assert.Equal(false, md.Scalar("SELECT valid FROM hpd_part WHERE uname = @p0", parts["CAB-1"].ID)); // no OuterDiaMax in the catalogue
+            Assert.False(parts["CAB-1"].Properties[FLEX_PROPERTY.T99RM_DIAMETER].Tag.ContainsKey("InvalidProperty")); // its wires fit in it
         }
     }
 
@@ -426,9 +431,6 @@ public class MasterDataJobsTests
             Assert.Equal((long)ProductGroups.ElecContact, Convert.ToInt64(md.Scalar("SELECT productgroup FROM tblPart WHERE partnr = 'CON-1C'")));
 
             // the same connector from another library (its chunk in a memory library) merged into the catalogue part
-            foreach (var fp in new[] { FLEX_PROPERTY.T99RM_REVISION, FLEX_PROPERTY.T99RM_CLASS, FLEX_PROPERTY.MANUFACTURER, FLEX_PROPERTY.CUSTOM_MANUFACTURER_NAME, FLEX_PROPERTY.ORDER_NUMBERX, FLEX_PROPERTY.ORDER_NUMBER,
-                                       FLEX_PROPERTY.ARTICLE_NUMBER, FLEX_PROPERTY.PLATING, FLEX_PROPERTY.FUNCTION_TYPE, FLEX_PROPERTY.MATERIAL_CODE, FLEX_PROPERTY.SPECIFICATION, FLEX_PROPERTY.SEAL })
-                con.Properties[fp] = con.Properties[fp] ?? new Property(fp, new ValueHolder(""));
             var other = new GenericPart(Guid.NewGuid().ToString("N"), 1000000) { Name = "CON-1", Category = new CategoryDynamic(CategoryType.Connector) };
             other.Properties[FLEX_PROPERTY.T99RM_REVISION] = new Property(FLEX_PROPERTY.T99RM_REVISION, new ValueHolder("C"));
             var memory = SimpleIoCContainer.GetInstance<QUADATO.Harness.Core.Library.Interfaces.IMemoryLibraryProvider>();

@@ -92,13 +92,13 @@ namespace QUADATO.Harness.Core.Library
             throw new LibraryProviderConnectionException("No provider named " + cn.PluginName + " in " + cn.AssemblyFile);
         }
 
-        /// <summary>Loads and connects the provider; a writable one becomes the active Provider.</summary>
+        /// <summary>Loads the provider, makes a writable one the active Provider and connects it.</summary>
         public static ILibraryProviderRead Open(Connection cn, bool readOnly)
         {
             var provider = CreateProvider(cn);
-            provider.Connect(cn, readOnly);
             if (provider is ILibraryProvider)
                 Provider = ProviderWrite = (ILibraryProvider)provider;
+            provider.Connect(cn, readOnly);
             return provider;
         }
     }

@@ -136,7 +136,7 @@ namespace QUADATO.Harness.Core.Logic
         {
             return new PartQueryExpression
             {
-                PropertyPart = new TermList(PropertyPart.Where(t => t != null && t.Count > 0).Select(t => new Term(t.Where(c => c != null)))),
+                PropertyPart = new TermList(PropertyPart.Where(t => t != null && t.Count > 0).Select(t => { var copy = new Term(t.Operator); copy.AddRange(t.Where(c => c != null)); return copy; })),
                 CategoryPart = new Term(CategoryPart?.Where(c => c != null) ?? Enumerable.Empty<Clause>()),
             };
         }

@@ -186,7 +186,7 @@ namespace QUADATO.Harness.Core.Library
         /// <summary>Drops children without a name.</summary>
         public void PruneChildren() { Children.RemoveAll(c => c.Name == null); Children.ForEach(c => c.PruneChildren()); }
 
-        /// <summary>One category per node below the root, its query the conditions on the path.</summary>
+        /// <summary>One category per node below the root, its query the conditions on the path, all of which hold.</summary>
         public IEnumerable<CategoryDynamic> GetCategoryTree()
         {
             foreach (var child in Children)
@@ -194,12 +194,9 @@ namespace QUADATO.Harness.Core.Library
                 var path = new List<CategoryDynamicTreeItem>();
                 for (var n = child; n != null && n.Parent != null; n = n.Parent) path.Insert(0, n);
                 var query = new PartQueryExpression();
-                foreach (var n in path)
-                {
-                    var term = new Term(Operator.And);
-                    term.Add(new Clause(n.Data, Comparation.Equal));
-                    query.Add(term);
-                }
+                var term = new Term(Operator.And);
+                term.AddRange(path.Select(n => new Clause(n.Data, n.Data.PropDef.DataType == typeof(string) ? Comparation.LIKE : Comparation.Equal))); // text is equal by LIKE
+                query.Add(term);
                 // A category below a part-type level is of that type.
                 var typeNode = path.LastOrDefault(n => n.Data?.PropDef == SystemPropertiesIds.PartType);
                 yield return new CategoryDynamic(string.Join("\\", path.Select(n => n.Name)), query) { TreeLevels = path.Select(n => n.Name).ToList(), Type = typeNode == null ? CategoryType.Part : (CategoryType)(int)typeNode.Data.ValueHolder.NumVal };
@@ -237,7 +234,7 @@ namespace QUADATO.Harness.Core.Library
             {
                 if (parent != null)
                 {
-                    foreach (var t in parent.PartQuery) cat.PartQuery.Add(t);
+                    cat.PartQuery.PropertyPart.Single().InsertRange(0, parent.PartQuery.SelectMany(t => t));
                     cat.TreeLevels.InsertRange(0, parent.TreeLevels);
                     cat.Path = string.IsNullOrEmpty(parent.Path) ? cat.Path : parent.Path + "\\" + cat.Path;
                 }
