@@ -389,8 +389,8 @@ public class SqlServerLibraryTests : IClassFixture<SqlServerFixture>
     public void S12_AnOlderLibraryIsUpgradedThroughTheUpgradeForm()
     {
         Fill("s12");
-        // as version 9016 left it: no part.valid, links by the child part's id
-        _sql.Sql("s12", "UPDATE dbconfig SET version = 9016; ALTER TABLE part DROP COLUMN valid; DROP TABLE link;"
+        // as version 9016 left it: no part.valid, links by the child part's id; Bolt's properties as 9001 left them
+        _sql.Sql("s12", $"UPDATE dbconfig SET version = 9016; UPDATE part SET props_version = 9001 WHERE uname = N'{Bolt}'; ALTER TABLE part DROP COLUMN valid; DROP TABLE link;"
             + " CREATE TABLE link (id int IDENTITY(1,1) PRIMARY KEY, id_parent int NOT NULL, id_child int NOT NULL, type int NOT NULL, count float NOT NULL DEFAULT 1, unit int NOT NULL DEFAULT 1, placement nvarchar(50));"
             + " CREATE UNIQUE INDEX _child ON link (id_parent, id_child);"
             + $" INSERT INTO link (id_parent, id_child, type) SELECT n.id, b.id, 0 FROM part n, part b WHERE n.uname = N'{Nut}' AND b.uname = N'{Bolt}'");
@@ -410,5 +410,6 @@ public class SqlServerLibraryTests : IClassFixture<SqlServerFixture>
         }
         Assert.Equal(new object[] { 9022 }, _sql.Sql("s12", "SELECT version FROM dbconfig"));
         Assert.Equal(new object[] { true, true }, _sql.Sql("s12", "SELECT valid FROM part"));
+        Assert.Equal(new object[] { 9003, 9003 }, _sql.Sql("s12", "SELECT props_version FROM part"));
     }
 }

@@ -149,7 +149,7 @@ namespace QUADATO.Harness.StdProviders.SQL
             }
 
             int progress = 0;
-            _upgradForm.SetMaximum(partsData.Count);
+            _upgradForm.SetMaximum(2 * partsData.Count);
             var parts = new List<GenericPart>(partsData.Count);
             foreach (var part in partsData)
             {
