@@ -317,7 +317,7 @@ public class XmlLibraryTests
     {
         var path = Create();
         Open(path).RegisterPart(Part(G1, "Bolt"));
-        MakeOld(path, 9012, 9000);
+        MakeOld(path, 6002, 9001);
         Assert.Throws<Exception>(() => AsUser(f => ((Button)f.Controls.Find("btnCancel", true)[0]).PerformClick(), () => Open(path)));
         ApplicationInfo.ApplicationName = "Api";
         try { Assert.Throws<LibraryProviderWrongVersionException>(() => Open(path)); }

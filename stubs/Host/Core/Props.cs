@@ -96,7 +96,7 @@ namespace QUADATO.Harness.Core.Props
             return pd != null && pd.Type.HasFlag(PROP_TYPE.System_Property) && Enum.TryParse(pd.Name, out fp) && Enum.IsDefined(typeof(FLEX_PROPERTY), fp) ? fp : FLEX_PROPERTY.NONE;
         }
 
-        public IEnumerable<PropDef> GetSystemPropDefs() { return Enum.GetValues(typeof(FLEX_PROPERTY)).Cast<FLEX_PROPERTY>().Where(f => f >= 0).Select(f => this[f]); }
+        public IEnumerable<PropDef> GetSystemPropDefs() { return Enum.GetValues(typeof(FLEX_PROPERTY)).Cast<FLEX_PROPERTY>().Where(f => f >= 0).Distinct().Select(f => this[f]); }
 
         /// <summary>Old system property names mapped to their current ones (none in the stand-in).</summary>
         public Dictionary<string, string> GetNamesGuids() { return new Dictionary<string, string>(); }
