@@ -45,7 +45,8 @@ public static partial class Program
             foreach (var op in Split(args.Skip(next).ToList()))
                 Run(provider, op[0], op.Skip(1).ToList());
             backing?.Flush();
-            (provider as QUADATO.Harness.StdProviders.SQL.SqlServerLibraryProvider)?.Dispose(); // the host closes it: releases its lock
+            (provider as IDisposable)?.Dispose(); // the host closes every provider it opened: releases its lock
+            afterClose?.Invoke();
             return 0;
         }
         catch (Exception e)
@@ -160,6 +161,8 @@ public static partial class Program
         };
     }
 
+    private static Action afterClose; // xoldformat: the file is rewritten once the library is closed (closing saves it)
+
     /// <summary>Rewrites the library file's tables as an older program version left them.</summary>
     private static void XmlOldFormat(string path, int dbVersion, int propsVersion)
     {
@@ -200,6 +203,7 @@ public static partial class Program
         {
             case "register": rw.RegisterPart(MakePart(a)); Console.WriteLine("registered " + a[0] + "_" + a[1]); break;
             case "update": rw.UpdatePart(MakePart(a)); Console.WriteLine("updated " + a[0] + "_" + a[1]); break;
+            case "remove" when lib.GetPart(new GUIDVer(a[0], int.Parse(a[1]))) == null: Print(null); break;
             case "remove": rw.RemovePart(lib.GetPart(new GUIDVer(a[0], int.Parse(a[1]))), true); Console.WriteLine("removed " + a[0] + "_" + a[1]); break;
             case "show": Print(lib.GetPart(new GUIDVer(a[0], int.Parse(a[1])))); break;
             case "versions":
@@ -313,7 +317,8 @@ public static partial class Program
                 for (int i = 0; i + 2 < a.Count; i += 3)
                 {
                     var fp = Enum.TryParse(a[i], out FLEX_PROPERTY f) ? (PropDef)f : new PropDef(a[i]);
-                    var clause = new QUADATO.Harness.Core.Logic.Clause(new Property(fp, new ValueHolder(a[i + 2])), (Comparation)Enum.Parse(typeof(Comparation), a[i + 1], true));
+                    var value = fp == FLEX_PROPERTY.PART_TYPE ? ((int)ParseType(a[i + 2])).ToString() : a[i + 2]; // the provider compares the type's number
+                    var clause = new QUADATO.Harness.Core.Logic.Clause(new Property(fp, new ValueHolder(value)), (Comparation)Enum.Parse(typeof(Comparation), a[i + 1], true));
                     if (fp.Name == FLEX_PROPERTY.PART_TYPE.ToString()) expr.CategoryPart.Add(clause); else term.Add(clause);
                 }
                 if (term.Count > 0) expr.PropertyPart.Add(term);
@@ -366,7 +371,7 @@ public static partial class Program
                 break;
             case "xtags": Console.WriteLine("tags: " + string.Join(", ", rw.GetAllTags().OrderBy(t => t))); break;
             case "xdeltag": rw.DeleteTag(a[0]); Console.WriteLine("deleted tag " + a[0]); break;
-            case "xoldformat": XmlOldFormat((string)lib.ActiveConnection.AditionalInfo["LibPath"], int.Parse(a[0]), int.Parse(a[1])); Console.WriteLine("library now at " + a[0] + ", parts at " + a[1]); break;
+            case "xoldformat": afterClose = () => XmlOldFormat((string)lib.ActiveConnection.AditionalInfo["LibPath"], int.Parse(a[0]), int.Parse(a[1])); Console.WriteLine("library now at " + a[0] + ", parts at " + a[1]); break;
             case "xlock": Console.WriteLine("lock failed: " + rw.LockLibrary()); break;
             case "xreadonly": Console.WriteLine("read-only: " + lib.IsLibraryReadOnly); break;
             case "xsettings":
@@ -388,6 +393,7 @@ public static partial class Program
                     form.Controls.Add((System.Windows.Forms.Control)shown);
                     form.Show();
                     shown.LoadFromConnection(given);
+                    System.Windows.Forms.Application.DoEvents(); // lets the form paint before it is read back
                     var problems = new StringBuilder();
                     Console.WriteLine("valid: " + shown.ValidateData(problems) + " " + problems.ToString().Trim());
                     var exported = shown.ExportConnection();
