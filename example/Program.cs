@@ -203,8 +203,10 @@ public static partial class Program
         {
             case "register": rw.RegisterPart(MakePart(a)); Console.WriteLine("registered " + a[0] + "_" + a[1]); break;
             case "update": rw.UpdatePart(MakePart(a)); Console.WriteLine("updated " + a[0] + "_" + a[1]); break;
-            case "remove" when lib.GetPart(new GUIDVer(a[0], int.Parse(a[1]))) == null: Print(null); break;
-            case "remove": rw.RemovePart(lib.GetPart(new GUIDVer(a[0], int.Parse(a[1]))), true); Console.WriteLine("removed " + a[0] + "_" + a[1]); break;
+            case "remove":
+                var gone = lib.GetPart(new GUIDVer(a[0], int.Parse(a[1])));
+                if (gone == null) Print(null); else { rw.RemovePart(gone, true); Console.WriteLine("removed " + a[0] + "_" + a[1]); }
+                break;
             case "show": Print(lib.GetPart(new GUIDVer(a[0], int.Parse(a[1])))); break;
             case "versions":
                 var list = new GenericPartList();
