@@ -64,7 +64,7 @@ namespace QUADATO.Harness.Core.Logic
     {
         public Term() { }
         public Term(Operator op) { Operator = op; }
-        public Term(IEnumerable<Clause> clauses) : base(clauses) { }
+        public Term(IEnumerable<Clause> clauses, Operator op = Operator.And) : base(clauses) { Operator = op; }
         public Operator Operator { get; }
         public IEnumerable<Clause> Iterator { get { return this; } }
 
@@ -136,7 +136,7 @@ namespace QUADATO.Harness.Core.Logic
         {
             return new PartQueryExpression
             {
-                PropertyPart = new TermList(PropertyPart.Where(t => t != null && t.Count > 0).Select(t => { var copy = new Term(t.Operator); copy.AddRange(t.Where(c => c != null)); return copy; })),
+                PropertyPart = new TermList(PropertyPart.Where(t => t != null && t.Count > 0).Select(t => new Term(t.Where(c => c != null), t.Operator))),
                 CategoryPart = new Term(CategoryPart?.Where(c => c != null) ?? Enumerable.Empty<Clause>()),
             };
         }

@@ -194,9 +194,7 @@ namespace QUADATO.Harness.Core.Library
                 var path = new List<CategoryDynamicTreeItem>();
                 for (var n = child; n != null && n.Parent != null; n = n.Parent) path.Insert(0, n);
                 var query = new PartQueryExpression();
-                var term = new Term(Operator.And);
-                term.AddRange(path.Select(n => new Clause(n.Data, n.Data.PropDef.DataType == typeof(string) ? Comparation.LIKE : Comparation.Equal))); // text is equal by LIKE
-                query.Add(term);
+                query.Add(new Term(path.Select(n => new Clause(n.Data, n.Data.PropDef.DataType == typeof(string) ? Comparation.LIKE : Comparation.Equal)))); // text is equal by LIKE
                 // A category below a part-type level is of that type.
                 var typeNode = path.LastOrDefault(n => n.Data?.PropDef == SystemPropertiesIds.PartType);
                 yield return new CategoryDynamic(string.Join("\\", path.Select(n => n.Name)), query) { TreeLevels = path.Select(n => n.Name).ToList(), Type = typeNode == null ? CategoryType.Part : (CategoryType)(int)typeNode.Data.ValueHolder.NumVal };
