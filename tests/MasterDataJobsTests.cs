@@ -164,6 +164,7 @@ public class MasterDataJobsTests
         int wire = md.Part("W-1", ProductTopGroups.Electric, ProductGroups.Litze, ProductSubGroups.Und);
         md.Sql("UPDATE tblVariant SET outerdiameter = '2.5 mm', wirecrosssection = '0.5', wirecrosssectionunit = 1 WHERE id = @p0", wire);
         md.Sql("INSERT INTO tblFunctionTemplate (id, pos, variant, connectionDesignation, functiondefcategory, functiondefgroup, functiondefid, terminalNr) VALUES (@p0, 1, '', 'RDBK', @p1, @p2, @p3, '0.5')", wire, (short)FuncDefCategory.WIRING, (short)FuncDefGroup.CONNECTED, (short)FuncDefId.WIRE);
+        md.Part("W-2", ProductTopGroups.Electric, ProductGroups.Litze, ProductSubGroups.Und); // no WIRE row: its cross-section is missing
         md.Part("TB-1", ProductTopGroups.Electric, ProductGroups.Gerätetechnik, ProductSubGroups.Untypisiert, "width,height,depth", 5.0, 6.0, 7.0);
         int cable = md.Part("CAB-1", ProductTopGroups.Electric, ProductGroups.Coax_KabelStil, ProductSubGroups.Und, "externalDocument1", "http://docs/cab.pdf");
         md.Sql("UPDATE tblVariant SET outerdiameter = '5 mm' WHERE id = @p0", cable);
@@ -187,7 +188,7 @@ public class MasterDataJobsTests
             var lists = new GenericPartDict();
             Assert.True(md.Provider.GetParts(new Category("Accessory lists", CategoryType.AccessoryList), lists));
             var parts = found.Concat(lists.Values).ToDictionary(p => p.Name, p => md.Provider.GetPart(p.GuidVer));
-            Assert.Equal(new[] { "ACC-1", "CAB-1", "CON-1", "TB-1", "W-1" }, parts.Keys.OrderBy(n => n));
+            Assert.Equal(new[] { "ACC-1", "CAB-1", "CON-1", "TB-1", "W-1", "W-2" }, parts.Keys.OrderBy(n => n));
             var con = parts["CON-1"];
             Assert.Equal(CategoryType.Connector, con.PartType);
             Assert.Equal(found.Single(p => p.Name == "CON-1").GuidVer, con.GuidVer);
@@ -233,13 +234,13 @@ public class MasterDataJobsTests
             md.Sql("INSERT INTO tblAttribute (id, pos, class, val) VALUES (1, 1, 0, 'sealed')");
             var query = (QueryManager)md.Provider.Queries;
             query.BeginQuery(Query(SystemPropertiesIds.PartType, Comparation.Equal, new ValueHolder((double)CategoryType.SingleWire)));
-            Assert.Equal("W-1", query.QueryParts(null).Single().Name);
+            Assert.Equal(new[] { "W-1", "W-2" }, query.QueryParts(null).Select(p => p.Name).OrderBy(n => n));
             query.BeginQuery(Query(SystemPropertiesIds.PartType, Comparation.Equal, new ValueHolder((double)CategoryType.Connector)));
             var con = query.QueryParts(null).Single();
             Assert.Equal(new[] { "sealed" }, con.Tags);
 
             var names = md.Provider.GetAllPartNames();
-            Assert.Equal(new[] { "ACC-1", "CAB-1", "CON-1", "TB-1", "W-1" }, names.Select(n => n.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "ACC-1", "CAB-1", "CON-1", "TB-1", "W-1", "W-2" }, names.Select(n => n.Name).OrderBy(n => n));
             Assert.Equal(con.ID, names.Single(n => n.Name == "CON-1").GUID);
             Assert.Equal(CategoryType.Connector, md.Provider.GetPartCategories("CON-1", "").Single());
             Assert.Equal(new[] { "sealed" }, md.Provider.GetAllTags());
@@ -351,7 +352,7 @@ public class MasterDataJobsTests
         }
     }
 
-    /// <summary>M7: parts read are validated by their category's rules (here a connector and a cable without the properties their rules require, a terminal block without rules) and the result is stored in hpd_part.valid.</summary>
+    /// <summary>M7: parts read are validated by their category's rules (here a connector and a cable without the properties their rules require, a wire without its cross-section, a terminal block without rules) and the result is stored in hpd_part.valid.</summary>
     [Fact]
     public void M7_ValidationStateOfAPartRead()
     {
@@ -364,6 +365,7 @@ public class MasterDataJobsTests
             var parts = query.QueryParts(null).ToDictionary(p => p.Name, p => md.Provider.GetPart(p.GuidVer));
             Assert.Equal(PartValidationState.INVALID, parts["CON-1"].ValidationState);
             Assert.Equal(false, md.Scalar("SELECT valid FROM hpd_part WHERE uname = @p0", parts["CON-1"].ID));
+            Assert.Equal(PartValidationState.INVALID, parts["W-2"].ValidationState); // read without its cross-section
             Assert.Equal(PartValidationState.VALID, parts["TB-1"].ValidationState);
             Assert.Equal(true, md.Scalar("SELECT valid FROM hpd_part WHERE uname = @p0", parts["TB-1"].ID));
             Assert.Equal(false, md.Scalar("SELECT valid FROM hpd_part WHERE uname = @p0", parts["CAB-1"].ID)); // no OuterDiaMax in the catalogue
