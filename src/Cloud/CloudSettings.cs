@@ -20,7 +20,7 @@ namespace QUADATO.Harness.StdProviders.Cloud
             Connection cn = new Connection("QUADATO.Harness.StdProviders.dll", "LibrarySystem.Cloud.Internal")
             {
                 Description = CloudUrl,
-                FileName = CloudUrl
+                FileName = (CloudUrl ?? string.Empty)
                     .Replace('/', '_')
                     .Replace('\\', '_')
                     .Replace('?', '_')
