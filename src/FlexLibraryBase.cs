@@ -156,7 +156,10 @@ namespace QUADATO.Harness.StdProviders
 			{
 				_storage.StorageGetDataBuffer(fidS, name, memstream);
 				memstream.Position = 0;
-				ret = new Bitmap(memstream);
+				using (var tmp = new Bitmap(memstream))
+				{
+					ret = new Bitmap(tmp);
+				}
 			}
 			_storage.StorageClose(fidS, false);
 			return ret;
