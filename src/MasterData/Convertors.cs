@@ -229,7 +229,7 @@ namespace QUADATO.Harness.StdProviders.MasterData
                     // The fixed format keeps the stored text independent of the current culture.
                     // An out-of-range number makes ToDateTime throw, which is caught below and
                     // reported as false.
-                    data = valueHolder.IsStrValEmpty() ? "" : ValueHolder.ToDateTime(valueHolder.NumVal).ToString("dd.MM.yyyy HH:mm:ss");
+                    data = valueHolder.IsStrValEmpty() ? "" : ValueHolder.ToDateTime(valueHolder.NumVal).ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                 }
                 return data != null;
             }
