@@ -32,7 +32,7 @@ namespace QUADATO.Harness.StdProviders.MasterData
             UNIT.MM2,//1
             UNIT.MM2,//2 
             UNIT.AWG,//3
-            UNIT.MM2,//4
+            UNIT.MM,//4
             UNIT.MM,//5 
             UNIT.MM,//6 
             UNIT.DUIM_SIGN,//7 
