@@ -19,9 +19,8 @@ namespace QUADATO.Harness.StdProviders.MasterData.Mapping.DataKeys
 
         public int GetHashCode(TableColumnKey x)
         {
-            // Uses the key's own hash, which for inner keys also covers the inner part, and throws
-            // on a null key.
-            return x.GetHashCode();
+            // Uses only the table and column, matching Equals, and throws on a null key.
+            return unchecked(((x.Table?.GetHashCode() ?? 0) * 397) ^ (x.Column?.GetHashCode() ?? 0));
         }
     }
 }
