@@ -33,9 +33,9 @@ namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows
 		/// <inheritdoc />
 		public override bool Map(MasterDataProcessorDict dataDict, GenericPart part)
 		{
-			// This cast throws when the function template list is missing. It also differs from
-			// the null-tolerant lookup used by the template rows.
-			var functionTemp = (List<SqlData>)dataDict[new MetaDataKey(MetaKey.FunctionTemplates)];
+			// A missing function template list leaves this null, like the null-tolerant
+			// lookup used by the template rows.
+			var functionTemp = dataDict.TryGetFunctionTemplates();
 			// A null filter counts every template that matches the allowed definitions.
 			int count = dataDict.GetFilteredFunctionTemplates(_definitionIDs).Count(ft => Filter == null || Filter(ft, functionTemp));
 			// The count is stored as a number together with invariant-culture text, so the text
