@@ -117,8 +117,9 @@ namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows
 
             // Prices are divided back into the first currency only when all currency options are
             // set, the factor is non-zero, and the property is in currency2. For example, 12.0 in
-            // currency2 with a factor of 1.2 becomes 10.0. This changes NumVal on the part's own
-            // ValueHolder, so the part is modified as well.
+            // currency2 with a factor of 1.2 becomes 10.0. NumVal is restored after the conversion,
+            // so the part keeps its stored value.
+            var originalNumVal = srcProp.ValueHolder.NumVal;
             if (!_currency1.IsNullOrEmpty()
                 && !_currency2.IsNullOrEmpty()
                 && _currencyFactor.HasValue
@@ -129,14 +130,16 @@ namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows
             }
 
             object converted;
-            if (!Convertors.VHDoubleToDecimal(srcProp.ValueHolder, out converted))
+            bool convertedOk = Convertors.VHDoubleToDecimal(srcProp.ValueHolder, out converted);
+            srcProp.ValueHolder.NumVal = originalNumVal;
+            if (!convertedOk)
             {
                 return false;
             }
 
             // When no source currency was known, the property's own unit is stored as currency1 in
-            // the options, creating the options entry if needed. Options.Add throws if currency1
-            // is already present.
+            // the options, creating the options entry if needed. An existing currency1 entry is
+            // kept.
             if(_currency1.IsNullOrEmpty())
             {
                 Dictionary<string, object> options;
@@ -149,7 +152,10 @@ namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows
                     options = new Dictionary<string, object>();
                     dataDict.Add(new MetaDataKey(MetaKey.Options), options);
                 }
-                options.Add(Cpm.OptionsNames.Currency1, srcProp.Unit);
+                if (!options.ContainsKey(Cpm.OptionsNames.Currency1))
+                {
+                    options.Add(Cpm.OptionsNames.Currency1, srcProp.Unit);
+                }
             }
 
             // Add throws if the source key was already written for this row's dictionary.
