@@ -16,7 +16,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property
             _mappingRows.Add(new BendingRadiusMappingRow());
             // Stored as a string of at most 16 characters in the master data.
             _mappingRows.Add(new SIValueMappingRow(Cpm.Variant.OuterDiameter, FLEX_PROPERTY.PC_DIAMETER, Common.UNIT_CLASS.LENGTH, Common.UNIT.METER) { DBStrLen = 16 }); 
-            _mappingRows.Add(new SIValueMappingRow(Cpm.Variant.Voltage, FLEX_PROPERTY.VOLTAGE, Common.UNIT_CLASS.ELECTRIC_POTENTIAL_DIFFERENCE, Common.UNIT.METER) { DBStrLen = 10});
+            _mappingRows.Add(new SIValueMappingRow(Cpm.Variant.Voltage, FLEX_PROPERTY.VOLTAGE, Common.UNIT_CLASS.ELECTRIC_POTENTIAL_DIFFERENCE, Common.UNIT.DIMENSIONLESS) { DBStrLen = 10});
             _mappingRows.Add(new PropertyMappingRow(FLEX_PROPERTY.RESISTANCE_PER_UNIT_LENGTH));
             _mappingRows.Add(new PropertyMappingRow(FLEX_PROPERTY.INIT_PO));
             _mappingRows.Add(new PropertyMappingRow(FLEX_PROPERTY.INDUKCNOST));
