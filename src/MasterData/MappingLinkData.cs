@@ -160,6 +160,12 @@ namespace QUADATO.Harness.StdProviders.MasterData
             _orderedLinks.RemoveAll(x => x.Second.Equals(linkKey));
         }
 
+        public new void ClearSecond(int linkKey)
+        {
+            base.ClearSecond(linkKey);
+            _orderedLinks.RemoveAll(x => x.Second.Equals(linkKey));
+        }
+
         /// <summary>
         /// Positions come back in insertion order and once per identifier, so a position with two
         /// identifiers appears twice.
