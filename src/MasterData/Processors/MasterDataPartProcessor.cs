@@ -439,8 +439,13 @@ namespace QUADATO.Harness.StdProviders.MasterData.Processors
                 }
                 else
                 {
-                    // cpmPartId comes only from the existing row or from the IsVariant lookup
-                    // above. For a non-variant that reaches this branch it can still be 0.
+                    // cpmPartId comes from the IsVariant lookup above, or from the part number
+                    // lookup here when it is still 0.
+                    if (cpmPartId == 0)
+                    {
+                        cpmPartId = GetCpmPartIdFromCpmPartName(part.Name, transaction);
+                    }
+
                     dataCpm.Remove(Cpm.Part.Id);
                     new Update(Cpm.Part.TableName, dataCpm){Where = Cpm.Part.Id == cpmPartId}.Execute(transaction);
                     insertId = cpmPartId;
