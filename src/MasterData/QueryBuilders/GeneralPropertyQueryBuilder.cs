@@ -176,17 +176,16 @@ namespace QUADATO.Harness.StdProviders.MasterData.QueryBuilders
             }
             string tableAlias = GetTableAlias(propDef);
 
-            // The casts assume non-null values in the row; the Coalesce defaults from
-            // GetPropvalColumn fill some columns, but properties with no default can yield NULL
-            // here.
+            // The Coalesce defaults from GetPropvalColumn fill some columns, but properties with
+            // no default can yield NULL here; such values are read as the type's default.
             var prop = new Property(propDef)
             {
                     ValueHolder =
-                        new ValueHolder((double)row[null, Join.GetColAlias(tableAlias, Hpd.Propval.NumVal1)],
-                                        (double)row[null, Join.GetColAlias(tableAlias, Hpd.Propval.NumVal0)],
-                                        (string)row[null, Join.GetColAlias(tableAlias, Hpd.Propval.StrVal)],
-                                        (int)row[null, Join.GetColAlias(tableAlias, Hpd.Propval.Unit)],
-                                        (int)row[null, Join.GetColAlias(tableAlias, Hpd.Propval.VarType)])
+                        new ValueHolder(row[null, Join.GetColAlias(tableAlias, Hpd.Propval.NumVal1)] as double? ?? default(double),
+                                        row[null, Join.GetColAlias(tableAlias, Hpd.Propval.NumVal0)] as double? ?? default(double),
+                                        row[null, Join.GetColAlias(tableAlias, Hpd.Propval.StrVal)] as string,
+                                        row[null, Join.GetColAlias(tableAlias, Hpd.Propval.Unit)] as int? ?? default(int),
+                                        row[null, Join.GetColAlias(tableAlias, Hpd.Propval.VarType)] as int? ?? default(int))
             };
 
             return prop.WithSetUpStrVal();
