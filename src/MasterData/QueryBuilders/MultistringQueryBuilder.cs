@@ -68,10 +68,10 @@ namespace QUADATO.Harness.StdProviders.MasterData.QueryBuilders
 
             var strRemainderDelimiterIndexExpr = SqlFunction.CharIndex(SqlFunction.SubString(fullString ,indexWirhOffsetExpr), ';');
 
-            // CHARINDEX returns 0 when no ';' follows, which maps to a count of 0; otherwise the
-            // count is the position minus one, so the ';' itself is cut off.
+            // CHARINDEX returns 0 when no ';' follows, in which case the whole remainder is taken;
+            // otherwise the count is the position minus one, so the ';' itself is cut off.
             var countExpr = new Case(strRemainderDelimiterIndexExpr)
-                .When(SqlExpr.Value(0), SqlExpr.Value(1))
+                .When(SqlExpr.Value(0), SqlFunction.CharIndex(SqlExpr.Add(SqlFunction.SubString(fullString, indexWirhOffsetExpr), SqlExpr.Value(";")), ';'))
                 .Else(strRemainderDelimiterIndexExpr);
             var count = SqlExpr.Substract(countExpr , SqlExpr.Value(1));
 
