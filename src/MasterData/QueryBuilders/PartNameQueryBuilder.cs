@@ -85,10 +85,10 @@ namespace QUADATO.Harness.StdProviders.MasterData.QueryBuilders
                     Cpm.Part.PartNumber,
                     Hpd.PartName.Name
                 };
-            // The name table joins on the mapping GUID here, unlike the Part query, which goes
-            // through the part id.
+            // The name table joins through the part id, as in the Part query.
             joinExpr = GetJoin_HpdMapping()
-                .JoinTo(Hpd.PartName.TableName, Hpd.Mapping.Guid, Hpd.PartName.IdPart, JoinType.Left);
+                .JoinTo(Hpd.Part.TableName, Hpd.Mapping.Guid, Hpd.Part.Guid, JoinType.Left)
+                .JoinTo(Hpd.PartName.TableName, Hpd.Part.Id, Hpd.PartName.IdPart, JoinType.Left);
 
             return true;
         }
