@@ -82,13 +82,13 @@ namespace QUADATO.Harness.StdProviders.MasterData.Storage.StorageCache
                 if (allFreeProperties.ContainsKey(cpmPartId))
                     dbRowItem.FreeProperties.AddRange(allFreeProperties[cpmPartId]);
 
-                // Links are looked up even for -1; this finds a group only if a link row actually
+                // HPD links are looked up even for -1; this finds a group only if a link row actually
                 // has -1 as its key.
                 if (allHpdLinks.ContainsKey(idPart))
                     dbRowItem.HpdLinks.AddRange(allHpdLinks[idPart]);
 
-                if (allCpmLinks.ContainsKey(idPart))
-                    dbRowItem.CpmLinks.AddRange(allCpmLinks[idPart]);
+                if (allCpmLinks.ContainsKey(cpmPartId))
+                    dbRowItem.CpmLinks.AddRange(allCpmLinks[cpmPartId]);
 
                 if (allTags.ContainsKey(cpmPartId))
                     dbRowItem.Tags.AddRange(allTags[cpmPartId]);
@@ -163,6 +163,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Storage.StorageCache
         private void FreeCpmDbRows()
         {
             _rows = null;
+            _rowsLoaded = false;
             _mappingInfoRecords = null;
             _funcTemplates = null;
             _properties = null;
