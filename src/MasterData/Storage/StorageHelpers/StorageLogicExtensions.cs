@@ -86,7 +86,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Storage.StorageHelpers
                         Log.Write("QUADATO 3D macro (Quadato3DMacro) obtained for '" + partNumber + "'.");
                         // The macro is cached under currentFid, while the scene is stored under
                         // fakeFid.
-                        masterDataStorage.Cache3DMacro(currentFid, macro);
+                        masterDataStorage?.Cache3DMacro(currentFid, macro);
                         CreateHandlesAndMountingPoints(storage, macro, root1, context, fid, transaction);
                     }
                     else
@@ -96,7 +96,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Storage.StorageHelpers
                     Log.EndTaskGroup();
                 }
 
-                // masterDataStorage may be null here, but Cache3DMacro above does not check it.
+                // masterDataStorage may be null here.
                 if (masterDataStorage != null)
                     masterDataStorage.SerializeScene(fakeFid, root1);
                 transaction.Commit();
