@@ -313,6 +313,10 @@ namespace QUADATO.Harness.StdProviders.MasterData.Storage.StorageHelpers
 				{
 					mir = GetIdentifiers(transaction, currentFid);
 				}
+				if (mir == null)
+				{
+					return types;
+				}
 				var rows = new Select
 				{
 					From = GetCpmTable().TableName,
