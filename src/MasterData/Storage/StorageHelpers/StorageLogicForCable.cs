@@ -336,7 +336,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Storage.StorageHelpers
           var mir = GetIdentifiers(transaction, currentFid);
           // With no stored tree, the product subgroup alone decides whether to build a flat cable
           // or an insulated one.
-          if(mir.PartType.ProductSubGroup == Enums.ProductSubGroups.RibbonCable_drawing)
+          if(mir != null && mir.PartType.ProductSubGroup == Enums.ProductSubGroups.RibbonCable_drawing)
             cableStructure = CreateNewFlatCable(new CableEntRoot(), cpmParts);
           else
             cableStructure = CreateNewCable(new CableEntRoot(), cpmParts);
