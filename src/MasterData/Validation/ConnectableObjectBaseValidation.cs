@@ -8,8 +8,8 @@ namespace QUADATO.Harness.StdProviders.MasterData.Validation
   {
     public ConnectableObjectBaseValidation()
 		{
-      // The multi-language device-function value must parse as a ConnectorType.
-      _validationRules.Add(new EnumPropValidator<ConnectorType>(FLEX_PROPERTY.DevFunctionsMultiLang) { NotEmpty = true });
+      // The connector type value must parse as a ConnectorType.
+      _validationRules.Add(new EnumPropValidator<ConnectorType>(FLEX_PROPERTY.connectortype) { NotEmpty = true });
 		}
 	}
 }
