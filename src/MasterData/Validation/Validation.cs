@@ -343,7 +343,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Validation
         public RibbonCableValidation()
         {
             _validationRules.Add(new NumericPropValidator(FLEX_PROPERTY.Sp_FW_Diameter_Max) { NotEmpty = true, AllowedNumbers = AllowedNumbers.Positive, UnitClass = UNIT_CLASS.UC_DIAMETER_SMALL });
-            _validationRules.Add(new NumericPropValidator(FLEX_PROPERTY.Sp_FW_Cross_Section) { NotEmpty = true, AllowedNumbers = AllowedNumbers.Positive, UnitClass = UNIT_CLASS.UC_DIAMETER_SMALL });
+            _validationRules.Add(new NumericPropValidator(FLEX_PROPERTY.Sp_FW_Cross_Section) { NotEmpty = true, AllowedNumbers = AllowedNumbers.Positive, UnitClass = UNIT_CLASS.UC_AREA });
         }
         #endregion Constructors
     }
