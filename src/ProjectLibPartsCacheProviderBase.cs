@@ -326,9 +326,9 @@ namespace QUADATO.Harness.StdProviders
         {
             // The new part is written before the original is removed, so a failure between the two
             // steps leaves both rather than neither. If both parts have the same GuidVer, the
-            // removal deletes the part that was just written.
+            // original is not removed, so the part that was just written stays.
             RegisterPart(part);
-            if (origPart != null)
+            if (origPart != null && !(origPart.ID == part.ID && origPart.Version == part.Version))
                 RemovePart(origPart, true);
         }
 
