@@ -45,7 +45,7 @@ namespace QUADATO.Harness.StdProviders
 		public bool CanUseProperty(string propValue, GUIDVer guidVer)
 		{
 			List<GUIDVer> guidList;
-			if (_propDict.TryGetValue(propValue, out guidList))
+			if (propValue != null && _propDict.TryGetValue(propValue, out guidList))
 			{
 				foreach (var item in guidList)
 				{
@@ -65,7 +65,7 @@ namespace QUADATO.Harness.StdProviders
 		public bool CanUseSharedProperty(string propValue, List<GUIDVer> variantsAndVersionsGuidVer, GUIDVer savedPartGuidVer)
 		{
 			List<GUIDVer> guidList;
-			if (_propDict.TryGetValue(propValue, out guidList))
+			if (propValue != null && _propDict.TryGetValue(propValue, out guidList))
 			{
 				foreach (var item in variantsAndVersionsGuidVer)
 				{
