@@ -129,8 +129,8 @@ namespace QUADATO.Harness.StdProviders.SQL
         internal bool IsConnected()
         {
             int x;
-            return TryGetFirstRec("SELECT version FROM dbconfig", out x) && _con.State != ConnectionState.Closed &&
-                   _con.State != ConnectionState.Broken;
+            return _con != null && _con.State != ConnectionState.Closed &&
+                   _con.State != ConnectionState.Broken && TryGetFirstRec("SELECT version FROM dbconfig", out x);
         }
 
         #region Create new tables when connecting to empty db
@@ -720,6 +720,7 @@ namespace QUADATO.Harness.StdProviders.SQL
             }
             else
             {
+                CloseReader();
                 return null;
             }
 
@@ -886,6 +887,7 @@ namespace QUADATO.Harness.StdProviders.SQL
                     p.Properties.Add(pr);
                 }
             }
+            CloseReader();
         }
 
         private ValueHolder GetValH()
