@@ -61,7 +61,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.Queries
 
                 else
                 {
-                    restExpr.Add(restTerm);
+                    restExpr.Add(filterTerm);
                 }
             }
 
