@@ -90,8 +90,8 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
         public int GetOrdinal(string name)
         {
             var data = _idToTabCol.FirstOrDefault(kv => kv.Value.Column == name);
-            // A name that is not found leaves a default entry with a null Column, which gives -1.
-            if (data.Value.Column != null)
+            // A name that is not found leaves a default entry with a null key, which gives -1.
+            if (data.Value?.Column != null)
                 return data.Key;
             return -1;
         }
@@ -190,7 +190,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
         }
 
         /// <summary>
-        /// Counts stored values; after Remove this can be lower than the highest ordinal plus one.
+        /// Counts stored values; this equals the highest ordinal plus one.
         /// </summary>
         public int FieldCount => _data.Count;
 
@@ -227,7 +227,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
         {
             get
             {
-                return ContainsKey(tableColumnKey) 
+                return tableColumnKey != null && ContainsKey(tableColumnKey) 
                     ? _data[tableColumnKey] 
                     : null;
             }
@@ -271,9 +271,15 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
 
         public void Remove(TableColumnKey tableColumnKey)
         {
-            // Removes only the value; the ordinal entry stays behind, so GetValue on that ordinal
-            // would throw.
-            _data.Remove(tableColumnKey);
+            // Removes the value and renumbers the remaining ordinals in their existing order.
+            if (_data.Remove(tableColumnKey))
+            {
+                var keys = _idToTabCol.OrderBy(kv => kv.Key).Select(kv => kv.Value).Where(k => _data.ContainsKey(k)).ToList();
+                _idToTabCol.Clear();
+                for (int i = 0; i < keys.Count; i++)
+                    _idToTabCol.Add(i, keys[i]);
+                _idMax = keys.Count - 1;
+            }
         }
     }
 }
