@@ -280,9 +280,9 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
       /// </returns>
       public override int GetHashCode()
       {
-         // The sum ignores order, so permuted lists collide even though they are unequal. Sum is
-         // checked arithmetic, so a large total may throw OverflowException rather than wrap.
-         return _identifiers.Sum(identifier => identifier.GetHashCode());
+         // The sum ignores order, so permuted lists collide even though they are unequal. The
+         // sum is unchecked arithmetic, so a large total wraps.
+         return _identifiers.Aggregate(0, (hash, identifier) => unchecked(hash + identifier.GetHashCode()));
       }
    }
 
