@@ -117,11 +117,11 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
       {
          bool thisIsNull = (object)thisSEV == null;
          bool otherIsNull = (object)otherSEV == null;
-         // Because of operator precedence, the last clause stands alone. Whenever this value is
-         // null, the result is true, even if the other expression is null or holds a value.
+         // Two missing expressions are equal. Otherwise both must exist and hold equal values,
+         // or both hold null.
          return (thisIsNull && otherIsNull
-            || (!thisIsNull && !otherIsNull && otherSEV._value != null && otherSEV._value.Equals(thisSEV._value)
-            || thisSEV._value == null));
+            || (!thisIsNull && !otherIsNull && (otherSEV._value != null && otherSEV._value.Equals(thisSEV._value)
+            || thisSEV._value == null && otherSEV._value == null)));
       }
 
       /// <summary>
@@ -222,7 +222,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
          // There are two paths. A plain value equals this only when this has no collation. Between
          // strings, the values must match and the collations match, or the other string has none.
          return ((object)otherString == null && base.Equals(other) && _collation.IsNullOrEmpty()
-            || ValueExprEquals(this, otherString) && (_collation != null && StringExtension.Match(_collation, otherString._collation, true, true, null) || otherString._collation == null));
+            || (object)otherString != null && ValueExprEquals(this, otherString) && (_collation != null && StringExtension.Match(_collation, otherString._collation, true, true, null) || otherString._collation == null));
       }
 
       /// <summary>
@@ -331,7 +331,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
       /// </returns>
       public override int GetHashCode()
       {
-         return _values.Sum(value => value.GetHashCode());
+         return _values.Aggregate(0, (hash, value) => unchecked(hash + value.GetHashCode()));
       }
    }
 }
