@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Text;
 using QUADATO.Harness.Common.Extensions;
 using QUADATO.Harness.Common.Utils;
@@ -57,10 +58,9 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
 
         public override int GetHashCode()
         {
-            // The args term hashes the array reference, so it depends on the array instance rather
-            // than its contents.
+            // The args term combines the hashes of the array elements, so it depends on the contents.
             return (base.GetHashCode() * 397 ^ (_functionName != null ? _functionName.GetHashCode() : 0)) * 397 ^
-                   (_args != null ? _args.GetHashCode() : 0);
+                   (_args != null ? _args.Aggregate(0, (h, a) => h * 397 ^ (a != null ? a.GetHashCode() : 0)) : 0);
         }
 
         public static SqlFunction Coalesce(params object[] args)
