@@ -189,7 +189,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
 			{
 				return false;
 			}
-			string cmdText = "SELECT table_name FROM INFORMATION_SCHEMA.TABLES WHERE table_name=@tableName";
+			string cmdText = "SELECT table_name FROM INFORMATION_SCHEMA.TABLES WHERE table_name=@tableName OR table_schema + '.' + table_name=@tableName";
 			using (SqlCommand sqlCommand = CreateSqlCommand(cmdText, transaction))
 			{
 				try
@@ -411,9 +411,9 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
 
 		public static int? GetLastInsertedId(this IDbTransaction transaction)
 		{
-			// The cast to INT makes the result match T=int in GetFirstRecord; SCOPE_IDENTITY alone
-			// returns decimal. Gives null when no identity was generated in scope.
-			return GetFirstRecord<int>(transaction, "SELECT CAST(SCOPE_IDENTITY() AS INT)");
+			// The cast to INT makes the result match T=int in GetFirstRecord; @@IDENTITY alone
+			// returns decimal. Gives null when no identity was generated in the session.
+			return GetFirstRecord<int>(transaction, "SELECT CAST(@@IDENTITY AS INT)");
 		}
 
 		/// <summary>
@@ -498,9 +498,8 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.Append("VALUES(");
 			// A single enumerable argument is expanded, so Values(list) and Values(a, b) give the
-			// same result. A single string is IEnumerable<char>, not IEnumerable<object>, so it is
-			// not expanded.
-			IEnumerable<object> source = ((values.Length == 1 && values[0] is IEnumerable<object>) ? ((IEnumerable<object>)values[0]) : ((IEnumerable<object>)values));
+			// same result. A single string is not expanded.
+			IEnumerable<object> source = ((values.Length == 1 && values[0] is System.Collections.IEnumerable && !(values[0] is string)) ? ((System.Collections.IEnumerable)values[0]).Cast<object>() : ((IEnumerable<object>)values));
 			stringBuilder.Append(ValueList(source));
 			stringBuilder.Append(")");
 			return stringBuilder;
