@@ -516,7 +516,7 @@ namespace QUADATO.Harness.StdProviders.Storage
         private StorageLogicForConnector GetPinStorageLogic(int currentFid, bool isSuperPin = false)
         {
             var category = GetCategoryFromCpm(currentFid, _connection, out MappingInfoRecord mir);
-            return GetPinStorageLogic(category, mir.PartType.ProductGroup, isSuperPin);
+            return GetPinStorageLogic(category, mir?.PartType.ProductGroup ?? ProductGroups.Default, isSuperPin);
         }
 
         /// <summary>
@@ -627,10 +627,10 @@ namespace QUADATO.Harness.StdProviders.Storage
                         new StorageLogicForAssembly().SavePart(this, fid, ref data, fastAccess, currentFid, _connection);
                         break;
                     case TableList.MasterDataFieldNames.Imported3DFlag: //EPLFR-5401
-                        // The status is looked up by the real fid here, while it is stored under
-                        // the current id; the flag is not saved when no import was tried or when
-                        // the import failed.
-                        if(GetImportStatus(fid) == GeometryImportStatus.NotTried || GetImportStatus(fid) == GeometryImportStatus.Failed)
+                        // The status is looked up by the current id, under which it is stored;
+                        // the flag is not saved when no import was tried or when the import
+                        // failed.
+                        if(GetImportStatus(currentFid) == GeometryImportStatus.NotTried || GetImportStatus(currentFid) == GeometryImportStatus.Failed)
                         {
                             return; //don not save the flag !
                         }
@@ -898,12 +898,16 @@ namespace QUADATO.Harness.StdProviders.Storage
         {
             // A new temporary id is taken on every call, even when no cache gets added for it.
             int fakeFid = GetFidId();
-            // The check uses the real fid as the key, while the cache is stored under the
-            // temporary id.
-            if (!_chunks.ContainsKey(fid))
+            // The check looks up the real fid in the mapping, since the cache is stored under
+            // the temporary id.
+            if (!_fidMap.TryGetByFirst(fid, out int existingFakeFid))
             {
                 _chunks.Add(fakeFid, new MasterDataCache());
                 _fidMap.Add(fid, fakeFid);
+            }
+            else
+            {
+                fakeFid = existingFakeFid;
             }
             return fakeFid;
         }
