@@ -1210,7 +1210,7 @@ namespace QUADATO.Harness.StdProviders.XML
 
         private XmlLibrary.categoryRow GetCategoryRow(Category category)
         {
-            return _ds.category.FirstOrDefault(cat => cat.path == Prepare(category.Path));
+            return _ds.category.FirstOrDefault(cat => cat.path == category.Path);
         }
 
         private XmlLibrary.categoryRow GetCategoryRowById(Category category)
@@ -1220,7 +1220,7 @@ namespace QUADATO.Harness.StdProviders.XML
 
         public bool CategoryExist(Category category)
         {
-            return _ds.category.Any(cat => cat.path == Prepare(category.Path));
+            return _ds.category.Any(cat => cat.path == category.Path);
         }
 
         /// <summary>
@@ -1230,7 +1230,7 @@ namespace QUADATO.Harness.StdProviders.XML
         public bool ChangeCategoryType(Category newCategory)
         {
             if (_ds.category
-                .Where(cat => cat.path == Prepare(newCategory.Path))
+                .Where(cat => cat.path == newCategory.Path)
                 .SelectMany(cat => cat.GetpartRows())
                 .Any())
             {
@@ -1840,14 +1840,14 @@ namespace QUADATO.Harness.StdProviders.XML
                     upgradeType |= UpgradeType.LowLevelUpgrade;
                 }
 
-                // Part rows whose props or data format is newer than this code understands only
-                // produce a message. The method then returns early, res stays false, and the
+                // Part rows whose props or data format is newer than this code understands
+                // produce a message and a version exception. res stays false, and the
                 // finally block resets the dataset.
                 if (_ds.part.Any(pr => pr.props_version > (int)XmlPropsVersionConstants.XmlPropsVersion9003
                               || pr.data_version > (int)XmlDataVersionConstants.XmlDataVersion9006))
                 {
                     FlexMessageBox.Error("Library", "Libopen-ov", _ds.dbconfig[0].version.ToString());
-                    return; // legacy behavour
+                    throw new LibraryProviderWrongVersionException(_activeConn.FileName);
                 }
 
                 // Any part row with an older props or data format triggers a per-part high-level
