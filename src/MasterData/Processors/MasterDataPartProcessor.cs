@@ -640,7 +640,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Processors
                     }) { Top = 1 }.Execute(transaction);
 
             dateTime = dateTime.ToUniversalTime();
-            new Update(Cpm.Option.TableName, new SqlData { { Cpm.Option.Value, dateTime.ToString("yyyy-MM-ddTHH:mm:ssZ") } })
+            new Update(Cpm.Option.TableName, new SqlData { { Cpm.Option.Value, dateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) } })
                 {
                     Top = 1,
                     Where = Cpm.Option.Name == @"lastchange"
