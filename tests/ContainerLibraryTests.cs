@@ -64,6 +64,7 @@ public class ContainerLibraryTests
         Assert.Equal(new[] { 1, 2 }, versions.Select(p => p.Version).OrderBy(v => v));
 
         lib.UpdatePart(Part(G, 2, "Bolt", "green"));
+        lib.UpdatePart(Part(G, 2, "Bolt", "green"), lib.GetPart(new GUIDVer(G, 2))); // as the host does, with the part as it was before the edit
         Assert.Equal("green", lib.GetPart(new GUIDVer(G, 2)).Properties["color"].ValueHolder.StrVal);
         lib.RemovePart(lib.GetPart(new GUIDVer(G, 1)), true);
         Assert.Null(lib.GetPart(new GUIDVer(G, 1)));

@@ -349,6 +349,11 @@ public class MasterDataJobsTests
             Assert.Equal("ERP-2", again.Properties[FLEX_PROPERTY.T99RM_ERP_NUMBER].ValueHolder.StrVal);
             Assert.Equal("B", again.Properties[FLEX_PROPERTY.T99RM_REVISION].ValueHolder.StrVal);
             Assert.Equal(2, again.Properties[FLEX_PROPERTY.PIN_COUNT].ValueHolder.NumVal);
+
+            con.ID = "{21111111-2222-3333-4444-555555555555}";
+            con.Variant = "B"; // a new part under the same part number
+            md.Provider.RegisterPart(con);
+            Assert.Equal(2, Convert.ToInt32(md.Scalar("SELECT COUNT(*) FROM tblVariant WHERE id = (SELECT id FROM tblPart WHERE partnr = 'CON-1')")));
         }
     }
 

@@ -139,7 +139,8 @@ public class MasterDataTests
             FunctionRow(FuncDefCategory.Pin, FuncDefGroup.Basic, FuncDefId.ANY_ID, 2, "2"),
             FunctionRow(FuncDefCategory.Plug, FuncDefGroup.PhysicalObject, FuncDefId.ConnectorFemale, 3, ""),
         };
-        var row = Row((new MetaDataKey(MetaKey.FunctionTemplates), functions));
+        var row = Row((new MetaDataKey(MetaKey.FunctionTemplates), functions),
+                      (new MetaDataKey(MetaKey.Options), new Dictionary<string, object> { { "currency1", "EUR" }, { "currency2", "USD" }, { "currencyfactor", 1.2 } }));
         var mapping = MasterDataMappingList.Instance.Mappings.GetByPartType(new MasterDataPartType(ProductTopGroups.Electric, ProductGroups.ElecContact, ProductSubGroups.Plug)).First().Mapping;
         var part = new GenericPart("{11111111-2222-3333-4444-555555555555}", 1);
 
@@ -159,6 +160,15 @@ public class MasterDataTests
             Assert.Equal(row[key], back[key]);
         Assert.Equal(((string)row[Cpm.Part.Note]).Split(';').OrderBy(t => t), ((string)back[Cpm.Part.Note]).Split(';').OrderBy(t => t));
         Assert.Equal("seal", ((ValueHolder)back[new PropertyKey(FLEX_PROPERTY.SEAL)]).StrVal);
+
+        part.Properties[FLEX_PROPERTY.PRICE].Unit = "USD"; // a price in the second currency is written back in the first
+        for (int i = 0; i < 2; i++)
+        {
+            back = new MasterDataProcessorDict { { new MetaDataKey(MetaKey.FunctionTemplates), functions } };
+            Assert.True(mapping.RevMap(part, back));
+            Assert.Equal(1.25m, back[Cpm.Part.PurchasePrice1]);
+        }
+        Assert.Equal(1.5, part.Properties[FLEX_PROPERTY.PRICE].ValueHolder.NumVal);
     }
 
     [Fact]

@@ -327,6 +327,8 @@ public class XmlLibraryTests
         AsUser(PressOk, () => lib = Open(path));
         Assert.Equal(9003, lib.GetPart(new GUIDVer(G1, V1)).PropsVersion);
         Assert.Contains("<version>9022</version>", Encoding.UTF8.GetString(FileManager.OpenRead(path, false).ReadChunk("DATASET")));
+        MakeOld(path, 9022, 9999);
+        Assert.Throws<Exception>(() => Open(path)); // parts in a newer format than this code reads: refused as a newer library is
         MakeOld(path, 4000, 9003);
         Assert.Throws<Exception>(() => Open(path)); // older than any upgrade
     }
