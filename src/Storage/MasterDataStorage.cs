@@ -69,7 +69,7 @@ namespace QUADATO.Harness.StdProviders.Storage
 		//mapping between real and "fake" fids (a "fake" fid is assigned to each file faced in MSA)
 		private readonly DictionaryBidirectional<int, int> _fidMap;
 
-		//external geometry statuses for each part. If for current fid is status success(2)...import successful..can recycle it(=close the part in phs -> EPLFR-5401)
+		//external geometry statuses for each part. If for current fid is status success(2)...import successful..can recycle it(=close the part in phs)
 		//									   if for current fid is status error(4)..import failed..do not move it to recycle bin yet..we want to reimport it
 		//									   for all other cases it is no important
 		private readonly Dictionary<int, GeometryImportStatus> _importStatuses;
@@ -220,7 +220,7 @@ namespace QUADATO.Harness.StdProviders.Storage
 					{
 						// This write indexes the cache by the mapped id, so it needs a cache
 						// created by StorageOpenRead or StorageOpenWrite for this fid.
-						SaveDataBuffer(mappedFid, name, StorageLogicBase.GetEmptyChunk(), onlyQuickAccess);//superpin_info is empty chunk due to EPLFR-3389
+						SaveDataBuffer(mappedFid, name, StorageLogicBase.GetEmptyChunk(), onlyQuickAccess);//superpin_info is empty chunk
 						return null;
 					}
 					return GetPinStorageLogic(currentFid, true).GetChunk(this, fid, name, onlyQuickAccess, currentFid, mappedFid, _connection);
@@ -234,11 +234,11 @@ namespace QUADATO.Harness.StdProviders.Storage
 					return new StorageLogicForCable().GetChunk(this, fid, name, onlyQuickAccess, currentFid, mappedFid, _connection);
 				case TableList.MasterDataFieldNames.PinList:
 					return GetPinStorageLogic(currentFid).GetChunk(this, fid, name, onlyQuickAccess, currentFid, mappedFid, _connection);
-				case TableList.MasterDataFieldNames.Assembliescompositions: //er-006881
+				case TableList.MasterDataFieldNames.Assembliescompositions:
 					return new StorageLogicForAssembly().GetChunk(this, fid, name, onlyQuickAccess, currentFid, mappedFid, _connection);
-				case TableList.MasterDataFieldNames.Imported3DFlag: //EPLFR-5401
+				case TableList.MasterDataFieldNames.Imported3DFlag:
 					return StorageGetImported3DFlag(fid, mappedFid, currentFid, name, onlyQuickAccess);
-                case TableList.MasterDataFieldNames.AttachedDoc: //FRMH-2612
+                case TableList.MasterDataFieldNames.AttachedDoc:
                     var output = new AttachedDocInfoList();
                     // Attached documents are the stored list merged with the linked documents read
                     // from the part, grid rows included.
@@ -263,14 +263,14 @@ namespace QUADATO.Harness.StdProviders.Storage
                     }
                     return data;
 				default:
-                    // FUGDM-842 default for unknown chunks
+                    // default for unknown chunks
 				    return base.StorageGetDataBuffer(fid, name, onlyQuickAccess);
 			}
 		}
 
         private byte[] StorageGetImported3DFlag(int fid, int fakeFid, int currentFid, string name, bool onlyQuickAccess)
         {
-            //er-008789 - we must check NodesStructure if the part is imported and only after it the flag chunk
+            //we must check NodesStructure if the part is imported and only after it the flag chunk
             var externalNodeStructure = GetDataBuffer(fid, TableList.MasterDataFieldNames.MainStructNodes, false);
             if (externalNodeStructure?.Length > 0)
             {
@@ -284,7 +284,7 @@ namespace QUADATO.Harness.StdProviders.Storage
             // result recorded as the import status.
             if (importFlag == null || importFlag.Length == 0)
             {
-                //er-008789 - fallback if the chunk IS absent
+                //fallback if the chunk IS absent
                 var storage = GetGeometryStorageLogic(currentFid);
                 if (storage != null)
                 {
@@ -623,10 +623,10 @@ namespace QUADATO.Harness.StdProviders.Storage
                     case TableList.MasterDataFieldNames.CableStructure:
                         new StorageLogicForCable().SavePart(this, fid, ref data, fastAccess, currentFid, _connection);
                         break;
-                    case TableList.MasterDataFieldNames.Assembliescompositions: //er-006881
+                    case TableList.MasterDataFieldNames.Assembliescompositions:
                         new StorageLogicForAssembly().SavePart(this, fid, ref data, fastAccess, currentFid, _connection);
                         break;
-                    case TableList.MasterDataFieldNames.Imported3DFlag: //EPLFR-5401
+                    case TableList.MasterDataFieldNames.Imported3DFlag:
                         // The status is looked up by the current id, under which it is stored;
                         // the flag is not saved when no import was tried or when the import
                         // failed.
@@ -638,7 +638,7 @@ namespace QUADATO.Harness.StdProviders.Storage
                         // whatever data was passed in.
                         data = StorageLogicBase.GetEmptyChunk();
                         break;
-                    case TableList.MasterDataFieldNames.AttachedDoc: //FRMH-2612
+                    case TableList.MasterDataFieldNames.AttachedDoc:
                         var documents = new AttachedDocInfoList();
                         //though save needs to have values
                         if (data != null)

@@ -2666,7 +2666,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Processors
                     // save new attribute
                     row[Cpm.FreeProperty.Id] = cpmPartId;
 
-                    // HARNESSWEB-1068: This is to ensure the description and value strings always contain lang codes
+                    // This is to ensure the description and value strings always contain lang codes
                     // from now on its up to the creator of freeprops (HM UI). Non-globalized for now
                     row[Cpm.FreeProperty.Description] = MultiLangResolver.FillEmptyLang(row[Cpm.FreeProperty.Description] as string).ToP8String();
                     row[Cpm.FreeProperty.Value] = MultiLangResolver.FillEmptyLang(row[Cpm.FreeProperty.Value] as string).ToP8String();

@@ -902,7 +902,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Storage.StorageHelpers
                 {
                     if (wtfIsTheFDFromPinInfos)
                     {
-                        existingPin.Enabled = shouldPinBeEnabled; //Fixing DEV-36181
+                        existingPin.Enabled = shouldPinBeEnabled;
                     }
 
                     // An existing pin takes as many designations from the row as it had before,

@@ -170,7 +170,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows
     /// </summary>
     public class SIValueMappingRow : SimpleMappingRowBase
     {
-        #region UT4HPDEPLANP8-3654
+        #region Conversion with a unit
         protected readonly ValueWithUnitConvertor _convertor;
 
         protected readonly ValueWithUnitRevConvertor _revConvertor;
@@ -234,7 +234,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows
             }
 
             ValueHolder vh;
-            if (!_convertor(value, _unit, _unitClass, out vh))// (UT4HPDEPLANP8-3654)
+            if (!_convertor(value, _unit, _unitClass, out vh))
             {
                 success = false;
             }
@@ -266,7 +266,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows
             object converted;
             // DBStrLen, when set, is passed to the reverse convertor. Null means no length is
             // supplied.
-            if (!_revConvertor(srcProp.ValueHolder, _unit, _unitClass, DBStrLen, out converted)) // (UT4HPDEPLANP8-3654)
+            if (!_revConvertor(srcProp.ValueHolder, _unit, _unitClass, DBStrLen, out converted))
             {
                 return false;
             }
@@ -490,7 +490,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows
                 return false;
             }
 
-            //a.k.a [Modifier]/[Derniere modification], UT4HPDEPLANP8-3864
+            //a.k.a [Modifier]/[Derniere modification]
             var userAlias = (string)valUser;
             var sDate = (string)valueDateStr;
             var date = (DateTime)valDate;
@@ -547,7 +547,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows
         {
         }
 
-        protected static Hpd Hpd => TableList.HpdCpm;     // UT4HPDEPLANP8-3654: For reference
+        protected static Hpd Hpd => TableList.HpdCpm;     // For reference
 
         protected static Cpm Cpm => TableList.Cpm;
     }
@@ -911,7 +911,7 @@ namespace QUADATO.Harness.StdProviders.MasterData.Mapping.Property.MappingRows
             // use its handling for values below square units.
             var smallerThanSquare = !FuncTemplateWireDimensionSolver.IsCrossSectionUnitSupportedInPlatform((UNIT)coreDiameterProp.ValueHolder.UNIT, out var _);
 
-            if (!Convertors.VHDoubleToString(coreDiameterProp.ValueHolder, UNIT_CLASS.UC_WIRE_CROSS_SECTION, _DBLength, out data, smallerThanSquare)) // (UT4HPDEPLANP8-3654)
+            if (!Convertors.VHDoubleToString(coreDiameterProp.ValueHolder, UNIT_CLASS.UC_WIRE_CROSS_SECTION, _DBLength, out data, smallerThanSquare))
             {
                 return false;
             }
