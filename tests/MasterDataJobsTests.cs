@@ -270,6 +270,8 @@ public class MasterDataJobsTests
                 var inAcme = new GenericPartDict();
                 Assert.True(md.Provider.GetParts(acme, inAcme));
                 Assert.Equal("CON-1", inAcme.Values.Single().Name);
+                levels.Add(SystemPropertiesIds.Name); // a level with no stored value for these parts
+                Assert.True(md.Provider.GetCategories(new CategoryList(), null));
                 var wires = new CategoryList();
                 Assert.True(md.Provider.GetCategories(wires, new[] { CategoryType.SingleWire }));
                 Assert.All(wires, c => Assert.Equal(CategoryType.SingleWire, c.Type));
