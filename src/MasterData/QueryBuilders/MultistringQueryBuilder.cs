@@ -66,12 +66,13 @@ namespace QUADATO.Harness.StdProviders.MasterData.QueryBuilders
             var indexWirhOffsetExpr =
                 SqlExpr.Add(SqlFunction.PaternIndex(fullString, "%" + lngPrefix + "%"), SqlExpr.Value(lngPrefix.Length));
 
-            var strRemainderDelimiterIndexExpr = SqlFunction.CharIndex(SqlFunction.SubString(fullString ,indexWirhOffsetExpr), ';');
+            var remainderExpr = SqlFunction.SubString(fullString ,indexWirhOffsetExpr);
+            var strRemainderDelimiterIndexExpr = SqlFunction.CharIndex(remainderExpr, ';');
 
             // CHARINDEX returns 0 when no ';' follows, in which case the whole remainder is taken;
             // otherwise the count is the position minus one, so the ';' itself is cut off.
             var countExpr = new Case(strRemainderDelimiterIndexExpr)
-                .When(SqlExpr.Value(0), SqlFunction.CharIndex(SqlExpr.Add(SqlFunction.SubString(fullString, indexWirhOffsetExpr), SqlExpr.Value(";")), ';'))
+                .When(SqlExpr.Value(0), SqlFunction.CharIndex(SqlExpr.Add(remainderExpr, SqlExpr.Value(";")), ';'))
                 .Else(strRemainderDelimiterIndexExpr);
             var count = SqlExpr.Substract(countExpr , SqlExpr.Value(1));
 
