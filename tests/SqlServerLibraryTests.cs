@@ -68,7 +68,7 @@ public class SqlServerFixture : IDisposable
     /// <summary>Opens the library through the host's loader; disposing the result closes it, as the host does.</summary>
     public IDisposable Open(string db, out SqlServerLibraryProvider lib) => Closing(lib = (SqlServerLibraryProvider)LibrarySystem.Open(Connection(db), false));
 
-    public static IDisposable Closing(SqlServerLibraryProvider lib) => new Closer { Close = () => lib?.Dispose() };
+    public static IDisposable Closing(SqlServerLibraryProvider lib) => new Closer { Close = () => (lib as IDisposable)?.Dispose() };
     private sealed class Closer : IDisposable { public Action Close; public void Dispose() { Close(); } }
 
     /// <summary>Runs T-SQL on its own client connection and gives the first column of each row.</summary>

@@ -216,7 +216,7 @@ namespace QUADATO.Harness.Core.Library.Interfaces
         bool CategoryExist(Category category);
     }
 
-    public interface ILibraryProvider : ILibraryProviderRead
+    public interface ILibraryProvider : ILibraryProviderRead, IDisposable
     {
         bool GetParts(string uname, GenericPartList list);
         GenericPart GetHighestVersionPart(string guid);
