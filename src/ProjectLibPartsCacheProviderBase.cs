@@ -328,7 +328,7 @@ namespace QUADATO.Harness.StdProviders
             // steps leaves both rather than neither. If both parts have the same GuidVer, the
             // original is not removed, so the part that was just written stays.
             RegisterPart(part);
-            if (origPart != null && !(origPart.ID == part.ID && origPart.Version == part.Version))
+            if (origPart != null && origPart.GuidVer != part.GuidVer)
                 RemovePart(origPart, true);
         }
 
