@@ -123,6 +123,9 @@ public class SqlLibraryTests
         };
         Assert.Equal("SELECT TOP 1 [part].[uname],[part].[version] FROM [part] JOIN [partname] ON ([partname].[id_part] = [part].[id])"
             + " WHERE ((([partname].[partname] = N'M6') AND ([part].[version] >= 1000000)) AND ([link].[partname] = [partname].[partname]))", select.ToString());
+        Assert.Equal("SELECT [part].[uname] FROM [part] ORDER BY [part].[version] DESC",
+            new Select(Hpd.Part.Guid) { From = Hpd.Part.TableName, OrderBy = new OrderBy(Hpd.Part.Version, OrderByType.Descending) }.ToString());
+        Assert.Equal("SELECT COUNT(DISTINCT [part].[uname]) FROM [part]", new Select(SqlFunction.Count(Hpd.Part.Guid, true)) { From = Hpd.Part.TableName }.ToString());
 
         var data = new SqlData { { Hpd.Data.IdPart, 7 }, { Hpd.Data.Name, "it's" } };
         Assert.Equal("INSERT INTO [data] ([id_part],[name])VALUES(7,N'it''s')", new Insert(Hpd.Data.TableName, data).ToString());

@@ -209,9 +209,11 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
                 sb.Append(Where.ToStringBuilder());
             }
 
-            // No separator is added here, so the OrderBy text has to supply its own leading space.
             if (OrderBy != null)
+            {
+                sb.Append(' ');
                 sb.Append(OrderBy);
+            }
 
             return _queryCache = sb.ToString();
         }

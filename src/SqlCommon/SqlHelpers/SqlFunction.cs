@@ -77,8 +77,7 @@ namespace QUADATO.Harness.StdProviders.SqlCommon.SqlHelpers
 
         public static SqlFunction Count(TableColumnKey columnKey, bool distinct = false)
         {
-            // The distinct flag is not used in the generated SQL.
-            return new SqlFunction("COUNT", columnKey);
+            return new SqlFunction("COUNT", distinct ? new SqlExprRaw("DISTINCT " + SqlHelper.FormatIdentifier(columnKey.ToString())) : (object)columnKey);
         }
 
         public static SqlFunction Sum(TableColumnKey columnKey)
