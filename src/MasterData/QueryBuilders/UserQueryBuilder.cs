@@ -52,8 +52,11 @@ namespace QUADATO.Harness.StdProviders.MasterData.QueryBuilders
 		private SqlExpr ParseUserFromCombined()
 		{
 			// Takes the text before the first '/' in the combined column and trims it. For "smith
-			// / 2020", the '/' is at 7, so 6 characters are kept, giving "smith".
-			return SqlFunction.Trim(SqlFunction.SubString(_sourceCombined, SqlExpr.Value(0), SqlExpr.Substract(SqlFunction.CharIndex(_sourceCombined, '/'), SqlExpr.Value(1))));
+			// / 2020", the '/' is at 7, so 6 characters are kept, giving "smith". With no '/'
+			// (CHARINDEX 0) no character is kept, as the mapping row then takes no user.
+			var slashIndexExpr = SqlFunction.CharIndex(_sourceCombined, '/');
+			var countExpr = new Case(slashIndexExpr).When(SqlExpr.Value(0), SqlExpr.Value(1)).Else(slashIndexExpr);
+			return SqlFunction.Trim(SqlFunction.SubString(_sourceCombined, SqlExpr.Value(1), SqlExpr.Substract(countExpr, SqlExpr.Value(1))));
 		}
 	}
 }
