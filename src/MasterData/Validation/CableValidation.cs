@@ -14,13 +14,13 @@ namespace QUADATO.Harness.StdProviders.MasterData.Validation
     {
       _validationRules.Add(new NumericPropValidator(FLEX_PROPERTY.OuterDiameter)
       {
-        UnitClass = UNIT_CLASS.WIRE_CROSS_SECTION
+        UnitClass = UNIT_CLASS.LENGTH
       });
       _validationRules.Add(new NumericPropValidator(FLEX_PROPERTY.OuterDiaMax)
       {
         NotEmpty = true,
         AllowedNumbers = AllowedNumbers.Positive,
-        UnitClass = UNIT_CLASS.WIRE_CROSS_SECTION
+        UnitClass = UNIT_CLASS.LENGTH
       });
       _validationRules.Add(new NumericPropValidator(FLEX_PROPERTY.WireCrossSectionEquivalent)
       {
