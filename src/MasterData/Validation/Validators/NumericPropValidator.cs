@@ -8,10 +8,6 @@ using QUADATO.Harness.Core.Props;
 
 namespace QUADATO.Harness.StdProviders.MasterData.Validation.Validators {
 
-    ///<summary> Used to configure Range check: Range field holds the range of valid values.
-    /// UnitClass is not mandatory it is used only if we want to configure the range in unit</summary>
-    public enum AllowedNumbers { All, PositiveWithZero, NegativeWithZero, Positive, Negative }
-    
     ///<summary>Provides validation for all numeric property values.</summary>
     public class NumericPropValidator : PropertyValidator {
         /// <summary>

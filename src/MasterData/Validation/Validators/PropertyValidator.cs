@@ -7,9 +7,6 @@ using QUADATO.Harness.Core.Props;
 
 namespace QUADATO.Harness.StdProviders.MasterData.Validation.Validators {
 
-    /// <summary>Defines validation rule used in validation for generic property validator.</summary>
-    public delegate bool ValidationRule(GenericPart part);
-
     ///<summary>Provides validation for one property. It can be null if property does not exist,
     ///or can not be modified.</summary>
     public class PropertyValidator : IValidator {
